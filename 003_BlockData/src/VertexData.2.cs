@@ -133,7 +133,7 @@ namespace BlockData
         }
     }
 
-    public class VertexDataNonIndexed : VertexData
+    public abstract class VertexDataNonIndexed : VertexData
     {
         public BakedVertex VertexData;
 

@@ -325,9 +325,9 @@ namespace BlockData
                 if (iNormalCode == ListOfNormalCodes.Invalid) continue;
                 // A neighbour at -1 may lie in the previous chunk, so it is read in world
                 // coordinates.
-                faceInfo.tmpNeighborWorld.X = currentWorld.X + this.normalsP3[iNormalCode].X;
-                faceInfo.tmpNeighborWorld.Y = currentWorld.Y + this.normalsP3[iNormalCode].Y;
-                faceInfo.tmpNeighborWorld.Z = currentWorld.Z + this.normalsP3[iNormalCode].Z;
+                faceInfo.tmpNeighborWorld.X = currentWorld.X + normalsP3[iNormalCode].X;
+                faceInfo.tmpNeighborWorld.Y = currentWorld.Y + normalsP3[iNormalCode].Y;
+                faceInfo.tmpNeighborWorld.Z = currentWorld.Z + normalsP3[iNormalCode].Z;
 
                 // We read non-visible blocks, so that when a chunk is build, and the one near it isn't yet (will be built)
                 // then when we check for next/previous block, the Block.Empty check will work.
