@@ -1,5 +1,5 @@
 namespace BlockBase {
-    using Draws;
+    using static BlockBase.Draws;
     using Microsoft.Xna.Framework;
     using Microsoft.Xna.Framework.GamerServices;
     using System;

@@ -1,6 +1,6 @@
 using System;
 using Microsoft.Xna.Framework;
-using Melradex;
+using Maximinus;
 using System.Diagnostics;
 
 namespace BlockBase
@@ -36,9 +36,9 @@ namespace BlockBase
         public Bot(Player player)
         {
             this.player = player;
-            turnSens = Melradex.Utils.RandomBool;
+            turnSens = Maximinus.Utils.RandomBool;
             // Spreads bots over 150 to 400 units by index; for example index 2 of 8 gives 212.5.
-            preferredDistance = MathHelper.Lerp(150, 400, (float)player.Index / Player.Max);
+            preferredDistance = MathHelper.Lerp(150, 400, (float)player.Index / Player.MaxPlayers);
         }
         static public bool SuperHardcorePlayerVersusBots = false;
         public static int Count = 3;
@@ -67,10 +67,10 @@ namespace BlockBase
             ;
             // Leads the target by its velocity times the projectile's flight time over the current
             // distance.
-            end += target.Movement.StateSimulation.velocity / Melradex.MelradexGame.FrameTimeSeconds * Vector3.Distance(start, end) / (gun == Gun.Type.MG ? SpecialBlocks.Vertex.Speeds[3] : SpecialBlocks.Vertex.Speeds[0]);
+            end += target.Movement.StateSimulation.velocity / Maximinus.MaximinusGame.FrameTimeSeconds * Vector3.Distance(start, end) / (gun == Gun.Type.MG ? SpecialBlocks.Vertex.Speeds[3] : SpecialBlocks.Vertex.Speeds[0]);
             end += ErrorInTargetPos;
 
-            if (gun == Gun.Type.Cannon)
+            if (gun == Gun.Type.Mortar)
                 end.Y += Vector3.Distance(end, start) / 10;
             Vector3 delta = end - start;
 
@@ -91,9 +91,9 @@ namespace BlockBase
             Vector3 dirToTarget2 = dirToTarget;
             dirToTarget2.Y = 0;
             dirToTarget2.Normalize();
-            player.Movement.inputLook = Vector2.UnitX * Melradex.Utils.clampDoubleRatio(dirToTarget2.X * (gun == Gun.Type.MG ? 4 : 4));
+            player.Movement.inputLook = Vector2.UnitX * Maximinus.Utils.clampDoubleRatio(dirToTarget2.X * (gun == Gun.Type.MG ? 4 : 4));
             dirToTarget.Normalize();
-            player.Movement.inputLook += Vector2.UnitY * Melradex.Utils.clampDoubleRatio(dirToTarget.Y * (gun == Gun.Type.MG ? 8 : 2));
+            player.Movement.inputLook += Vector2.UnitY * Maximinus.Utils.clampDoubleRatio(dirToTarget.Y * (gun == Gun.Type.MG ? 8 : 2));
             float k = player.Movement.inputLook.Length();
             // Keeps the combined look input within length 1.
             if (k > 1) player.Movement.inputLook /= k;
@@ -106,16 +106,16 @@ namespace BlockBase
             {
                 // The cannon fires only when roughly aimed and in a 15-frame slot shared by index
                 // mod 3, so bots stagger their shots; other guns need tighter aim.
-                if (player.gun.type == Gun.Type.Cannon ? player.Movement.inputLook.Length() < 0.5f && Melradex.MelradexGame.CurrentFrame / 15 % 3 == player.Index % 3 : player.Movement.inputLook.Length() < 0.1f)
+                if (player.gun.type == Gun.Type.Mortar ? player.Movement.inputLook.Length() < 0.5f && Maximinus.MaximinusGame.CurrentFrame / 15 % 3 == player.Index % 3 : player.Movement.inputLook.Length() < 0.1f)
                     if (Movement.BotFireEnabled)
                         if (!target.IsTheLocalPlayer || Updates.Time.TimeSince(LocalPlayerLatestSpawnTime) > 5)
                             player.gun.Shoot_Serial();
             }
             if (!Movement.BotEnabled) return;
 
-            if (Melradex.MelradexGame.CurrentFrame % 60 == 0)
+            if (Maximinus.MaximinusGame.CurrentFrame % 60 == 0)
             {
-                ErrorInTargetPos = new Vector3((Melradex.Utils.RandomRatio - 0.5f)*2, (Melradex.Utils.RandomRatio - 0.5f)*2, (Melradex.Utils.RandomRatio - 0.5f)*2) * Melradex.Utils.RandomRatio * 10;
+                ErrorInTargetPos = new Vector3((Maximinus.Utils.RandomRatio - 0.5f)*2, (Maximinus.Utils.RandomRatio - 0.5f)*2, (Maximinus.Utils.RandomRatio - 0.5f)*2) * Maximinus.Utils.RandomRatio * 10;
                 // Moving under 20 units in 60 frames counts as stuck: a random other target is
                 // picked and searching is paused for 150 frames.
                 if (Vector3.Distance(player.Movement.StateSimulation.position, previousPosition) < 20)
@@ -124,25 +124,25 @@ namespace BlockBase
                     int i = 0;
                     while (true)
                     {
-                        target = Player.Instances[Melradex.Utils.Random.Next(Player.Max)];
+                        target = Player.Instances[Maximinus.Utils.Random.Next(Player.MaxPlayers)];
                         if (target.Index != player.Index && target.Index != lastTargetIndex) break;
 
                         // Caps the retries at 11 draws, so the kept target may still be itself or
                         // the previous one.
                         if (i++ >= 10) break;
                     }
-                    dontSearchNewTargetUntilFrame = Melradex.MelradexGame.CurrentFrame + 150;
+                    dontSearchNewTargetUntilFrame = Maximinus.MaximinusGame.CurrentFrame + 150;
                 }
                 previousPosition = player.Movement.StateSimulation.position;
             }
 
             // Heavier steering work runs on one frame in eight, offset by player index to spread
             // the load.
-            if (Melradex.MelradexGame.CurrentFrame % frameInterval != player.Index % frameInterval) return;
+            if (Maximinus.MaximinusGame.CurrentFrame % frameInterval != player.Index % frameInterval) return;
 
-            if (target.Movement.Dead || target == null || Melradex.MelradexGame.CurrentFrame / frameInterval % 8 == 0)
+            if (target.Movement.Dead || target == null || Maximinus.MaximinusGame.CurrentFrame / frameInterval % 8 == 0)
             {
-                if (Melradex.MelradexGame.CurrentFrame > dontSearchNewTargetUntilFrame) FindClosestTarget();
+                if (Maximinus.MaximinusGame.CurrentFrame > dontSearchNewTargetUntilFrame) FindClosestTarget();
             }
 
             canSeePlayer = true;
@@ -163,10 +163,10 @@ namespace BlockBase
                 // Inside the preferred distance with a clear line, the bot circles by turning the
                 // move direction 90 degrees.
                 delta = Vector3.Transform(delta, Matrix.CreateRotationY((float)Math.PI / 2 * (turnSens ? 1 : -1)));
-                if (Melradex.Utils.OneChanceOutOf(333)) turnSens = !turnSens;
+                if (Maximinus.Utils.OneChanceOutOf(333)) turnSens = !turnSens;
             }
 
-            if (Melradex.Utils.OneChanceOutOf(1000)) gun = gun == Gun.Type.MG ? Gun.Type.Cannon : Gun.Type.MG;
+            if (Maximinus.Utils.OneChanceOutOf(1000)) gun = gun == Gun.Type.MG ? Gun.Type.Mortar : Gun.Type.MG;
 
             Vector3 directionTurretJoystickSpace = Vector3.Transform(delta / distance, Matrix.Invert(player.Movement.StateSimulation.orientationTurret));
             Vector2 direction2D = Vector2.Normalize(new Vector2(directionTurretJoystickSpace.X, -directionTurretJoystickSpace.Z));

@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using LibMelradex.Networking;
-using Melradex;
-using Melradex.Threading;
+using Maximinus;
+using Maximinus.Threading;
 using Microsoft.Xna.Framework;
 using BlockData;
 using LevelData = BlockData.LevelData;
@@ -103,7 +102,7 @@ namespace BlockBase
                 Chunk exampleChunk = LevelData.Current.Chunks[chunkIndex.X, chunkIndex.Y, chunkIndex.Z];
                 // Decided outside the lock; any chunk closer than 100 units jumps the whole queue,
                 // so many nearby edits can keep farther chunks waiting.
-                bool compareFirst = Vector3.Distance(MelradexGame.Instance.Camera.Pos, exampleChunk.Position) < 100;
+                bool compareFirst = Vector3.Distance(MaximinusGame.Instance.Camera.Pos, exampleChunk.Position) < 100;
 
                 lock (DirtyChunks)
                 {
@@ -314,7 +313,7 @@ public class RebuildThread
         // Setting ChunkToRebuild marks the worker Busy before the signal, so Update_Serial never
         // hands it a second chunk.
         this.ChunkToRebuild = chunkToRebuild;
-        this.RebuildLaunchFrame = MelradexGame.CurrentFrame;
+        this.RebuildLaunchFrame = MaximinusGame.CurrentFrame;
 
         // duplicate new removed blocs in top thread's list
         lock (ChunkToRebuild.RemovedBlocksSinceRebuildLaunch)
@@ -404,11 +403,11 @@ public class RebuildThread
             lock (Threads)
             {
                 // ResettingWorld breaks the wait so workers cannot stall a level reset.
-                while (MelradexGame.CurrentFrame - LastCallGetDataOnFrame <= 1 && !ResettingWorld)
+                while (MaximinusGame.CurrentFrame - LastCallGetDataOnFrame <= 1 && !ResettingWorld)
                 {
                     // do nothing
                 }
-                LastCallGetDataOnFrame = MelradexGame.CurrentFrame;
+                LastCallGetDataOnFrame = MaximinusGame.CurrentFrame;
             }
         }
 
@@ -425,10 +424,10 @@ public class RebuildThread
             }
             catch (Exception e)
             {
-                Melradex.Utils.DebugOut(e);
-                Melradex.Utils.BreakDebugger();
+                Maximinus.Utils.DebugOut(e);
+                Maximinus.Utils.BreakDebugger();
                 PanicFullRebuildOnFail();
-                MelradexGame.Debug_TimeRuler_EndMark(2 + ID, timerulerREBUILD);
+                MaximinusGame.Debug_TimeRuler_EndMark(2 + ID, timerulerREBUILD);
                 return;
             }
         }

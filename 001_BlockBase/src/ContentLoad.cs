@@ -11,7 +11,6 @@ using Microsoft.Xna.Framework.GamerServices;
 using Maximinus;
 using Maximinus.Threading;
 using Maximinus.Audio;
-using Maximinus.Utils.General;
 
 using BlockData;
 

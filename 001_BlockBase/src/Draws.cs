@@ -64,22 +64,22 @@ namespace BlockBase
 				if (blockColors == null)
 				{
 					blockColors = new Vector3[16];
-					blockColors[(int)BlockData.Blocks.Type.Grass] = new Vector3(244f/255, 200f/255, 100f/255)*1;
-					blockColors[(int)BlockData.Blocks.Type.GrassTall] = Vector3.Lerp(new Vector3(87f/255, 130f/255, 7f/255), Vector3.One, 0.1f);
-					blockColors[(int)BlockData.Blocks.Type.Trunk] = new Vector3(87f/255, 130f/255, 7f/255);
-					blockColors[(int)BlockData.Blocks.Type.Cotton] = Color.White.ToVector3();
-					blockColors[(int)BlockData.Blocks.Type.Bridge] = new Vector3(127f/255, 66f/255, 0f) * 1;
-					blockColors[(int)BlockData.Blocks.Type.CottonSprouter] = blockColors[(int)BlockData.Blocks.Type.Trunk] * 0.66f;
-					blockColors[(int)BlockData.Blocks.Type.CottonSupporter] = Vector3.Lerp(blockColors[(int)BlockData.Blocks.Type.Bridge], Vector3.Zero, 0.33f);
-					blockColors[(int)BlockData.Blocks.Type.Water] = new Vector3(0, 95f/255, 180f/255);
-					blockColors[(int)BlockData.Blocks.Type.SpawnZone] = new Vector3(1f, 0f, 0f);
-					blockColors[(int)BlockData.Blocks.Type.Barrier] = Color.Orange.ToVector3() * 1;
-					blockColors[(int)BlockData.Blocks.Type.Flower] = Vector3.One * 0.1f;
-					blockColors[(int)BlockData.Blocks.Type.TransparentBlack] = Vector3.One * 0.6f;
-					blockColors[(int)BlockData.Blocks.Type.SqueakyToy] = Color.Chocolate.ToVector3() * 1;
-					blockColors[(int)BlockData.Blocks.Type.Splash] = WaterCol;
-					blockColors[(int)BlockData.Blocks.Type.DontRender] = Color.Red.ToVector3() * 0.4f;
-					blockColors[(int)BlockData.Blocks.Type.Airdrop] = new Vector3(0, 95f/255, 180f/255);
+					blockColors[(int)BlockData.Block.Type.T0sand] = new Vector3(244f/255, 200f/255, 100f/255)*1;
+					blockColors[(int)BlockData.Block.Type.T1vegetation] = Vector3.Lerp(new Vector3(87f/255, 130f/255, 7f/255), Vector3.One, 0.1f);
+					blockColors[(int)BlockData.Block.Type.T2grass] = new Vector3(87f/255, 130f/255, 7f/255);
+					blockColors[(int)BlockData.Block.Type.T3white] = Color.White.ToVector3();
+					blockColors[(int)BlockData.Block.Type.T4dirt] = new Vector3(127f/255, 66f/255, 0f) * 1;
+					blockColors[(int)BlockData.Block.Type.T5grassDark] = blockColors[(int)BlockData.Block.Type.T2grass] * 0.66f;
+					blockColors[(int)BlockData.Block.Type.T6wood] = Vector3.Lerp(blockColors[(int)BlockData.Block.Type.T4dirt], Vector3.Zero, 0.33f);
+					blockColors[(int)BlockData.Block.Type.T7_undef] = new Vector3(0, 95f/255, 180f/255);
+					blockColors[(int)BlockData.Block.Type.T8red] = new Vector3(1f, 0f, 0f);
+					blockColors[(int)BlockData.Block.Type.T9gold] = Color.Orange.ToVector3() * 1;
+					blockColors[(int)BlockData.Block.Type.T10black] = Vector3.One * 0.1f;
+					blockColors[(int)BlockData.Block.Type.T11stone] = Vector3.One * 0.6f;
+					blockColors[(int)BlockData.Block.Type.T12_orange] = Color.Chocolate.ToVector3() * 1;
+					blockColors[(int)BlockData.Block.Type.T13_undef] = WaterCol;
+					blockColors[(int)BlockData.Block.Type.T14_undef] = Color.Red.ToVector3() * 0.4f;
+					blockColors[(int)BlockData.Block.Type.Empty] = new Vector3(0, 95f/255, 180f/255);
 				}
 				return blockColors;
 			}
@@ -445,7 +445,7 @@ namespace BlockBase
 						var chunkVBI = chunk.VBIs;
 						// Locked on the chunk's buffers so they are not changed while this draw
 						// uses them.
-						lock (chunkVBI) chunk.VBIs.Draw(onlyIntersectsBoundingPlane: false);
+						lock (chunkVBI) chunk.VBIs.Draw(false);
 					}
 				}
 			}
@@ -524,7 +524,7 @@ namespace BlockBase
 			bool shouldStopBasedOnVertex = threshold > 0 && BlockData.Chunk.onScreenVertex > threshold;
 
 			
-			chunk.Draw(checkBoundingSphere: false, lastDrawnFrame: currentFrameDraw, onlyIntersectsBoundingPlane: shouldStopBasedOnVertex, level_Of_Detail_for_Circle: -1);
+			chunk.Draw(false, currentFrameDraw, shouldStopBasedOnVertex, -1);
 		}
 		
 		private static void DrawAllChunks(BoundingFrustum camFrustum, Vector3 camPos, Vector3 camLookDir)

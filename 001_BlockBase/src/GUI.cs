@@ -4,7 +4,6 @@ using System.Text;
 using Maximinus;
 using Maximinus.DebugTools;
 using Microsoft.Xna.Framework.Graphics;
-using Draws = BlockShader.Draw;
 using LevelData = BlockData.LevelData;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
@@ -336,11 +335,11 @@ namespace BlockBase
                         Maximinus.MaximinusGame.Draw2D.Device.Clear(Color.Transparent);
                         MenusBlock.SB.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend);
                         MenusBlock.SB.Draw(sourceTexture, Vector2.Zero, Color.White);
-                        MenusBlock.DrawStringOutlined("PRESS A TO RESPAWN", MaximinusGame.Draw2D.Font, new Vector2(sourceTexture.Width * 3.5f / 6f, sourceTexture.Height * 1.5f / 3), Color.Red, 1f, Alignment.Centre);
-                        MenusBlock.DrawStringOutlined("RECONNECT PAD", MaximinusGame.Draw2D.Font, new Vector2(sourceTexture.Width * 4.5f / 6f, sourceTexture.Height * 1.5f / 3), Color.Red, 1f, Alignment.Centre);
-                        MenusBlock.DrawStringOutlined("WAIT FOR NEW GAME", MaximinusGame.Draw2D.Font, new Vector2(sourceTexture.Width * 0.5f / 6f, sourceTexture.Height * 2.5f / 3), Color.Gold, 1f, Alignment.Centre);
-                        MenusBlock.DrawStringOutlined("SYNCING ...", MaximinusGame.Draw2D.Font, new Vector2(sourceTexture.Width * 1.5f / 6f, sourceTexture.Height * 2.5f / 3), Color.Gold, 1f, Alignment.Centre);
-                        MenusBlock.DrawStringOutlined("WAITING FOR PLAYERS", MaximinusGame.Draw2D.Font, new Vector2(sourceTexture.Width * 2.5f / 6f, sourceTexture.Height * 2.5f / 3), Color.Gold, 1f, Alignment.Centre);
+                        MenusBlock.DrawStringOutlined("PRESS A TO RESPAWN", MaximinusGame.Draw2D.Font, new Vector2(sourceTexture.Width * 3.5f / 6f, sourceTexture.Height * 1.5f / 3), Color.Red, 1f, 2);
+                        MenusBlock.DrawStringOutlined("RECONNECT PAD", MaximinusGame.Draw2D.Font, new Vector2(sourceTexture.Width * 4.5f / 6f, sourceTexture.Height * 1.5f / 3), Color.Red, 1f, 2);
+                        MenusBlock.DrawStringOutlined("WAIT FOR NEW GAME", MaximinusGame.Draw2D.Font, new Vector2(sourceTexture.Width * 0.5f / 6f, sourceTexture.Height * 2.5f / 3), Color.Gold, 1f, 2);
+                        MenusBlock.DrawStringOutlined("SYNCING ...", MaximinusGame.Draw2D.Font, new Vector2(sourceTexture.Width * 1.5f / 6f, sourceTexture.Height * 2.5f / 3), Color.Gold, 1f, 2);
+                        MenusBlock.DrawStringOutlined("WAITING FOR PLAYERS", MaximinusGame.Draw2D.Font, new Vector2(sourceTexture.Width * 2.5f / 6f, sourceTexture.Height * 2.5f / 3), Color.Gold, 1f, 2);
                         MenusBlock.SB.End();
                         Maximinus.MaximinusGame.Draw2D.Device.SetRenderTarget(null);
                         // The static prompt texts are drawn once; the flag is only set back to
@@ -362,7 +361,7 @@ namespace BlockBase
                         if (seconds < 10)
                             timerValue.AppendNumber(0);
                         timerValue.AppendNumber(seconds);
-                        MenusBlock.DrawStringOutlined(timerValue, TimerLabelPos, Color.Gold, 1f, Alignment.Centre, true, true);
+                        MenusBlock.DrawStringOutlined(timerValue, TimerLabelPos, Color.Gold, 1f, 2, true, true);
 
                         MenusBlock.SB.End();
                         Maximinus.MaximinusGame.Draw2D.Device.SetRenderTarget(null);
@@ -376,7 +375,7 @@ namespace BlockBase
                         timerValue.Length = 0;
                         timerValue.Append(TimerLabelRespawn);
                         timerValue.AppendNumber(secondsBeforeRespawning);
-                        MenusBlock.DrawStringOutlined(timerValue, TimerRespawnLabelPos, Color.Gold, 1f, Alignment.Centre, true, true);
+                        MenusBlock.DrawStringOutlined(timerValue, TimerRespawnLabelPos, Color.Gold, 1f, 2, true, true);
 
                         MenusBlock.SB.End();
                         Maximinus.MaximinusGame.Draw2D.Device.SetRenderTarget(null);
@@ -480,7 +479,7 @@ namespace BlockBase
                                 {
                                     MenusBlock.SB.Draw(MenusBlock.Background, destinationRectangle, Color.White);
                                     string name = NetGame.IsNetworkGame ? Maximinus.Utils.SafeNetName(Player.Instances[index].NetPlayer.NetGamer.Gamertag) : Bot.Name(index);
-                                    MenusBlock.DrawStringOutlined(GUI.NamesGUI.Format(name), MaximinusGame.Draw2D.Font, new Vector2((float)destinationRectangle.Center.X, (float)destinationRectangle.Center.Y), Color.White, 1f, Alignment.Centre);
+                                    MenusBlock.DrawStringOutlined(GUI.NamesGUI.Format(name), MaximinusGame.Draw2D.Font, new Vector2((float)destinationRectangle.Center.X, (float)destinationRectangle.Center.Y), Color.White, 1f, 2);
                                 }
                             }
                         }

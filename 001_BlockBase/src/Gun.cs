@@ -4,7 +4,7 @@ using BlockData;
 using Maximinus;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Updates;
+using static BlockBase.Updates;
 
 namespace BlockBase
 {
@@ -336,7 +336,7 @@ namespace BlockBase
             // level floor.
             if (pointTested.Y < 0)
             {
-                fullType = Block.Type.Concrete;
+                fullType = Block.Type.T11stone;
                 return true;
             }
 

@@ -1,10 +1,11 @@
 using System;
 using System.Collections.Generic;
-using Melradex;
+using Maximinus;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using static Melradex.Utils;
+using static Maximinus.Utils;
+using Networking = Maximinus.Networking;
 using System.Text;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Net;
@@ -148,15 +149,15 @@ namespace BlockBase
             public static Cursor buttonColorCursor;
             public static void RenderCB()
 			{
-				Rectangle rectangle=MelradexGame.Viewport;
+				Rectangle rectangle=MaximinusGame.Viewport;
 				rectangle.X+=50;
 				rectangle.Y+=20;
 				rectangle.Width-=100;
 				rectangle.Height-=40;
-				SB.Draw(MelradexGame.Draw2D.BlankTex,new Rectangle(rectangle.X-3,rectangle.Y-3,rectangle.Width+6,rectangle.Height+6),Color.White);
+				SB.Draw(MaximinusGame.Draw2D.BlankTex,new Rectangle(rectangle.X-3,rectangle.Y-3,rectangle.Width+6,rectangle.Height+6),Color.White);
 				for(int x=0;x<rectangle.Width;x++)
 				{
-					SB.Draw(MelradexGame.Draw2D.BlankTex,new Rectangle(rectangle.X+x,rectangle.Y,1,rectangle.Height),ColorByRatioStatic(1.0f*x/rectangle.Width));
+					SB.Draw(MaximinusGame.Draw2D.BlankTex,new Rectangle(rectangle.X+x,rectangle.Y,1,rectangle.Height),ColorByRatioStatic(1.0f*x/rectangle.Width));
 				}
 			}
 			#endregion
@@ -236,7 +237,7 @@ namespace BlockBase
 				
 				foreach (Button button in buttons)
 				{
-					if(button!=null) new Item(vertices,button.ID,button.uvStart,button.uvEnd,XstartButton,YstartButton);	
+					if(button!=null) new Item(vertices,button.ID,button.uvStart,button.uvEnd,XstartButton,YstartButton,null);	
 					YstartButton -= Height;
 				}
 			}
@@ -268,7 +269,7 @@ namespace BlockBase
 						if (button.ID==BUTTONmultiInvite)
 						{
 							button.Selectable= renderThisMenu &&
-									Networking.Utils.AllowOnlineCommunication(MelradexGame.Input.PlayerIndex)
+									Networking.Utils.AllowOnlineCommunication(MaximinusGame.Input.PlayerIndex)
 									!=GamerPrivilegeSetting.Blocked &&
 									Networking.Utils.Type==NetworkSessionType.PlayerMatch;
 							UpdateTransition(ref button.Selectable,ref Transitions[button.ID].Y,ref transitionSpeedButton);
@@ -306,7 +307,7 @@ namespace BlockBase
 						{
 							// Game-over buttons stay locked for 150 frames after the bot game
 							// ends, so a held button cannot skip the screen.
-							button.Selectable=renderThisMenu && (MelradexGame.CurrentFrame-FirstFrameInPostBotGame)>150;
+							button.Selectable=renderThisMenu && (MaximinusGame.CurrentFrame-FirstFrameInPostBotGame)>150;
 							UpdateTransition(ref button.Selectable,ref Transitions[button.ID].Y,ref Menus.transitionSpeedGlobal);
 						}
 						else
@@ -355,10 +356,10 @@ namespace BlockBase
 			{
 				// Input is ignored while the splash is still finishing or the load screen is
 				// visible.
-				if (!MelradexGame.SplashAlmostFinished || LoadScreen.Transition>0) return;
+				if (!MaximinusGame.SplashAlmostFinished || LoadScreen.Transition>0) return;
 
 				// Only presses act; releases are ignored.
-				if (pressOrRelease!=Input.PressOrRelease.Press) return;
+				if (pressOrRelease!=Input.PressOrRelease.Pressed) return;
 				
 				if (ID == IDpause && b==Buttons.Start)
 				{
@@ -436,7 +437,7 @@ namespace BlockBase
 				}
 
 				// The debug list handles its own entries instead of menu buttons.
-				if (ID == IDdebug && b == Buttons.A && pressOrRelease==Input.PressOrRelease.Press)
+				if (ID == IDdebug && b == Buttons.A && pressOrRelease==Input.PressOrRelease.Pressed)
 				{
 					ScreenChoice.ChooseDebug.TriggerAction();
 					return;
@@ -486,7 +487,7 @@ namespace BlockBase
 			{
 				byte[] saveVector = new byte[1];
 				saveVector[0] = Garage.ColorChosenAsByte;
-				Melradex.Storage.Save(saveVector);
+				Maximinus.Storage.Save(saveVector);
 			}
 
 			/// <summary>
@@ -500,7 +501,7 @@ namespace BlockBase
 					NetGame.RequestEndSession(true);
 				} else if (ID == IDgarage)
 				{
-					Updates.ThreadSave.AddTask(new Melradex.Threading.ThreadTask(SaveCB));
+					Updates.ThreadSave.AddTask(new Maximinus.Threading.ThreadTask(SaveCB));
 				}
 
 				// A negative `back` marks a root menu; of these, only pause closes the menus, and
@@ -586,8 +587,8 @@ namespace BlockBase
                 if(IDscreen==IDchooseSession && currentMenuIndex!=IDchooseSession) return;
 				
 				RenderTarget2D rt = Texture as RenderTarget2D;
-				MelradexGame.Draw2D.Device.SetRenderTarget(rt);
-				MelradexGame.Draw2D.Device.Clear(Color.Transparent);
+				MaximinusGame.Draw2D.Device.SetRenderTarget(rt);
+				MaximinusGame.Draw2D.Device.Clear(Color.Transparent);
 				SB.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend);
 
 				// Exceptions while drawing are swallowed so that `SB.End` still runs.
@@ -634,7 +635,7 @@ namespace BlockBase
             /// </summary>
             private static int ComputeTotalHeight(int sizeX, Texture2D topTexture, string bottomText)
 			{
-                return (int)(sizeX * topTexture.Height / topTexture.Width + MelradexGame.Draw2D.Font.MeasureString(bottomText).Y);
+                return (int)(sizeX * topTexture.Height / topTexture.Width + MaximinusGame.Draw2D.Font.MeasureString(bottomText).Y);
 			}
 			
 			public virtual void RenderActualInformation(RenderTarget2D RenderTarget)
@@ -642,7 +643,7 @@ namespace BlockBase
 				// The top image is scaled to the panel width while keeping its aspect ratio. A
 				// 400-wide panel with an 800x200 image gives 100 px.
 				int TopTexturePixelY = RenderTarget.Width * topTexture.Height / topTexture.Width;
-				int BottomTextPixelY = (int) MelradexGame.Draw2D.Font.MeasureString(bottomText).Y;
+				int BottomTextPixelY = (int) MaximinusGame.Draw2D.Font.MeasureString(bottomText).Y;
 
 				SB.Draw(topTexture, new Rectangle(0, 0, RenderTarget.Width, TopTexturePixelY), Color.White); //background
 
@@ -654,20 +655,20 @@ namespace BlockBase
                     int currentSizeY=Texture.Height;
                     // Positions are given in the control image's own pixels and scaled by target
                     // size over texture size, which here are equal.
-                    DrawStringOutlined(leftLabel, MelradexGame.Draw2D.FontTitle, new Vector2(currentSizeX * 157 / Texture.Width, currentSizeY * 178 / Texture.Height), Color.White, 1.0f, 0);
-                    DrawStringOutlined(rightLabel, MelradexGame.Draw2D.FontTitle, new Vector2(currentSizeX * 586 / Texture.Width, currentSizeY * 269 / Texture.Height), Color.White,1.0f, 0);
-                    DrawStringOutlined("FIRE", MelradexGame.Draw2D.FontTitle, new Vector2(currentSizeX * 555 / Texture.Width, currentSizeY * 386 / Texture.Height), Color.White,1.0f, 0);
-                    DrawStringOutlined("CHANGE\nWEAPONS", MelradexGame.Draw2D.Font, new Vector2(currentSizeX * 359 / Texture.Width, currentSizeY * 386 / Texture.Height), Color.White, 1.0f, 0);
-                    DrawStringOutlined("SNIPER\n ZOOM", MelradexGame.Draw2D.Font, new Vector2(currentSizeX * 161 / Texture.Width, currentSizeY * 386 / Texture.Height), Color.White,1.0f, 0);
-                    DrawStringOutlined("SCORES", MelradexGame.Draw2D.Font, new Vector2(currentSizeX * 628 / Texture.Width, currentSizeY * 613 / Texture.Height), Color.White, 1.0f, 0);
+                    DrawStringOutlined(leftLabel, MaximinusGame.Draw2D.FontTitle, new Vector2(currentSizeX * 157 / Texture.Width, currentSizeY * 178 / Texture.Height), Color.White, 1.0f, 0);
+                    DrawStringOutlined(rightLabel, MaximinusGame.Draw2D.FontTitle, new Vector2(currentSizeX * 586 / Texture.Width, currentSizeY * 269 / Texture.Height), Color.White,1.0f, 0);
+                    DrawStringOutlined("FIRE", MaximinusGame.Draw2D.FontTitle, new Vector2(currentSizeX * 555 / Texture.Width, currentSizeY * 386 / Texture.Height), Color.White,1.0f, 0);
+                    DrawStringOutlined("CHANGE\nWEAPONS", MaximinusGame.Draw2D.Font, new Vector2(currentSizeX * 359 / Texture.Width, currentSizeY * 386 / Texture.Height), Color.White, 1.0f, 0);
+                    DrawStringOutlined("SNIPER\n ZOOM", MaximinusGame.Draw2D.Font, new Vector2(currentSizeX * 161 / Texture.Width, currentSizeY * 386 / Texture.Height), Color.White,1.0f, 0);
+                    DrawStringOutlined("SCORES", MaximinusGame.Draw2D.Font, new Vector2(currentSizeX * 628 / Texture.Width, currentSizeY * 613 / Texture.Height), Color.White, 1.0f, 0);
                 }
                 
-				DrawStringOutlined(bottomText, MelradexGame.Draw2D.Font,
+				DrawStringOutlined(bottomText, MaximinusGame.Draw2D.Font,
 					new Vector2(RenderTarget.Width / 2, TopTexturePixelY + BottomTextPixelY / 2), Color.White, 1,2);
 
 				// Static panels are drawn once, so their source image is disposed afterwards. The
 				// shared splash texture and the controls panel, which may be redrawn, are kept.
-				if (topTexture != MelradexGame.splashTex && IDscreen!=IDcontrols)
+				if (topTexture != MaximinusGame.splashTex && IDscreen!=IDcontrols)
 				{
 					topTexture.Dispose();
 					bottomText = null;
@@ -767,17 +768,17 @@ namespace BlockBase
 		{
 			public static void RenderErrorPurchase()
 			{
-				DrawStringOutlined("   YOUR ACCOUNT\ncan not purchase", MelradexGame.Draw2D.Font,MelradexGame.ViewportSize*new Vector2(0.5f,0.33f), Color.Red,1.0f,2);
+				DrawStringOutlined("   YOUR ACCOUNT\ncan not purchase", MaximinusGame.Draw2D.Font,MaximinusGame.ViewportSize*new Vector2(0.5f,0.33f), Color.Red,1.0f,2);
 				RenderMessage("ANOTHER ACCOUNT");
 			}
 			private static void RenderMessage(string secondLine)
 			{
-				DrawStringOutlined("   SIGN IN WITH\n"+secondLine, MelradexGame.Draw2D.Font,MelradexGame.ViewportSize*new Vector2(0.5f,0.66f), Color.White,1.0f,2);
+				DrawStringOutlined("   SIGN IN WITH\n"+secondLine, MaximinusGame.Draw2D.Font,MaximinusGame.ViewportSize*new Vector2(0.5f,0.66f), Color.White,1.0f,2);
 			}
 
 			public static void RenderErrorLive()
 			{
-				DrawStringOutlined("  YOUR ACCOUNT\nIS NOT ALLOWED\n      ONLINE", MelradexGame.Draw2D.Font, MelradexGame.ViewportSize*new Vector2(0.5f,0.33f), Color.Red,1.0f,2);
+				DrawStringOutlined("  YOUR ACCOUNT\nIS NOT ALLOWED\n      ONLINE", MaximinusGame.Draw2D.Font, MaximinusGame.ViewportSize*new Vector2(0.5f,0.33f), Color.Red,1.0f,2);
 				RenderMessage("A GOLD ACCOUNT");
 			}
 			
@@ -785,38 +786,38 @@ namespace BlockBase
 			{
 				DrawStringOutlined(
 					"  MULTIPLAYER &  \n\n  PAINT SHOP ARE \n\nNOT AVAILABLE IN\n\nTHE TRIAL VERSION",
-					MelradexGame.Draw2D.Font, MelradexGame.ViewportSize*new Vector2(0.5f,0.5f), Color.Red,1.0f,2);
+					MaximinusGame.Draw2D.Font, MaximinusGame.ViewportSize*new Vector2(0.5f,0.5f), Color.Red,1.0f,2);
 			}
 			
 			public static void RenderErrorLevel()
 			{
 			    DrawStringOutlined(
 			        " THIS LEVEL IS\nNOT AVAILABLE\n IN THE TRIAL\n    VERSION",
-			        MelradexGame.Draw2D.Font, MelradexGame.ViewportSize*new Vector2(0.5f,0.5f), Color.Red,1.0f,2);
+			        MaximinusGame.Draw2D.Font, MaximinusGame.ViewportSize*new Vector2(0.5f,0.5f), Color.Red,1.0f,2);
 			}
 			
 			public static void RenderMultiLoading()
 			{
 			    DrawStringOutlined(
 			        "     LOADING    \n         ...    \n\n   PRESS BACK   \n\n    TO CANCEL   ",
-			        MelradexGame.Draw2D.Font, MelradexGame.ViewportSize*new Vector2(0.5f,0.5f), Color.Red,1.0f,2);
+			        MaximinusGame.Draw2D.Font, MaximinusGame.ViewportSize*new Vector2(0.5f,0.5f), Color.Red,1.0f,2);
 			}
 
 			public static void RenderWaitForCurrentRequestToFinish()
 			{
-				DrawStringOutlined("  ONE MOMENT  \n\n     PLEASE   \n", MelradexGame.Draw2D.Font, MelradexGame.ViewportSize/2,
+				DrawStringOutlined("  ONE MOMENT  \n\n     PLEASE   \n", MaximinusGame.Draw2D.Font, MaximinusGame.ViewportSize/2,
 					Color.Red, 1.0f, 2);
 			}
 			
 			public static void RenderWaitForHostNewGame()
 			{
-				DrawStringOutlined("WAIT FOR HOST TO START A NEW GAME", MelradexGame.Draw2D.Font, MelradexGame.ViewportSize/2,
+				DrawStringOutlined("WAIT FOR HOST TO START A NEW GAME", MaximinusGame.Draw2D.Font, MaximinusGame.ViewportSize/2,
 					Color.Red, 1.0f, 2);
 			}
 
 			public static void RenderNewVersionAvailable()
 			{
-				DrawStringOutlined("NEW VERSION AVAILABLE\nDOWNLOAD THE UPDATE", MelradexGame.Draw2D.Font, MelradexGame.ViewportSize/2,
+				DrawStringOutlined("NEW VERSION AVAILABLE\nDOWNLOAD THE UPDATE", MaximinusGame.Draw2D.Font, MaximinusGame.ViewportSize/2,
 					Color.Red, 1.0f, 2);   
 			}
 			
@@ -855,22 +856,22 @@ namespace BlockBase
 					PanelGameSettingsDrawnValueDuration = NetGame.DurationIndex;
 
 					#region Positions
-					Vector3 SizesX=MelradexGame.ViewportSize.X*new Vector3(0.25f,0.50f,5.0f/8.0f);
-					float SizeY=MelradexGame.ViewportSize.Y;
+					Vector3 SizesX=MaximinusGame.ViewportSize.X*new Vector3(0.25f,0.50f,5.0f/8.0f);
+					float SizeY=MaximinusGame.ViewportSize.Y;
 					Vector2 CenterY=new Vector2(36,144);
 					#endregion
 					
-					DrawStringOutlined(Networking.Utils.IsHost?"YOU ARE THE HOST":"     WAIT FOR HOST TO\nCHOOSE GAME SETTINGS",MelradexGame.Draw2D.Font,new Vector2(SizesX.Y,CenterY.X),Color.Red,1,2);
+					DrawStringOutlined(Networking.Utils.IsHost?"YOU ARE THE HOST":"     WAIT FOR HOST TO\nCHOOSE GAME SETTINGS",MaximinusGame.Draw2D.Font,new Vector2(SizesX.Y,CenterY.X),Color.Red,1,2);
 					
-					DrawStringOutlined("LEVEL    ",MelradexGame.Draw2D.Font,new Vector2(SizesX.X,CenterY.Y),Color.White,1,2);
+					DrawStringOutlined("LEVEL    ",MaximinusGame.Draw2D.Font,new Vector2(SizesX.X,CenterY.Y),Color.White,1,2);
 					SB.Draw(LevelThumbsSource,new Vector2(SizesX.Z,CenterY.Y),
 						ScreenChoice.ChooseLevel.ThumbSourceRects[PanelGameSettingsDrawnValueLevel],
 						Color.White,0,
 						new Vector2(ScreenChoice.ChooseLevel.ThumbSourceRects[PanelGameSettingsDrawnValueLevel].Width/2,
 							ScreenChoice.ChooseLevel.ThumbSourceRects[PanelGameSettingsDrawnValueLevel].Height/2),1,SpriteEffects.None,0);
 					
-					DrawStringOutlined("DURATION",MelradexGame.Draw2D.Font,new Vector2(SizesX.X,CenterY.Y+108),Color.White,1,2);
-					DrawStringOutlined(durationMinutes[PanelGameSettingsDrawnValueDuration]+" MINUTES",MelradexGame.Draw2D.Font,new Vector2(SizesX.Z,CenterY.Y+108),Color.White,1,2);
+					DrawStringOutlined("DURATION",MaximinusGame.Draw2D.Font,new Vector2(SizesX.X,CenterY.Y+108),Color.White,1,2);
+					DrawStringOutlined(durationMinutes[PanelGameSettingsDrawnValueDuration]+" MINUTES",MaximinusGame.Draw2D.Font,new Vector2(SizesX.Z,CenterY.Y+108),Color.White,1,2);
 					
 					// Player rows are stacked from y 303, matching the second background rectangle
 					// given to this panel.
@@ -916,9 +917,9 @@ namespace BlockBase
 				public static void RenderExplanations()
 				{
 					bool isFFA=Selection == MenusBlock.BUTTONbotModeFreeForAll;
-					DrawStringOutlined(isFFA?TitleFFA:TitleLoneWolf, MelradexGame.Draw2D.Font,MelradexGame.ViewportSize*new Vector2(0.5f,0.25f), Color.Red,1.0f,2);
-					DrawStringOutlined(isFFA?LabelFFA:LabelLoneWolf2, MelradexGame.Draw2D.Font,MelradexGame.ViewportSize*new Vector2(0.5f,0.75f), Color.White,1.0f,2);
-					if(!isFFA) DrawStringOutlined(LabelLoneWolf1, MelradexGame.Draw2D.Font,MelradexGame.ViewportSize*new Vector2(0.5f,0.43f), Color.Gold,1.0f,2);
+					DrawStringOutlined(isFFA?TitleFFA:TitleLoneWolf, MaximinusGame.Draw2D.Font,MaximinusGame.ViewportSize*new Vector2(0.5f,0.25f), Color.Red,1.0f,2);
+					DrawStringOutlined(isFFA?LabelFFA:LabelLoneWolf2, MaximinusGame.Draw2D.Font,MaximinusGame.ViewportSize*new Vector2(0.5f,0.75f), Color.White,1.0f,2);
+					if(!isFFA) DrawStringOutlined(LabelLoneWolf1, MaximinusGame.Draw2D.Font,MaximinusGame.ViewportSize*new Vector2(0.5f,0.43f), Color.Gold,1.0f,2);
 					UpToDate = true;
 				}
 			}
@@ -975,12 +976,12 @@ namespace BlockBase
 				uvEnd=new Vector2(1.0f*(row+1)/CellPerLine, 1.0f * (line+1) / lines);
 				#endregion
 
-				Vector2 textDims = MelradexGame.Draw2D.Font.MeasureString(name);
+				Vector2 textDims = MaximinusGame.Draw2D.Font.MeasureString(name);
 
 				// Long captions use the regular font even when not selectable, so they fit the
 				// cell; other labels use the title font.
 				bool selectedOrFat = Selectable || textDims.X > Background.Width * 3 / 5;
-				SpriteFont font = selectedOrFat ? MelradexGame.Draw2D.Font : MelradexGame.Draw2D.FontTitle;
+				SpriteFont font = selectedOrFat ? MaximinusGame.Draw2D.Font : MaximinusGame.Draw2D.FontTitle;
 				Vector2 startPos=new Vector2(row*Background.Width,line*Background.Height);
 
 				#region DrawButtonBackground
@@ -1022,11 +1023,11 @@ namespace BlockBase
 				// The side border narrows as the cursor widens in world space: width 1 gives 66
 				// px.
 				int cornerWidthBorder = (int) (66.6664f/WidthWorldSpace);
-				SB.Draw(MelradexGame.Draw2D.BlankTex, new Rectangle(_rectBackground.X, _rectBackground.Y,cornerWidthBorder,_rectBackground.Height), Color.White);
-				SB.Draw(MelradexGame.Draw2D.BlankTex, new Rectangle(_rectBackground.X+_rectBackground.Width-cornerWidthBorder, _rectBackground.Y, cornerWidthBorder, _rectBackground.Height), Color.White);
+				SB.Draw(MaximinusGame.Draw2D.BlankTex, new Rectangle(_rectBackground.X, _rectBackground.Y,cornerWidthBorder,_rectBackground.Height), Color.White);
+				SB.Draw(MaximinusGame.Draw2D.BlankTex, new Rectangle(_rectBackground.X+_rectBackground.Width-cornerWidthBorder, _rectBackground.Y, cornerWidthBorder, _rectBackground.Height), Color.White);
 				
-				SB.Draw(MelradexGame.Draw2D.BlankTex, new Rectangle(_rectBackground.X, _rectBackground.Y,_rectBackground.Width,2), Color.White);
-				SB.Draw(MelradexGame.Draw2D.BlankTex, new Rectangle(_rectBackground.X, _rectBackground.Y + _rectBackground.Height-2, _rectBackground.Width, 2), Color.White);
+				SB.Draw(MaximinusGame.Draw2D.BlankTex, new Rectangle(_rectBackground.X, _rectBackground.Y,_rectBackground.Width,2), Color.White);
+				SB.Draw(MaximinusGame.Draw2D.BlankTex, new Rectangle(_rectBackground.X, _rectBackground.Y + _rectBackground.Height-2, _rectBackground.Width, 2), Color.White);
 
 				// Switching to opaque blending writes transparent pixels, which cuts a see-through
 				// hole inside the frame instead of blending over it.
@@ -1034,7 +1035,7 @@ namespace BlockBase
 				{
 					SB.End();
 					SB.Begin(SpriteSortMode.Immediate, BlendState.Opaque);
-					SB.Draw(MelradexGame.Draw2D.BlankTex,new Rectangle(_rectBackground.X+cornerWidthBorder,_rectBackground.Y+2,_rectBackground.Width-2*cornerWidthBorder, _rectBackground.Height-4), Color.Transparent);
+					SB.Draw(MaximinusGame.Draw2D.BlankTex,new Rectangle(_rectBackground.X+cornerWidthBorder,_rectBackground.Y+2,_rectBackground.Width-2*cornerWidthBorder, _rectBackground.Height-4), Color.Transparent);
 					SB.End();
 					SB.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend);
 				}
@@ -1120,7 +1121,7 @@ namespace BlockBase
 			int outlineWidth, bool isCenteredX,bool isCenteredY)
 		{
 			// Each axis can be centred on its own; the origin is measured only when needed.
-			Vector2 origin = (isCenteredX||isCenteredY) ? MelradexGame.Draw2D.Font.MeasureString(strBuilder) / 2 * scale : Vector2.Zero;
+			Vector2 origin = (isCenteredX||isCenteredY) ? MaximinusGame.Draw2D.Font.MeasureString(strBuilder) / 2 * scale : Vector2.Zero;
 			if (isCenteredX) pos.X -= origin.X;
 			if (isCenteredY) pos.Y -= origin.Y;
 
@@ -1128,12 +1129,12 @@ namespace BlockBase
 			{
 				for (int y = -outlineWidth; y <= outlineWidth; y++)
 				{
-					SB.DrawString(MelradexGame.Draw2D.Font, strBuilder, pos + new Vector2(x, y), Color.Black, 0, Vector2.Zero,
+					SB.DrawString(MaximinusGame.Draw2D.Font, strBuilder, pos + new Vector2(x, y), Color.Black, 0, Vector2.Zero,
 						scale, SpriteEffects.None, 0);
 				}
 			}
 
-			SB.DrawString(MelradexGame.Draw2D.Font, strBuilder, pos, color, 0, Vector2.Zero, scale, SpriteEffects.None, 0);
+			SB.DrawString(MaximinusGame.Draw2D.Font, strBuilder, pos, color, 0, Vector2.Zero, scale, SpriteEffects.None, 0);
 		}
 
 		public static bool HasBeenPreRendered = false;
@@ -1144,9 +1145,9 @@ namespace BlockBase
 		public static void PreLoad()
 		{
             Draws.Effect.Parameters["IndexCursorGUI"].SetValue(-1); 
-			SB = new SpriteBatch(MelradexGame.Draw2D.Device);
+			SB = new SpriteBatch(MaximinusGame.Draw2D.Device);
 			SB.Name = "PRE_RENDER";
-			Background = MelradexGame.ContentManager.Load<Texture2D>("UI/gunBG");
+			Background = MaximinusGame.ContentManager.Load<Texture2D>("UI/gunBG");
 
 			#region Initializing Menus (Are added to instances) (Bricolage in pause)
 			//main
@@ -1435,15 +1436,15 @@ namespace BlockBase
 				});
 			#endregion
 			//Menu Credits
-			new Panel(IDcredits,850,Melradex.MelradexGame.splashTex,"Melradex is a one-man team\nfrom Springfield\n\nDon't hesitate to contact me\nfor feedback or comments\nEmail GAMES@STUDIO.EXAMPLE\n\nThanks to Alex SAMPLE for his\nvoxelizer tool BINVOX\nhttp://www.voxeltools.example/\n\t~tools/binvox/ \n\nMusic Credits Sam Doe\n@ MUSIC.EXAMPLE");
+			new Panel(IDcredits,850,Maximinus.MaximinusGame.splashTex,"Maximinus is a one-man team\nfrom Springfield\n\nDon't hesitate to contact me\nfor feedback or comments\nEmail GAMES@STUDIO.EXAMPLE\n\nThanks to Alex SAMPLE for his\nvoxelizer tool BINVOX\nhttp://www.voxeltools.example/\n\t~tools/binvox/ \n\nMusic Credits Sam Doe\n@ MUSIC.EXAMPLE");
 			
-			Texture2D tempControlsTex=MelradexGame.ContentManager.Load<Texture2D>("UI/controls");
+			Texture2D tempControlsTex=MaximinusGame.ContentManager.Load<Texture2D>("UI/controls");
 			
 			//Controls Menu (Late init to get texture size)
 			new Panel(IDcontrols,tempControlsTex.Width,tempControlsTex,"");
 
 			//Main Menu
-			new Panel(IDmain,400,MelradexGame.ContentManager.Load<Texture2D>("UI/GameName"),"");
+			new Panel(IDmain,400,MaximinusGame.ContentManager.Load<Texture2D>("UI/GameName"),"");
 			// Panel placement ratios are static and read while a panel is being built, so each
 			// group of panels is created between its own assignments.
 			Panel.RatioY = 0.73f;
@@ -1548,7 +1549,7 @@ namespace BlockBase
 
 				#region ChooseSession
 				if(currentMenuIndex==IDchooseSession)
-					if (ScreenChoice.ChooseSession.UpToDate?MelradexGame.CurrentFrame%(90)==0:MenuInstances[IDchooseSession].Panel.Transitions[0].Y<=0)
+					if (ScreenChoice.ChooseSession.UpToDate?MaximinusGame.CurrentFrame%(90)==0:MenuInstances[IDchooseSession].Panel.Transitions[0].Y<=0)
 					{
 						MenuInstances[IDchooseSession].Panel.Render();
 					}
@@ -1603,8 +1604,8 @@ namespace BlockBase
 				int height = (1+linesCount/CellPerLine)*Background.Height;
 				
 				Render = Drawing3D_V2.NewRenderTarget(width,height);
-				MelradexGame.Draw2D.Device.SetRenderTarget(Render);
-				MelradexGame.Draw2D.Device.Clear(Color.Transparent);
+				MaximinusGame.Draw2D.Device.SetRenderTarget(Render);
+				MaximinusGame.Draw2D.Device.Clear(Color.Transparent);
 				SB.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend);
 
 				// Atlas cells are numbered in creation order: menu buttons in list order, then the
@@ -1630,7 +1631,7 @@ namespace BlockBase
 				{
 					if(menu.Panel!=null) menu.Panel.Render();
 				}
-				MelradexGame.Draw2D.Device.SetRenderTarget(null);
+				MaximinusGame.Draw2D.Device.SetRenderTarget(null);
 
 				ReadyToPreRender = false;
 				HasBeenPreRendered = true;
@@ -1694,12 +1695,12 @@ namespace BlockBase
 			// After the system guide closes, the error screen dismisses itself if its cause is
 			// gone. `GuideWasVisible` catches that closing edge.
 			if (currentMenuIndex == IDerrorPurchase && GuideWasVisible && !Guide.IsVisible &&
-			    Trial.IsTrialAndCanPurchase(MelradexGame.Input.PlayerIndex))
+			    Trial.IsTrialAndCanPurchase(MaximinusGame.Input.PlayerIndex))
 			{
 				CurrentMenu.Back();
 			}
 			else if (currentMenuIndex == IDerrorLiveNotAllowed && GuideWasVisible && !Guide.IsVisible &&
-			         Trial.UserAllowOnlineSessions(MelradexGame.Input.PlayerIndex))
+			         Trial.UserAllowOnlineSessions(MaximinusGame.Input.PlayerIndex))
 			{
 				CurrentMenu.Back();
 			}
@@ -1733,8 +1734,8 @@ namespace BlockBase
 				ChangeMenu(IDchooseLevel);
 			}
 			else if (buttonID == BUTTONmainPurchase) {
-				if (Trial.IsTrialAndCanPurchase(MelradexGame.Input.PlayerIndex))
-				    Utils.ShowMarketPlace_DontRaiseException(MelradexGame.Input.PlayerIndex);
+				if (Trial.IsTrialAndCanPurchase(MaximinusGame.Input.PlayerIndex))
+				    Utils.ShowMarketPlace_DontRaiseException(MaximinusGame.Input.PlayerIndex);
 				else
 					ChangeMenu(IDerrorPurchase);
 			}
@@ -1778,7 +1779,7 @@ namespace BlockBase
 				// Flags deferred exit and synchronises before asking the game to exit.
 				Updates.DeferredExit = true;
 				Updates.SynchronizeBeforeWorldChange_Serial(false);
-				MelradexGame.Instance.Exit();
+				MaximinusGame.Instance.Exit();
 			}
 			else if (buttonID == BUTTONpauseResume)
 			{
@@ -1819,7 +1820,7 @@ namespace BlockBase
 				ChangeMenu(IDchooseGameDuration);
 			} else if (buttonID == BUTTONmultiInvite)
 			{
-				Utils.GuideShowGameInvite_DontRaiseException(MelradexGame.Input.PlayerIndex);
+				Utils.GuideShowGameInvite_DontRaiseException(MaximinusGame.Input.PlayerIndex);
 			} else if (buttonID == BUTTONduration0 || buttonID == BUTTONduration1 || buttonID==BUTTONduration2)
 			{
 				// The three duration buttons are created one after another, so their IDs are
@@ -1874,7 +1875,7 @@ namespace BlockBase
 			// Going back to the "press A" screen lets any controller claim the game again.
 			if (menuID == IDpressA)
 			{
-				MelradexGame.Input.ForgetPlayerIndex();
+				MaximinusGame.Input.ForgetPlayerIndex();
 			}
 			
 			// In the trial, the garage and multiplayer redirect to the trial error screen, which

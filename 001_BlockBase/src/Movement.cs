@@ -5,7 +5,7 @@ namespace BlockBase
     using Maximinus;
     using Microsoft.Xna.Framework;
     using Microsoft.Xna.Framework.Graphics;
-    using SpecialBlocks;
+    using static BlockBase.SpecialBlocks;
     using System;
 
     /// <summary>
@@ -145,7 +145,7 @@ namespace BlockBase
                 Movement.LastFrameLocalPlayerKilledAnyone = -10;
                 if(!NetGame.IsNetworkGame) Bot.LocalPlayerLatestSpawnTime = Updates.Time.CurrentTime;
             }
-            var pos = Player.InitPos(this.player.Index, teamIndex: 0);
+            var pos = Player.InitPos(this.player.Index, 0);
             this.StateSimulation.Reset_Serial(pos);
             this.StatePrevious = this.StateSimulation;
             this.StateDisplay = this.StateSimulation;
@@ -555,7 +555,7 @@ namespace BlockBase
                 // inside a solid block. The result is only an estimate of the landing point.
                 float testedGravityDelay = 0f;
                 Vector3 testedEndPos;
-                var initialSpeed = this.StateDisplay.orientationGuns.Forward * Vertex.Speeds[(int) Vertex.Type.Projectile0Front];
+                var initialSpeed = this.StateDisplay.orientationGuns.Forward * Vertex.Speeds[(int) Vertex.Type.CannonProjectile];
                 do
                 {
                     testedEndPos = Vertex.ComputePositionProjWithGravity(this.CannonExitPos, initialSpeed, testedGravityDelay, 0);
@@ -635,7 +635,7 @@ namespace BlockBase
                                 + orientation.Forward * offsetBy1Front * Math.Sign(this.OffsetFront)),
                             out myBlockType));
                         // The last solid block type sampled is kept. NoBlock never overwrites it.
-                        if(myBlockType != BlockData.Block.Type.NoBlock) this.blockType = myBlockType;
+                        if(myBlockType != BlockData.Block.Type.Empty) this.blockType = myBlockType;
                     }
                 }
             }
@@ -738,11 +738,11 @@ namespace BlockBase
                 // the water-death height.
                 if(block.Y < 0)
                 {
-                    type = BlockData.Block.Type.Wall;
+                    type = BlockData.Block.Type.Empty;
                     return false;
                 }
                 type = BlockData.LevelData.Current.Get(block);
-                return (type != BlockData.Block.Type.NoBlock);
+                return (type != BlockData.Block.Type.Empty);
             }
 
             private static bool IsSolid(BlockData.Point3D block)

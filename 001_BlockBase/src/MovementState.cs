@@ -339,4 +339,12 @@ namespace BlockBase
             }
         }        
     }
+
+    /// <summary>
+    /// Part indices that MovementState.Orientation answers for, the Tank mesh indices.
+    /// </summary>
+    public static class BlockRel
+    {
+        public enum PartOrientationsAre { Base = Tank.IndexBase, Turret = Tank.IndexTurret, Gun = Tank.IndexCannon }
+    }
 }

@@ -5,17 +5,14 @@ using System ;
 using System.Linq ;
 using Microsoft.Xna.Framework.Net ;
 using Microsoft.Xna.Framework.GamerServices ;
-using LibMelradex.LibClient ;
-using LibMelradex.Networking ;
-using LibMelradex ;
+using LibMaximinus ;
 using BlockBase ;
-using Melradex;
-using MenusBlock ;
+using Maximinus;
+using static BlockBase.MenusBlock ;
 using BlockData ;
-using BlockData.Blocks ;
 using System.Diagnostics;
-using Melradex.Networking;
-using Utils = Melradex.Networking.Utils;
+using Maximinus.Networking;
+using Utils = Maximinus.Networking.Utils;
 
 
 namespace BlockBase
@@ -26,6 +23,7 @@ namespace BlockBase
         /// Compared against HostProtocolVersion as published by the host.
         /// </summary>
         public const int latestProtocolVersion = 0;
+        public enum NetProtocolVersion { maxVersion = latestProtocolVersion + 1 }
         public const char SubVersionAsChar = '4';
 
         public static int LocalProtocolVersion = 0;

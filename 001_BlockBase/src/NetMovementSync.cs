@@ -5,7 +5,7 @@ namespace BlockBase
     using Microsoft.Xna.Framework;
     using Microsoft.Xna.Framework.Net;
     using System;
-    using Updates;
+    using static BlockBase.Updates;
 
     public class NetMovementSync
     {

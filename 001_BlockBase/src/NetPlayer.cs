@@ -199,4 +199,13 @@ Dirty = false;
 }
 #endregion
 }
+/// <summary>
+/// Rolling average of the latest clock deltas over a window of samples; Reset empties the window.
+/// </summary>
+public class NetRollingAverage
+{
+float[] samples;
+public NetRollingAverage(int windowSize) { samples = new float[windowSize]; }
+public void Reset() { System.Array.Clear(samples, 0, samples.Length); }
+}
 }

@@ -3,7 +3,7 @@ using System.Diagnostics;
 using Maximinus;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Net;
-using Updates;
+using static BlockBase.Updates;
 
 namespace BlockBase
 {
@@ -430,19 +430,19 @@ namespace BlockBase
 				for (int r = 1; r < 5; r++)
 				{
 					blockAtLocation = BlockData.LevelData.Current.Get(endAsPoint.X + signX*r, endAsPoint.Y, endAsPoint.Z);
-					if (blockAtLocation != BlockData.Block.Type.White)
+					if (blockAtLocation != BlockData.Block.Type.Empty)
 						return blockAtLocation;
 
 					blockAtLocation = BlockData.LevelData.Current.Get(endAsPoint.X, endAsPoint.Y + signY*r, endAsPoint.Z);
-					if (blockAtLocation != BlockData.Block.Type.White)
+					if (blockAtLocation != BlockData.Block.Type.Empty)
 						return blockAtLocation;
 
 					blockAtLocation = BlockData.LevelData.Current.Get(endAsPoint.X, endAsPoint.Y, endAsPoint.Z + signZ*r);
-					if (blockAtLocation != BlockData.Block.Type.White)
+					if (blockAtLocation != BlockData.Block.Type.Empty)
 						return blockAtLocation;
 				}
 				
-				return BlockData.Block.Type.Black;
+				return BlockData.Block.Type.T10black;
 			}
 		}
 	}

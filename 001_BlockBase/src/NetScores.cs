@@ -165,7 +165,7 @@ namespace BlockBase
                 scoreLabel.Length = 0;
                 // Bytes per second over 1000 with one decimal, so 12345 B/s reads as 12.3 under
                 // the KB/S unit label.
-                scoreLabel.AppendNumber((float) Utils.BytesPerSecondSent / 1000, 1);
+                scoreLabel.AppendNumber((float) Maximinus.Networking.Utils.BytesPerSecondSent / 1000, 1);
                 LabelsRender.Draw(LabelsRender.Type.RateUp, new Vector2(gap, posY), Color.White);
                 MenusBlock.SB.DrawString(MaximinusGame.Draw2D.Font, scoreLabel, new Vector2(gap + 150, posY), Color.White);
                 LabelsRender.Draw(LabelsRender.Type.RateUnits, new Vector2(gap + 200, posY), Color.White);
@@ -173,7 +173,7 @@ namespace BlockBase
                 // down
                 gap = MaximinusGame.ViewportSizePoint.X / 2;
                 scoreLabel.Length = 0;
-                scoreLabel.AppendNumber((float) Utils.BytesPerSecondReceived / 1000, 1);
+                scoreLabel.AppendNumber((float) Maximinus.Networking.Utils.BytesPerSecondReceived / 1000, 1);
                 LabelsRender.Draw(LabelsRender.Type.RateDown, new Vector2(gap, posY), Color.White);
                 MenusBlock.SB.DrawString(MaximinusGame.Draw2D.Font, scoreLabel, new Vector2(gap + 150, posY), Color.White);
                 LabelsRender.Draw(LabelsRender.Type.RateUnits, new Vector2(gap + 200, posY), Color.White);
@@ -277,7 +277,7 @@ namespace BlockBase
                 // must stay contiguous and start at Scores.
                 for (; Enum.IsDefined(typeof(Type), type); type++)
                 {
-                    MenusBlock.DrawStringOutlined(Label(type), Font(type), pos, Color.White);
+                    MenusBlock.DrawStringOutlined(Label(type), Font(type), pos, Color.White, 1, 2, false);
                     SourceRects[(int)type] = new Rectangle(0, (int)pos.Y, Render.Width, Maximinus.MaximinusGame.Draw2D.FontTitle.LineSpacing);
                     pos.Y += Maximinus.MaximinusGame.Draw2D.FontTitle.LineSpacing;
                 }
@@ -285,7 +285,7 @@ namespace BlockBase
                 // reads them at RateUnits plus the bot index.
                 for (int i = 1; i < 8; i++)
                 {
-                    MenusBlock.DrawStringOutlined(Bot.Name(i), Maximinus.MaximinusGame.Draw2D.FontTitle, pos, Color.White, ValueScale);
+                    MenusBlock.DrawStringOutlined(Bot.Name(i), Maximinus.MaximinusGame.Draw2D.FontTitle, pos, Color.White, ValueScale, 2, false);
                     SourceRects[(int)type] = new Rectangle(0, (int)pos.Y, Render.Width, Maximinus.MaximinusGame.Draw2D.FontTitle.LineSpacing);
                     type++;
                     pos.Y += Maximinus.MaximinusGame.Draw2D.FontTitle.LineSpacing;
@@ -307,7 +307,7 @@ namespace BlockBase
                 // The local player's row shows their gamer tag live instead of a baked bot name,
                 // in gold like the rest of their row.
                 if (Player.Instances[botIndex].IsTheLocalPlayer)
-                    MenusBlock.DrawStringOutlined(Player.LocalPlayerGamerTag, Maximinus.MaximinusGame.Draw2D.FontTitle, pos, Color.Gold, ValueScale);
+                    MenusBlock.DrawStringOutlined(Player.LocalPlayerGamerTag, Maximinus.MaximinusGame.Draw2D.FontTitle, pos, Color.Gold, ValueScale, 2, false);
                 else
                     MenusBlock.SB.Draw(Render, pos, SourceRects[(int)Type.RateUnits + botIndex], Color.White);
             }

@@ -43,7 +43,7 @@ namespace BlockBase
             var curr = NetGame.State;
             var local = Player.LocalPlayer.NetPlayer.NetGamer;
 
-            if (curr == NetGame.StateT.NotInAnyGame || local == null)
+            if (curr == NetGame.StateT.None || local == null)
             {
                 return;
             }
@@ -154,7 +154,7 @@ namespace BlockBase
         {
             switch (CurrentState)
             {
-                case NetGame.StateT.NotInAnyGame:
+                case NetGame.StateT.None:
                 case NetGame.StateT.PreGame:
                     break;
                 case NetGame.StateT.Loading:

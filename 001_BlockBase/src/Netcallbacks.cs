@@ -1,7 +1,7 @@
 using System;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework;
-using Melradex.Networking;
+using Maximinus.Networking;
 
 namespace BlockBase
 {
@@ -37,7 +37,7 @@ namespace BlockBase
         {
             // Callbacks named _Serial run on the main update thread.
             Utils.Initialize((NetworkSessionType)(-1),
-                Player.Max, 3,
+                Player.MaxPlayers, 3,
                 true, true, true,
                 GamerJoined, GamerLeft, SessionEnded, CreatedOrJoined_Serial, null, UpdateState_Serial);
 
@@ -58,7 +58,7 @@ namespace BlockBase
             // Online buttons are refused when the user may not play online; system link is not
             // checked.
             if (buttonID == MenusBlock.BUTTONmultiCreateLive || buttonID == MenusBlock.BUTTONmultiFindLive)
-                if (!Melradex.Trial.UserAllowOnlineSessions(Melradex.MelradexGame.Input.PlayerIndex))
+                if (!Maximinus.Trial.UserAllowOnlineSessions(Maximinus.MaximinusGame.Input.PlayerIndex))
                 {
                     MenusBlock.ChangeMenu(MenusBlock.IDerrorLiveNotAllowed);
                     return;
@@ -66,8 +66,8 @@ namespace BlockBase
 
             if (buttonID == MenusBlock.BUTTONmultiCreateLive || buttonID == MenusBlock.BUTTONmultiCreateSystemLink)
             {
-                Melradex.Networking.Utils.Type = SessionType(buttonID);
-                Utils.NetworkResult result = Melradex.Networking.Utils.CreateSession();
+                Maximinus.Networking.Utils.Type = SessionType(buttonID);
+                Utils.NetworkResult result = Maximinus.Networking.Utils.CreateSession();
                 MenusBlock.ChangeMenu((result == Utils.NetworkResult.Ok) ? MenusBlock.IDmultiLoading : MenusBlock.IDmultiError);
             }
             else if (buttonID == MenusBlock.BUTTONmultiFindLive || buttonID == MenusBlock.BUTTONmultiFindSystemLink)
@@ -75,7 +75,7 @@ namespace BlockBase
                 // Marks the session list stale so the chooser rebuilds it after the search.
                 ScreenChoice.ChooseSession.UpToDate = false;
                 Utils.Type = SessionType(buttonID);
-                Utils.NetworkResult result = Melradex.Networking.Utils.JoinSession();
+                Utils.NetworkResult result = Maximinus.Networking.Utils.JoinSession();
                 MenusBlock.ChangeMenu((result == Utils.NetworkResult.Ok) ? MenusBlock.IDmultiLoading : MenusBlock.IDmultiError);
             }
         }
@@ -99,7 +99,7 @@ namespace BlockBase
         static void CreatedOrJoined_Serial(Utils.NetworkResult result)
         {
             if (result == Utils.NetworkResult.SessionHasBeenEnded)
-                NetGame.RequestEndSession();
+                NetGame.RequestEndSession(false);
             else if (!MenusBlock.IsLoadingMultiplayer)
                 NetGame.RequestEndSession(true);
             else switch (result)
@@ -115,7 +115,7 @@ namespace BlockBase
 
                         // Only the host sets match settings and its protocol versions; a client
                         // records its join frame and turns off simulated network quality.
-                        if (Melradex.Networking.Utils.IsHost)
+                        if (Maximinus.Networking.Utils.IsHost)
                         {
                             NetGame.State = NetGame.StateT.PreGame;
                             NetGame.Level = 0;
@@ -125,8 +125,8 @@ namespace BlockBase
                         }
                         else
                         {
-                            JoinedOnFrame = Melradex.MelradexGame.CurrentFrame;
-                            Melradex.Networking.Utils.SimulatedQuality = Utils.NetSimulatedQuality.Perfect;
+                            JoinedOnFrame = Maximinus.MaximinusGame.CurrentFrame;
+                            Maximinus.Networking.Utils.SimulatedQuality = Utils.NetSimulatedQuality.Perfect;
                         }
                         break;
 
@@ -136,7 +136,7 @@ namespace BlockBase
                         if (!NewerVersionFoundInOtherSessions) NewerVersionFoundInOtherSessions = CheckNewerSessionsExit;
                         break;
                     default:
-                        NetGame.RequestEndSession();
+                        NetGame.RequestEndSession(false);
                         break;
                 }
         }
@@ -171,20 +171,20 @@ namespace BlockBase
         {
             try
             {
-                if (!Melradex.MelradexGame.Input.PadIndexFound || LoadScreen.Transition > 0) return Utils.InviteReturn.Leave;
+                if (!Maximinus.MaximinusGame.Input.PadIndexFound || LoadScreen.Transition > 0) return Utils.InviteReturn.Leave;
 
-                if (Melradex.Trial.IsTrial || !Melradex.Trial.UserAllowOnlineSessions(Melradex.MelradexGame.Input.PlayerIndex)) return Utils.InviteReturn.Stay;
+                if (Maximinus.Trial.IsTrial || !Maximinus.Trial.UserAllowOnlineSessions(Maximinus.MaximinusGame.Input.PlayerIndex)) return Utils.InviteReturn.Stay;
 
                 // Any current session is ended before the invited one is joined.
-                if (Melradex.Networking.Utils.SessionOK) NetGame.RequestEndSession(true);
+                if (Maximinus.Networking.Utils.SessionOK) NetGame.RequestEndSession(true);
 
                 MenusBlock.ChangeMenu(MenusBlock.IDmultiLoading);
-                Melradex.Networking.Utils.JoinInvited();
+                Maximinus.Networking.Utils.JoinInvited();
                 return Utils.InviteReturn.Stay;
             }
             catch (Exception e)
             {
-                Melradex.Utils.BreakDebugger(e);
+                Maximinus.Utils.BreakDebugger(e);
             }
             return Utils.InviteReturn.Leave;
         }

@@ -1,9 +1,9 @@
 using System;
-using Melradex;
+using Maximinus;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework;
-using Melradex.Networking;
-using SpecialBlocks;
+using Maximinus.Networking;
+using static BlockBase.SpecialBlocks;
 using Microsoft.Xna.Framework.GamerServices;
 using BlockData;
 
@@ -114,9 +114,9 @@ namespace BlockBase
             // Timestamped messages go in order but may be lost; all others are sent reliably.
             SendDataOptions sendDataOptions = NetReceive.PacketTypeHasSyncInfoAndIsInOrderNotReliable(messageID) ? SendDataOptions.InOrder : SendDataOptions.Reliable;
             if (recipient != null)
-                Melradex.Networking.Utils.LocalNetworkGamer.SendData(packetWriter, sendDataOptions, recipient);
+                Maximinus.Networking.Utils.LocalNetworkGamer.SendData(packetWriter, sendDataOptions, recipient);
             else
-                Melradex.Networking.Utils.LocalNetworkGamer.SendData(packetWriter, sendDataOptions);
+                Maximinus.Networking.Utils.LocalNetworkGamer.SendData(packetWriter, sendDataOptions);
         }
 
         /// <summary>
@@ -134,7 +134,7 @@ namespace BlockBase
                     ProjectileToSync.NeedsSyncing = false;
                 }
 
-            if (Melradex.MelradexGame.CurrentFrame % Melradex.Networking.Utils.FrameBetweenSyncPackets == 0)
+            if (Maximinus.MaximinusGame.CurrentFrame % Maximinus.Networking.Utils.FrameBetweenSyncPackets == 0)
                 if (NetGame.State == NetGame.StateT.Playing)
                     Send(NetCallbacks.MessageID.Sync);
                 else if (NetGame.State == NetGame.StateT.Loading && !LoadScreen.Enabled && !LevelData.Loading)

@@ -220,7 +220,7 @@ namespace BlockBase
                         case SpecialBlocks.Vertex.Type.MachineGunProjectile:
                             Type colBlock = LevelData.Current.Get(rayCurrentPoint);
                             // Dirt and stone hits use particle code 2, everything else uses 1.
-                            int colorForGraySand_Else1 = colBlock == Type.Dirt || colBlock == Type.Stone ? 2 : 1;
+                            int colorForGraySand_Else1 = colBlock == Type.T4dirt || colBlock == Type.T11stone ? 2 : 1;
                             HandleMachineGunProjectileCollision_Parallel(rayCurrentPoint, colorForGraySand_Else1, rayDir);
                             break;
                     }

@@ -24,7 +24,7 @@ namespace BlockBase
             for (int i = 0; i < 10; i++)
             {
                 ParticleBlocks.Add_Parallel(
-                    SpecialBlocks.Vertex.NewExplodingBlock(blockExplosionCenter, -veloDir, Type.Stone,
+                    SpecialBlocks.Vertex.NewExplodingBlock(blockExplosionCenter, -veloDir, Type.T11stone,
                         Block.VertexBaking.GetRandom(Utils.Random), 0, smallParticleCode)
                     );
             }
@@ -95,11 +95,11 @@ namespace BlockBase
 
                 bool neighborIsBottom = explodedNeighbor.Y < 0;
 
-                Type neighborType = neighborIsBottom ? Type.Air : LevelData.Current.Get(explodedNeighbor);
+                Type neighborType = neighborIsBottom ? Type.Empty : LevelData.Current.Get(explodedNeighbor);
 
                 // Positions below Y 0 act as solid floor. They spawn debris (typed as Air) but are
                 // never changed in the level or queued.
-                if (neighborIsBottom || neighborType != Type.Air)
+                if (neighborIsBottom || neighborType != Type.Empty)
                 {
                     int blockRandom = Block.VertexBaking.GetRandom(Utils.Random);
 
@@ -116,7 +116,7 @@ namespace BlockBase
                         // random value and prior visibility.
                         Updates.BlocksDetectedExplodedToRemove.Add(new BlockAndColor(explodedNeighbor, neighborType, blockSunShadingComputed, blockRandom, SurroundingWasVisible[i]));
 
-                        LevelData.Current.Set(explodedNeighbor, Type.Air);
+                        LevelData.Current.Set(explodedNeighbor, Type.Empty);
                     }
                 }
             }

@@ -1,4 +1,3 @@
-using GUI;
 using Maximinus;
 using Maximinus.Networking;
 using Microsoft.Xna.Framework;
@@ -433,7 +432,7 @@ namespace BlockBase
             }
 
             /// <summary>
-            /// SessionProperties[2] holds the game phase: a session not in Editing beats one that
+            /// SessionProperties[2] holds the game phase: a session not in PreGame beats one that
             /// is. Next, a smaller SessionProperties[3] (seconds until the next game) wins. If
             /// either value is null, the result is "not better".
             /// </summary>
@@ -443,9 +442,9 @@ namespace BlockBase
                 {
                     int? FlagPastA = previousSession.SessionProperties[2];
                     int? FlagPastB = newSession.SessionProperties[2];
-                    if (FlagPastA != null && FlagPastB != null && ((FlagPastA == (int)GamePhase.Editing) != (FlagPastB == (int)GamePhase.Editing)))
+                    if (FlagPastA != null && FlagPastB != null && ((FlagPastA == (int)NetGame.StateT.PreGame) != (FlagPastB == (int)NetGame.StateT.PreGame)))
                     {
-                        return !((FlagPastB == (int)GamePhase.Editing));
+                        return !((FlagPastB == (int)NetGame.StateT.PreGame));
                     }
                     int? WaitRemainingA = previousSession.SessionProperties[3];
                     int? WaitRemainingB = newSession.SessionProperties[3];

@@ -3,7 +3,6 @@ namespace BlockBase {
   using System;
   using Microsoft.Xna.Framework;
   using Microsoft.Xna.Framework.Graphics;
-  using Updates;
   using Maximinus;
   using BlockData;
 

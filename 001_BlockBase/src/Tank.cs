@@ -4,10 +4,10 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
-using SpecialBlocks;
+using static BlockBase.SpecialBlocks;
 
 using Maximinus;
-using MenusBlock;
+using static BlockBase.MenusBlock;
 
 namespace BlockBase
 {

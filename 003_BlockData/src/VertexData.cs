@@ -379,9 +379,8 @@ namespace BlockData
                         faceInfo.tmpFaceColor = faceInfo.tmpColorNeighbor;
                     }
                 }
-                // During a counting pass this still runs. Subclasses receive faceInfo and decide
-                // whether to write anything.
-                this.Bake_And_AddFace(chunk, faceInfo);
+                // A counting pass (build time, before the vertex array exists) writes nothing.
+                if (!onlyCountVertex) this.Bake_And_AddFace(chunk, faceInfo);
 
                 // The count always advances, so counting and baking yield the same total.
                 this.EndAddFace();

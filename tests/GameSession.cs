@@ -1,0 +1,104 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using BlockBase;
+using Maximinus;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The real program, started once for the whole test run the way Main starts it (BlockBaseGame in its
+    /// game loop), on a thread of its own, in a real window on the test's X display. Keys are typed into
+    /// that window with xdotool, so they go through the engine's keyboard-as-pad input like a user's.
+    /// </summary>
+    public sealed class GameSession : IDisposable
+    {
+        public static readonly string SaveDir = Path.Combine(Path.GetTempPath(), "blocksandtanks-tests-" + Environment.ProcessId);
+        public BlockBaseGame Game { get; private set; }
+        readonly Thread thread;
+        Exception crash;
+        string window;
+
+        public GameSession()
+        {
+            Directory.CreateDirectory(SaveDir);
+            Environment.SetEnvironmentVariable("BLOCKSANDTANKS_SAVE_DIR", SaveDir);
+            thread = new Thread(() =>
+            {
+                try
+                {
+                    Game = new BlockBaseGame(new string[0]);
+                    Game.Run();
+                }
+                catch (Exception e) { crash = e; }
+            }) { IsBackground = true };
+            thread.Start();
+            WaitFor("the start-up load", () => MaximinusGame.ContentLoadFinished, 120);
+        }
+
+        public static int CurrentMenuId
+        {
+            get { return (int)typeof(MenusBlock).GetField("currentMenuIndex", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); }
+        }
+
+        public static bool MenuShown(int id) { return GUI.Menus.Enabled && CurrentMenuId == id; }
+
+        /// <summary>Polls until the condition holds, failing the test past the timeout or if the game died.</summary>
+        public void WaitFor(string what, Func<bool> condition, double seconds = 60)
+        {
+            var clock = Stopwatch.StartNew();
+            while (true)
+            {
+                if (crash != null) throw new Exception("The game ended with an exception", crash);
+                try { if (condition()) return; } catch (NullReferenceException) { }
+                if (clock.Elapsed.TotalSeconds > seconds) Assert.Fail("Timed out waiting for " + what);
+                Thread.Sleep(50);
+            }
+        }
+
+        /// <summary>Lets the game run the given number of update frames.</summary>
+        public void Frames(int count)
+        {
+            int target = MaximinusGame.CurrentFrame + count;
+            WaitFor(count + " frames", () => MaximinusGame.CurrentFrame >= target, 30 + count);
+        }
+
+        /// <summary>Holds a key (an X key name, e.g. Return) for a few frames, then releases it.</summary>
+        public void Press(string key, int frames = 3)
+        {
+            Xdotool("keydown " + key);
+            Frames(frames);
+            Xdotool("keyup " + key);
+            Frames(3);
+        }
+
+        void Xdotool(string args)
+        {
+            if (window == null)
+                WaitFor("the game window", () => (window = Run("xdotool", "search --pid " + Environment.ProcessId + " --name TODO_GAME_NAME_TANK").Split('\n')[0].Trim()) != "", 30);
+            Run("xdotool", "windowfocus --sync " + window);
+            Run("xdotool", args);
+        }
+
+        static string Run(string file, string args)
+        {
+            var p = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true });
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output;
+        }
+
+        public void Dispose()
+        {
+            if (Game != null) Game.Exit();
+            thread.Join(10000);
+        }
+    }
+
+    [CollectionDefinition("game")]
+    public class GameCollection : ICollectionFixture<GameSession> { }
+}
