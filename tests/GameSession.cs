@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
 using BlockBase;
+using BlockData;
 using Maximinus;
 using Microsoft.Xna.Framework;
 using Xunit;
@@ -20,8 +22,10 @@ namespace Tests
         public static readonly string SaveDir = Path.Combine(Path.GetTempPath(), "blocksandtanks-tests-" + Environment.ProcessId);
         public BlockBaseGame Game { get; private set; }
         readonly Thread thread;
+        readonly ConcurrentQueue<Action> onGameThread = new ConcurrentQueue<Action>();
         Exception crash;
         string window;
+        public bool StartedUnderPressA { get; private set; }
 
         public GameSession()
         {
@@ -32,12 +36,46 @@ namespace Tests
                 try
                 {
                     Game = new BlockBaseGame(new string[0]);
+                    Game.Components.Add(new Runner(Game, onGameThread));
                     Game.Run();
                 }
                 catch (Exception e) { crash = e; }
             }) { IsBackground = true };
             thread.Start();
-            WaitFor("the start-up load", () => MaximinusGame.ContentLoadFinished, 120);
+            WaitFor("the intro level under PRESS A", () => Updates.IsIntro && LevelData.ReadyForDisplay && !LevelData.Loading
+                && MaximinusGame.SplashAlmostFinished, 180);
+            StartedUnderPressA = MenuShown(MenusBlock.IDpressA) && !MaximinusGame.Input.PadIndexFound;
+        }
+
+        /// <summary>Runs code on the game's thread, in the game's update, and waits for it.</summary>
+        public void OnGameThread(Action action)
+        {
+            bool done = false;
+            onGameThread.Enqueue(() => { action(); done = true; });
+            WaitFor("the game thread", () => done, 30);
+        }
+
+        /// <summary>What a player's QUIT TO MAIN MENU does from anywhere, then the pad claimed and the main menu shown.</summary>
+        public void ToMainMenu()
+        {
+            if (!Updates.IsIntro || LevelData.Loading)
+            {
+                OnGameThread(() => { NetGame.RequestEndSession(true); LoadScreen.InitiateLoad(Updates.IntroLevelIndex); });
+                WaitFor("the intro level", () => Updates.IsIntro && !LevelData.Loading && !LoadScreen.Enabled && LoadScreen.Finished, 120);
+            }
+            if (!MaximinusGame.Input.PadIndexFound) Press("Return");
+            OnGameThread(() => MenusBlock.ChangeMenu(MenusBlock.IDmain));
+            WaitFor("the main menu", () => MenuShown(MenusBlock.IDmain));
+        }
+
+        class Runner : GameComponent
+        {
+            readonly ConcurrentQueue<Action> actions;
+            public Runner(Microsoft.Xna.Framework.Game game, ConcurrentQueue<Action> actions) : base(game) { this.actions = actions; }
+            public override void Update(GameTime gameTime)
+            {
+                while (actions.TryDequeue(out Action action)) action();
+            }
         }
 
         public static int CurrentMenuId

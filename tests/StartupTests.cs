@@ -14,10 +14,13 @@ namespace Tests
         [Fact]
         public void IntroLevelLoadsUnderPressAThenAClaimsThePadAndOpensTheMainMenu()
         {
-            game.WaitFor("the intro level", () => Updates.IsIntro && LevelData.ReadyForDisplay && !LevelData.Loading, 120);
-            game.WaitFor("the splash to end", () => MaximinusGame.SplashAlmostFinished);
-            Assert.True(GameSession.MenuShown(MenusBlock.IDpressA));
-            Assert.False(MaximinusGame.Input.PadIndexFound);
+            Assert.True(game.StartedUnderPressA);
+            if (MaximinusGame.Input.PadIndexFound)
+            {
+                game.ToMainMenu();
+                game.Press("BackSpace");
+            }
+            game.WaitFor("PRESS A", () => GameSession.MenuShown(MenusBlock.IDpressA) && !MaximinusGame.Input.PadIndexFound, 10);
 
             game.Press("Return");
             game.WaitFor("the main menu", () => GameSession.MenuShown(MenusBlock.IDmain), 10);

@@ -225,11 +225,13 @@ namespace BlockBase {
 			LevelEnvironment.WaterDitheredReady = false;
 
 			// Reset specialblocks and particle blocks & stop waiting for udpates
-			lock (LevelData.ReLoadLock) { // Blocks until threadedupdates are done
+			// Worker threads fill GPU buffers through this thread: run that work while their pass ends.
+			Maximinus.Threading.MainThread.Enter(LevelData.ReLoadLock);
+			try { // Blocks until threadedupdates are done
 				SpecialBlocks.Reset_Serial();
 				ParticleBlocks.Reset_Serial();
 				HiderBlocks.Reset_Serial();
-			}
+			} finally { System.Threading.Monitor.Exit(LevelData.ReLoadLock); }
 
 			// Reset recently big explosion
 			lock (LevelData.RecentExplosions.Data) {
@@ -241,6 +243,7 @@ namespace BlockBase {
 			// Busy-waits for rebuild threads; ResettingWorld is set first so they finish and take
 			// on no new work.
 			while (ChunkRebuild.RebuildThread.AnyThreadWorking) {
+				Maximinus.Threading.MainThread.RunQueuedGraphicsWork();
 			}
 			ChunkRebuild.RebuildThread.ResettingWorld = false;
 

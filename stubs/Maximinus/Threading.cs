@@ -1,5 +1,6 @@
-// Stand-in for the engine's worker threads (Maximinus.Threading.ManagedThread / ThreadTask) and
-// for the console-only Thread.SetProcessorAffinity the game calls.
+// Stand-in for the engine's worker threads (Maximinus.Threading.ManagedThread / ThreadTask), for
+// the console-only Thread.SetProcessorAffinity the game calls, and the main-thread waits that keep
+// MonoGame's graphics calls from worker threads from deadlocking (MainThread).
 using System;
 using System.Collections.Concurrent;
 using System.Threading;
