@@ -58,6 +58,8 @@ namespace Tests
         /// <summary>What a player's QUIT TO MAIN MENU does from anywhere, then the pad claimed and the main menu shown.</summary>
         public void ToMainMenu()
         {
+            // A load asked for while the curtain is still closed would be dropped: let a running load end first.
+            WaitFor("the load screen to end", () => !LoadScreen.Enabled && LoadScreen.Finished, 120);
             if (!Updates.IsIntro || LevelData.Loading)
             {
                 OnGameThread(() => { NetGame.RequestEndSession(true); LoadScreen.InitiateLoad(Updates.IntroLevelIndex); });

@@ -1,0 +1,241 @@
+using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using BlockBase;
+using BlockData;
+using Maximinus;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.GamerServices;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("game")]
+    public class TrialAndPaintShopTests
+    {
+        readonly GameSession game;
+        public TrialAndPaintShopTests(GameSession game) { this.game = game; }
+
+        /// <summary>The ID of the game's button field of that name (MenusBlock.BUTTONxxx).</summary>
+        static int Button(string field)
+        {
+            return (int)typeof(MenusBlock).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        }
+
+        /// <summary>The ID of the current menu's selected entry.</summary>
+        static int Selected()
+        {
+            MenusBlock.Menu menu = MenusBlock.CurrentMenu;
+            return menu.buttons[(int)typeof(MenusBlock.Menu).GetField("selection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(menu)].ID;
+        }
+
+        /// <summary>Moves down the current menu to the button, as a user does with the stick, and presses A.</summary>
+        void Choose(string button)
+        {
+            for (int i = 0; i < 30 && Selected() != Button(button); i++) game.Press("s");
+            Assert.Equal(Button(button), Selected());
+            game.Press("Return");
+        }
+
+        /// <summary>Moves the cursor of the 3x3 level chooser to the level with the stick, then presses A.</summary>
+        void ChooseLevel(int level)
+        {
+            ScreenChoice grid = ScreenChoice.ChooseLevel;
+            for (int i = 0; i < 20 && grid.Selection != level; i++)
+                game.Press(grid.Selection % 3 > level % 3 ? "a" : grid.Selection % 3 < level % 3 ? "d" : grid.Selection > level ? "w" : "s", 2);
+            Assert.Equal(level, grid.Selection);
+            game.Press("Return");
+        }
+
+        /// <summary>Waits until the level is loaded and the load screen gone (a load asked for before then is lost).</summary>
+        void Loaded(int level)
+        {
+            game.WaitFor("level " + level, () => Updates.CurrentLevelIndex == level && !LevelData.Loading && !LoadScreen.Enabled && LoadScreen.Finished, 120);
+        }
+
+        void Shows(int menu, string what) { game.WaitFor(what, () => GameSession.MenuShown(menu), 20); }
+
+        [Fact]
+        public void InTrialPaintShopAndOnlineDeathmatchShowTheTrialScreenWhichClosesItselfOncePurchased()
+        {
+            game.ToMainMenu();
+            Choose("BUTTONmainGarage");
+            Shows(MenusBlock.IDerrorTrial, "the TRIAL screen from PAINT SHOP");
+            Choose("BUTTONcancelErrorTrial");
+            Shows(MenusBlock.IDmain, "the main menu");
+
+            Choose("BUTTONmainDeathMatch");
+            Shows(MenusBlock.IDerrorTrial, "the TRIAL screen from ONLINE DEATHMATCH");
+            game.Frames(30);
+            Assert.True(GameSession.MenuShown(MenusBlock.IDerrorTrial));
+            try
+            {
+                Guide.IsTrialMode = false;
+                Shows(MenusBlock.IDmain, "the TRIAL screen to close itself");
+            }
+            finally { Guide.IsTrialMode = true; }
+        }
+
+        [Fact]
+        public void InTrialLevelsOtherThan0124ShowTheTrialLevelScreenAndTrainingSkipsTheBotModeChoice()
+        {
+            game.ToMainMenu();
+            Choose("BUTTONmainTraining");
+            Shows(MenusBlock.IDchooseLevel, "CHOOSE LEVEL");
+            ChooseLevel(3);
+            Shows(MenusBlock.IDerrorTrialLevel, "the trial-level screen");
+            try
+            {
+                Guide.IsTrialMode = false;
+                Shows(MenusBlock.IDchooseLevel, "the trial-level screen to close itself");
+            }
+            finally { Guide.IsTrialMode = true; }
+
+            ChooseLevel(4);
+            Shows(MenusBlock.IDchooseBotCount, "HOW MANY BOTS?");
+            game.Press("Return");
+            Loaded(4);
+            Assert.NotEqual(MenusBlock.IDchooseBotMode, GameSession.CurrentMenuId);
+        }
+
+        [Fact]
+        public void PurchaseShownOnlyInTrialLeadsToThePurchaseErrorWhoseSignInChangesNothing()
+        {
+            game.ToMainMenu();
+            Choose("BUTTONmainPurchase");
+            Shows(MenusBlock.IDerrorPurchase, "the purchase error screen");
+            Choose("BUTTONerrorPurchaseSignIn");
+            game.Frames(30);
+            Assert.True(GameSession.MenuShown(MenusBlock.IDerrorPurchase));
+            Assert.True(Guide.IsTrialMode);
+            Choose("BUTTONcancelErrorPurchase");
+            Shows(MenusBlock.IDmain, "the main menu");
+
+            MenusBlock.Button purchase = MenusBlock.CurrentMenu.buttons.Find(b => b != null && b.ID == Button("BUTTONmainPurchase"));
+            Assert.True(purchase.Selectable);
+            try
+            {
+                Guide.IsTrialMode = false;
+                game.WaitFor("PURCHASE to be hidden", () => !purchase.Selectable, 10);
+            }
+            finally { Guide.IsTrialMode = true; }
+        }
+
+        [Fact]
+        public void PurchasedPaintShopStickRecoloursTheTankAndLeavingSavesTheByteThatTheNextStartReadsBack()
+        {
+            game.ToMainMenu();
+            string save = Path.Combine(GameSession.SaveDir, "save.dat");
+            File.Delete(save);
+            try
+            {
+                Guide.IsTrialMode = false;
+                game.OnGameThread(() => MenusBlock.Garage.ColorChosen = 2f / 7f);
+                Choose("BUTTONmainGarage");
+                Shows(MenusBlock.IDgarage, "the paint shop");
+
+                for (int i = 0; i < 20 && MenusBlock.Garage.ColorChosen < 2f / 7f + 0.1f; i++) game.Press("d", 5);
+                float chosen = MenusBlock.Garage.ColorChosen;
+                Assert.InRange(chosen, 2f / 7f + 0.1f, 1f);
+                Vector3 colour = MenusBlock.Garage.ColorByRatioStatic(chosen).ToVector3();
+                Assert.Equal(colour, Tank.Colors[Player.LocalPlayer.Index]);
+                Vector3[] sent = null;
+                game.OnGameThread(() => sent = Draws.Effect.Parameters["TankColors"].GetValueVector3Array());
+                Assert.Equal(colour, sent[Player.LocalPlayer.Index]);
+
+                game.Press("BackSpace");
+                Shows(MenusBlock.IDmain, "the main menu");
+                game.WaitFor("the save", () => File.Exists(save) && File.ReadAllBytes(save).Length == 1, 20);
+                byte saved = File.ReadAllBytes(save)[0];
+                Assert.Equal((byte)(chosen * 255), saved);
+
+                float[] read = NextStartColour(GameSession.SaveDir);
+                Assert.Equal(saved / 255f, read[0]);
+                Assert.Equal(MenusBlock.Garage.ColorByRatioStatic(saved / 255f).ToVector3(), new Vector3(read[1], read[2], read[3]));
+            }
+            finally { Guide.IsTrialMode = true; }
+        }
+
+        [Fact]
+        public void WithNoSavedByteTheNextStartKeepsTheDefaultRed()
+        {
+            string empty = Path.Combine(GameSession.SaveDir, "empty");
+            Directory.CreateDirectory(empty);
+            float[] read = NextStartColour(empty);
+            Assert.Equal(2f / 7f, read[0]);
+            Assert.Equal(new Vector3(1, 0, 0), new Vector3(read[1], read[2], read[3]));
+        }
+
+        [Fact]
+        public void PurchasedTrainingOpensEveryLevelAndOffersTheBotModeChoiceWhereSuperHardcoreSetsTheLoneWolfMode()
+        {
+            game.ToMainMenu();
+            try
+            {
+                Guide.IsTrialMode = false;
+                game.OnGameThread(() => Bot.SuperHardcorePlayerVersusBots = false);
+                Choose("BUTTONmainTraining");
+                Shows(MenusBlock.IDchooseLevel, "CHOOSE LEVEL");
+                ChooseLevel(5);
+                Shows(MenusBlock.IDchooseBotCount, "HOW MANY BOTS?");
+                game.Press("Return");
+                Shows(MenusBlock.IDchooseBotMode, "TRAINING MODE");
+                Choose("BUTTONbotModeLoneWolf");
+                Loaded(5);
+                Assert.True(Bot.SuperHardcorePlayerVersusBots);
+            }
+            finally { Guide.IsTrialMode = true; }
+        }
+
+        /// <summary>
+        /// Starts the real program (dotnet BlocksAndTanks.dll) on this display with the save folder given, and
+        /// returns the garage value and the local tank colour it holds once its ContentLoad has finished, as
+        /// StartupHook (below) reports them.
+        /// </summary>
+        static float[] NextStartColour(string saveDir)
+        {
+            var start = new ProcessStartInfo("dotnet", "BlocksAndTanks.dll")
+            {
+                WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true
+            };
+            start.Environment["BLOCKSANDTANKS_SAVE_DIR"] = saveDir;
+            start.Environment["DOTNET_STARTUP_HOOKS"] = typeof(StartupHook).Assembly.Location;
+            using (Process child = Process.Start(start))
+            {
+                try
+                {
+                    var line = child.StandardOutput.ReadLineAsync();
+                    for (string l; line.Wait(TimeSpan.FromSeconds(180)) && (l = line.Result) != null; line = child.StandardOutput.ReadLineAsync())
+                        if (l.StartsWith(StartupHook.Prefix))
+                            return Array.ConvertAll(l.Substring(StartupHook.Prefix.Length).Split(' '), v => float.Parse(v, CultureInfo.InvariantCulture));
+                    Assert.Fail("The program did not report its colour");
+                    return null;
+                }
+                finally { child.Kill(true); child.WaitForExit(10000); }
+            }
+        }
+    }
+}
+
+/// <summary>
+/// Loaded into the program started by NextStartColour through DOTNET_STARTUP_HOOKS: once the program's
+/// ContentLoad has finished, prints the garage value and the local tank colour it read.
+/// </summary>
+internal class StartupHook
+{
+    internal const string Prefix = "saved colour: ";
+
+    public static void Initialize()
+    {
+        new Thread(() =>
+        {
+            while (!MaximinusGame.ContentLoadFinished) Thread.Sleep(20);
+            Vector3 c = Tank.Colors[Player.LocalPlayer.Index];
+            Console.WriteLine(Prefix + string.Join(" ", Array.ConvertAll(new[] { MenusBlock.Garage.ColorChosen, c.X, c.Y, c.Z },
+                v => v.ToString("R", CultureInfo.InvariantCulture))));
+        }) { IsBackground = true }.Start();
+    }
+}
