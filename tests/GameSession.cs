@@ -70,14 +70,17 @@ namespace Tests
             WaitFor("the main menu", () => MenuShown(MenusBlock.IDmain));
         }
 
-        class Runner : GameComponent
+        class Runner : DrawableGameComponent
         {
+            public static volatile int Loops;
             readonly ConcurrentQueue<Action> actions;
             public Runner(Microsoft.Xna.Framework.Game game, ConcurrentQueue<Action> actions) : base(game) { this.actions = actions; }
             public override void Update(GameTime gameTime)
             {
                 while (actions.TryDequeue(out Action action)) action();
             }
+            // One draw per pass of the game loop, whose start reads the window's key events.
+            public override void Draw(GameTime gameTime) { Loops++; }
         }
 
         public static int CurrentMenuId
@@ -111,9 +114,18 @@ namespace Tests
         public void Press(string key, int frames = 3)
         {
             Xdotool("keydown " + key);
+            Loops(2);
             Frames(frames);
             Xdotool("keyup " + key);
+            Loops(2);
             Frames(3);
+        }
+
+        /// <summary>Waits for passes of the game loop: a late game runs several updates in one pass, between two reads of the keys.</summary>
+        void Loops(int count)
+        {
+            int target = Runner.Loops + count;
+            WaitFor(count + " passes of the game loop", () => Runner.Loops >= target, 30 + count);
         }
 
         void Xdotool(string args)
