@@ -82,6 +82,8 @@ namespace Tests
 
                 // A shot of the host (the fire key) reaches the peer; one of the peer is fired in the host's world.
                 game.WaitFor("the load screen gone", () => !BlockBase.Input.GameplayInputDisabled, 30);
+                // The weapon chosen in an earlier game stays: RB cycles back to the cannon.
+                for (int i = 0; i < 3 && Player.LocalPlayer.gun.type != Gun.Type.Mortar; i++) { game.Press("c", Hold); game.Frames(10); }
                 game.Press("space", Hold);
                 game.WaitFor("the host's cannon shot at the peer", () => peer.Last(MessageID.ProjectileCannon) != null, 30);
                 var shot = new System.IO.BinaryReader(new System.IO.MemoryStream(peer.Last(MessageID.ProjectileCannon), 1, 28));
@@ -141,9 +143,13 @@ namespace Tests
                 game.WaitFor("the game started", () => { peer.Send(MessageID.LevelLoaded, w => w.Write((float)0)); return NetGame.State == NetGame.StateT.Playing; }, 30);
 
                 // The host's clock reaches the end of the match.
-                game.OnGameThread(() => Updates.Time.AdjustForBigDifference(MenusBlock.RenderCallbacks.GameSettings.durationMinutes[NetGame.DurationIndex] * 60, 0));
-                game.WaitFor("GAME OVER", () => GameSession.MenuShown(MenusBlock.IDwatchingPostGameResults) && NetScores.Enabled
-                    && peer.Get(s => s.SessionProperties[NetGame.IndexState]) == (int)NetGame.StateT.PostGame, 30);
+                // (again while playing: the clock is reset when the match starts, which may come after)
+                game.WaitFor("GAME OVER", () =>
+                {
+                    game.OnGameThread(() => { if (NetGame.State == NetGame.StateT.Playing) Updates.Time.AdjustForBigDifference(MenusBlock.RenderCallbacks.GameSettings.durationMinutes[NetGame.DurationIndex] * 60, 0); });
+                    return GameSession.MenuShown(MenusBlock.IDwatchingPostGameResults) && NetScores.Enabled
+                        && peer.Get(s => s.SessionProperties[NetGame.IndexState]) == (int)NetGame.StateT.PostGame;
+                }, 30);
 
                 // A few seconds on, the host may start a NEW GAME: everyone is back in the lobby.
                 int newGame = Button("BUTTONresultsHostNewGame");

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using BlockBase;
@@ -85,6 +86,8 @@ namespace Tests
             game.ToMainMenu();
             Choose("BUTTONmainTraining");
             Shows(MenusBlock.IDchooseLevel, "CHOOSE LEVEL");
+            var restricted = typeof(MenusBlock).GetMethod("LevelIsRestricted", BindingFlags.NonPublic | BindingFlags.Static);
+            Assert.Equal(new[] { 3, 5, 6, 7, 8 }, Enumerable.Range(0, 9).Where(level => (bool)restricted.Invoke(null, new object[] { level })));
             ChooseLevel(3);
             Shows(MenusBlock.IDerrorTrialLevel, "the trial-level screen");
             try

@@ -192,13 +192,18 @@ namespace MakeContent
         public static Terrain PlayLevel(int index)
         {
             // Ground top between 13 and 19: the spawn search probes Size.Y - 5k (32, 27, ..., 12)
-            // and needs ground 10 blocks around, so all but a 10-block border is spawnable.
+            // and needs ground 10 blocks around, so all but a 10-block border is spawnable (never
+            // the rim).
             var t = new Terrain { SizeX = 72, SizeY = 32, SizeZ = 72 };
             var noise = new ValueNoise(1000 + index);
             t.height = new int[t.SizeX, t.SizeZ];
             for (int x = 0; x < t.SizeX - 1; x++)
                 for (int z = 0; z < t.SizeZ - 1; z++)
-                    t.height[x, z] = 13 + (int)(noise.At(x / 20f, z / 20f) * 4.5f + noise.At(x / 8f + 50, z / 8f) * 2.5f);
+                    // A rim 8 blocks thick (one cannon blast does not open it) and at least 7 above
+                    // the ground: tanks (up to 75 units a second) cannot climb it and drive off the
+                    // level to fall below y -1.
+                    t.height[x, z] = Math.Min(Math.Min(x, z), Math.Min(t.SizeX - 2 - x, t.SizeZ - 2 - z)) < 8 ? 26
+                        : 13 + (int)(noise.At(x / 20f, z / 20f) * 4.5f + noise.At(x / 8f + 50, z / 8f) * 2.5f);
             return t;
         }
 

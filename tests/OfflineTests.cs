@@ -1,0 +1,392 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using BlockBase;
+using BlockData;
+using Maximinus;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Offline play (issue 9): training against bots and free-roam from the main menu, and what a player
+    /// does in a game, driven with the keys of the README through the game's own menus, guns and rules.
+    /// </summary>
+    [Collection("game")]
+    public class OfflineTests
+    {
+        readonly GameSession game;
+        public OfflineTests(GameSession game) { this.game = game; }
+
+        static Player Local { get { return Player.LocalPlayer; } }
+
+        [Fact]
+        public void TrainingGoesFromLevelChoiceAndBotCountToAGameOnGroundThenGameOverRestartAndMainMenu()
+        {
+            game.ToMainMenu();
+            Choose("BUTTONmainTraining");
+            game.WaitFor("CHOOSE LEVEL", () => GameSession.MenuShown(MenusBlock.IDchooseLevel), 10);
+            Assert.False(NetGame.IsFreeRoam);
+            Grid(() => ScreenChoice.ChooseLevel.Selection, 1);
+            game.Press("Return");
+            game.WaitFor("HOW MANY BOTS", () => GameSession.MenuShown(MenusBlock.IDchooseBotCount), 10);
+            Grid(() => ScreenChoice.ChooseBots.Selection, 1, 7);
+            game.Press("Return");
+            WaitForGame(1);
+            Assert.Equal(2, Bot.Count);
+            Assert.Equal(new[] { 0, 1, 2 }, Player.Instances.Where(p => p.NetPlayer.Enabled).Select(p => p.Index));
+            Assert.InRange(NetGame.ComputeSecondsRemaining, 150, 180);
+            game.Frames(60);
+            // Everyone dropped from 30 above a column with ground and landed inside the rim.
+            foreach (var p in Player.Instances.Where(p => p.NetPlayer.Enabled && !p.Movement.Dead))
+                Assert.InRange(p.Movement.StateSimulation.position.Y, 10, 32);
+            Assert.False(Local.Movement.Dead);
+            Assert.True(Local.Movement.Corners.Count(c => !c.NothingBelow) >= 2);
+
+            // The clock runs out: GAME OVER with the score board; RESTART GAME reloads the level.
+            game.OnGameThread(() => Updates.Time.ResetStartTime(178));
+            game.WaitFor("GAME OVER", () => GameSession.MenuShown(MenusBlock.IDbotGameOver), 20);
+            Assert.True(NetScores.Enabled);
+            game.Frames(160);
+            Choose("BUTTONbotGameOverRestart");
+            game.WaitFor("the level reloaded", () => LoadScreen.Enabled, 10);
+            WaitForGame(1);
+            Assert.False(GUI.Menus.Enabled);
+            Assert.InRange(NetGame.ComputeSecondsRemaining, 150, 180);
+
+            game.OnGameThread(() => Updates.Time.ResetStartTime(179));
+            game.WaitFor("GAME OVER", () => GameSession.MenuShown(MenusBlock.IDbotGameOver), 20);
+            game.Frames(160);
+            Choose("BUTTONbotGameOverMainMenu");
+            game.WaitFor("the intro", () => Updates.IsIntro && !LevelData.Loading && LoadScreen.Finished, 120);
+        }
+
+        [Fact]
+        public void FreeRoamLoadsTheChosenLevelAloneForAnHourWithoutScores()
+        {
+            game.ToMainMenu();
+            Choose("BUTTONmainFreeRoam");
+            game.WaitFor("CHOOSE LEVEL", () => GameSession.MenuShown(MenusBlock.IDchooseLevel), 10);
+            Grid(() => ScreenChoice.ChooseLevel.Selection, 2);
+            game.Press("Return");
+            WaitForGame(2);
+            Assert.True(NetGame.IsFreeRoam);
+            Assert.Equal(new[] { 0 }, Player.Instances.Where(p => p.NetPlayer.Enabled).Select(p => p.Index));
+            Assert.InRange(NetGame.ComputeSecondsRemaining, 3500, 3600);
+            Hold("y", () => Assert.False(NetScores.Enabled));
+        }
+
+        [Fact]
+        public void TheCannonBlowsAwayBlocksAndTheirChunkIsRebuilt()
+        {
+            StartFreeRoam(0);
+            AimCannonDown();
+            Assert.Equal(Gun.Type.Mortar, Local.gun.type);
+            var before = Solids();
+            var buffers = AllChunks().ToDictionary(c => c, c => c.VBIs);
+            game.Press("e");
+            game.WaitFor("blocks removed", () => Solids().Count < before.Count - 50, 20);
+            var removed = before.Except(Solids()).ToList();
+            var chunk = LevelData.Current.Chunks[removed[0].X / 50, removed[0].Y / 50, removed[0].Z / 50];
+            game.WaitFor("the chunk rebuilt", () => chunk.VBIs != buffers[chunk], 20);
+        }
+
+        [Fact]
+        public void TheBuilderAddsBlocksWhereItAims()
+        {
+            StartFreeRoam(4);
+            SwitchTo(Gun.Type.Builder);
+            AimCannonDown();
+            int before = Solids().Count;
+            game.Press("e");
+            game.WaitFor("blocks added", () => Solids().Count > before, 20);
+        }
+
+        [Fact]
+        public void MachineGunHitsTakeFiveAndAKillIsCountedFirstOnTheScoreBoard()
+        {
+            StartTraining(0, 1);
+            Player bot = Player.Instances[1];
+            try
+            {
+                game.OnGameThread(() => { Movement.BotEnabled = false; Movement.BotFireEnabled = false; });
+                SwitchTo(Gun.Type.MG);
+                game.Frames(20);
+                Assert.Equal(5, Gun.MGdamage.Value);
+                for (int i = 0; !bot.Movement.Dead; i++)
+                {
+                    Assert.True(i < 30, "the bot survived the machine gun");
+                    // The bot is set on the gun's line 20 ahead, then the trigger held.
+                    game.OnGameThread(() => bot.Movement.StateSimulation.position = Local.Movement.CannonExitPos + Local.Movement.StateSimulation.orientationGuns.Forward * 20);
+                    game.Press("e", 10);
+                    Assert.Equal(0, (Movement.MaxHealth - bot.Movement.Health) % 5);
+                }
+                Assert.Equal(1, Local.NetPlayer.Kills);
+                Assert.Equal(1, bot.NetPlayer.Deaths);
+                Hold("y", () =>
+                {
+                    Assert.True(NetScores.Enabled);
+                    var order = (List<int>)typeof(NetScores).GetField("SortedIndexes", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                    Assert.Equal(new[] { 0, 1 }, order);
+                });
+            }
+            finally { Movement.BotEnabled = true; Movement.BotFireEnabled = true; }
+        }
+
+        [Fact]
+        public void ScoresRankMoreKillsFirstThenFewerDeaths()
+        {
+            var a = new NetPlayer(0) { Kills = 3, Deaths = 9 };
+            var b = new NetPlayer(1) { Kills = 2, Deaths = 0 };
+            var c = new NetPlayer(2) { Kills = 2, Deaths = 1 };
+            Assert.True(a.HasBetterScoreThan(b));
+            Assert.False(b.HasBetterScoreThan(a));
+            Assert.True(b.HasBetterScoreThan(c));
+            Assert.False(c.HasBetterScoreThan(b));
+        }
+
+        [Fact]
+        public void FallingBelowTheLevelKillsAndARespawnsOnlyAfterFiveSeconds()
+        {
+            StartFreeRoam(0);
+            int deaths = Local.NetPlayer.Deaths;
+            game.OnGameThread(() => Local.Movement.StateSimulation.position = new Vector3(-20, 5, -20));
+            game.WaitFor("death by falling", () => Local.Movement.Dead, 20);
+            game.Frames(5);
+            Assert.Equal(deaths + 1, Local.NetPlayer.Deaths);
+            Assert.Null(Local.Movement.DeathKillerLocalIndex);
+            game.Press("Return");
+            Assert.True(Local.Movement.Dead);
+            Assert.True(Local.Movement.DeadButNotLongEnoughToRespawn);
+            game.WaitFor("5 s dead", () => Local.Movement.DeadLongEnoughToRespawn, 20);
+            game.Press("Return");
+            game.WaitFor("the respawn", () => !Local.Movement.Dead, 10);
+            game.Frames(90);
+            var pos = Local.Movement.StateSimulation.position;
+            Assert.InRange(pos.X, 10, 62);
+            Assert.InRange(pos.Z, 10, 62);
+            Assert.InRange(pos.Y, 10, 32);
+        }
+
+        [Fact]
+        public void DrivingFullSpeedForFourSecondsStopsAtTheLevelsRimInsteadOfFallingOff()
+        {
+            StartFreeRoam(2);
+            game.Press("w", 240);
+            game.Frames(30);
+            Assert.False(Local.Movement.Dead);
+            Assert.InRange(Local.Movement.StateSimulation.position.Y, 10, 32);
+        }
+
+        [Fact]
+        public void ABotTargetsTheNearestEnemyAndFires()
+        {
+            StartTraining(0, 2);
+            try
+            {
+                // Bot 1 stands near bot 2 and far from the player; they may not drive, only aim and fire.
+                game.OnGameThread(() =>
+                {
+                    Movement.BotEnabled = false;
+                    Local.Movement.StateSimulation.position = new Vector3(15, 25, 15);
+                    Player.Instances[1].Movement.StateSimulation.position = new Vector3(50, 25, 45);
+                    Player.Instances[2].Movement.StateSimulation.position = new Vector3(55, 25, 60);
+                });
+                var target = typeof(Bot).GetField("target", BindingFlags.NonPublic | BindingFlags.Instance);
+                game.WaitFor("bot 1 targeting bot 2", () => target.GetValue(Player.Instances[1].Bot) == Player.Instances[2], 20);
+                game.WaitFor("bot 1 firing", () => Player.Instances[1].gun.IsFiringCannon || Player.Instances[1].gun.IsFiringMachineGun, 30);
+            }
+            finally { Movement.BotEnabled = true; }
+        }
+
+        [Fact]
+        public void StartPausesWithResumeControlsMainMenuAndRestartAndBackAsksToQuit()
+        {
+            StartFreeRoam(1);
+            game.Press("Escape");
+            game.WaitFor("PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause), 10);
+            Choose("BUTTONpauseControls");
+            game.WaitFor("CONTROLS", () => GameSession.MenuShown(MenusBlock.IDcontrols), 10);
+            game.Press("Return");
+            game.WaitFor("back to PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause), 10);
+            Choose("BUTTONpauseResume");
+            game.WaitFor("the game", () => !GUI.Menus.Enabled, 10);
+
+            game.Press("Tab");
+            game.WaitFor("QUIT TO MAIN MENU ?", () => GameSession.MenuShown(MenusBlock.IDconfirmQuitToMainMenu), 10);
+            game.Press("BackSpace");
+            game.WaitFor("the game again", () => !GUI.Menus.Enabled, 10);
+
+            game.Press("Escape");
+            game.WaitFor("PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause), 10);
+            Choose("BUTTONpauseHostRestartGame");
+            game.WaitFor("the level reloaded", () => LoadScreen.Enabled, 10);
+            WaitForGame(1);
+
+            game.Press("Escape");
+            game.WaitFor("PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause), 10);
+            Choose("BUTTONpauseMainMenu");
+            game.WaitFor("QUIT TO MAIN MENU ?", () => GameSession.MenuShown(MenusBlock.IDconfirmQuitToMainMenu), 10);
+            Choose("BUTTONconfirmQuitToMainMenu");
+            game.WaitFor("the intro", () => Updates.IsIntro && !LevelData.Loading && LoadScreen.Finished, 120);
+        }
+
+        [Fact]
+        public void TheDebugMenuOpensFromPauseOnlyForTheDeveloper()
+        {
+            StartFreeRoam(0);
+            try
+            {
+                game.OnGameThread(() => Local.IsDeveloper = true);
+                game.Press("Escape");
+                game.WaitFor("PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause), 10);
+                Choose("BUTTONpauseDebug");
+                game.WaitFor("DEBUG", () => GameSession.MenuShown(MenusBlock.IDdebug), 10);
+                game.Press("BackSpace");
+                game.WaitFor("back to PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause), 10);
+                game.OnGameThread(() => Local.IsDeveloper = false);
+                game.Frames(5);
+                Assert.False(Menu(MenusBlock.IDpause).buttons.Single(b => b != null && b.ID == ButtonId("BUTTONpauseDebug")).Selectable);
+            }
+            finally { Local.IsDeveloper = false; }
+        }
+
+        [Fact]
+        public void MainMenuControlsCreditsAndQuitAsksFirst()
+        {
+            game.ToMainMenu();
+            foreach (var (button, id) in new[] { ("BUTTONmainControls", MenusBlock.IDcontrols), ("BUTTONmainCredits", MenusBlock.IDcredits) })
+            {
+                Choose(button);
+                game.WaitFor(button, () => GameSession.MenuShown(id), 10);
+                game.Press("Return");
+                game.WaitFor("the main menu", () => GameSession.MenuShown(MenusBlock.IDmain), 10);
+            }
+            Choose("BUTTONmainQuit");
+            game.WaitFor("REALLY QUIT ?", () => GameSession.MenuShown(MenusBlock.IDconfirmQuit), 10);
+            game.Press("BackSpace");
+            game.WaitFor("the main menu", () => GameSession.MenuShown(MenusBlock.IDmain), 10);
+            Assert.False(Updates.DeferredExit);
+        }
+
+        // ---- helpers ----
+
+        void StartFreeRoam(int level)
+        {
+            game.ToMainMenu();
+            game.OnGameThread(() => { NetGame.IsFreeRoam = true; LoadScreen.InitiateLoad(level); });
+            WaitForGame(level);
+        }
+
+        void StartTraining(int level, int bots)
+        {
+            game.ToMainMenu();
+            game.OnGameThread(() => { NetGame.IsFreeRoam = false; Bot.Count = bots; LoadScreen.InitiateLoad(level); });
+            WaitForGame(level);
+        }
+
+        void WaitForGame(int level)
+        {
+            game.WaitFor("level " + level, () => !Updates.IsIntro && Updates.CurrentLevelIndex == level && !LevelData.Loading
+                && LevelData.ReadyForDisplay && !LoadScreen.Enabled && LoadScreen.Finished, 120);
+            game.Frames(30);
+        }
+
+        void AimCannonDown()
+        {
+            game.Press("Down", 60);
+            Assert.True(Local.Movement.StateSimulation.rotationCannon < -0.4f);
+        }
+
+        /// <summary>The solid cells within 20 blocks of the local tank.</summary>
+        static HashSet<Point3D> Solids()
+        {
+            var set = new HashSet<Point3D>();
+            var p = Point3D.ConvertFromFloat(Local.Movement.StateSimulation.position);
+            for (int x = p.X - 20; x <= p.X + 20; x++)
+                for (int z = p.Z - 20; z <= p.Z + 20; z++)
+                    for (int y = 0; y < LevelData.Current.Size.Y; y++)
+                        if (LevelData.Current.IsSolid(new Point3D(x, y, z))) set.Add(new Point3D(x, y, z));
+            return set;
+        }
+
+        static IEnumerable<Chunk> AllChunks() { return LevelData.Current.Chunks.Cast<Chunk>(); }
+
+        static MenusBlock.Menu Menu(int id)
+        {
+            return ((List<MenusBlock.Menu>)typeof(MenusBlock).GetField("MenuInstances", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))[id];
+        }
+
+        static int ButtonId(string field)
+        {
+            return (int)typeof(MenusBlock).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        }
+
+        /// <summary>Moves the current menu's selection down with S to the named button, then presses A.</summary>
+        void Choose(string field)
+        {
+            int id = ButtonId(field);
+            var menu = MenusBlock.CurrentMenu;
+            var selection = typeof(MenusBlock.Menu).GetField("selection", BindingFlags.NonPublic | BindingFlags.Instance);
+            Func<int> selected = () => { var b = menu.buttons[(int)selection.GetValue(menu)]; return b == null ? -1 : b.ID; };
+            for (int i = 0; selected() != id; i++)
+            {
+                Assert.True(i < 12, "no " + field + " in the menu");
+                int was = selected();
+                game.Frames(10);
+                KeyUntil("s", "the selection to move", () => selected() != was);
+            }
+            game.WaitFor(field + " selectable", () => menu.buttons.Single(b => b != null && b.ID == id).Selectable, 10);
+            game.Frames(10);
+            game.Press("Return");
+        }
+
+        /// <summary>Moves a grid chooser's cursor (columns wide) with the left stick to the index.</summary>
+        void Grid(Func<int> selection, int index, int columns = 3)
+        {
+            for (int i = 0; selection() != index; i++)
+            {
+                Assert.True(i < 20, "the grid cursor did not reach " + index);
+                int was = selection(), rows = index / columns - was / columns;
+                KeyUntil(rows != 0 ? (rows < 0 ? "w" : "s") : (was > index ? "a" : "d"), "the cursor to move", () => selection() != was);
+            }
+        }
+
+        /// <summary>RB (C) until the gun is the wanted one, checking the order Mortar, MG, Builder.</summary>
+        void SwitchTo(Gun.Type wanted)
+        {
+            while (Local.gun.type != wanted)
+            {
+                var next = (Gun.Type)(((int)Local.gun.type + 1) % 3);
+                game.Frames(20);
+                KeyUntil("c", "the " + next, () => Local.gun.type == next);
+            }
+        }
+
+        /// <summary>Holds a key until the game shows its effect.</summary>
+        void KeyUntil(string key, string what, Func<bool> done)
+        {
+            Xdotool(Focus + "keydown " + key);
+            try { game.WaitFor(what, done, 10); }
+            finally { Xdotool("keyup " + key); game.Frames(3); }
+        }
+
+        static string Focus { get { return "windowfocus --sync $(xdotool search --pid " + Environment.ProcessId + " --name TODO_GAME_NAME_TANK | head -1); xdotool "; } }
+
+        /// <summary>Holds a key while checking something in the game's update.</summary>
+        void Hold(string key, Action check)
+        {
+            Xdotool(Focus + "keydown " + key);
+            try
+            {
+                game.Frames(5);
+                game.OnGameThread(check);
+            }
+            finally { Xdotool("keyup " + key); game.Frames(3); }
+        }
+
+        static void Xdotool(string args) { System.Diagnostics.Process.Start("bash", new[] { "-c", "xdotool " + args }).WaitForExit(); }
+    }
+}
