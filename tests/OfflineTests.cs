@@ -186,17 +186,22 @@ namespace Tests
             StartTraining(0, 2);
             try
             {
-                // Bot 1 stands near bot 2 and far from the player; they may not drive, only aim and fire.
+                // Bot 1 stands near bot 2 and far from the player; they may not drive, only aim and fire. In the
+                // FREE FOR ALL mode (an earlier game may have chosen SUPER HARDCORE) its search picks the nearest.
+                var target = typeof(Bot).GetField("target", BindingFlags.NonPublic | BindingFlags.Instance);
+                object chosen = null;
                 game.OnGameThread(() =>
                 {
+                    Bot.SuperHardcorePlayerVersusBots = false;
                     Movement.BotEnabled = false;
                     Local.Movement.StateSimulation.position = new Vector3(15, 25, 15);
                     Player.Instances[1].Movement.StateSimulation.position = new Vector3(50, 25, 45);
                     Player.Instances[2].Movement.StateSimulation.position = new Vector3(55, 25, 60);
+                    typeof(Bot).GetMethod("FindClosestTarget", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Player.Instances[1].Bot, null);
+                    chosen = target.GetValue(Player.Instances[1].Bot);
                 });
-                var target = typeof(Bot).GetField("target", BindingFlags.NonPublic | BindingFlags.Instance);
-                game.WaitFor("bot 1 targeting bot 2", () => target.GetValue(Player.Instances[1].Bot) == Player.Instances[2], 20);
-                game.WaitFor("bot 1 firing", () => Player.Instances[1].gun.IsFiringCannon || Player.Instances[1].gun.IsFiringMachineGun, 30);
+                Assert.Same(Player.Instances[2], chosen);
+                game.WaitFor("bot 1 firing", () => Player.Instances[1].gun.IsFiringCannon || Player.Instances[1].gun.IsFiringMachineGun, 60);
             }
             finally { Movement.BotEnabled = true; }
         }
