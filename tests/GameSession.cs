@@ -121,6 +121,61 @@ namespace Tests
             Frames(3);
         }
 
+        /// <summary>Holds a key until the game shows its effect.</summary>
+        public void KeyUntil(string key, string what, Func<bool> done)
+        {
+            Xdotool("keydown " + key);
+            try { WaitFor(what, done, 10); }
+            finally { Xdotool("keyup " + key); Frames(3); }
+        }
+
+        /// <summary>Holds a key while checking something in the game's update.</summary>
+        public void Hold(string key, Action check)
+        {
+            Xdotool("keydown " + key);
+            try
+            {
+                Frames(5);
+                OnGameThread(check);
+            }
+            finally { Xdotool("keyup " + key); Frames(3); }
+        }
+
+        /// <summary>The ID of the game's menu button of that name (MenusBlock.BUTTONxxx).</summary>
+        public static int Button(string field)
+        {
+            return (int)typeof(MenusBlock).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        }
+
+        /// <summary>The ID of the current menu's selected entry (-1 on a separator).</summary>
+        public static int SelectedButton
+        {
+            get
+            {
+                MenusBlock.Menu menu = MenusBlock.CurrentMenu;
+                var b = menu.buttons[(int)typeof(MenusBlock.Menu).GetField("selection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(menu)];
+                return b == null ? -1 : b.ID;
+            }
+        }
+
+        /// <summary>Moves the current menu's selection down with S to the button, as a user does, then presses A.</summary>
+        public void Choose(string field) { Choose(Button(field)); }
+
+        public void Choose(int button)
+        {
+            WaitFor("the load screen gone", () => LoadScreen.Transition == 0, 30); // menus take no A before
+            for (int i = 0; SelectedButton != button; i++)
+            {
+                Assert.True(i < 30, "no button " + button + " in the menu");
+                int was = SelectedButton;
+                Frames(10);
+                KeyUntil("s", "the selection to move", () => SelectedButton != was);
+            }
+            WaitFor("button " + button + " selectable", () => MenusBlock.CurrentMenu.buttons.Exists(b => b != null && b.ID == button && b.Selectable), 10);
+            Frames(10);
+            Press("Return", 8);
+        }
+
         /// <summary>Waits for passes of the game loop: a late game runs several updates in one pass, between two reads of the keys.</summary>
         void Loops(int count)
         {

@@ -38,13 +38,13 @@ namespace Tests
             try
             {
                 OpenMultiplayerMenu();
-                Choose(MenusBlock.BUTTONmultiCreateSystemLink);
+                game.Choose(MenusBlock.BUTTONmultiCreateSystemLink);
                 game.WaitFor("the lobby", () => GameSession.MenuShown(MenusBlock.IDmultiChooseGameSettings) && NetGame.State == NetGame.StateT.PreGame, 30);
                 Assert.True(Maximinus.Networking.Utils.IsHost);
 
-                Choose(Button("BUTTONmultiGameSettingsDuration"));
+                game.Choose(GameSession.Button("BUTTONmultiGameSettingsDuration"));
                 game.WaitFor("GAME DURATION", () => GameSession.MenuShown(MenusBlock.IDchooseGameDuration));
-                Choose(Button("BUTTONduration0"));
+                game.Choose(GameSession.Button("BUTTONduration0"));
                 game.WaitFor("the lobby again", () => GameSession.MenuShown(MenusBlock.IDmultiChooseGameSettings));
                 Assert.Equal(0, NetGame.DurationIndex);
 
@@ -61,7 +61,7 @@ namespace Tests
                 Assert.Equal(MenusBlock.Garage.ColorChosenAsByte, peer.Last(MessageID.CustomSettingAnswer)[1]);
                 Assert.Equal(MenusBlock.Garage.ColorByRatioStatic(36 / 255f).ToVector3(), Tank.Colors[Remote.Index]);
 
-                Choose(Button("BUTTONmultiLaunchNetworkGame"));
+                game.Choose(GameSession.Button("BUTTONmultiLaunchNetworkGame"));
                 game.WaitFor("the peer told to load", () => peer.Get(s => s.SessionProperties[NetGame.IndexState]) == (int)NetGame.StateT.Loading, 30);
                 game.WaitFor("the host's level loaded", () => Player.LocalPlayer.NetPlayer.HasLoadedLevel, 120);
                 Assert.Equal(NetGame.StateT.Loading, NetGame.State);
@@ -152,15 +152,15 @@ namespace Tests
                 }, 30);
 
                 // A few seconds on, the host may start a NEW GAME: everyone is back in the lobby.
-                int newGame = Button("BUTTONresultsHostNewGame");
+                int newGame = GameSession.Button("BUTTONresultsHostNewGame");
                 game.WaitFor("NEW GAME offered", () => MenusBlock.CurrentMenu.buttons.Exists(b => b != null && b.ID == newGame && b.Selectable), 30);
-                Choose(newGame);
+                game.Choose(newGame);
                 game.WaitFor("the lobby on both sides", () => GameSession.MenuShown(MenusBlock.IDmultiChooseGameSettings)
                     && peer.Get(s => s.SessionProperties[NetGame.IndexState]) == (int)NetGame.StateT.PreGame, 30);
 
                 game.Press("Tab", Hold);
                 game.WaitFor("QUIT SESSION ?", () => GameSession.MenuShown(MenusBlock.IDconfirmQuitSession));
-                Choose(Button("BUTTONconfirmQuitSession"));
+                game.Choose(GameSession.Button("BUTTONconfirmQuitSession"));
                 game.WaitFor("the intro", () => Updates.IsIntro && !LevelData.Loading && !LoadScreen.Enabled && GameSession.MenuShown(MenusBlock.IDmain)
                     && !NetGame.IsNetworkGame, 120);
                 Assert.False(Maximinus.Networking.Utils.SessionOK);
@@ -193,7 +193,7 @@ namespace Tests
                     return 0;
                 });
                 OpenMultiplayerMenu();
-                Choose(MenusBlock.BUTTONmultiFindSystemLink);
+                game.Choose(MenusBlock.BUTTONmultiFindSystemLink);
                 game.WaitFor("the session list", () => GameSession.MenuShown(MenusBlock.IDchooseSession)
                     && !ScreenChoice.ChooseSession.NotSelectable(0), 30);
                 Assert.Single(Maximinus.Networking.Utils.AvailableSessions);
@@ -253,11 +253,11 @@ namespace Tests
                 OpenMultiplayerMenu();
                 foreach (int button in new[] { MenusBlock.BUTTONmultiFindLive, MenusBlock.BUTTONmultiCreateLive })
                 {
-                    Choose(button);
+                    game.Choose(button);
                     game.WaitFor("YOUR ACCOUNT IS NOT ALLOWED ONLINE", () => GameSession.MenuShown(MenusBlock.IDerrorLiveNotAllowed));
                     Assert.True(Maximinus.Networking.Utils.CanCallNewRequest);
                     Assert.False(Maximinus.Networking.Utils.SessionOK);
-                    Choose(Button("BUTTONerrorLiveSignIn"));
+                    game.Choose(GameSession.Button("BUTTONerrorLiveSignIn"));
                     game.Frames(5);
                     Assert.True(GameSession.MenuShown(MenusBlock.IDerrorLiveNotAllowed));
                     game.Press("BackSpace", Hold);
@@ -295,32 +295,8 @@ namespace Tests
 
         void OpenMultiplayerMenu()
         {
-            Choose(Button("BUTTONmainDeathMatch"));
+            game.Choose(GameSession.Button("BUTTONmainDeathMatch"));
             game.WaitFor("the multiplayer menu", () => GameSession.MenuShown(MenusBlock.IDmultiplayer));
-        }
-
-        static int Button(string name)
-        {
-            return (int)typeof(MenusBlock).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        }
-
-        static int SelectedButton
-        {
-            get
-            {
-                MenusBlock.Menu menu = MenusBlock.CurrentMenu;
-                int selection = (int)typeof(MenusBlock.Menu).GetField("selection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(menu);
-                return menu.buttons[selection] == null ? -1 : menu.buttons[selection].ID;
-            }
-        }
-
-        /// <summary>Moves down the current menu with the stick keys to that button, then presses A.</summary>
-        void Choose(int button)
-        {
-            game.WaitFor("the load screen gone", () => LoadScreen.Transition == 0, 30); // menus take no A before
-            for (int i = 0; i < 20 && SelectedButton != button; i++) game.Press("s");
-            Assert.Equal(button, SelectedButton);
-            game.Press("Return", Hold);
         }
 
         /// <summary>The cannon shots of that player slot now flying in the game's world.</summary>

@@ -26,7 +26,7 @@ namespace Tests
         public void TrainingGoesFromLevelChoiceAndBotCountToAGameOnGroundThenGameOverRestartAndMainMenu()
         {
             game.ToMainMenu();
-            Choose("BUTTONmainTraining");
+            game.Choose("BUTTONmainTraining");
             game.WaitFor("CHOOSE LEVEL", () => GameSession.MenuShown(MenusBlock.IDchooseLevel), 10);
             Assert.False(NetGame.IsFreeRoam);
             Grid(() => ScreenChoice.ChooseLevel.Selection, 1);
@@ -50,7 +50,7 @@ namespace Tests
             game.WaitFor("GAME OVER", () => GameSession.MenuShown(MenusBlock.IDbotGameOver), 20);
             Assert.True(NetScores.Enabled);
             game.Frames(160);
-            Choose("BUTTONbotGameOverRestart");
+            game.Choose("BUTTONbotGameOverRestart");
             game.WaitFor("the level reloaded", () => LoadScreen.Enabled, 10);
             WaitForGame(1);
             Assert.False(GUI.Menus.Enabled);
@@ -59,7 +59,7 @@ namespace Tests
             game.OnGameThread(() => Updates.Time.ResetStartTime(179));
             game.WaitFor("GAME OVER", () => GameSession.MenuShown(MenusBlock.IDbotGameOver), 20);
             game.Frames(160);
-            Choose("BUTTONbotGameOverMainMenu");
+            game.Choose("BUTTONbotGameOverMainMenu");
             game.WaitFor("the intro", () => Updates.IsIntro && !LevelData.Loading && LoadScreen.Finished, 120);
         }
 
@@ -67,7 +67,7 @@ namespace Tests
         public void FreeRoamLoadsTheChosenLevelAloneForAnHourWithoutScores()
         {
             game.ToMainMenu();
-            Choose("BUTTONmainFreeRoam");
+            game.Choose("BUTTONmainFreeRoam");
             game.WaitFor("CHOOSE LEVEL", () => GameSession.MenuShown(MenusBlock.IDchooseLevel), 10);
             Grid(() => ScreenChoice.ChooseLevel.Selection, 2);
             game.Press("Return");
@@ -75,7 +75,7 @@ namespace Tests
             Assert.True(NetGame.IsFreeRoam);
             Assert.Equal(new[] { 0 }, Player.Instances.Where(p => p.NetPlayer.Enabled).Select(p => p.Index));
             Assert.InRange(NetGame.ComputeSecondsRemaining, 3500, 3600);
-            Hold("y", () => Assert.False(NetScores.Enabled));
+            game.Hold("y", () => Assert.False(NetScores.Enabled));
         }
 
         [Fact]
@@ -125,7 +125,7 @@ namespace Tests
                 }
                 Assert.Equal(1, Local.NetPlayer.Kills);
                 Assert.Equal(1, bot.NetPlayer.Deaths);
-                Hold("y", () =>
+                game.Hold("y", () =>
                 {
                     Assert.True(NetScores.Enabled);
                     var order = (List<int>)typeof(NetScores).GetField("SortedIndexes", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
@@ -212,11 +212,11 @@ namespace Tests
             StartFreeRoam(1);
             game.Press("Escape");
             game.WaitFor("PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause), 10);
-            Choose("BUTTONpauseControls");
+            game.Choose("BUTTONpauseControls");
             game.WaitFor("CONTROLS", () => GameSession.MenuShown(MenusBlock.IDcontrols), 10);
             game.Press("Return");
             game.WaitFor("back to PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause), 10);
-            Choose("BUTTONpauseResume");
+            game.Choose("BUTTONpauseResume");
             game.WaitFor("the game", () => !GUI.Menus.Enabled, 10);
 
             game.Press("Tab");
@@ -226,15 +226,15 @@ namespace Tests
 
             game.Press("Escape");
             game.WaitFor("PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause), 10);
-            Choose("BUTTONpauseHostRestartGame");
+            game.Choose("BUTTONpauseHostRestartGame");
             game.WaitFor("the level reloaded", () => LoadScreen.Enabled, 10);
             WaitForGame(1);
 
             game.Press("Escape");
             game.WaitFor("PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause), 10);
-            Choose("BUTTONpauseMainMenu");
+            game.Choose("BUTTONpauseMainMenu");
             game.WaitFor("QUIT TO MAIN MENU ?", () => GameSession.MenuShown(MenusBlock.IDconfirmQuitToMainMenu), 10);
-            Choose("BUTTONconfirmQuitToMainMenu");
+            game.Choose("BUTTONconfirmQuitToMainMenu");
             game.WaitFor("the intro", () => Updates.IsIntro && !LevelData.Loading && LoadScreen.Finished, 120);
         }
 
@@ -247,13 +247,13 @@ namespace Tests
                 game.OnGameThread(() => Local.IsDeveloper = true);
                 game.Press("Escape");
                 game.WaitFor("PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause), 10);
-                Choose("BUTTONpauseDebug");
+                game.Choose("BUTTONpauseDebug");
                 game.WaitFor("DEBUG", () => GameSession.MenuShown(MenusBlock.IDdebug), 10);
                 game.Press("BackSpace");
                 game.WaitFor("back to PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause), 10);
                 game.OnGameThread(() => Local.IsDeveloper = false);
                 game.Frames(5);
-                Assert.False(Menu(MenusBlock.IDpause).buttons.Single(b => b != null && b.ID == ButtonId("BUTTONpauseDebug")).Selectable);
+                Assert.False(Menu(MenusBlock.IDpause).buttons.Single(b => b != null && b.ID == GameSession.Button("BUTTONpauseDebug")).Selectable);
             }
             finally { Local.IsDeveloper = false; }
         }
@@ -264,12 +264,12 @@ namespace Tests
             game.ToMainMenu();
             foreach (var (button, id) in new[] { ("BUTTONmainControls", MenusBlock.IDcontrols), ("BUTTONmainCredits", MenusBlock.IDcredits) })
             {
-                Choose(button);
+                game.Choose(button);
                 game.WaitFor(button, () => GameSession.MenuShown(id), 10);
                 game.Press("Return");
                 game.WaitFor("the main menu", () => GameSession.MenuShown(MenusBlock.IDmain), 10);
             }
-            Choose("BUTTONmainQuit");
+            game.Choose("BUTTONmainQuit");
             game.WaitFor("REALLY QUIT ?", () => GameSession.MenuShown(MenusBlock.IDconfirmQuit), 10);
             game.Press("BackSpace");
             game.WaitFor("the main menu", () => GameSession.MenuShown(MenusBlock.IDmain), 10);
@@ -324,30 +324,6 @@ namespace Tests
             return ((List<MenusBlock.Menu>)typeof(MenusBlock).GetField("MenuInstances", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))[id];
         }
 
-        static int ButtonId(string field)
-        {
-            return (int)typeof(MenusBlock).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        }
-
-        /// <summary>Moves the current menu's selection down with S to the named button, then presses A.</summary>
-        void Choose(string field)
-        {
-            int id = ButtonId(field);
-            var menu = MenusBlock.CurrentMenu;
-            var selection = typeof(MenusBlock.Menu).GetField("selection", BindingFlags.NonPublic | BindingFlags.Instance);
-            Func<int> selected = () => { var b = menu.buttons[(int)selection.GetValue(menu)]; return b == null ? -1 : b.ID; };
-            for (int i = 0; selected() != id; i++)
-            {
-                Assert.True(i < 12, "no " + field + " in the menu");
-                int was = selected();
-                game.Frames(10);
-                KeyUntil("s", "the selection to move", () => selected() != was);
-            }
-            game.WaitFor(field + " selectable", () => menu.buttons.Single(b => b != null && b.ID == id).Selectable, 10);
-            game.Frames(10);
-            game.Press("Return");
-        }
-
         /// <summary>Moves a grid chooser's cursor (columns wide) with the left stick to the index.</summary>
         void Grid(Func<int> selection, int index, int columns = 3)
         {
@@ -355,7 +331,7 @@ namespace Tests
             {
                 Assert.True(i < 20, "the grid cursor did not reach " + index);
                 int was = selection(), rows = index / columns - was / columns;
-                KeyUntil(rows != 0 ? (rows < 0 ? "w" : "s") : (was > index ? "a" : "d"), "the cursor to move", () => selection() != was);
+                game.KeyUntil(rows != 0 ? (rows < 0 ? "w" : "s") : (was > index ? "a" : "d"), "the cursor to move", () => selection() != was);
             }
         }
 
@@ -366,32 +342,9 @@ namespace Tests
             {
                 var next = (Gun.Type)(((int)Local.gun.type + 1) % 3);
                 game.Frames(20);
-                KeyUntil("c", "the " + next, () => Local.gun.type == next);
+                game.KeyUntil("c", "the " + next, () => Local.gun.type == next);
             }
         }
 
-        /// <summary>Holds a key until the game shows its effect.</summary>
-        void KeyUntil(string key, string what, Func<bool> done)
-        {
-            Xdotool(Focus + "keydown " + key);
-            try { game.WaitFor(what, done, 10); }
-            finally { Xdotool("keyup " + key); game.Frames(3); }
-        }
-
-        static string Focus { get { return "windowfocus --sync $(xdotool search --pid " + Environment.ProcessId + " --name TODO_GAME_NAME_TANK | head -1); xdotool "; } }
-
-        /// <summary>Holds a key while checking something in the game's update.</summary>
-        void Hold(string key, Action check)
-        {
-            Xdotool(Focus + "keydown " + key);
-            try
-            {
-                game.Frames(5);
-                game.OnGameThread(check);
-            }
-            finally { Xdotool("keyup " + key); game.Frames(3); }
-        }
-
-        static void Xdotool(string args) { System.Diagnostics.Process.Start("bash", new[] { "-c", "xdotool " + args }).WaitForExit(); }
     }
 }

@@ -20,27 +20,6 @@ namespace Tests
         readonly GameSession game;
         public TrialAndPaintShopTests(GameSession game) { this.game = game; }
 
-        /// <summary>The ID of the game's button field of that name (MenusBlock.BUTTONxxx).</summary>
-        static int Button(string field)
-        {
-            return (int)typeof(MenusBlock).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        }
-
-        /// <summary>The ID of the current menu's selected entry.</summary>
-        static int Selected()
-        {
-            MenusBlock.Menu menu = MenusBlock.CurrentMenu;
-            return menu.buttons[(int)typeof(MenusBlock.Menu).GetField("selection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(menu)].ID;
-        }
-
-        /// <summary>Moves down the current menu to the button, as a user does with the stick, and presses A.</summary>
-        void Choose(string button)
-        {
-            for (int i = 0; i < 30 && Selected() != Button(button); i++) game.Press("s");
-            Assert.Equal(Button(button), Selected());
-            game.Press("Return");
-        }
-
         /// <summary>Moves the cursor of the 3x3 level chooser to the level with the stick, then presses A.</summary>
         void ChooseLevel(int level)
         {
@@ -63,12 +42,12 @@ namespace Tests
         public void InTrialPaintShopAndOnlineDeathmatchShowTheTrialScreenWhichClosesItselfOncePurchased()
         {
             game.ToMainMenu();
-            Choose("BUTTONmainGarage");
+            game.Choose("BUTTONmainGarage");
             Shows(MenusBlock.IDerrorTrial, "the TRIAL screen from PAINT SHOP");
-            Choose("BUTTONcancelErrorTrial");
+            game.Choose("BUTTONcancelErrorTrial");
             Shows(MenusBlock.IDmain, "the main menu");
 
-            Choose("BUTTONmainDeathMatch");
+            game.Choose("BUTTONmainDeathMatch");
             Shows(MenusBlock.IDerrorTrial, "the TRIAL screen from ONLINE DEATHMATCH");
             game.Frames(30);
             Assert.True(GameSession.MenuShown(MenusBlock.IDerrorTrial));
@@ -84,7 +63,7 @@ namespace Tests
         public void InTrialLevelsOtherThan0124ShowTheTrialLevelScreenAndTrainingSkipsTheBotModeChoice()
         {
             game.ToMainMenu();
-            Choose("BUTTONmainTraining");
+            game.Choose("BUTTONmainTraining");
             Shows(MenusBlock.IDchooseLevel, "CHOOSE LEVEL");
             var restricted = typeof(MenusBlock).GetMethod("LevelIsRestricted", BindingFlags.NonPublic | BindingFlags.Static);
             Assert.Equal(new[] { 3, 5, 6, 7, 8 }, Enumerable.Range(0, 9).Where(level => (bool)restricted.Invoke(null, new object[] { level })));
@@ -108,16 +87,16 @@ namespace Tests
         public void PurchaseShownOnlyInTrialLeadsToThePurchaseErrorWhoseSignInChangesNothing()
         {
             game.ToMainMenu();
-            Choose("BUTTONmainPurchase");
+            game.Choose("BUTTONmainPurchase");
             Shows(MenusBlock.IDerrorPurchase, "the purchase error screen");
-            Choose("BUTTONerrorPurchaseSignIn");
+            game.Choose("BUTTONerrorPurchaseSignIn");
             game.Frames(30);
             Assert.True(GameSession.MenuShown(MenusBlock.IDerrorPurchase));
             Assert.True(Guide.IsTrialMode);
-            Choose("BUTTONcancelErrorPurchase");
+            game.Choose("BUTTONcancelErrorPurchase");
             Shows(MenusBlock.IDmain, "the main menu");
 
-            MenusBlock.Button purchase = MenusBlock.CurrentMenu.buttons.Find(b => b != null && b.ID == Button("BUTTONmainPurchase"));
+            MenusBlock.Button purchase = MenusBlock.CurrentMenu.buttons.Find(b => b != null && b.ID == GameSession.Button("BUTTONmainPurchase"));
             Assert.True(purchase.Selectable);
             try
             {
@@ -137,7 +116,7 @@ namespace Tests
             {
                 Guide.IsTrialMode = false;
                 game.OnGameThread(() => MenusBlock.Garage.ColorChosen = 2f / 7f);
-                Choose("BUTTONmainGarage");
+                game.Choose("BUTTONmainGarage");
                 Shows(MenusBlock.IDgarage, "the paint shop");
 
                 for (int i = 0; i < 20 && MenusBlock.Garage.ColorChosen < 2f / 7f + 0.1f; i++) game.Press("d", 5);
@@ -180,13 +159,13 @@ namespace Tests
             {
                 Guide.IsTrialMode = false;
                 game.OnGameThread(() => Bot.SuperHardcorePlayerVersusBots = false);
-                Choose("BUTTONmainTraining");
+                game.Choose("BUTTONmainTraining");
                 Shows(MenusBlock.IDchooseLevel, "CHOOSE LEVEL");
                 ChooseLevel(5);
                 Shows(MenusBlock.IDchooseBotCount, "HOW MANY BOTS?");
                 game.Press("Return");
                 Shows(MenusBlock.IDchooseBotMode, "TRAINING MODE");
-                Choose("BUTTONbotModeLoneWolf");
+                game.Choose("BUTTONbotModeLoneWolf");
                 Loaded(5);
                 Assert.True(Bot.SuperHardcorePlayerVersusBots);
             }
