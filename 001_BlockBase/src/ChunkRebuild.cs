@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using LibMaximinus.Networking;
 using Maximinus;
 using Maximinus.Threading;
 using Microsoft.Xna.Framework;

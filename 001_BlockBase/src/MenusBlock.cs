@@ -1436,7 +1436,7 @@ namespace BlockBase
 				});
 			#endregion
 			//Menu Credits
-			new Panel(IDcredits,850,Maximinus.MaximinusGame.splashTex,"Maximinus is a one-man team\nfrom Springfield\n\nDon't hesitate to contact me\nfor feedback or comments\nEmail GAMES@STUDIO.EXAMPLE\n\nThanks to Alex SAMPLE for his\nvoxelizer tool BINVOX\nhttp://www.voxeltools.example/\n\t~tools/binvox/ \n\nMusic Credits Sam Doe\n@ MUSIC.EXAMPLE");
+			new Panel(IDcredits,850,Maximinus.MaximinusGame.splashTex,"Melradex is a one-man team\nfrom Springfield\n\nDon't hesitate to contact me\nfor feedback or comments\nEmail GAMES@STUDIO.EXAMPLE\n\nThanks to Alex SAMPLE for his\nvoxelizer tool BINVOX\nhttp://www.voxeltools.example/\n\t~tools/binvox/ \n\nMusic Credits Sam Doe\n@ MUSIC.EXAMPLE");
 			
 			Texture2D tempControlsTex=MaximinusGame.ContentManager.Load<Texture2D>("UI/controls");
 			

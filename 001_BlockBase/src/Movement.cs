@@ -634,7 +634,7 @@ namespace BlockBase
                                 + orientation.Left * offsetBy1Left * Math.Sign(this.OffsetLeft)
                                 + orientation.Forward * offsetBy1Front * Math.Sign(this.OffsetFront)),
                             out myBlockType));
-                        // The last solid block type sampled is kept. NoBlock never overwrites it.
+                        // The last solid block type sampled is kept. Empty never overwrites it.
                         if(myBlockType != BlockData.Block.Type.Empty) this.blockType = myBlockType;
                     }
                 }
@@ -738,7 +738,7 @@ namespace BlockBase
                 // the water-death height.
                 if(block.Y < 0)
                 {
-                    type = BlockData.Block.Type.Empty;
+                    type = BlockData.Block.Type.T11stone;
                     return false;
                 }
                 type = BlockData.LevelData.Current.Get(block);

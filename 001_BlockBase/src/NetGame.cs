@@ -5,6 +5,8 @@ using System ;
 using System.Linq ;
 using Microsoft.Xna.Framework.Net ;
 using Microsoft.Xna.Framework.GamerServices ;
+using LibMaximinus.LibClient ;
+using LibMaximinus.Networking ;
 using LibMaximinus ;
 using BlockBase ;
 using Maximinus;

@@ -200,7 +200,7 @@ Dirty = false;
 #endregion
 }
 /// <summary>
-/// Rolling average of the latest clock deltas over a window of samples; Reset empties the window.
+/// A window of clock-delta samples, sized at construction; the game only creates it and empties it with Reset.
 /// </summary>
 public class NetRollingAverage
 {

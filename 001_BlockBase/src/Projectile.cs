@@ -97,7 +97,7 @@ namespace BlockBase
 
                 Type neighborType = neighborIsBottom ? Type.Empty : LevelData.Current.Get(explodedNeighbor);
 
-                // Positions below Y 0 act as solid floor. They spawn debris (typed as Air) but are
+                // Positions below Y 0 act as solid floor. They spawn debris (typed as Empty) but are
                 // never changed in the level or queued.
                 if (neighborIsBottom || neighborType != Type.Empty)
                 {
