@@ -70,6 +70,9 @@ namespace Tests
             WaitFor("the main menu", () => MenuShown(MenusBlock.IDmain));
         }
 
+        /// <summary>Runs on the game's thread at the start of each update while set.</summary>
+        public static volatile Action EachUpdate;
+
         class Runner : DrawableGameComponent
         {
             public static volatile int Loops;
@@ -78,6 +81,7 @@ namespace Tests
             public override void Update(GameTime gameTime)
             {
                 while (actions.TryDequeue(out Action action)) action();
+                EachUpdate?.Invoke();
             }
             // One draw per pass of the game loop, whose start reads the window's key events.
             public override void Draw(GameTime gameTime) { Loops++; }
@@ -122,10 +126,10 @@ namespace Tests
         }
 
         /// <summary>Holds a key until the game shows its effect.</summary>
-        public void KeyUntil(string key, string what, Func<bool> done)
+        public void KeyUntil(string key, string what, Func<bool> done, double seconds = 10)
         {
             Xdotool("keydown " + key);
-            try { WaitFor(what, done, 10); }
+            try { WaitFor(what, done, seconds); }
             finally { Xdotool("keyup " + key); Frames(3); }
         }
 
@@ -174,6 +178,17 @@ namespace Tests
             WaitFor("button " + button + " selectable", () => MenusBlock.CurrentMenu.buttons.Exists(b => b != null && b.ID == button && b.Selectable), 10);
             Frames(10);
             Press("Return", 8);
+        }
+
+        /// <summary>Moves a grid chooser's cursor (columns wide) with the left stick to the index.</summary>
+        public void Grid(Func<int> selection, int index, int columns = 3)
+        {
+            for (int i = 0; selection() != index; i++)
+            {
+                Assert.True(i < 20, "the grid cursor did not reach " + index);
+                int was = selection(), rows = index / columns - was / columns;
+                KeyUntil(rows != 0 ? (rows < 0 ? "w" : "s") : (was > index ? "a" : "d"), "the cursor to move", () => selection() != was);
+            }
         }
 
         /// <summary>Waits for passes of the game loop: a late game runs several updates in one pass, between two reads of the keys.</summary>

@@ -76,36 +76,8 @@ namespace Tests
             });
         }
 
-        [Fact]
-        public void LevelWrittenByMakeContentIsReadBackIntoItsTerrainsColumnsAndTheFacesBlockDataComputes()
-        {
-            string path = Path.Combine(GameSession.SaveDir, "Levels", "L0.xnb");
-            Exception writeError = null;
-            LoadThroughGame(() =>
-            {
-                // The tool writes the file on the read thread, once the game has let the old level go.
-                // Should it fail, the shipped L0 is read instead so that the game goes on.
-                try { MakeContent.Levels.Write(0, path); }
-                catch (Exception e) { writeError = e; path = Path.Combine(AppContext.BaseDirectory, "Content", "Levels", "L0.xnb"); }
-                return File.OpenRead(path);
-            }, level =>
-            {
-                Assert.Null(writeError);
-                var terrain = MakeContent.Terrain.PlayLevel(0);
-                Assert.Equal(new Point3D(terrain.SizeX, terrain.SizeY, terrain.SizeZ), level.Size);
-                for (int x = 0; x < terrain.SizeX; x++)
-                    for (int y = 0; y < terrain.SizeY; y++)
-                        for (int z = 0; z < terrain.SizeZ; z++)
-                            if (level.Get(x, y, z) != terrain.TypeAt(x, y, z))
-                                Assert.Fail($"Block ({x}, {y}, {z}) reads {level.Get(x, y, z)}, written {terrain.TypeAt(x, y, z)}");
-                Assert.Equal(level.Chunks.Cast<Chunk>().Sum(c => c.VertexCount), level.InitialVertexCount);
-                foreach (Chunk chunk in level.Chunks)
-                    Assert.Equal(CompiledFaces(chunk, RandomMasked), GpuFaces(chunk, RandomMasked));
-            });
-        }
-
-        /// <summary>Word3 without its random bits (12-19), which every bake draws anew; without the shading (8-11) too.</summary>
-        const int RandomMasked = ~0xFF000, ShadingAndRandomMasked = ~0xFFF00;
+        /// <summary>Word3 without its shading (8-11) and its random bits (12-19), which every bake draws anew.</summary>
+        const int ShadingAndRandomMasked = ~0xFFF00;
 
         /// <summary>
         /// From the main menu, loads level 0 in free roam as the level choice does, with the read

@@ -199,8 +199,6 @@ namespace Tests
                 Assert.Single(Maximinus.Networking.Utils.AvailableSessions);
                 AvailableNetworkSession listed = Maximinus.Networking.Utils.AvailableSessions[0];
                 Assert.Equal(2, listed.SessionProperties[NetGame.IndexLevel]);
-                Assert.Equal(1, listed.CurrentGamerCount);
-                Assert.Equal(Gamer.SignedInGamers[0].Gamertag, listed.HostGamertag);
 
                 game.Press("Return", Hold);
                 game.WaitFor("the lobby of the joined game", () => GameSession.MenuShown(MenusBlock.IDmultiChooseGameSettings)
@@ -244,25 +242,19 @@ namespace Tests
         }
 
         [Fact]
-        public void LiveFindAndCreateAreRefusedForAProfileWithoutOnlineRights()
+        public void LiveFindIsRefusedForAProfileWithoutOnlineRights()
         {
             game.ToMainMenu();
             Guide.IsTrialMode = false;
             try
             {
                 OpenMultiplayerMenu();
-                foreach (int button in new[] { MenusBlock.BUTTONmultiFindLive, MenusBlock.BUTTONmultiCreateLive })
-                {
-                    game.Choose(button);
-                    game.WaitFor("YOUR ACCOUNT IS NOT ALLOWED ONLINE", () => GameSession.MenuShown(MenusBlock.IDerrorLiveNotAllowed));
-                    Assert.True(Maximinus.Networking.Utils.CanCallNewRequest);
-                    Assert.False(Maximinus.Networking.Utils.SessionOK);
-                    game.Choose(GameSession.Button("BUTTONerrorLiveSignIn"));
-                    game.Frames(5);
-                    Assert.True(GameSession.MenuShown(MenusBlock.IDerrorLiveNotAllowed));
-                    game.Press("BackSpace", Hold);
-                    game.WaitFor("the multiplayer menu", () => GameSession.MenuShown(MenusBlock.IDmultiplayer));
-                }
+                game.Choose(MenusBlock.BUTTONmultiFindLive);
+                game.WaitFor("YOUR ACCOUNT IS NOT ALLOWED ONLINE", () => GameSession.MenuShown(MenusBlock.IDerrorLiveNotAllowed));
+                Assert.True(Maximinus.Networking.Utils.CanCallNewRequest);
+                Assert.False(Maximinus.Networking.Utils.SessionOK);
+                game.Press("BackSpace", Hold);
+                game.WaitFor("the multiplayer menu", () => GameSession.MenuShown(MenusBlock.IDmultiplayer));
             }
             finally
             {

@@ -29,10 +29,10 @@ namespace Tests
             game.Choose("BUTTONmainTraining");
             game.WaitFor("CHOOSE LEVEL", () => GameSession.MenuShown(MenusBlock.IDchooseLevel), 10);
             Assert.False(NetGame.IsFreeRoam);
-            Grid(() => ScreenChoice.ChooseLevel.Selection, 1);
+            game.Grid(() => ScreenChoice.ChooseLevel.Selection, 1);
             game.Press("Return");
             game.WaitFor("HOW MANY BOTS", () => GameSession.MenuShown(MenusBlock.IDchooseBotCount), 10);
-            Grid(() => ScreenChoice.ChooseBots.Selection, 1, 7);
+            game.Grid(() => ScreenChoice.ChooseBots.Selection, 1, 7);
             game.Press("Return");
             WaitForGame(1);
             Assert.Equal(2, Bot.Count);
@@ -69,21 +69,25 @@ namespace Tests
             game.ToMainMenu();
             game.Choose("BUTTONmainFreeRoam");
             game.WaitFor("CHOOSE LEVEL", () => GameSession.MenuShown(MenusBlock.IDchooseLevel), 10);
-            Grid(() => ScreenChoice.ChooseLevel.Selection, 2);
+            game.Grid(() => ScreenChoice.ChooseLevel.Selection, 2);
             game.Press("Return");
             WaitForGame(2);
             Assert.True(NetGame.IsFreeRoam);
             Assert.Equal(new[] { 0 }, Player.Instances.Where(p => p.NetPlayer.Enabled).Select(p => p.Index));
             Assert.InRange(NetGame.ComputeSecondsRemaining, 3500, 3600);
-            game.Hold("y", () => Assert.False(NetScores.Enabled));
+            game.Hold("y", () =>
+            {
+                Assert.True(MaximinusGame.Input.isPressedV3(Microsoft.Xna.Framework.Input.Buttons.Y));
+                Assert.False(NetScores.Enabled);
+            });
         }
 
         [Fact]
         public void TheCannonBlowsAwayBlocksAndTheirChunkIsRebuilt()
         {
             StartFreeRoam(0);
+            SwitchTo(Gun.Type.Mortar);
             AimCannonDown();
-            Assert.Equal(Gun.Type.Mortar, Local.gun.type);
             var before = Solids();
             var buffers = AllChunks().ToDictionary(c => c, c => c.VBIs);
             game.Press("e");
@@ -105,34 +109,72 @@ namespace Tests
         }
 
         [Fact]
-        public void MachineGunHitsTakeFiveAndAKillIsCountedFirstOnTheScoreBoard()
+        public void MachineGunHitsTakeFiveAndTheKillRanksTheShooterFirstAndTheVictimLastOnTheScoreBoard()
         {
-            StartTraining(0, 1);
-            Player bot = Player.Instances[1];
+            StartTraining(0, 2);
+            Player bot = Player.Instances[1], other = Player.Instances[2];
             try
             {
-                game.OnGameThread(() => { Movement.BotEnabled = false; Movement.BotFireEnabled = false; });
+                // Disabled bots no longer write their stick: theirs and their speed are zeroed so that they stand still,
+                // the other bot in the far corner from the player.
+                game.OnGameThread(() =>
+                {
+                    Movement.BotEnabled = false;
+                    Movement.BotFireEnabled = false;
+                    Vector3 me = Local.Movement.StateSimulation.position;
+                    other.Movement.StateSimulation.position = new Vector3(me.X < 36 ? 60 : 12, 25, me.Z < 36 ? 60 : 12);
+                    foreach (Player p in new[] { bot, other })
+                    {
+                        p.Movement.inputMove = Vector2.Zero;
+                        p.Movement.StateSimulation.velocity = Vector3.Zero;
+                    }
+                });
                 SwitchTo(Gun.Type.MG);
                 game.Frames(20);
                 Assert.Equal(5, Gun.MGdamage.Value);
-                for (int i = 0; !bot.Movement.Dead; i++)
+                var drops = new List<int>();
+                int health = bot.Movement.Health;
+                bool firing = false;
+                byte? killer = null;
+                // Once rounds leave the gun, the bot is held still 12 ahead of the cannon's exit on the gun's line until it dies.
+                GameSession.EachUpdate = () =>
                 {
-                    Assert.True(i < 30, "the bot survived the machine gun");
-                    // The bot is set on the gun's line 20 ahead, then the trigger held.
-                    game.OnGameThread(() => bot.Movement.StateSimulation.position = Local.Movement.CannonExitPos + Local.Movement.StateSimulation.orientationGuns.Forward * 20);
-                    game.Press("e", 10);
-                    Assert.Equal(0, (Movement.MaxHealth - bot.Movement.Health) % 5);
-                }
+                    if (bot.Movement.Health < health) drops.Add(health - bot.Movement.Health);
+                    health = bot.Movement.Health;
+                    firing |= Local.gun.LocalMGshotsMostRecentFirst[0] != null;
+                    if (bot.Movement.Dead)
+                        killer = killer ?? bot.Movement.DeathKillerLocalIndex;
+                    else if (firing)
+                    {
+                        bot.Movement.StateSimulation.position = Local.Movement.StateSimulation.ComputeCannonExitPosForFiring
+                            + Local.Movement.StateSimulation.orientationGuns.Forward * 12;
+                        bot.Movement.StateSimulation.velocity = Vector3.Zero;
+                        foreach (Movement.Corner corner in bot.Movement.Corners) corner.Reset(); // their fall speed
+                    }
+                };
+                game.KeyUntil("e", "the bot killed", () => killer != null, 30);
+                game.OnGameThread(() => GameSession.EachUpdate = null);
+                Assert.Equal((byte?)Local.Index, killer);
+                Assert.NotEmpty(drops);
+                Assert.All(drops, d => Assert.Equal(0, d % Gun.MGdamage.Value));
                 Assert.Equal(1, Local.NetPlayer.Kills);
                 Assert.Equal(1, bot.NetPlayer.Deaths);
-                game.Hold("y", () =>
+                // Y shows the board once its labels are drawn; the board lists the players as their scores rank them.
+                var sorted = (List<int>)typeof(NetScores).GetField("SortedIndexes", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                int[] order = null;
+                game.KeyUntil("y", "the score board", () =>
                 {
-                    Assert.True(NetScores.Enabled);
-                    var order = (List<int>)typeof(NetScores).GetField("SortedIndexes", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-                    Assert.Equal(new[] { 0, 1 }, order);
+                    game.OnGameThread(() => order = NetScores.Enabled ? sorted.ToArray() : null);
+                    return order?.Length > 0;
                 });
+                Assert.Equal(new[] { 0, 2, 1 }, order);
             }
-            finally { Movement.BotEnabled = true; Movement.BotFireEnabled = true; }
+            finally
+            {
+                GameSession.EachUpdate = null;
+                Movement.BotEnabled = true;
+                Movement.BotFireEnabled = true;
+            }
         }
 
         [Fact]
@@ -174,36 +216,61 @@ namespace Tests
         public void DrivingFullSpeedForFourSecondsStopsAtTheLevelsRimInsteadOfFallingOff()
         {
             StartFreeRoam(2);
+            Vector3 start = Local.Movement.StateSimulation.position;
             game.Press("w", 240);
             game.Frames(30);
             Assert.False(Local.Movement.Dead);
+            Assert.True(Vector2.Distance(new Vector2(start.X, start.Z), new Vector2(Local.Movement.StateSimulation.position.X, Local.Movement.StateSimulation.position.Z)) > 5, "the tank did not move");
             Assert.InRange(Local.Movement.StateSimulation.position.Y, 10, 32);
         }
 
         [Fact]
-        public void ABotTargetsTheNearestEnemyAndFires()
+        public void ABotTargetsTheNearestEnemyAndFiresItsCannonAtItsTarget()
         {
             StartTraining(0, 2);
+            Player bot = Player.Instances[1];
+            // Bot 1 stands near bot 2 and far from the player. In the FREE FOR ALL mode (an earlier game may have
+            // chosen SUPER HARDCORE) its search picks the nearest; its gun is the cannon (an earlier game may have left the MG).
+            var target = typeof(Bot).GetField("target", BindingFlags.NonPublic | BindingFlags.Instance);
+            object chosen = null;
+            game.OnGameThread(() =>
+            {
+                Bot.SuperHardcorePlayerVersusBots = false;
+                typeof(Bot).GetField("gun", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(bot.Bot, Gun.Type.Mortar);
+                Local.Movement.StateSimulation.position = new Vector3(15, 25, 15);
+                bot.Movement.StateSimulation.position = new Vector3(50, 25, 45);
+                Player.Instances[2].Movement.StateSimulation.position = new Vector3(55, 25, 60);
+                typeof(Bot).GetMethod("FindClosestTarget", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bot.Bot, null);
+                chosen = target.GetValue(bot.Bot);
+            });
+            Assert.Same(Player.Instances[2], chosen);
+
+            // Driving on its own, the bot fires its cannon along its gun at the target it had before and after the shot.
+            Player before = null, aimedAt = null;
+            Vector3 from = Vector3.Zero, forward = Vector3.Zero, at = Vector3.Zero;
+            bool wasFiring = true;
             try
             {
-                // Bot 1 stands near bot 2 and far from the player; they may not drive, only aim and fire. In the
-                // FREE FOR ALL mode (an earlier game may have chosen SUPER HARDCORE) its search picks the nearest.
-                var target = typeof(Bot).GetField("target", BindingFlags.NonPublic | BindingFlags.Instance);
-                object chosen = null;
-                game.OnGameThread(() =>
+                GameSession.EachUpdate = () =>
                 {
-                    Bot.SuperHardcorePlayerVersusBots = false;
-                    Movement.BotEnabled = false;
-                    Local.Movement.StateSimulation.position = new Vector3(15, 25, 15);
-                    Player.Instances[1].Movement.StateSimulation.position = new Vector3(50, 25, 45);
-                    Player.Instances[2].Movement.StateSimulation.position = new Vector3(55, 25, 60);
-                    typeof(Bot).GetMethod("FindClosestTarget", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Player.Instances[1].Bot, null);
-                    chosen = target.GetValue(Player.Instances[1].Bot);
-                });
-                Assert.Same(Player.Instances[2], chosen);
-                game.WaitFor("bot 1 firing", () => Player.Instances[1].gun.IsFiringCannon || Player.Instances[1].gun.IsFiringMachineGun, 60);
+                    var now = (Player)target.GetValue(bot.Bot);
+                    if (aimedAt == null && bot.gun.HasBeenFiringCannon && !wasFiring && now == before)
+                    {
+                        aimedAt = now;
+                        from = bot.Movement.CannonExitPos;
+                        forward = bot.Movement.StateSimulation.orientationGuns.Forward;
+                        at = now.Movement.StateSimulation.position;
+                    }
+                    wasFiring = bot.gun.HasBeenFiringCannon;
+                    before = now;
+                };
+                game.WaitFor("bot 1 firing its cannon", () => aimedAt != null, 60);
             }
-            finally { Movement.BotEnabled = true; }
+            finally { GameSession.EachUpdate = null; }
+            Assert.NotSame(bot, aimedAt);
+            Vector2 aim = Vector2.Normalize(new Vector2(forward.X, forward.Z)), toTarget = new Vector2(at.X - from.X, at.Z - from.Z);
+            float along = Vector2.Dot(aim, toTarget), aside = Math.Abs(aim.X * toTarget.Y - aim.Y * toTarget.X);
+            Assert.True(along > 0 && aside < 20, "the shot passes " + aside + " beside the target, " + along + " ahead");
         }
 
         [Fact]
@@ -322,17 +389,6 @@ namespace Tests
         static MenusBlock.Menu Menu(int id)
         {
             return ((List<MenusBlock.Menu>)typeof(MenusBlock).GetField("MenuInstances", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))[id];
-        }
-
-        /// <summary>Moves a grid chooser's cursor (columns wide) with the left stick to the index.</summary>
-        void Grid(Func<int> selection, int index, int columns = 3)
-        {
-            for (int i = 0; selection() != index; i++)
-            {
-                Assert.True(i < 20, "the grid cursor did not reach " + index);
-                int was = selection(), rows = index / columns - was / columns;
-                game.KeyUntil(rows != 0 ? (rows < 0 ? "w" : "s") : (was > index ? "a" : "d"), "the cursor to move", () => selection() != was);
-            }
         }
 
         /// <summary>RB (C) until the gun is the wanted one, checking the order Mortar, MG, Builder.</summary>

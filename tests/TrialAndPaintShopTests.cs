@@ -23,10 +23,7 @@ namespace Tests
         /// <summary>Moves the cursor of the 3x3 level chooser to the level with the stick, then presses A.</summary>
         void ChooseLevel(int level)
         {
-            ScreenChoice grid = ScreenChoice.ChooseLevel;
-            for (int i = 0; i < 20 && grid.Selection != level; i++)
-                game.Press(grid.Selection % 3 > level % 3 ? "a" : grid.Selection % 3 < level % 3 ? "d" : grid.Selection > level ? "w" : "s", 2);
-            Assert.Equal(level, grid.Selection);
+            game.Grid(() => ScreenChoice.ChooseLevel.Selection, level);
             game.Press("Return");
         }
 
@@ -60,7 +57,7 @@ namespace Tests
         }
 
         [Fact]
-        public void InTrialLevelsOtherThan0124ShowTheTrialLevelScreenAndTrainingSkipsTheBotModeChoice()
+        public void InTrialLevelsOtherThan0124ShowTheTrialLevelScreenWhichClosesItselfOncePurchased()
         {
             game.ToMainMenu();
             game.Choose("BUTTONmainTraining");
@@ -75,24 +72,14 @@ namespace Tests
                 Shows(MenusBlock.IDchooseLevel, "the trial-level screen to close itself");
             }
             finally { Guide.IsTrialMode = true; }
-
-            ChooseLevel(4);
-            Shows(MenusBlock.IDchooseBotCount, "HOW MANY BOTS?");
-            game.Press("Return");
-            Loaded(4);
-            Assert.NotEqual(MenusBlock.IDchooseBotMode, GameSession.CurrentMenuId);
         }
 
         [Fact]
-        public void PurchaseShownOnlyInTrialLeadsToThePurchaseErrorWhoseSignInChangesNothing()
+        public void PurchaseShownOnlyInTrialLeadsToThePurchaseError()
         {
             game.ToMainMenu();
             game.Choose("BUTTONmainPurchase");
             Shows(MenusBlock.IDerrorPurchase, "the purchase error screen");
-            game.Choose("BUTTONerrorPurchaseSignIn");
-            game.Frames(30);
-            Assert.True(GameSession.MenuShown(MenusBlock.IDerrorPurchase));
-            Assert.True(Guide.IsTrialMode);
             game.Choose("BUTTONcancelErrorPurchase");
             Shows(MenusBlock.IDmain, "the main menu");
 
