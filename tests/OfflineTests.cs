@@ -162,6 +162,7 @@ namespace Tests
                 // Y shows the board once its labels are drawn; the board lists the players as their scores rank them.
                 var sorted = (List<int>)typeof(NetScores).GetField("SortedIndexes", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
                 int[] order = null;
+                game.OnGameThread(() => sorted.Clear()); // what an earlier board left
                 game.KeyUntil("y", "the score board", () =>
                 {
                     game.OnGameThread(() => order = NetScores.Enabled ? sorted.ToArray() : null);
