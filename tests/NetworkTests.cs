@@ -55,6 +55,12 @@ namespace Tests
                 Assert.Equal(0, peer.Get(s => s.SessionProperties[NetGame.IndexDurationIndex]));
                 Assert.Equal((int)NetGame.StateT.PreGame, peer.Get(s => s.SessionProperties[NetGame.IndexState]));
 
+                // The round trip to the peer is measured by the session's pings: above zero, and each answered ping moves it.
+                TimeSpan roundtrip = TimeSpan.Zero;
+                game.WaitFor("the round trip to the peer", () => (roundtrip = Remote.NetPlayer.NetGamer.RoundtripTime) > TimeSpan.Zero, 30);
+                game.WaitFor("a new round trip sample", () => Remote.NetPlayer.NetGamer.RoundtripTime != roundtrip, 30);
+                game.WaitFor("the peer's round trip to the host", () => peer.Get(s => s.AllGamers[0].IsHost ? s.AllGamers[0].RoundtripTime : s.AllGamers[1].RoundtripTime) > TimeSpan.Zero, 30);
+
                 // The peer's paint (36/255 along the colour band) is shown on its tank; the host answers with its own, to the peer alone.
                 peer.Send(MessageID.CustomSettingQuery, w => { w.Write((byte)36); w.Write((byte)52); });
                 game.WaitFor("the host's colour answer", () => peer.Last(MessageID.CustomSettingAnswer) != null, 30);

@@ -70,11 +70,6 @@ namespace Maximinus
             Camera = new Camera(cameraSetup);
         }
 
-        protected override void Initialize()
-        {
-            base.Initialize();
-        }
-
         /// <summary>Engine content; Game.Initialize calls this, so it is ready when the game's Initialize goes on.</summary>
         protected override void LoadContent()
         {
@@ -117,12 +112,6 @@ namespace Maximinus
             global::Maximinus.Networking.Utils.Pump();
             SongPlaylist.Update();
             base.Update(gameTime);
-        }
-
-        /// <summary>The game has drawn the frame already: nothing is cleared here.</summary>
-        protected override void Draw(GameTime gameTime)
-        {
-            base.Draw(gameTime);
         }
 
         /// <summary>

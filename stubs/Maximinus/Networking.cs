@@ -35,13 +35,12 @@ namespace Maximinus.Networking
         static EventHandler<GamerLeftEventArgs> gamerLeft;
         static EventHandler<NetworkSessionEndedEventArgs> sessionEndedHandler;
         static Action<NetworkResult> createdOrJoined;
-        static Action<Exception> requestFailed;
         static Action updateState;
 
         /// <summary>
         /// Stores the settings and the game's callbacks. The System Link session always lets gamers
         /// join a game in progress, ends with its host (no migration) and carries no voice, whatever
-        /// the three flags say. requestFailed, if given, receives the error of a failed request.
+        /// the three flags say. requestFailed is not used: a failed request is reported as Failed.
         /// </summary>
         public static void Initialize(NetworkSessionType type, int maxGamers, int framesBetweenSyncPackets,
             bool allowJoinInProgress, bool allowHostMigration, bool enableVoice,
@@ -56,7 +55,6 @@ namespace Maximinus.Networking
             Utils.gamerLeft = gamerLeft;
             sessionEndedHandler = sessionEnded;
             Utils.createdOrJoined = createdOrJoined;
-            Utils.requestFailed = requestFailed;
             Utils.updateState = updateState;
         }
 
@@ -136,11 +134,7 @@ namespace Maximinus.Networking
                 request = null;
                 NetworkResult result;
                 try { result = finishRequest(done); }
-                catch (Exception e)
-                {
-                    if (requestFailed != null) requestFailed(e);
-                    result = NetworkResult.Failed;
-                }
+                catch (Exception) { result = NetworkResult.Failed; }
                 if (createdOrJoined != null) createdOrJoined(result);
             }
             if (session != null)

@@ -9,7 +9,8 @@ namespace MakeContent
     /// levels. Run from the repository root (dotnet run --project tools/MakeContent), or pass the
     /// root as the first argument.
     /// The fonts Engine/Font and Engine/FontTitle are built once with MonoGame's content builder
-    /// from Fonts/*.spritefont (see Fonts/fonts.mgcb) and kept as they are.
+    /// from Fonts/*.spritefont (see Fonts/fonts.mgcb) and kept; this program sets Engine/Font's line
+    /// spacing (Fonts.WriteLineSpacing).
     /// </summary>
     public static class Program
     {
@@ -24,6 +25,7 @@ namespace MakeContent
         {
             string content = Path.Combine(game, "Content");
             Assets.WriteTextures(content);
+            Fonts.WriteLineSpacing(content);
             // Effects/Sky and Effects/NVIDIA/FXAA come from the shader stand-in's own writer.
             BlockShader.EffectWriter.WriteContentEffects(content);
             Assets.WriteSounds(content);
@@ -72,8 +74,9 @@ namespace MakeContent
             Texture(content, "Clouds/skyBox", 64, 64, new byte[] { 235, 240, 250, 255 });
             Texture(content, "Clouds/waterBox", 64, 64, new byte[] { 40, 90, 160, 255 });
             // Engine splash, authored for a 1920-wide layout; also the credits panel image (850 wide,
-            // keeping aspect, with 14 lines of text below it), so it is wide rather than 16:9.
-            Texture(content, "Engine/Splash", 1920, 720, new byte[] { 16, 24, 40, 255 });
+            // keeping aspect, with 14 lines of text of Engine/Font's spacing below it, all on screen),
+            // so it is wide rather than 16:9.
+            Texture(content, "Engine/Splash", 1920, 540, new byte[] { 16, 24, 40, 255 });
             Texture(content, "Engine/SplashLoadInside", 1000, 40, new byte[] { 230, 230, 230, 255 });
             // The load bar frame is drawn over the fill: a 4-pixel border, clear inside.
             TextureFrame(content, "Engine/SplashLoadBG", 1000, 40, 4, white);

@@ -7,6 +7,7 @@ namespace MakeContent
     /// Writes MonoGame .xnb files: "XNB", target 'd' (DesktopGL), version 5, then the type reader
     /// manifest, no shared resource unless given, and the primary object. With compress the body is
     /// one LZ4 block (flag 0x40 and the decompressed size), which MonoGame's ContentManager reads.
+    /// Unpack reads such a file back (the fonts step edits the content builder's font files).
     /// </summary>
     public static class Xnb
     {
@@ -40,8 +41,16 @@ namespace MakeContent
                 w.Write7BitEncodedInt(sharedCount);
                 body(w);
             }
-            byte[] data = content.ToArray();
-            byte[] stored = compress ? Lz4.Compress(data) : data;
+            return Pack(content.ToArray(), compress);
+        }
+
+        /// <summary>
+        /// The file of that content (the manifest and the objects): the header, then the content,
+        /// compressed or not; compressed is the content's LZ4 block if it is already made.
+        /// </summary>
+        public static byte[] Pack(byte[] data, bool compress, byte[] compressed = null)
+        {
+            byte[] stored = compress ? compressed ?? Lz4.Compress(data) : data;
 
             var file = new MemoryStream();
             using (var w = new BinaryWriter(file))
@@ -57,6 +66,14 @@ namespace MakeContent
             return file.ToArray();
         }
 
+        /// <summary>The content of an .xnb file (the manifest and the objects), decompressed if it was compressed.</summary>
+        public static byte[] Unpack(byte[] xnb)
+        {
+            if ((xnb[5] & 0x40) == 0)
+                return xnb.AsSpan(10).ToArray();
+            return Lz4.Decompress(xnb.AsSpan(14).ToArray(), BitConverter.ToInt32(xnb, 10));
+        }
+
         public static void Save(string path, byte[] xnb)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -64,7 +81,7 @@ namespace MakeContent
         }
     }
 
-    /// <summary>LZ4 block compressor (greedy, one hash slot per position).</summary>
+    /// <summary>LZ4 block compressor (greedy, one hash slot per position) and decompressor.</summary>
     public static class Lz4
     {
         public static byte[] Compress(byte[] src)
@@ -96,6 +113,71 @@ namespace MakeContent
             }
             WriteSequence(dst, src, anchor, n - anchor, 0, 0);
             return dst.ToArray();
+        }
+
+        /// <summary>Expands one LZ4 block into its size bytes.</summary>
+        public static byte[] Decompress(byte[] src, int size)
+        {
+            var dst = new byte[size];
+            int i = 0, o = 0;
+            while (true)
+            {
+                int token = src[i++];
+                int literalLength = ReadLength(src, ref i, token >> 4);
+                Buffer.BlockCopy(src, i, dst, o, literalLength);
+                i += literalLength;
+                o += literalLength;
+                if (i >= src.Length)
+                    break;
+                int offset = src[i] | src[i + 1] << 8;
+                i += 2;
+                int matchLength = ReadLength(src, ref i, token & 15) + 4;
+                for (int k = 0; k < matchLength; k++, o++)
+                    dst[o] = dst[o - offset];
+            }
+            return dst;
+        }
+
+        /// <summary>
+        /// The block of data when it differs from what block src expands to only from byte from on:
+        /// src's sequences that end before from are kept as they are and the rest is compressed
+        /// anew, so that a small edit keeps the compression of the tool that wrote src.
+        /// </summary>
+        public static byte[] Amend(byte[] src, byte[] data, int from)
+        {
+            int i = 0, o = 0, keptSrc = 0, keptData = 0;
+            while (true)
+            {
+                int token = src[i++];
+                int literalLength = ReadLength(src, ref i, token >> 4);
+                i += literalLength;
+                o += literalLength;
+                if (i >= src.Length)
+                    break;
+                i += 2;
+                o += ReadLength(src, ref i, token & 15) + 4;
+                if (o > from)
+                    break;
+                keptSrc = i;
+                keptData = o;
+            }
+            var dst = new MemoryStream();
+            dst.Write(src, 0, keptSrc);
+            dst.Write(Compress(data.AsSpan(keptData).ToArray()));
+            return dst.ToArray();
+        }
+
+        static int ReadLength(byte[] src, ref int i, int length)
+        {
+            if (length == 15)
+                while (true)
+                {
+                    int b = src[i++];
+                    length += b;
+                    if (b != 255)
+                        break;
+                }
+            return length;
         }
 
         static void WriteSequence(MemoryStream dst, byte[] src, int literalStart, int literalLength, int offset, int matchLength)

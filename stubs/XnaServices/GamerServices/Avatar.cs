@@ -9,7 +9,7 @@ using Microsoft.Xna.Framework;
 
 namespace Microsoft.Xna.Framework.GamerServices
 {
-    public enum AvatarRendererState { Loading, Ready, Unavailable }
+    public enum AvatarRendererState { Ready, Unavailable }
 
     public enum AvatarAnimationPreset { Clap, MaleIdleLookAround }
 

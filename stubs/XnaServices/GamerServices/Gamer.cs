@@ -11,7 +11,7 @@ using Microsoft.Xna.Framework;
 
 namespace Microsoft.Xna.Framework.GamerServices
 {
-    public enum GamerPrivilegeSetting { Blocked, Everyone, FriendsOnly }
+    public enum GamerPrivilegeSetting { Blocked }
 
     public abstract class Gamer
     {

@@ -1,6 +1,6 @@
 // Stand-in for XNA 4.0's Microsoft.Xna.Framework.Net.NetworkGamer and LocalNetworkGamer: a
-// session member with a byte id that is stable while it stays; the local gamer sends (a
-// broadcast also reaches itself) and receives one packet per ReceiveData.
+// session member with a byte id that is stable while it stays and its measured round trip; the
+// local gamer sends (a broadcast also reaches itself) and receives one packet per ReceiveData.
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework.GamerServices;
@@ -23,8 +23,12 @@ namespace Microsoft.Xna.Framework.Net
         public virtual bool IsLocal { get { return false; } }
         /// <summary>False: there is no voice chat.</summary>
         public bool IsTalking { get { return false; } }
-        /// <summary>Zero: peers are on this machine.</summary>
-        public TimeSpan RoundtripTime { get { return TimeSpan.Zero; } }
+        /// <summary>
+        /// The smoothed round trip to this gamer, measured by the session's pings (a joiner's to
+        /// another joiner goes through the host: both legs); zero for the local gamer and until the
+        /// first ping has come back.
+        /// </summary>
+        public TimeSpan RoundtripTime { get; internal set; }
     }
 
     public sealed class LocalNetworkGamer : NetworkGamer

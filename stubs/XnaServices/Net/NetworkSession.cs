@@ -2,8 +2,12 @@
 // packets between game processes on this machine, over TCP on the loopback address only: the
 // host listens on the first free port of XNA_SYSTEMLINK_PORT (default 31337) and the three after
 // it; Find probes those ports; each joiner keeps one connection to the host, which relays its
-// packets to the others and replicates the gamer list and the session properties. Xbox LIVE
-// sessions (PlayerMatch, Ranked) and invites are not available: those requests fail.
+// packets to the others and replicates the gamer list and the session properties. The host pings
+// each joiner up to twice a second (once its last ping is answered) and the joiner answers in its
+// Update, untouched by the simulated latency and loss: the smoothed round trip is that joiner's
+// RoundtripTime on the host. Each ping carries the host's measures, so that a joiner has its round
+// trip to the host and, through the host, to each other joiner (both legs). Xbox LIVE sessions
+// (PlayerMatch) and invites are not available: those requests fail.
 // Everything the session does to its gamers happens inside Update, on the caller's thread.
 using System;
 using System.Buffers.Binary;
@@ -22,9 +26,11 @@ namespace Microsoft.Xna.Framework.Net
     public sealed class NetworkSession : IDisposable
     {
         #region wire format: [int32 length][byte kind][body]
-        const byte Probe = 1, Info = 2, Hello = 3, Welcome = 4, Refused = 5, Joined = 6, Left = 7, Props = 8, Data = 9, Ended = 10;
+        const byte Probe = 1, Info = 2, Hello = 3, Welcome = 4, Refused = 5, Joined = 6, Left = 7, Props = 8, Data = 9, Ended = 10,
+            Ping = 11, Pong = 12;
         const byte Everyone = 255;
         const int PortCount = 4, MaxFrame = 1 << 20;
+        const double PingSeconds = 0.5;
 
         static int BasePort
         {
@@ -61,6 +67,8 @@ namespace Microsoft.Xna.Framework.Net
             readonly TcpClient client;
             readonly NetworkStream stream;
             internal NetworkGamer Gamer;
+            /// <summary>Host: a ping went out on this connection and its answer has not come back.</summary>
+            internal bool Pinged;
 
             internal Link(TcpClient client)
             {
@@ -132,7 +140,7 @@ namespace Microsoft.Xna.Framework.Net
         readonly Random random = new Random();
         TcpListener listener;
         bool ended;
-        long bytesReceived, bytesSent, statsStart = Stopwatch.GetTimestamp();
+        long bytesReceived, bytesSent, statsStart = Stopwatch.GetTimestamp(), lastPing;
 
         NetworkSession(bool isHost, int maxGamers)
         {
@@ -147,7 +155,6 @@ namespace Microsoft.Xna.Framework.Net
         public event EventHandler<GamerLeftEventArgs> GamerLeft;
         public event EventHandler<NetworkSessionEndedEventArgs> SessionEnded;
 
-        public NetworkSessionType SessionType { get { return NetworkSessionType.SystemLink; } }
         public bool IsHost { get { return isHost; } }
         public bool IsDisposed { get; private set; }
         /// <summary>Every gamer in the session, the local one included; the same objects while they stay.</summary>
@@ -262,7 +269,6 @@ namespace Microsoft.Xna.Framework.Net
                         var session = new AvailableNetworkSession
                         {
                             Port = BasePort + i,
-                            SessionType = sessionType,
                             QualityOfService = new QualityOfService(Stopwatch.GetElapsedTime(start)),
                             HostGamertag = r.ReadString(),
                             CurrentGamerCount = r.ReadByte(),
@@ -316,8 +322,9 @@ namespace Microsoft.Xna.Framework.Net
 
         #region per frame
         /// <summary>
-        /// Takes in what the connections received: joins, departures, properties and packets, which
-        /// become available to ReceiveData; sends changed properties; raises the events.
+        /// Takes in what the connections received: joins, departures, properties, packets (which
+        /// become available to ReceiveData) and pings; sends changed properties and, as host, pings;
+        /// raises the events.
         /// </summary>
         public void Update()
         {
@@ -333,6 +340,18 @@ namespace Microsoft.Xna.Framework.Net
                 SessionProperties.Changed = false;
                 byte[] frame = Frame(Props, SessionProperties.Write);
                 foreach (Link link in links) SendTo(link, frame);
+            }
+            if (isHost && links.Count > 0 && Stopwatch.GetElapsedTime(lastPing).TotalSeconds >= PingSeconds)
+            {
+                lastPing = Stopwatch.GetTimestamp();
+                byte[] ping = Frame(Ping, w =>
+                {
+                    w.Write(lastPing);
+                    w.Write((byte)links.Count);
+                    foreach (Link link in links) { w.Write(link.Gamer.Id); w.Write(link.Gamer.RoundtripTime.Ticks); }
+                });
+                foreach (Link link in links)
+                    if (!link.Pinged) { link.Pinged = true; SendTo(link, ping); }
             }
 
             LocalNetworkGamer me = localGamers[0];
@@ -411,6 +430,11 @@ namespace Microsoft.Xna.Framework.Net
                         if (link != from && (to == Everyone || link.Gamer.Id == to))
                             SendTo(link, relay ?? (relay = DataFrame(from.Gamer.Id, to, options, data)));
                     break;
+                case Pong:
+                    if (from.Gamer == null) break;
+                    from.Pinged = false;
+                    from.Gamer.RoundtripTime = Smoothed(from.Gamer.RoundtripTime, Stopwatch.GetElapsedTime(r.ReadInt64(), m.Ticks));
+                    break;
             }
         }
 
@@ -444,7 +468,37 @@ namespace Microsoft.Xna.Framework.Net
                     byte[] data = r.ReadBytes(m.Frame.Length - 4);
                     if (sender != null && (to == Everyone || to == localGamers[0].Id)) Deliver(sender, data, options, m.Ticks);
                     break;
+                case Ping:
+                    long sent = r.ReadInt64();
+                    SendTo(m.From, Frame(Pong, w => w.Write(sent)));
+                    TakeRoundtrips(m.From.Gamer, r);
+                    break;
             }
+        }
+
+        /// <summary>
+        /// From the host's ping: the round trips it measured to each joiner. This joiner's is its
+        /// round trip to the host; another joiner's adds its own leg to the host to this one's.
+        /// </summary>
+        void TakeRoundtrips(NetworkGamer host, BinaryReader r)
+        {
+            var measured = new Dictionary<byte, TimeSpan>();
+            for (int n = r.ReadByte(); n > 0; n--) measured[r.ReadByte()] = new TimeSpan(r.ReadInt64());
+            TimeSpan mine;
+            if (!measured.TryGetValue(localGamers[0].Id, out mine) || mine <= TimeSpan.Zero) return;
+            host.RoundtripTime = mine;
+            foreach (NetworkGamer g in gamers)
+            {
+                TimeSpan theirs;
+                if (!g.IsLocal && !g.IsHost && measured.TryGetValue(g.Id, out theirs) && theirs > TimeSpan.Zero)
+                    g.RoundtripTime = mine + theirs;
+            }
+        }
+
+        /// <summary>A moving average of the round trips: the first sample, then each new one weighs a quarter.</summary>
+        static TimeSpan Smoothed(TimeSpan average, TimeSpan sample)
+        {
+            return average <= TimeSpan.Zero ? sample : average + (sample - average) / 4;
         }
 
         /// <summary>Queues a packet from another machine, after the simulated latency and loss.</summary>

@@ -10,11 +10,11 @@ using Microsoft.Xna.Framework.GamerServices;
 namespace Microsoft.Xna.Framework.Net
 {
     [Flags]
-    public enum SendDataOptions { None = 0, Reliable = 1, InOrder = 2, ReliableInOrder = 3, Chat = 4 }
+    public enum SendDataOptions { Reliable = 1, InOrder = 2 }
 
-    public enum NetworkSessionType { Local = 0, SystemLink = 1, PlayerMatch = 2, Ranked = 3 }
+    public enum NetworkSessionType { SystemLink = 1, PlayerMatch = 2 }
 
-    public enum NetworkSessionEndReason { ClientSignedOut, HostEndedSession, RemovedByHost, Disconnected }
+    public enum NetworkSessionEndReason { HostEndedSession, Disconnected }
 
     public class GamerJoinedEventArgs : EventArgs
     {
@@ -76,7 +76,10 @@ namespace Microsoft.Xna.Framework.Net
     public sealed class QualityOfService
     {
         internal QualityOfService(TimeSpan roundtrip) { AverageRoundtripTime = roundtrip; }
-        /// <summary>True: the search measured the round trip to the host.</summary>
+        /// <summary>
+        /// True: the search measured the round trip to the host, its probe answered in the host's
+        /// Update as a ping is.
+        /// </summary>
         public bool IsAvailable { get { return true; } }
         public TimeSpan AverageRoundtripTime { get; private set; }
     }
@@ -87,7 +90,6 @@ namespace Microsoft.Xna.Framework.Net
         internal int Port;
         internal int MaxGamers;
 
-        public NetworkSessionType SessionType { get; internal set; }
         public string HostGamertag { get; internal set; }
         public int CurrentGamerCount { get; internal set; }
         public int OpenPublicGamerSlots { get { return Math.Max(0, MaxGamers - CurrentGamerCount); } }
@@ -105,7 +107,7 @@ namespace Microsoft.Xna.Framework.Net
         public NetworkException(string message) : base(message) { }
     }
 
-    /// <summary>Xbox LIVE (PlayerMatch, Ranked) is not available on this machine.</summary>
+    /// <summary>Xbox LIVE (PlayerMatch) is not available on this machine.</summary>
     public class NetworkNotAvailableException : NetworkException
     {
         public NetworkNotAvailableException(string message) : base(message) { }
