@@ -26,8 +26,7 @@ namespace MakeContent
             int cellHeight;
             int at = LineSpacingOffset(data, out cellHeight);
             BinaryPrimitives.WriteInt32LittleEndian(data.AsSpan(at), cellHeight + LoweredByTheGame);
-            // The builder compresses better than Lz4.Compress: its block is kept up to the line spacing.
-            Xnb.Save(path, Xnb.Pack(data, true, Lz4.Amend(xnb.AsSpan(14).ToArray(), data, at)));
+            Xnb.Save(path, Xnb.Pack(data, true));
             Console.WriteLine("Engine/Font line spacing " + (cellHeight + LoweredByTheGame));
         }
 

@@ -44,13 +44,10 @@ namespace MakeContent
             return Pack(content.ToArray(), compress);
         }
 
-        /// <summary>
-        /// The file of that content (the manifest and the objects): the header, then the content,
-        /// compressed or not; compressed is the content's LZ4 block if it is already made.
-        /// </summary>
-        public static byte[] Pack(byte[] data, bool compress, byte[] compressed = null)
+        /// <summary>The file of that content (the manifest and the objects): the header, then the content, compressed or not.</summary>
+        public static byte[] Pack(byte[] data, bool compress)
         {
-            byte[] stored = compress ? compressed ?? Lz4.Compress(data) : data;
+            byte[] stored = compress ? Lz4.Compress(data) : data;
 
             var file = new MemoryStream();
             using (var w = new BinaryWriter(file))
@@ -136,35 +133,6 @@ namespace MakeContent
                     dst[o] = dst[o - offset];
             }
             return dst;
-        }
-
-        /// <summary>
-        /// The block of data when it differs from what block src expands to only from byte from on:
-        /// src's sequences that end before from are kept as they are and the rest is compressed
-        /// anew, so that a small edit keeps the compression of the tool that wrote src.
-        /// </summary>
-        public static byte[] Amend(byte[] src, byte[] data, int from)
-        {
-            int i = 0, o = 0, keptSrc = 0, keptData = 0;
-            while (true)
-            {
-                int token = src[i++];
-                int literalLength = ReadLength(src, ref i, token >> 4);
-                i += literalLength;
-                o += literalLength;
-                if (i >= src.Length)
-                    break;
-                i += 2;
-                o += ReadLength(src, ref i, token & 15) + 4;
-                if (o > from)
-                    break;
-                keptSrc = i;
-                keptData = o;
-            }
-            var dst = new MemoryStream();
-            dst.Write(src, 0, keptSrc);
-            dst.Write(Compress(data.AsSpan(keptData).ToArray()));
-            return dst.ToArray();
         }
 
         static int ReadLength(byte[] src, ref int i, int length)
