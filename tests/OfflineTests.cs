@@ -44,6 +44,33 @@ namespace Tests
                 Assert.InRange(p.Movement.StateSimulation.position.Y, 10, 32);
             Assert.False(Local.Movement.Dead);
             Assert.True(Local.Movement.Corners.Count(c => !c.NothingBelow) >= 2);
+            // The Tank technique drew a tank in its colour (shaded by the light) where it stands: the scene read back
+            // around each tank's projected position until one shows (the rim or a hill may hide one from the camera).
+            game.WaitFor("a tank drawn in its colour where it stands", () =>
+            {
+                int most = 0;
+                game.OnGameThread(() =>
+                {
+                    var scene = (Microsoft.Xna.Framework.Graphics.RenderTarget2D)typeof(Draws).GetField("renderFirstPass", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                    var pixels = new Color[scene.Width * scene.Height];
+                    scene.GetData(pixels);
+                    foreach (var tank in Player.Instances.Where(q => q.NetPlayer.Enabled))
+                    {
+                        var at = Vector4.Transform(new Vector4(tank.Movement.StateDisplay.position + Vector3.Up, 1f), MaximinusGame.Instance.Camera.View * MaximinusGame.Instance.Camera.Proj);
+                        int cx = (int)((at.X / at.W + 1) / 2 * scene.Width), cy = (int)((1 - at.Y / at.W) / 2 * scene.Height), n = 0;
+                        Vector3 colour = Tank.Colors[tank.Index] * 255;
+                        for (int y = Math.Max(cy - 60, 0); at.W > 0 && y < Math.Min(cy + 60, scene.Height); y++)
+                            for (int x = Math.Max(cx - 60, 0); x < Math.Min(cx + 60, scene.Width); x++)
+                            {
+                                Vector3 c = pixels[y * scene.Width + x].ToVector3() * 255;
+                                float light = Math.Max(c.X, Math.Max(c.Y, c.Z)) / Math.Max(colour.X, Math.Max(colour.Y, colour.Z));
+                                if (light > 0.5f && light < 1.02f && Vector3.Distance(c, colour * light) < 3) n++;
+                            }
+                        most = Math.Max(most, n);
+                    }
+                });
+                return most > 200;
+            }, 20);
 
             // The clock runs out: GAME OVER with the score board; RESTART GAME reloads the level.
             game.OnGameThread(() => Updates.Time.ResetStartTime(178));

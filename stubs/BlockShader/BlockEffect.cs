@@ -1,6 +1,8 @@
 // Stand-in for BlockShader.BlockEffect, the game's shader class (a renderer): a MonoGame Effect whose own
 // bytecode (written by EffectWriter) declares every technique and parameter the game uses, with a BasicEffect-like
-// surface. Only WorldXbox (block faces in flat block colours) and the GUI techniques draw; the others draw nothing.
+// surface. Only WorldXbox (block faces in flat block colours), Tank and the GUI techniques draw; the others draw nothing.
+// Tank draws each tank's hull, turret and cannon in its colour at its place and heading; the turret and cannon do not
+// turn, and wheels, tracks, the death fall and the flag (pole, antenna) are undrawn parts of this stand-in.
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using static BlockShader.EffectWriter;
@@ -112,6 +114,26 @@ namespace BlockShader
                 + "    v_color = vec4(c * side * U[P_ShadingRatios + shading].x, U[P_Alpha].x);\n"
                 + "    Fix(MUL(MUL(p, P_View), P_Projection));\n}\n";
 
+            // Tank.VertexModel per vertex, Tank.Vertex per instance: world = position + rotation rows x (mesh x scale).
+            // Parts that the game's shader moves into place (wheels, flag, pole, antenna) and the tracks (negative
+            // part indices) are left out; the cannon is put back at rest. A disabled slot has scale 0.
+            const string tank =
+                "attribute vec4 a_pos; attribute vec4 a_normal; attribute vec4 a_part; attribute vec4 a_at;\n"
+                + "attribute vec4 a_r0; attribute vec4 a_r1; attribute vec4 a_r2; attribute vec4 a_scale; attribute vec4 a_index;\n"
+                + "varying vec4 v_color;\n"
+                + "void main()\n{\n"
+                + "    float k = a_part.x;\n"
+                + "    vec3 m = a_pos.xyz;\n"
+                + "    if (k > 16.5 && k < 19.5)\n"
+                + "        m -= U[P_TankCannonInitialOffset].xyz + vec3(0.0, 0.0, k > 18.5 ? U[P_TankCannonLength].x : 0.0);\n"
+                + "    m *= a_scale.xyz;\n"
+                + "    vec3 p = a_at.xyz + m.x * a_r0.xyz + m.y * a_r1.xyz + m.z * a_r2.xyz;\n"
+                + "    vec3 n = a_normal.x * a_r0.xyz + a_normal.y * a_r1.xyz + a_normal.z * a_r2.xyz;\n"
+                + "    float light = 0.55 + 0.45 * max(dot(n, vec3(0.27, 0.9, 0.34)), 0.0);\n"
+                + "    v_color = vec4(U[P_TankColors + int(a_index.x)].xyz * light, 1.0);\n"
+                + "    bool shown = k > -0.5 && (k < 2.5 || (k > 15.5 && k < 19.5) || k > 25.5);\n"
+                + "    Fix(shown ? MUL(MUL(vec4(p, 1.0), P_View), P_Projection) : vec4(0.0, 0.0, 2.0, 1.0));\n}\n";
+
             // Items: X = selection (or cursor position along the panel), Y = shown, Z = cursor position down the panel.
             const string gui =
                 "attribute vec4 a_pos; attribute vec4 a_uv; attribute vec4 a_index; attribute vec4 a_rotX; attribute vec4 a_selected;\n"
@@ -183,12 +205,23 @@ namespace BlockShader
                     Uses = new[] { "ViewProjGUI", "TransitionsGUI", "View", "Projection", "PlayerPositionsGUI", "CamPosGUI" },
                 },
                 new Shader { Texture = "TextureGUI", ClampSampler = true, Source = "varying vec2 v_uv; varying vec4 v_tint;\nvoid main() { gl_FragColor = texture2D(s0, v_uv) * v_tint; }\n" },
+                // 8: Tank (pixel shader 3)
+                new Shader
+                {
+                    Vertex = true, Source = tank, Uses = new[] { "View", "Projection", "TankColors", "TankCannonInitialOffset", "TankCannonLength" },
+                    Attributes = new[]
+                    {
+                        ("a_pos", VertexElementUsage.Position, 0), ("a_normal", VertexElementUsage.Normal, 0), ("a_part", VertexElementUsage.Normal, 3),
+                        ("a_at", VertexElementUsage.Position, 1), ("a_r0", VertexElementUsage.Position, 2), ("a_r1", VertexElementUsage.Position, 3),
+                        ("a_r2", VertexElementUsage.Position, 4), ("a_scale", VertexElementUsage.BlendWeight, 1), ("a_index", VertexElementUsage.BlendWeight, 2),
+                    },
+                },
             };
 
             var techniques = new[]
             {
                 ("WorldXbox", 2, 3), ("GUImenus", 4, 7), ("GUIgameplayItems", 5, 7), ("GUInames", 6, 7),
-                ("TankWorldShading", 0, 1), ("Tank", 0, 1), ("SpecialBlock", 0, 1), ("ParticleBlock", 0, 1), ("HiderBlock", 0, 1),
+                ("TankWorldShading", 0, 1), ("Tank", 8, 3), ("SpecialBlock", 0, 1), ("ParticleBlock", 0, 1), ("HiderBlock", 0, 1),
                 ("AimingRay", 0, 1), ("BuilderAimingBlock", 0, 1), ("EnvironmentClouds", 0, 1), ("EnvironmentWaterDeep", 0, 1), ("EnvironmentWater", 0, 1),
             };
             return Build(parameters, shaders, techniques);
