@@ -208,12 +208,14 @@ namespace MakeContent
         }
 
         /// <summary>
-        /// The intro: an island under the intro tanks (x 303..565, z 175..376, the local tank at
-        /// 609, 250), low (y 6..10) so the camera path stays above it; the rest is open water.
+        /// The intro: an island under the intro tanks (x 303..565, z 175..376), low (y 6..10) so the
+        /// camera path stays above it; the rest is open water. The local tank stands where the intro
+        /// and paint shop cameras look (Updates.IntroPlayerPos, 609, 100, 250): on a pillar 99 high at
+        /// the end of a causeway joining the area.
         /// </summary>
         public static Terrain Intro()
         {
-            var t = new Terrain { SizeX = 640, SizeY = 32, SizeZ = 400, ShareColumns = true };
+            var t = new Terrain { SizeX = 640, SizeY = 112, SizeZ = 400, ShareColumns = true };
             var noise = new ValueNoise(99);
             t.height = new int[t.SizeX, t.SizeZ];
             for (int x = 0; x < t.SizeX - 1; x++)
@@ -222,6 +224,8 @@ namespace MakeContent
                     float inside = 6 + noise.At(x / 16f, z / 16f) * 8 - DistanceToIntroArea(x, z);
                     if (inside > 0)
                         t.height[x, z] = 5 + (int)Math.Min(inside / 3, 2) + (int)(noise.At(x / 11f + 30, z / 11f) * 2.99f);
+                    if ((x - 609) * (x - 609) + (z - 250) * (z - 250) <= 36)
+                        t.height[x, z] = 99;
                 }
             return t;
         }
