@@ -138,16 +138,15 @@ namespace Tests
         [Fact]
         public void MachineGunHitsTakeFiveAndTheKillRanksTheShooterFirstAndTheVictimLastOnTheScoreBoard()
         {
-            StartTraining(0, 2);
             Player bot = Player.Instances[1], other = Player.Instances[2];
             try
             {
-                // Disabled bots no longer write their stick: theirs and their speed are zeroed so that they stand still,
-                // the other bot in the far corner from the player.
+                // The bots neither fire (from the start: no other death counts) nor drive. Disabled bots no longer write
+                // their stick: theirs and their speed are zeroed so that they stand still, the other bot in the far corner.
+                game.OnGameThread(() => { Movement.BotEnabled = false; Movement.BotFireEnabled = false; });
+                StartTraining(0, 2);
                 game.OnGameThread(() =>
                 {
-                    Movement.BotEnabled = false;
-                    Movement.BotFireEnabled = false;
                     Vector3 me = Local.Movement.StateSimulation.position;
                     other.Movement.StateSimulation.position = new Vector3(me.X < 36 ? 60 : 12, 25, me.Z < 36 ? 60 : 12);
                     foreach (Player p in new[] { bot, other })
