@@ -102,7 +102,7 @@ namespace Tests
             {
                 if (crash != null) throw new Exception("The game ended with an exception", crash);
                 try { if (condition()) return; } catch (NullReferenceException) { }
-                if (clock.Elapsed.TotalSeconds > seconds) Assert.Fail("Timed out waiting for " + what);
+                if (clock.Elapsed.TotalSeconds > seconds) Assert.Fail("Timed out waiting for " + what + " (menu " + CurrentMenuId + (GUI.Menus.Enabled ? " shown)" : " hidden)"));
                 Thread.Sleep(50);
             }
         }
