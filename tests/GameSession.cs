@@ -65,7 +65,7 @@ namespace Tests
                 OnGameThread(() => { NetGame.RequestEndSession(true); LoadScreen.InitiateLoad(Updates.IntroLevelIndex); });
                 WaitFor("the intro level", () => Updates.IsIntro && !LevelData.Loading && !LoadScreen.Enabled && LoadScreen.Finished, 120);
             }
-            if (!MaximinusGame.Input.PadIndexFound) Press("Return");
+            if (!MaximinusGame.Input.PadIndexFound) KeyUntil("Return", "the pad claimed", () => MaximinusGame.Input.PadIndexFound);
             OnGameThread(() => MenusBlock.ChangeMenu(MenusBlock.IDmain));
             WaitFor("the main menu", () => MenuShown(MenusBlock.IDmain));
         }
@@ -177,7 +177,10 @@ namespace Tests
             }
             WaitFor("button " + button + " selectable", () => MenusBlock.CurrentMenu.buttons.Exists(b => b != null && b.ID == button && b.Selectable), 10);
             Frames(10);
-            Press("Return", 8);
+            // A button's action leaves the menu shown (another menu, menus closed, a load) or changes the game's state.
+            int menu = CurrentMenuId;
+            NetGame.StateT state = NetGame.State;
+            KeyUntil("Return", "button " + button + " to act", () => !MenuShown(menu) || NetGame.State != state);
         }
 
         /// <summary>Moves a grid chooser's cursor (columns wide) with the left stick to the index.</summary>
@@ -188,6 +191,17 @@ namespace Tests
                 Assert.True(i < 20, "the grid cursor did not reach " + index);
                 int was = selection(), rows = index / columns - was / columns;
                 KeyUntil(rows != 0 ? (rows < 0 ? "w" : "s") : (was > index ? "a" : "d"), "the cursor to move", () => selection() != was);
+            }
+        }
+
+        /// <summary>RB (C) until the local gun is the wanted one, checking the order Mortar, MG, Builder.</summary>
+        public void SwitchTo(Gun.Type wanted)
+        {
+            while (Player.LocalPlayer.gun.type != wanted)
+            {
+                var next = (Gun.Type)(((int)Player.LocalPlayer.gun.type + 1) % 3);
+                Frames(20);
+                KeyUntil("c", "the " + next, () => Player.LocalPlayer.gun.type == next);
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using BlockBase;
@@ -78,7 +79,7 @@ namespace Tests
                     && Player.LocalPlayer.NetPlayer.HasReceivedGameStart, 30);
 
                 // The peer's tank reports itself a few blocks from the host's, alive.
-                Vector3 target = Movement.AllPositions[Player.LocalPlayer.Index] + new Vector3(4, 0, 4);
+                Vector3 target = BesideTheLandedLocalTank();
                 game.WaitFor("the remote tank at the synced position", () =>
                 {
                     peer.SendSync(target);
@@ -89,9 +90,8 @@ namespace Tests
                 // A shot of the host (the fire key) reaches the peer; one of the peer is fired in the host's world.
                 game.WaitFor("the load screen gone", () => !BlockBase.Input.GameplayInputDisabled, 30);
                 // The weapon chosen in an earlier game stays: RB cycles back to the cannon.
-                for (int i = 0; i < 3 && Player.LocalPlayer.gun.type != Gun.Type.Mortar; i++) { game.Press("c", Hold); game.Frames(10); }
-                game.Press("space", Hold);
-                game.WaitFor("the host's cannon shot at the peer", () => peer.Last(MessageID.ProjectileCannon) != null, 30);
+                game.SwitchTo(Gun.Type.Mortar);
+                game.KeyUntil("space", "the host's cannon shot at the peer", () => peer.Last(MessageID.ProjectileCannon) != null, 30);
                 var shot = new System.IO.BinaryReader(new System.IO.MemoryStream(peer.Last(MessageID.ProjectileCannon), 1, 28));
                 Vector3 from = new Vector3(shot.ReadSingle(), shot.ReadSingle(), shot.ReadSingle());
                 Assert.True(Vector3.Distance(from, Movement.AllPositions[Player.LocalPlayer.Index]) < 6, "shot from " + from);
@@ -164,8 +164,7 @@ namespace Tests
                 game.WaitFor("the lobby on both sides", () => GameSession.MenuShown(MenusBlock.IDmultiChooseGameSettings)
                     && peer.Get(s => s.SessionProperties[NetGame.IndexState]) == (int)NetGame.StateT.PreGame, 30);
 
-                game.Press("Tab", Hold);
-                game.WaitFor("QUIT SESSION ?", () => GameSession.MenuShown(MenusBlock.IDconfirmQuitSession));
+                game.KeyUntil("Tab", "QUIT SESSION ?", () => GameSession.MenuShown(MenusBlock.IDconfirmQuitSession), 60);
                 game.Choose(GameSession.Button("BUTTONconfirmQuitSession"));
                 game.WaitFor("the intro", () => Updates.IsIntro && !LevelData.Loading && !LoadScreen.Enabled && GameSession.MenuShown(MenusBlock.IDmain)
                     && !NetGame.IsNetworkGame, 120);
@@ -206,8 +205,7 @@ namespace Tests
                 AvailableNetworkSession listed = Maximinus.Networking.Utils.AvailableSessions[0];
                 Assert.Equal(2, listed.SessionProperties[NetGame.IndexLevel]);
 
-                game.Press("Return", Hold);
-                game.WaitFor("the lobby of the joined game", () => GameSession.MenuShown(MenusBlock.IDmultiChooseGameSettings)
+                game.KeyUntil("Return", "the lobby of the joined game", () => GameSession.MenuShown(MenusBlock.IDmultiChooseGameSettings)
                     && Player.LocalPlayer.NetPlayer.IsInSession && Remote.NetPlayer.IsInSession, 30);
                 Assert.False(Maximinus.Networking.Utils.IsHost);
                 Assert.Equal(2, NetGame.Level);
@@ -220,7 +218,7 @@ namespace Tests
                 host.Send(MessageID.StartGame, w => { });
                 host.Get(s => s.SessionProperties[NetGame.IndexState] = (int)NetGame.StateT.Playing);
                 game.WaitFor("the joiner playing", () => Player.LocalPlayer.NetPlayer.HasReceivedGameStart && !Player.LocalPlayer.NetPlayer.IsSpectator, 30);
-                Vector3 target = Movement.AllPositions[Player.LocalPlayer.Index] + new Vector3(-4, 0, 4);
+                Vector3 target = BesideTheLandedLocalTank();
                 game.WaitFor("the host's tank at its synced position", () =>
                 {
                     host.SendSync(target);
@@ -233,11 +231,9 @@ namespace Tests
                 host.Dispose();
                 game.WaitFor("the joiner's tank stopped", () => !Player.LocalPlayer.NetPlayer.Enabled, 30);
                 game.WaitFor("the load screen gone", () => !BlockBase.Input.GameplayInputDisabled, 30);
-                game.Press("Escape", Hold);
-                game.WaitFor("NETWORK ERROR", () => GameSession.MenuShown(MenusBlock.IDmultiError), 30);
+                game.KeyUntil("Escape", "NETWORK ERROR", () => GameSession.MenuShown(MenusBlock.IDmultiError), 30);
                 Assert.False(Maximinus.Networking.Utils.SessionOK);
-                game.Press("Return", Hold);
-                game.WaitFor("the intro", () => Updates.IsIntro && !LevelData.Loading && GameSession.MenuShown(MenusBlock.IDmain) && !NetGame.IsNetworkGame, 120);
+                game.KeyUntil("Return", "the intro", () => Updates.IsIntro && !LevelData.Loading && GameSession.MenuShown(MenusBlock.IDmain) && !NetGame.IsNetworkGame, 120);
             }
             finally
             {
@@ -259,20 +255,13 @@ namespace Tests
                 game.WaitFor("YOUR ACCOUNT IS NOT ALLOWED ONLINE", () => GameSession.MenuShown(MenusBlock.IDerrorLiveNotAllowed));
                 Assert.True(Maximinus.Networking.Utils.CanCallNewRequest);
                 Assert.False(Maximinus.Networking.Utils.SessionOK);
-                game.Press("BackSpace", Hold);
-                game.WaitFor("the multiplayer menu", () => GameSession.MenuShown(MenusBlock.IDmultiplayer));
+                game.KeyUntil("BackSpace", "the multiplayer menu", () => GameSession.MenuShown(MenusBlock.IDmultiplayer), 60);
             }
             finally
             {
                 Guide.IsTrialMode = true;
             }
         }
-
-        /// <summary>
-        /// Frames a single press is held: a game slowed down by the machine's load may run several updates
-        /// between two reads of the window's key events, and would miss a press of the default 3 frames.
-        /// </summary>
-        const int Hold = 8;
 
         /// <summary>The player slot of the one remote gamer.</summary>
         static Player Remote
@@ -283,6 +272,18 @@ namespace Tests
                     if (!p.IsTheLocalPlayer && p.NetPlayer.IsInSession) return p;
                 return Player.Instances[1];
             }
+        }
+
+        /// <summary>
+        /// Where the remote tank is shown beside the local one: once the local tank has landed from its spawn drop,
+        /// 8 blocks off on both axes towards the level's middle, out of the tanks' collision radius (about 9.8),
+        /// within which the game pushes the local tank away.
+        /// </summary>
+        Vector3 BesideTheLandedLocalTank()
+        {
+            game.WaitFor("the local tank landed", () => Player.LocalPlayer.Movement.Corners.Count(c => !c.NothingBelow) >= 2, 30);
+            Vector3 me = Movement.AllPositions[Player.LocalPlayer.Index];
+            return me + new Vector3(me.X < LevelData.Current.Size.X / 2 ? 8 : -8, 0, me.Z < LevelData.Current.Size.Z / 2 ? 8 : -8);
         }
 
         /// <summary>After a failure, leaves the session the way QUIT SESSION does, so that no other test meets it.</summary>

@@ -30,10 +30,9 @@ namespace Tests
             game.WaitFor("CHOOSE LEVEL", () => GameSession.MenuShown(MenusBlock.IDchooseLevel), 10);
             Assert.False(NetGame.IsFreeRoam);
             game.Grid(() => ScreenChoice.ChooseLevel.Selection, 1);
-            game.Press("Return");
-            game.WaitFor("HOW MANY BOTS", () => GameSession.MenuShown(MenusBlock.IDchooseBotCount), 10);
+            game.KeyUntil("Return", "HOW MANY BOTS", () => GameSession.MenuShown(MenusBlock.IDchooseBotCount));
             game.Grid(() => ScreenChoice.ChooseBots.Selection, 1, 7);
-            game.Press("Return");
+            game.KeyUntil("Return", "the level to load", () => LoadScreen.Enabled);
             WaitForGame(1);
             Assert.Equal(2, Bot.Count);
             Assert.Equal(new[] { 0, 1, 2 }, Player.Instances.Where(p => p.NetPlayer.Enabled).Select(p => p.Index));
@@ -97,7 +96,7 @@ namespace Tests
             game.Choose("BUTTONmainFreeRoam");
             game.WaitFor("CHOOSE LEVEL", () => GameSession.MenuShown(MenusBlock.IDchooseLevel), 10);
             game.Grid(() => ScreenChoice.ChooseLevel.Selection, 2);
-            game.Press("Return");
+            game.KeyUntil("Return", "the level to load", () => LoadScreen.Enabled);
             WaitForGame(2);
             Assert.True(NetGame.IsFreeRoam);
             Assert.Equal(new[] { 0 }, Player.Instances.Where(p => p.NetPlayer.Enabled).Select(p => p.Index));
@@ -113,12 +112,11 @@ namespace Tests
         public void TheCannonBlowsAwayBlocksAndTheirChunkIsRebuilt()
         {
             StartFreeRoam(0);
-            SwitchTo(Gun.Type.Mortar);
+            game.SwitchTo(Gun.Type.Mortar);
             AimCannonDown();
             var before = Solids();
             var buffers = AllChunks().ToDictionary(c => c, c => c.VBIs);
-            game.Press("e");
-            game.WaitFor("blocks removed", () => Solids().Count < before.Count - 50, 20);
+            game.KeyUntil("e", "blocks removed", () => Solids().Count < before.Count - 50, 20);
             var removed = before.Except(Solids()).ToList();
             var chunk = LevelData.Current.Chunks[removed[0].X / 50, removed[0].Y / 50, removed[0].Z / 50];
             game.WaitFor("the chunk rebuilt", () => chunk.VBIs != buffers[chunk], 20);
@@ -128,11 +126,13 @@ namespace Tests
         public void TheBuilderAddsBlocksWhereItAims()
         {
             StartFreeRoam(4);
-            SwitchTo(Gun.Type.Builder);
+            // In the level's middle the aim down meets the ground whichever way the tank faces; next to the rim it may
+            // point into the rim's wall, where the builder finds no free cell to fill.
+            game.OnGameThread(() => Local.Movement.StateSimulation.position = new Vector3(36, 25, 36));
+            game.SwitchTo(Gun.Type.Builder);
             AimCannonDown();
             int before = Solids().Count;
-            game.Press("e");
-            game.WaitFor("blocks added", () => Solids().Count > before, 20);
+            game.KeyUntil("e", "blocks added", () => Solids().Count > before, 20);
         }
 
         [Fact]
@@ -155,7 +155,7 @@ namespace Tests
                         p.Movement.StateSimulation.velocity = Vector3.Zero;
                     }
                 });
-                SwitchTo(Gun.Type.MG);
+                game.SwitchTo(Gun.Type.MG);
                 game.Frames(20);
                 Assert.Equal(5, Gun.MGdamage.Value);
                 var drops = new List<int>();
@@ -230,8 +230,7 @@ namespace Tests
             Assert.True(Local.Movement.Dead);
             Assert.True(Local.Movement.DeadButNotLongEnoughToRespawn);
             game.WaitFor("5 s dead", () => Local.Movement.DeadLongEnoughToRespawn, 20);
-            game.Press("Return");
-            game.WaitFor("the respawn", () => !Local.Movement.Dead, 10);
+            game.KeyUntil("Return", "the respawn", () => !Local.Movement.Dead);
             game.Frames(90);
             var pos = Local.Movement.StateSimulation.position;
             Assert.InRange(pos.X, 10, 62);
@@ -254,22 +253,28 @@ namespace Tests
         [Fact]
         public void ABotTargetsTheNearestEnemyAndFiresItsCannonAtItsTarget()
         {
-            StartTraining(0, 2);
             Player bot = Player.Instances[1];
             // Bot 1 stands near bot 2 and far from the player. In the FREE FOR ALL mode (an earlier game may have
             // chosen SUPER HARDCORE) its search picks the nearest; its gun is the cannon (an earlier game may have left the MG).
+            // The bots hold their fire until then: a cannon hit kills, and a dead bot is no target.
             var target = typeof(Bot).GetField("target", BindingFlags.NonPublic | BindingFlags.Instance);
             object chosen = null;
-            game.OnGameThread(() =>
+            game.OnGameThread(() => Movement.BotFireEnabled = false);
+            try
             {
-                Bot.SuperHardcorePlayerVersusBots = false;
-                typeof(Bot).GetField("gun", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(bot.Bot, Gun.Type.Mortar);
-                Local.Movement.StateSimulation.position = new Vector3(15, 25, 15);
-                bot.Movement.StateSimulation.position = new Vector3(50, 25, 45);
-                Player.Instances[2].Movement.StateSimulation.position = new Vector3(55, 25, 60);
-                typeof(Bot).GetMethod("FindClosestTarget", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bot.Bot, null);
-                chosen = target.GetValue(bot.Bot);
-            });
+                StartTraining(0, 2);
+                game.OnGameThread(() =>
+                {
+                    Bot.SuperHardcorePlayerVersusBots = false;
+                    typeof(Bot).GetField("gun", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(bot.Bot, Gun.Type.Mortar);
+                    Local.Movement.StateSimulation.position = new Vector3(15, 25, 15);
+                    bot.Movement.StateSimulation.position = new Vector3(50, 25, 45);
+                    Player.Instances[2].Movement.StateSimulation.position = new Vector3(55, 25, 60);
+                    typeof(Bot).GetMethod("FindClosestTarget", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bot.Bot, null);
+                    chosen = target.GetValue(bot.Bot);
+                });
+            }
+            finally { Movement.BotFireEnabled = true; }
             Assert.Same(Player.Instances[2], chosen);
 
             // Driving on its own, the bot fires its cannon along its gun at the target it had before and after the shot.
@@ -304,28 +309,22 @@ namespace Tests
         public void StartPausesWithResumeControlsMainMenuAndRestartAndBackAsksToQuit()
         {
             StartFreeRoam(1);
-            game.Press("Escape");
-            game.WaitFor("PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause), 10);
+            game.KeyUntil("Escape", "PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause));
             game.Choose("BUTTONpauseControls");
             game.WaitFor("CONTROLS", () => GameSession.MenuShown(MenusBlock.IDcontrols), 10);
-            game.Press("Return");
-            game.WaitFor("back to PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause), 10);
+            game.KeyUntil("Return", "back to PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause));
             game.Choose("BUTTONpauseResume");
             game.WaitFor("the game", () => !GUI.Menus.Enabled, 10);
 
-            game.Press("Tab");
-            game.WaitFor("QUIT TO MAIN MENU ?", () => GameSession.MenuShown(MenusBlock.IDconfirmQuitToMainMenu), 10);
-            game.Press("BackSpace");
-            game.WaitFor("the game again", () => !GUI.Menus.Enabled, 10);
+            game.KeyUntil("Tab", "QUIT TO MAIN MENU ?", () => GameSession.MenuShown(MenusBlock.IDconfirmQuitToMainMenu));
+            game.KeyUntil("BackSpace", "the game again", () => !GUI.Menus.Enabled);
 
-            game.Press("Escape");
-            game.WaitFor("PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause), 10);
+            game.KeyUntil("Escape", "PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause));
             game.Choose("BUTTONpauseHostRestartGame");
             game.WaitFor("the level reloaded", () => LoadScreen.Enabled, 10);
             WaitForGame(1);
 
-            game.Press("Escape");
-            game.WaitFor("PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause), 10);
+            game.KeyUntil("Escape", "PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause));
             game.Choose("BUTTONpauseMainMenu");
             game.WaitFor("QUIT TO MAIN MENU ?", () => GameSession.MenuShown(MenusBlock.IDconfirmQuitToMainMenu), 10);
             game.Choose("BUTTONconfirmQuitToMainMenu");
@@ -339,12 +338,10 @@ namespace Tests
             try
             {
                 game.OnGameThread(() => Local.IsDeveloper = true);
-                game.Press("Escape");
-                game.WaitFor("PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause), 10);
+                game.KeyUntil("Escape", "PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause));
                 game.Choose("BUTTONpauseDebug");
                 game.WaitFor("DEBUG", () => GameSession.MenuShown(MenusBlock.IDdebug), 10);
-                game.Press("BackSpace");
-                game.WaitFor("back to PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause), 10);
+                game.KeyUntil("BackSpace", "back to PAUSED", () => GameSession.MenuShown(MenusBlock.IDpause));
                 game.OnGameThread(() => Local.IsDeveloper = false);
                 game.Frames(5);
                 Assert.False(Menu(MenusBlock.IDpause).buttons.Single(b => b != null && b.ID == GameSession.Button("BUTTONpauseDebug")).Selectable);
@@ -360,13 +357,11 @@ namespace Tests
             {
                 game.Choose(button);
                 game.WaitFor(button, () => GameSession.MenuShown(id), 10);
-                game.Press("Return");
-                game.WaitFor("the main menu", () => GameSession.MenuShown(MenusBlock.IDmain), 10);
+                game.KeyUntil("Return", "the main menu", () => GameSession.MenuShown(MenusBlock.IDmain));
             }
             game.Choose("BUTTONmainQuit");
             game.WaitFor("REALLY QUIT ?", () => GameSession.MenuShown(MenusBlock.IDconfirmQuit), 10);
-            game.Press("BackSpace");
-            game.WaitFor("the main menu", () => GameSession.MenuShown(MenusBlock.IDmain), 10);
+            game.KeyUntil("BackSpace", "the main menu", () => GameSession.MenuShown(MenusBlock.IDmain));
             Assert.False(Updates.DeferredExit);
         }
 
@@ -416,17 +411,6 @@ namespace Tests
         static MenusBlock.Menu Menu(int id)
         {
             return ((List<MenusBlock.Menu>)typeof(MenusBlock).GetField("MenuInstances", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))[id];
-        }
-
-        /// <summary>RB (C) until the gun is the wanted one, checking the order Mortar, MG, Builder.</summary>
-        void SwitchTo(Gun.Type wanted)
-        {
-            while (Local.gun.type != wanted)
-            {
-                var next = (Gun.Type)(((int)Local.gun.type + 1) % 3);
-                game.Frames(20);
-                game.KeyUntil("c", "the " + next, () => Local.gun.type == next);
-            }
         }
 
     }

@@ -18,16 +18,14 @@ namespace Tests
             if (MaximinusGame.Input.PadIndexFound)
             {
                 game.ToMainMenu();
-                game.Press("BackSpace");
+                game.KeyUntil("BackSpace", "PRESS A", () => GameSession.MenuShown(MenusBlock.IDpressA) && !MaximinusGame.Input.PadIndexFound);
             }
             game.WaitFor("PRESS A", () => GameSession.MenuShown(MenusBlock.IDpressA) && !MaximinusGame.Input.PadIndexFound, 10);
 
-            game.Press("Return");
-            game.WaitFor("the main menu", () => GameSession.MenuShown(MenusBlock.IDmain), 10);
+            game.KeyUntil("Return", "the main menu", () => GameSession.MenuShown(MenusBlock.IDmain));
             Assert.True(MaximinusGame.Input.PadIndexFound);
 
-            game.Press("BackSpace");
-            game.WaitFor("PRESS A again", () => GameSession.MenuShown(MenusBlock.IDpressA), 10);
+            game.KeyUntil("BackSpace", "PRESS A again", () => GameSession.MenuShown(MenusBlock.IDpressA));
             Assert.False(MaximinusGame.Input.PadIndexFound);
         }
     }

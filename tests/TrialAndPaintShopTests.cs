@@ -20,11 +20,11 @@ namespace Tests
         readonly GameSession game;
         public TrialAndPaintShopTests(GameSession game) { this.game = game; }
 
-        /// <summary>Moves the cursor of the 3x3 level chooser to the level with the stick, then presses A.</summary>
+        /// <summary>Moves the cursor of the 3x3 level chooser to the level with the stick, then holds A until the chooser is left.</summary>
         void ChooseLevel(int level)
         {
             game.Grid(() => ScreenChoice.ChooseLevel.Selection, level);
-            game.Press("Return");
+            game.KeyUntil("Return", "the level chosen", () => !GameSession.MenuShown(MenusBlock.IDchooseLevel));
         }
 
         /// <summary>Waits until the level is loaded and the load screen gone (a load asked for before then is lost).</summary>
@@ -106,7 +106,7 @@ namespace Tests
                 game.Choose("BUTTONmainGarage");
                 Shows(MenusBlock.IDgarage, "the paint shop");
 
-                for (int i = 0; i < 20 && MenusBlock.Garage.ColorChosen < 2f / 7f + 0.1f; i++) game.Press("d", 5);
+                game.KeyUntil("d", "the colour moved on", () => MenusBlock.Garage.ColorChosen >= 2f / 7f + 0.1f);
                 float chosen = MenusBlock.Garage.ColorChosen;
                 Assert.InRange(chosen, 2f / 7f + 0.1f, 1f);
                 Vector3 colour = MenusBlock.Garage.ColorByRatioStatic(chosen).ToVector3();
@@ -115,8 +115,7 @@ namespace Tests
                 game.OnGameThread(() => sent = Draws.Effect.Parameters["TankColors"].GetValueVector3Array());
                 Assert.Equal(colour, sent[Player.LocalPlayer.Index]);
 
-                game.Press("BackSpace");
-                Shows(MenusBlock.IDmain, "the main menu");
+                game.KeyUntil("BackSpace", "the main menu", () => GameSession.MenuShown(MenusBlock.IDmain), 20);
                 game.WaitFor("the save", () => File.Exists(save) && File.ReadAllBytes(save).Length == 1, 20);
                 byte saved = File.ReadAllBytes(save)[0];
                 Assert.Equal((byte)(chosen * 255), saved);
@@ -150,8 +149,7 @@ namespace Tests
                 Shows(MenusBlock.IDchooseLevel, "CHOOSE LEVEL");
                 ChooseLevel(5);
                 Shows(MenusBlock.IDchooseBotCount, "HOW MANY BOTS?");
-                game.Press("Return");
-                Shows(MenusBlock.IDchooseBotMode, "TRAINING MODE");
+                game.KeyUntil("Return", "TRAINING MODE", () => GameSession.MenuShown(MenusBlock.IDchooseBotMode), 20);
                 game.Choose("BUTTONbotModeLoneWolf");
                 Loaded(5);
                 Assert.True(Bot.SuperHardcorePlayerVersusBots);
