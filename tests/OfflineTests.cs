@@ -32,17 +32,39 @@ namespace Tests
             game.Grid(() => ScreenChoice.ChooseLevel.Selection, 1);
             game.KeyUntil("Return", "HOW MANY BOTS", () => GameSession.MenuShown(MenusBlock.IDchooseBotCount));
             game.Grid(() => ScreenChoice.ChooseBots.Selection, 1, 7);
-            game.KeyUntil("Return", "the level to load", () => LoadScreen.Enabled);
-            WaitForGame(1);
-            Assert.Equal(2, Bot.Count);
-            Assert.Equal(new[] { 0, 1, 2 }, Player.Instances.Where(p => p.NetPlayer.Enabled).Select(p => p.Index));
-            Assert.InRange(NetGame.ComputeSecondsRemaining, 150, 180);
-            game.Frames(60);
-            // Everyone dropped from 30 above a column with ground and landed inside the rim.
-            foreach (var p in Player.Instances.Where(p => p.NetPlayer.Enabled && !p.Movement.Dead))
-                Assert.InRange(p.Movement.StateSimulation.position.Y, 10, 32);
-            Assert.False(Local.Movement.Dead);
-            Assert.True(Local.Movement.Corners.Count(c => !c.NothingBelow) >= 2);
+            // The bots hold their fire until the landing is checked: a cannon shot at one bot kills whatever it meets.
+            game.OnGameThread(() => Movement.BotFireEnabled = false);
+            // Every tank drops at once from a random column, and tanks within the collision radius push each other
+            // apart in mid-air, hard enough to throw one over the rim: on the first update of the drop, a bot that
+            // spawned that close to the player is moved 12 blocks off on both axes towards the middle.
+            GameSession.EachUpdate = () =>
+            {
+                Vector3 me = Local.Movement.StateSimulation.position;
+                if (Updates.IsIntro || Updates.CurrentLevelIndex != 1 || me.Y > 60) return; // the intro's place until the reset
+                foreach (Player bot in Player.Instances.Where(p => !p.IsTheLocalPlayer && Vector2.Distance(new Vector2(p.Movement.StateSimulation.position.X,
+                    p.Movement.StateSimulation.position.Z), new Vector2(me.X, me.Z)) < Tank.Collision_TankTank_SphereRadius))
+                    bot.Movement.StateSimulation.position = new Vector3(me.X < 36 ? me.X + 12 : me.X - 12, me.Y, me.Z < 36 ? me.Z + 12 : me.Z - 12);
+                GameSession.EachUpdate = null;
+            };
+            try
+            {
+                game.KeyUntil("Return", "the level to load", () => LoadScreen.Enabled);
+                WaitForGame(1);
+                Assert.Equal(2, Bot.Count);
+                Assert.Equal(new[] { 0, 1, 2 }, Player.Instances.Where(p => p.NetPlayer.Enabled).Select(p => p.Index));
+                Assert.InRange(NetGame.ComputeSecondsRemaining, 150, 180);
+                game.Frames(60);
+                // Everyone dropped from 30 above a column with ground and landed inside the rim.
+                foreach (var p in Player.Instances.Where(p => p.NetPlayer.Enabled && !p.Movement.Dead))
+                    Assert.InRange(p.Movement.StateSimulation.position.Y, 10, 32);
+                Assert.False(Local.Movement.Dead);
+                Assert.True(Local.Movement.Corners.Count(c => !c.NothingBelow) >= 2);
+            }
+            finally
+            {
+                GameSession.EachUpdate = null;
+                Movement.BotFireEnabled = true;
+            }
             // The Tank technique drew a tank in its colour (shaded by the light) where it stands: the scene read back
             // around each tank's projected position until one shows (the rim or a hill may hide one from the camera).
             game.WaitFor("a tank drawn in its colour where it stands", () =>
