@@ -275,14 +275,21 @@ namespace Tests
         }
 
         /// <summary>
-        /// Where the remote tank is shown beside the local one: once the local tank has landed from its spawn drop,
+        /// Where the remote tank is shown beside the local one: once the local tank has landed from its spawn drop (on the
+        /// ground and unmoved for 30 updates, as a tank whose first corners touch an edge may still tilt or slide off it),
         /// 8 blocks off on both axes towards the level's middle, out of the tanks' collision radius (about 9.8),
         /// within which the game pushes the local tank away.
         /// </summary>
         Vector3 BesideTheLandedLocalTank()
         {
-            game.WaitFor("the local tank landed", () => Player.LocalPlayer.Movement.Corners.Count(c => !c.NothingBelow) >= 2, 30);
-            Vector3 me = Movement.AllPositions[Player.LocalPlayer.Index];
+            Vector3 me = Vector3.Zero;
+            int since = 0;
+            game.WaitFor("the local tank landed", () =>
+            {
+                Vector3 now = Movement.AllPositions[Player.LocalPlayer.Index];
+                if (now != me) { me = now; since = MaximinusGame.CurrentFrame; }
+                return Player.LocalPlayer.Movement.Corners.Count(c => !c.NothingBelow) >= 2 && MaximinusGame.CurrentFrame - since >= 30;
+            }, 30);
             return me + new Vector3(me.X < LevelData.Current.Size.X / 2 ? 8 : -8, 0, me.Z < LevelData.Current.Size.Z / 2 ? 8 : -8);
         }
 
