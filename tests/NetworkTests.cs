@@ -91,10 +91,13 @@ namespace Tests
                 game.WaitFor("the load screen gone", () => !BlockBase.Input.GameplayInputDisabled, 30);
                 // The weapon chosen in an earlier game stays: RB cycles back to the cannon.
                 game.SwitchTo(Gun.Type.Mortar);
-                game.KeyUntil("space", "the host's cannon shot at the peer", () => peer.Last(MessageID.ProjectileCannon) != null, 30);
-                var shot = new System.IO.BinaryReader(new System.IO.MemoryStream(peer.Last(MessageID.ProjectileCannon), 1, 28));
-                Vector3 from = new Vector3(shot.ReadSingle(), shot.ReadSingle(), shot.ReadSingle());
-                Assert.True(Vector3.Distance(from, Movement.AllPositions[Player.LocalPlayer.Index]) < 6, "shot from " + from);
+                // The fire key is held until a shot that leaves the host's tank (its origin follows the ID) reaches the peer.
+                game.KeyUntil("space", "the host's cannon shot from its tank at the peer", () =>
+                {
+                    byte[] shot = peer.Last(MessageID.ProjectileCannon);
+                    return shot != null && Vector3.Distance(new Vector3(BitConverter.ToSingle(shot, 1), BitConverter.ToSingle(shot, 5), BitConverter.ToSingle(shot, 9)),
+                        Movement.AllPositions[Player.LocalPlayer.Index]) < 6;
+                }, 30);
                 game.WaitFor("the peer's cannon shot in the host's world", () =>
                 {
                     peer.Send(MessageID.ProjectileCannon, w =>
