@@ -202,6 +202,10 @@ namespace Tests
                 });
                 OpenMultiplayerMenu();
                 game.Choose(MenusBlock.BUTTONmultiFindSystemLink);
+                game.WaitFor("the search's list", () => GameSession.MenuShown(MenusBlock.IDchooseSession) && ScreenChoice.ChooseSession.UpToDate, 30);
+                // A search that the host answered too late lists no session; Y on the list searches again, as a player would.
+                if (ScreenChoice.ChooseSession.NotSelectable(0))
+                    game.KeyUntil("y", "a new search", () => !ScreenChoice.ChooseSession.UpToDate);
                 game.WaitFor("the session list", () => GameSession.MenuShown(MenusBlock.IDchooseSession)
                     && !ScreenChoice.ChooseSession.NotSelectable(0), 30);
                 Assert.Single(Maximinus.Networking.Utils.AvailableSessions);
