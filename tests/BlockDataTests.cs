@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading;
 using BlockData;
 using Xunit;
 
@@ -22,6 +26,43 @@ namespace Tests
 
             Assert.Equal(new Point3D(300, 5, 40), corner);
             Assert.Equal(new[] { 2, 0, 15, 7 }, new[] { type, normal, shading, random });
+        }
+
+        [Fact]
+        public void ExplosionsAndImplosionsAddedFromSeveralThreadsAtOnceFillAtMostFiveOfTheSixSlots()
+        {
+            LevelData.RecentExplosions.Load();
+            var errors = new ConcurrentQueue<Exception>();
+            int overfilled = 0;
+            Action check = () =>
+            {
+                if (LevelData.RecentExplosions.Count > 5 || LevelData.RecentExplosions.CountImplosions > 5) overfilled++;
+                LevelData.RecentExplosions.Count = LevelData.RecentExplosions.CountImplosions = 0;
+            };
+            using (var round = new Barrier(4, b => check()))
+            {
+                Thread[] threads = Enumerable.Range(0, 4).Select(t => new Thread(() =>
+                {
+                    try
+                    {
+                        for (int r = 0; r < 40000; r++)
+                        {
+                            round.SignalAndWait();
+                            for (int k = 0; k < 2; k++)
+                            {
+                                LevelData.RecentExplosions.AddExplosion_Parallel(new Point3D(t, k, r));
+                                LevelData.RecentExplosions.AddImplosion_Parallel(new Point3D(t, k, r));
+                            }
+                        }
+                    }
+                    catch (Exception e) { errors.Enqueue(e); round.RemoveParticipant(); }
+                })).ToArray();
+                foreach (Thread thread in threads) thread.Start();
+                foreach (Thread thread in threads) thread.Join();
+            }
+            check();
+            Assert.Empty(errors);
+            Assert.Equal(0, overfilled);
         }
     }
 }

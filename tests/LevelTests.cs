@@ -73,7 +73,29 @@ namespace Tests
                 Assert.Equal(Block.Type.Empty, level.Data[0, 0].Get(3));
                 Assert.All(new[] { level.Get(-1, 0, 0), level.Get(2, 0, 0), level.Get(0, -1, 0), level.Get(0, 3, 0), level.Get(0, 0, 52) },
                     t => Assert.Equal(Block.Type.Empty, t));
+
+                // A chunk buffer of a 16-bit builder keeps and draws only the vertices its index reaches.
+                VertexBufferIndexed buffer = null;
+                game.OnGameThread(() => buffer = new VertexBufferIndexed(new VertexDataIndexed(70000), 70000));
+                Assert.Equal(new[] { 65536, 65536, 32768 }, new[] { buffer.VB.VertexCount, buffer.VertexCount, buffer.PrimitiveCount });
+                game.OnGameThread(buffer.DisposeGraphicResources);
             });
+        }
+
+        [Fact]
+        public void ALevelThatFailsToReadTwiceLeavesTheReadThreadServingTheNextLoad()
+        {
+            int opens = 0;
+            LoadThroughGame(() =>
+            {
+                if (++opens <= 2)
+                {
+                    // The read and its retry fail; the level is asked for again meanwhile.
+                    if (opens == 2) LevelData.Load_SetThreadedEvent(0);
+                    throw new IOException("unreadable level");
+                }
+                return File.OpenRead(Path.Combine(AppContext.BaseDirectory, "Content", "Levels", "L0.xnb"));
+            }, level => Assert.Equal(3, opens));
         }
 
         /// <summary>Word3 without its shading (8-11) and its random bits (12-19), which every bake draws anew.</summary>

@@ -369,8 +369,7 @@ public class RebuildThread
         try
         {
             // Full compile from the level data, ignoring the incremental lists; on a second
-            // failure the worker just frees itself, but RemovedBlocks and AddedBlocks are left as
-            // they were.
+            // failure the worker empties them and frees itself.
             MyBuilder.Compile(this.ChunkToRebuild, false, faceInfo);
             NewDataReady = true;
             CopyNewDataIfAvailable_Parallel();
@@ -378,6 +377,8 @@ public class RebuildThread
         catch (Exception e)
         {
             Utils.BreakDebugger(e);
+            RemovedBlocks.Clear();
+            AddedBlocks.Clear();
             NewDataReady = false;
             ChunkToRebuild = null;
         }

@@ -151,9 +151,10 @@ namespace BlockBase
             MaximinusGame.Debug_TimeRuler_BeginMark(timerulerStr2, Color.Green);
             try
             {
-                // NoOverwrite lets the GPU keep using the buffer from earlier draws while this
-                // frame's data is written.
-                VertexBuffer.SetData<Vertex>(VertexData, 0, count, SetDataOptions.NoOverwrite);
+                // Discard gives this frame's data a new buffer while the GPU still reads earlier
+                // draws; the lock keeps other threads from changing the array during the upload.
+                lock (VertexData)
+                    VertexBuffer.SetData<Vertex>(VertexData, 0, count, SetDataOptions.Discard);
                 LevelData.Device.RasterizerState = RasterizerState.CullCounterClockwise;
                 Effect.CurrentTechnique = HiderBlockTechnique;
                 Effect.CurrentTechnique.Passes[0].Apply();

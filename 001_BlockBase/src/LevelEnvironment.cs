@@ -27,7 +27,7 @@ namespace BlockBase {
 
 		private static readonly Color DeepWater = new Color(0.0f, (float)101 / 255.0f, (float)223 / 255.0f);
 
-		public static bool WaterDitheredReady = false;
+		public static volatile bool WaterDitheredReady = false;
 		static ManagedThread rebuildThread;
 
 		public static void LoadContent() {
@@ -66,6 +66,8 @@ namespace BlockBase {
 				}
 			}
 
+			if(CloudsVB != null)
+				CloudsVB.Dispose();
 			CloudsVB = new VertexBuffer(LevelData.Device, VertexPositionTexture.VertexDeclaration, vertexList.Count, BufferUsage.WriteOnly);
 			CloudsVB.SetData(vertexList.ToArray());
 
@@ -78,6 +80,8 @@ namespace BlockBase {
 		/// </summary>
 		static void BuildDitheredWaterCB() {
 			System.Threading.Thread.CurrentThread.SetProcessorAffinity(new int[] { 5 });
+			// An earlier rebuild that ended after the reset has set the flag again.
+			WaterDitheredReady = false;
 
 			Vector3 center = new Vector3((float)(LevelData.Current.Size.X / 2), 0.0f, (float)(LevelData.Current.Size.Z / 2));
 			Vector3 br = center + (new Vector3(1.0f, 0.0f, 1.0f) * waterSide / 2.0f);

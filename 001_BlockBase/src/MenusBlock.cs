@@ -625,7 +625,7 @@ namespace BlockBase
 					Color.White);
 				SB.Draw(Background,
 					new Rectangle(backgroundDestRect.X, backgroundDestRect.Y + backgroundDestRect.Height - 2,
-						backgroundDestRect.X + backgroundDestRect.Width, 2),
+						backgroundDestRect.Width, 2),
 					new Rectangle(0, Background.Height - 2, Background.Width, 2), Color.White);
 			}
 

@@ -329,7 +329,7 @@ namespace BlockBase
                     this.inputSensitivyFactorFromTrigger = MathHelper.Lerp(desiredSensitivity, this.inputSensitivyFactorFromTrigger, Utils.OldPosWeightVal);
 
                     // When we reach the extreme limits we better force the value to the exact limit to avoid considering the tank being on move when on indeed still.
-                    if(  (desiredSensitivity <= 0f || desiredSensitivity >= 1f)
+                    if(  (desiredSensitivity <= Movement.MinLowSensitivityFactor || desiredSensitivity >= 1f)
                         && Math.Abs(desiredSensitivity - this.inputSensitivyFactorFromTrigger) < 0.01f) this.inputSensitivyFactorFromTrigger = desiredSensitivity;
 
                     if (Movement.InvertYAxis) { this.inputLook.Y *= -1f; }

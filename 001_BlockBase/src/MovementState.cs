@@ -157,7 +157,7 @@ namespace BlockBase
 
             for (int i = 0; i < 4; ++i)
             {
-                player.Corners[i].ComputePositionOutsideOfSolidBlocks(player.Corners[(i + 1) % 4].NothingBelow || player.Corners[(i + 4 - 1) % 4].NothingBelow);                
+                player.Corners[i].ComputePositionOutsideOfSolidBlocks(player.Corners[i ^ 1].NothingBelow || player.Corners[i ^ 2].NothingBelow);                
                 if (player.Corners[i].NothingBelow)
                 {
                     ++cornersAirSupportCount;

@@ -254,8 +254,8 @@ namespace BlockBase
         }
 
         /// <summary>
-        /// One-way delay estimate in seconds: simulated latency plus round-trip time, e.g. 0.05 +
-        /// 0.08 = 0.13. A gamer without a NetGamer gives 0.
+        /// One-way delay estimate in seconds: simulated latency plus half the round-trip time, e.g.
+        /// 0.05 + 0.08 / 2 = 0.09. A gamer without a NetGamer gives 0.
         /// </summary>
         private static float LatencyBase(NetPlayer sender)
         {
@@ -263,7 +263,7 @@ namespace BlockBase
                 return 0;
             /* Taking the remote simulated latency into account makes the clock synchroization perfect in local multiplayer.
              * However, we do not want to allow cheaters to misuse this knowledge, so it needs to be deactivated for real multiplayer. */
-            return (float)(Maximinus.Networking.Utils.SimulatedLatencySeconds + sender.NetGamer.RoundtripTime.TotalSeconds);
+            return (float)(Maximinus.Networking.Utils.SimulatedLatencySeconds + sender.NetGamer.RoundtripTime.TotalSeconds / 2);
         }        
 
         /// <summary>

@@ -256,6 +256,8 @@ namespace BlockBase
                 if (UpToDate)
                     return;
 
+                if (Render != null)
+                    Render.Dispose();
                 // The width comes from the widest label, SPECTATOR, plus 20; every slot is one
                 // FontTitle line high whatever its font.
                 Render = Maximinus.Drawing3D_V2.NewRenderTarget((int)Maximinus.MaximinusGame.Draw2D.FontTitle.MeasureString(Label(LabelsRender.Type.Spectator)).X + 20,

@@ -246,13 +246,13 @@ namespace BlockBase
         }
 
         /// <summary>
-        /// A forward straight up would make the cross with Up zero, so it is nudged by 0.05 in X
-        /// first.
+        /// A forward straight up or down would make the cross with Up zero, so it is nudged by 0.05
+        /// in X first.
         /// </summary>
         public static Matrix OrientationFromDirNotUp(Vector3 aimDir)
         {
             Matrix orientation = Matrix.Identity; // aim THEN Left THEN Up
-            if (aimDir == Vector3.Up)
+            if (aimDir == Vector3.Up || aimDir == Vector3.Down)
             {
                 aimDir.X += (float)0.05F;
                 aimDir.Normalize();

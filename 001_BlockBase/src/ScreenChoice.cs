@@ -546,7 +546,7 @@ namespace BlockBase
                                 if (timerA != null)
                                 {
                                     MenusBlock.DrawStringOutlined("NEW GAME IN " , MaximinusGame.Draw2D.Font, new Vector2(X1pos, Y2pos), Color.White, 1f, 2, false);
-                                    MenusBlock.DrawStringOutlined(timerA + " SECOND" + (timerA > 0 ? "S" : ""), MaximinusGame.Draw2D.Font, new Vector2(X1pos + MaximinusGame.Draw2D.Font.MeasureString("NEW GAME IN ").X, Y2pos), (timerA > 0 ? Color.Red : Color.Green), 1f, 2, false);
+                                    MenusBlock.DrawStringOutlined(timerA + " SECOND" + (timerA != 1 ? "S" : ""), MaximinusGame.Draw2D.Font, new Vector2(X1pos + MaximinusGame.Draw2D.Font.MeasureString("NEW GAME IN ").X, Y2pos), (timerA > 0 ? Color.Red : Color.Green), 1f, 2, false);
                                 }
                                 // SessionProperties[0] is used as a level index into rectangles
                                 // filled by ChooseLevel.Render. If it is null, the cast throws and

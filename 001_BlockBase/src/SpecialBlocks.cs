@@ -356,7 +356,7 @@ namespace BlockBase {
             // DrawnVertexCount and the dirty flag change only after a successful upload. After a
             // failed upload the dirty flag stays set, so it is retried next frame and the old
             // count keeps drawing.
-            VertexBuffer.SetData(VertexDataArray, 0, vertexCount, SetDataOptions.NoOverwrite);
+            VertexBuffer.SetData(VertexDataArray, 0, vertexCount, SetDataOptions.Discard);
             DrawnVertexCount = vertexCount;
 						dirtyVB = false;
 				  }catch (Exception) {

@@ -264,12 +264,12 @@ namespace BlockData
             public static void AddExplosion_Parallel(Point3D blockCenter)
             {
                 // The last slot is never filled, so at most 5 of the 6 entries are in use. The
-                // check runs outside the lock, so racing callers can go one past it.
-                if (Count >= Data.Length - 1)
-                    return;
-
+                // check runs inside the lock, so racing callers cannot go past it.
                 lock (Data)
                 {
+                    if (Count >= Data.Length - 1)
+                        return;
+
                     // W is the age in frames and starts just above 0. Load sets W to -1 for slots
                     // that are unused.
                     Data[Count++] = new Vector4(blockCenter.ToVector3 + Vector3.One * 0.5f, 0.001f);
@@ -278,12 +278,12 @@ namespace BlockData
 
             public static void AddImplosion_Parallel(Point3D blockCenter)
             {
-                if (CountImplosions >= DataImplosions.Length - 1)
-                    return;
-
                 // Both lists are guarded by the same lock on Data.
                 lock (Data)
                 {
+                    if (CountImplosions >= DataImplosions.Length - 1)
+                        return;
+
                     DataImplosions[CountImplosions++] = new Vector4(blockCenter.ToVector3 + Vector3.One * 0.5f, 0.001f);
                 }
             }
@@ -420,7 +420,7 @@ namespace BlockData
 
         /// <summary>
         /// Runs forever on a worker thread and loads one level per signal. A failed load is retried
-        /// once, and a second failure escapes and ends the thread.
+        /// once; a second failure is written out and the thread waits for the next signal.
         /// </summary>
         public static void ReadTask()
         {
@@ -439,8 +439,15 @@ namespace BlockData
                 catch (Exception e)
                 {
                     System.Console.Write(e);
-                    LevelData.ContentManagerLevel.Load<LevelData>("Levels/L" + LevelData.DeferredLevelIndexToLoad.ToString("0"));
-                    LevelData.ContentManagerLevel.Unload();
+                    try
+                    {
+                        LevelData.ContentManagerLevel.Load<LevelData>("Levels/L" + LevelData.DeferredLevelIndexToLoad.ToString("0"));
+                        LevelData.ContentManagerLevel.Unload();
+                    }
+                    catch (Exception e2)
+                    {
+                        System.Console.Write(e2);
+                    }
                 }
 
                 if (Chunk.NewChunkThreadedCB_ReadAndLaunchParallelCopy != null)

@@ -78,6 +78,9 @@ namespace BlockData
 
         public void AllocateFor(VertexData vData, int vertexCount)
         {
+            // With 16-bit indices only the vertices the index can reach are kept and drawn.
+            if (vData.IndexElementSize == IndexElementSize.SixteenBits)
+                vertexCount = Math.Min(vertexCount, VertexDataIndexed.MaxIndex16bitValue);
             this.vertexCount = vertexCount;
             vertexSize = vertexCount * vData.VertexItemSize;
 
@@ -93,8 +96,8 @@ namespace BlockData
                 ? this.vertexCount
                 : (this.vertexCount + vData.VertexPerFace * 100);
 
-            // With 16-bit indices the reservation is capped at the 16-bit maximum, and vertices
-            // past that cannot be indexed.
+            // With 16-bit indices the reservation is capped at the 16-bit maximum, like the count
+            // above, since vertices past that cannot be indexed.
             if (vData.IndexElementSize == IndexElementSize.SixteenBits)
                 resizedVertexCount = Math.Min(resizedVertexCount, VertexDataIndexed.MaxIndex16bitValue); // cas d'un monde trop grand, reste des cubes inclus dans index
 

@@ -201,7 +201,7 @@ namespace BlockData
                     chunk.VBIs_Updated.VB.SetData<Block.VertexBaking>(
                         VertexData.VertexData,
                         vertexLowerThreshold,
-                        CurrentVertexCount);
+                        chunk.VBIs_Updated.VertexCount);
                 }
 
                 // The swap runs even for empty chunks so that the freshly filled buffer becomes
@@ -236,7 +236,7 @@ namespace BlockData
         {
             chunk.VBIs_Updated.AllocateFor(this, CurrentVertexCount);
             if (chunk.VBIs_Updated.Empty) return;
-            chunk.VBIs_Updated.VB.SetData<Block.VertexBaking>(VertexData.VertexData, 0, CurrentVertexCount);
+            chunk.VBIs_Updated.VB.SetData<Block.VertexBaking>(VertexData.VertexData, 0, chunk.VBIs_Updated.VertexCount);
         }
 
         /// <summary>
@@ -315,8 +315,10 @@ namespace BlockData
         public override void Bake_And_AddFace(Chunk chunk, FaceInfo faceInfo)
         {
             // The random field is drawn from the shared static Random, which is not thread-safe
-            // across builders.
-            faceInfo.tmpRandomField = Block.VertexBaking.GetRandom(BakedVertex.Random);
+            // across builders, so it is locked while drawn.
+            Random random = BakedVertex.Random;
+            lock (random)
+                faceInfo.tmpRandomField = Block.VertexBaking.GetRandom(random);
             BakeVertex(chunk, ref faceInfo.tmpCurrent, ref faceInfo.tmpFaceNormal,
                 VertexData.VertexData, out faceInfo.tmpVertexPos, out faceInfo.tmpInvertOrder, out faceInfo.tmpFacePointsIndex);
             Point3D[] FacePoints = BlockData.VertexData.FacePoints[faceInfo.tmpFacePointsIndex];
@@ -471,18 +473,16 @@ namespace BlockData
 
         /// <summary>
         /// Floors toward negative infinity for negative positions, with chunk size 16: -1 / 16 is 0
-        /// in C#, and the decrement makes it -1.
+        /// in C#, and the decrement makes it -1; -16 / 16 is already -1 and keeps it.
         /// </summary>
         public static Point3D ChunkID(Point3D pointPos)
         {
             Point3D tmp = new Point3D(pointPos.X / Block.ChunkSize.X,
                 pointPos.Y / Block.ChunkSize.Y,
                 pointPos.Z / Block.ChunkSize.Z);
-            // An exact negative multiple such as -16 also drops to -2 instead of -1, because the
-            // decrement applies to every negative coordinate.
-            if (pointPos.X < 0) tmp.X--;
-            if (pointPos.Y < 0) tmp.Y--;
-            if (pointPos.Z < 0) tmp.Z--;
+            if (pointPos.X < 0 && pointPos.X % Block.ChunkSize.X != 0) tmp.X--;
+            if (pointPos.Y < 0 && pointPos.Y % Block.ChunkSize.Y != 0) tmp.Y--;
+            if (pointPos.Z < 0 && pointPos.Z % Block.ChunkSize.Z != 0) tmp.Z--;
             return tmp;
         }
 

@@ -96,12 +96,13 @@ namespace BlockData
             // numbering would cut the scan short, so the values must stay contiguous.
             while (Enum.IsDefined(typeof(TypeT), itemTypeIndex))
             {
+                BinaryReader binaryReader = null;
                 try
                 {
                     // A type whose .worldItem file is missing or unreadable gets height 0, so the
                     // list stays indexed by (int)TypeT.
                     Stream reaer = new StreamReader(PathOf((TypeT)itemTypeIndex)).BaseStream;
-                    BinaryReader binaryReader = new BinaryReader(reaer);
+                    binaryReader = new BinaryReader(reaer);
 
                     // The version is read only to skip past it; the height is the second Int32.
                     int version = binaryReader.ReadInt32();
@@ -117,6 +118,8 @@ namespace BlockData
                 catch (Exception e)
                 {
                     worldItemsHeights.Add(0);
+                    if (binaryReader != null)
+                        binaryReader.Close();
                 }
 
                 itemTypeIndex++;
@@ -133,13 +136,14 @@ namespace BlockData
                 return;
 
             string fileName = path + voxelModelName + "items.obj";
+            StreamReader reader = null;
             try
             {
                 if (!File.Exists(fileName))
                     throw new Exception("**** ERROR **** items file " + fileName + " not found");
 
 
-                StreamReader reader = new StreamReader(fileName);
+                reader = new StreamReader(fileName);
                 while (!reader.EndOfStream)
                 {
                     string line = reader.ReadLine();
@@ -179,6 +183,8 @@ namespace BlockData
             {
                 // The message is reported before rethrowing, and a missing file is reported
                 // through the same path.
+                if (reader != null)
+                    reader.Close();
                 messageCB(e.Message);
                 throw e;
             }
