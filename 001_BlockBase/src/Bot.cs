@@ -125,7 +125,7 @@ namespace BlockBase
                     while (true)
                     {
                         target = Player.Instances[Maximinus.Utils.Random.Next(Player.MaxPlayers)];
-                        if (target.Index != player.Index && target.Index != lastTargetIndex && target.NetPlayer.Enabled) break;
+                        if (target.Index != player.Index && target.Index != lastTargetIndex) break;
 
                         // Caps the retries at 11 draws, so the kept target may still be itself or
                         // the previous one.
