@@ -254,18 +254,18 @@ namespace BlockData
             CurrentVertexCount = 0;
 
             // The last chunk of each axis is clipped to the size of the level
-            Point3D BloodTest = Block.ChunkSize;
+            Point3D clippedChunkSize = Block.ChunkSize;
             // This gives the level's remainder along the axis, between 1 and ChunkSize. For
             // example, a size of 120 with a chunk size of 50 gives 20 blocks in the last chunk. An
             // exact multiple such as 100 gives the full 50, not 0.
             if (chunk.PositionIndex.X == LevelData.Current.SizeOfChunkArray.X - 1)
-                BloodTest.X = ((LevelData.Current.Size.X - 1) % Block.ChunkSize.X) + 1;
+                clippedChunkSize.X = ((LevelData.Current.Size.X - 1) % Block.ChunkSize.X) + 1;
 
             if (chunk.PositionIndex.Y == LevelData.Current.SizeOfChunkArray.Y - 1)
-                BloodTest.Y = ((LevelData.Current.Size.Y - 1) % Block.ChunkSize.Y) + 1;
+                clippedChunkSize.Y = ((LevelData.Current.Size.Y - 1) % Block.ChunkSize.Y) + 1;
 
             if (chunk.PositionIndex.Z == LevelData.Current.SizeOfChunkArray.Z - 1)
-                BloodTest.Z = ((LevelData.Current.Size.Z - 1) % Block.ChunkSize.Z) + 1;
+                clippedChunkSize.Z = ((LevelData.Current.Size.Z - 1) % Block.ChunkSize.Z) + 1;
 
             Point3D currentParameter;
             Point3D currentWorld;
@@ -273,9 +273,9 @@ namespace BlockData
 
             // Only the three negative neighbours are tested for each block, so every shared face
             // is visited exactly once.
-            for (int cx = 0; cx < BloodTest.X; ++cx)
-                for (int cy = 0; cy < BloodTest.Y; ++cy)
-                    for (int cz = 0; cz < BloodTest.Z; ++cz)
+            for (int cx = 0; cx < clippedChunkSize.X; ++cx)
+                for (int cy = 0; cy < clippedChunkSize.Y; ++cy)
+                    for (int cz = 0; cz < clippedChunkSize.Z; ++cz)
                     {
                         currentParameter = new Point3D(cx, cy, cz);
                         currentWorld = currentParameter + chunk.PositionInt;
