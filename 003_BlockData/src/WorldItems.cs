@@ -101,8 +101,8 @@ namespace BlockData
                 {
                     // A type whose .worldItem file is missing or unreadable gets height 0, so the
                     // list stays indexed by (int)TypeT.
-                    Stream reaer = new StreamReader(PathOf((TypeT)itemTypeIndex)).BaseStream;
-                    binaryReader = new BinaryReader(reaer);
+                    Stream itemStream = new StreamReader(PathOf((TypeT)itemTypeIndex)).BaseStream;
+                    binaryReader = new BinaryReader(itemStream);
 
                     // The version is read only to skip past it; the height is the second Int32.
                     int version = binaryReader.ReadInt32();
