@@ -100,11 +100,11 @@ namespace BlockData
             byte column = dataAllColumns[startIndex + realIndex];
 
             // Splits the byte. For example, 0x35 gives 3 for odd y and 5 for even y.
-            byte less = (byte)((double)column / 16);
+            byte high = (byte)(column / 16);
             if (y % 2 == 1)
-                return (Block.Type)(less);
+                return (Block.Type)(high);
             else
-                return (Block.Type)(column - less * 16);
+                return (Block.Type)(column - high * 16);
         }
     }
 }
