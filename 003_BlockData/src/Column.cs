@@ -31,7 +31,7 @@ namespace BlockData
             dataAllColumns = new byte[ComputeTotalLength];
         }
 
-        public static readonly int VertexPerByte = 2; 
+        public static readonly int BlocksPerByte = 2; 
 
         public static void Read(ContentReader input)
         {
