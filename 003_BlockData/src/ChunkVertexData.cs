@@ -176,7 +176,7 @@ namespace BlockData
 
             // The read size must match the sum of FirstReadVertexCount over the column, or the
             // stream goes out of step for the next row.
-            byte[] dataRead = input.ReadBytes(total * 7);
+            byte[] dataRead = input.ReadBytes(total * Block.VertexBaking.BytesPerVertexStored);
             int indexDataRead = 0;
             for (int cz = 0; cz < LevelData.Current.SizeOfChunkArray.Z; cz++)
             {
@@ -184,7 +184,7 @@ namespace BlockData
                 {
                     // VertexData must have been allocated for the whole column total, since the
                     // index runs across every chunk in the row.
-                    VertexData.VertexData[indexDataRead].ReadFromByteStream(dataRead, indexDataRead * 7);
+                    VertexData.VertexData[indexDataRead].ReadFromByteStream(dataRead, indexDataRead * Block.VertexBaking.BytesPerVertexStored);
                     indexDataRead++;
                 }
             }
@@ -664,7 +664,7 @@ namespace BlockData
             get
             {
                 if (RemovedBlocksSinceRebuildLaunch != null && AddedBlocksSinceRebuildLaunch != null)
-                    return RemovedBlocksSinceRebuildLaunch.Capacity * 17 + AddedBlocksSinceRebuildLaunch.Capacity * 17;
+                    return RemovedBlocksSinceRebuildLaunch.Capacity * Block.BlockAndColor.SizeBytes + AddedBlocksSinceRebuildLaunch.Capacity * Block.BlockAndColor.SizeBytes;
                 else
                     return 0;
             }
