@@ -185,7 +185,7 @@ namespace BlockData
                 faceInfo.tmpAOratio = (faceInfo.tmpAOdist0 + faceInfo.tmpAOdist1 + faceInfo.tmpAOdist2 + faceInfo.tmpAOdist3) / 4.0f;
 
                 // The ratio 0-1 relative to Shading.AmbientInfluenceRadius
-                faceInfo.tmpAOratio = faceInfo.tmpAOratio / (float)Shading.AmbientInfluenceRadius;
+                faceInfo.tmpAOratio = faceInfo.tmpAOratio / Shading.AmbientInfluenceRadius;
 
                 // AO should not be linearly propagated nor nullified even if a block is < 1
                 // Almost feels like global illumination by doing that

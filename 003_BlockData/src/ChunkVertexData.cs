@@ -207,7 +207,7 @@ namespace BlockData
                 // The swap runs even for empty chunks so that the freshly filled buffer becomes
                 // the drawn one in every case.
                 chunk.SwitchVBI();
-                LevelData.ProgressRatio += (float)chunk.FirstReadVertexCount / (float)LevelData.Current.InitialVertexCount;
+                LevelData.ProgressRatio += (float)chunk.FirstReadVertexCount / LevelData.Current.InitialVertexCount;
                 vertexLowerThreshold += CurrentVertexCount;
             }
 
