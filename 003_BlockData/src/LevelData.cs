@@ -116,8 +116,7 @@ namespace BlockData
             if (!IsInside(x, y, z))
                 return Block.Type.Empty;
 
-            Block.Type ret = data[x, z].Get(y);
-            return ret;
+            return data[x, z].Get(y);
         }
 
         public void Set(Point3D block, Block.Type newType)
