@@ -166,11 +166,11 @@ namespace BlockData
         /// <param name="chunk"></param>
         /// <param name="indexOfBlockInChunk"></param>
         /// <param name="normalCode">Normal of the block that we will eventually compute the lighning and add to the VertexData array. The normal is represented from the Vertex FaceNormal class with codes 0-5.</param>
-        /// <param name="VertexData">Corners of the faces of the block (0-3). This codes can be used to find the corresponding normal using the FaceNormal class.</param>
+        /// <param name="vertices">Corners of the faces of the block (0-3). This codes can be used to find the corresponding normal using the FaceNormal class.</param>
         /// <param name="currentPos"></param>
         /// <param name="invertOrder"></param>
         /// <param name="facePointsIndex"></param>
-        protected void BakeVertex(Chunk chunk, ref Point3D indexOfBlockInChunk, ref byte normalCode, Block.VertexBaking[] VertexData, out Point3D currentPos, out bool invertOrder, out int facePointsIndex)
+        protected void BakeVertex(Chunk chunk, ref Point3D indexOfBlockInChunk, ref byte normalCode, Block.VertexBaking[] vertices, out Point3D currentPos, out bool invertOrder, out int facePointsIndex)
         {
             // Relative position of the current block
             currentPos.X = indexOfBlockInChunk.X + chunk.PositionInt.X;
