@@ -79,7 +79,7 @@ namespace BlockBase
         {
             // Skips the step once the target end is reached, so a finished transition stays
             // exactly at 0 or 1.
-            if ((enabled && (double)transition >= 1.0) || (!enabled && (double)transition <= 0.0))
+            if ((enabled && transition >= 1.0) || (!enabled && transition <= 0.0))
                 return;
             // Moves transition toward 1 while enabled and toward 0 while disabled by offset per
             // call, clamped to [0,1]; e.g. offset 1/15 takes 15 calls to go from 0 to 1.
@@ -212,21 +212,21 @@ namespace BlockBase
                 // the right or top edge; the first argument of each Item is its index in
                 // IndexGameplayInfo and its Transitions slot.
                 float scaleOut = 0.8f;
-                Vector3? nullable = new Vector3?(Vector3.Zero);
+                Vector3? noSelectedTranslation = new Vector3?(Vector3.Zero);
                 // The UV grid is 6 columns by 3 rows; this item takes the top-left cell at the
                 // full default width and height.
-                new Item(vertices, 3, new Vector2(0.0f, 0.0f), new Vector2(1f / 6f, 1f / 3f), 0.97f, scaleOut, nullable, Vector3.One, 8.3333f, 1.083329f);
-                new Item(vertices, 0, new Vector2(0.0f, 1f / 3f), new Vector2(1f / 6f, 2f / 3f), 0.03f, 0.8f, nullable);
-                new Item(vertices, 1, new Vector2(1f / 6f, 1f / 3f), new Vector2(1 / 3f, 2f / 3f), 0.03f, 0.7f, nullable);
-                new Item(vertices, 2, new Vector2(1 / 3f, 1f / 3f), new Vector2(0.5f, 2f / 3f), 0.03f, 0.6f, nullable);
-                new Item(vertices, 5, new Vector2(0.5f, 1f / 3f), new Vector2(2f / 3f, 2f / 3f), 0.9f, 0.3f, nullable);
-                new Item(vertices, 7, new Vector2(2f / 3f, 1f / 3f), new Vector2(5 / 6f, 2f / 3f), 0.9f, 0.5f, nullable);
-                new Item(vertices, 4, new Vector2(5 / 6f, 1f/3f), new Vector2(1f, 2f / 3f), 0.97f, 0.7f, nullable);
-                new Item(vertices, 8, new Vector2(0.0f, 2f / 3f), new Vector2(1f / 6f, 1f), 0.97f, scaleOut, nullable);
-                new Item(vertices, 9, new Vector2(1f / 6f, 2f / 3f), new Vector2(1 / 3f, 1f), 0.97f, scaleOut, nullable);
-                new Item(vertices, 10, new Vector2(1 / 3f, 2f / 3f), new Vector2(0.5f, 1f), 0.97f, scaleOut, nullable);
-                new Item(vertices, 11, new Vector2(0.5f, 2f / 3f), new Vector2(2 / 3f, 1f), 0.03f, 0.25f, nullable, Vector3.One * 1.5f);
-                new Item(vertices, 6, new Vector2(2 / 3f, 2f / 3f), new Vector2(5 / 6f, 1f), 0.9f, 0.3f, nullable);
+                new Item(vertices, 3, new Vector2(0.0f, 0.0f), new Vector2(1f / 6f, 1f / 3f), 0.97f, scaleOut, noSelectedTranslation, Vector3.One, Item.widthDefault, Item.heightDefault);
+                new Item(vertices, 0, new Vector2(0.0f, 1f / 3f), new Vector2(1f / 6f, 2f / 3f), 0.03f, 0.8f, noSelectedTranslation);
+                new Item(vertices, 1, new Vector2(1f / 6f, 1f / 3f), new Vector2(1 / 3f, 2f / 3f), 0.03f, 0.7f, noSelectedTranslation);
+                new Item(vertices, 2, new Vector2(1 / 3f, 1f / 3f), new Vector2(0.5f, 2f / 3f), 0.03f, 0.6f, noSelectedTranslation);
+                new Item(vertices, 5, new Vector2(0.5f, 1f / 3f), new Vector2(2f / 3f, 2f / 3f), 0.9f, 0.3f, noSelectedTranslation);
+                new Item(vertices, 7, new Vector2(2f / 3f, 1f / 3f), new Vector2(5 / 6f, 2f / 3f), 0.9f, 0.5f, noSelectedTranslation);
+                new Item(vertices, 4, new Vector2(5 / 6f, 1f/3f), new Vector2(1f, 2f / 3f), 0.97f, 0.7f, noSelectedTranslation);
+                new Item(vertices, 8, new Vector2(0.0f, 2f / 3f), new Vector2(1f / 6f, 1f), 0.97f, scaleOut, noSelectedTranslation);
+                new Item(vertices, 9, new Vector2(1f / 6f, 2f / 3f), new Vector2(1 / 3f, 1f), 0.97f, scaleOut, noSelectedTranslation);
+                new Item(vertices, 10, new Vector2(1 / 3f, 2f / 3f), new Vector2(0.5f, 1f), 0.97f, scaleOut, noSelectedTranslation);
+                new Item(vertices, 11, new Vector2(0.5f, 2f / 3f), new Vector2(2 / 3f, 1f), 0.03f, 0.25f, noSelectedTranslation, Vector3.One * 1.5f);
+                new Item(vertices, 6, new Vector2(2 / 3f, 2f / 3f), new Vector2(5 / 6f, 1f), 0.9f, 0.3f, noSelectedTranslation);
                 return vertices;
             }
 
@@ -235,47 +235,47 @@ namespace BlockBase
                 // The gameplay overlay is only shown while menus, intro and load screen are all
                 // off.
                 this.Enabled = !GUI.Menus.Enabled && !Updates.IsIntro && !LoadScreen.Enabled;
-                bool flag1 = this.Enabled && NetGame.IsNetworkGame;
-                bool flag2 = this.Enabled && NetScores.Enabled;
-                bool flag3 = flag1 && NetGame.State == NetGame.StateT.Playing && Player.LocalPlayer.NetPlayer.IsSpectator;
-                bool flag4 = flag1 && NetGame.State == NetGame.StateT.HostIsAlone;
-                bool flag5 = flag1 && NetGame.State == NetGame.StateT.Loading;
+                bool networkGame = this.Enabled && NetGame.IsNetworkGame;
+                bool scoresShown = this.Enabled && NetScores.Enabled;
+                bool spectating = networkGame && NetGame.State == NetGame.StateT.Playing && Player.LocalPlayer.NetPlayer.IsSpectator;
+                bool waitingForPlayers = networkGame && NetGame.State == NetGame.StateT.HostIsAlone;
+                bool syncing = networkGame && NetGame.State == NetGame.StateT.Loading;
                 // The two death prompts exclude each other: the countdown shows until respawn is
                 // allowed, then the respawn prompt replaces it, and both hide while scores are
                 // shown.
-                bool flag6 = this.Enabled && !flag2 && Player.LocalPlayer.Movement.DeadButNotLongEnoughToRespawn;
-                bool flag7 = this.Enabled && !flag2 && (!flag6 && Player.LocalPlayer.Movement.DeadLongEnoughToRespawn);
-                bool flag8 = this.Enabled && !Player.LocalPlayer.Movement.Dead && !flag5;
-                bool flag9 = this.Enabled && (NetGame.IsNetworkGame || !NetGame.IsFreeRoam) && (!flag2 && !flag3 && !flag5) && !flag4;
-                bool flag10 = this.Enabled && !flag2 && Maximinus.MaximinusGame.Input.SinglePadDisconnected;
-                bool flag11 = this.Enabled && !flag2 && (!flag4 && !flag5 && (!NetGame.IsNetworkGame || NetGame.State == NetGame.StateT.Playing));
-                float num1 = (float)Player.LocalPlayer.Movement.Health / 100f;
+                bool showDeadPrompt = this.Enabled && !scoresShown && Player.LocalPlayer.Movement.DeadButNotLongEnoughToRespawn;
+                bool showRespawnPrompt = this.Enabled && !scoresShown && (!showDeadPrompt && Player.LocalPlayer.Movement.DeadLongEnoughToRespawn);
+                bool showWeapons = this.Enabled && !Player.LocalPlayer.Movement.Dead && !syncing;
+                bool showHealth = this.Enabled && (NetGame.IsNetworkGame || !NetGame.IsFreeRoam) && (!scoresShown && !spectating && !syncing) && !waitingForPlayers;
+                bool showReconnectPad = this.Enabled && !scoresShown && Maximinus.MaximinusGame.Input.SinglePadDisconnected;
+                bool showTimer = this.Enabled && !scoresShown && (!waitingForPlayers && !syncing && (!NetGame.IsNetworkGame || NetGame.State == NetGame.StateT.Playing));
+                float healthRatio = (float)Player.LocalPlayer.Movement.Health / Movement.MaxHealth;
                 // Health maps to a column of the health strip in sixths: full health shows the
                 // last column (5/6), zero or less shows the first, otherwise (floor(h*5)+1)/6;
                 // e.g. health 45 gives 0.45*5 = 2, so 3/6 = 0.5.
-                int num2 = (int)(num1 * 5f);
-                Draws.Effect.Parameters["HealfOffsetUVxGUI"].SetValue(num1 == 1f ? 0.8333333f : (num1 <= 0.0f ? 0.0f : (num2 + 1) / 6f));
+                int healthColumn = (int)(healthRatio * 5f);
+                Draws.Effect.Parameters["HealfOffsetUVxGUI"].SetValue(healthRatio == 1f ? 0.8333333f : (healthRatio <= 0.0f ? 0.0f : (healthColumn + 1) / 6f));
                 this.Transitions[0].X = Player.LocalPlayer.gun.Transition(Gun.Type.Mortar);
                 this.Transitions[1].X = Player.LocalPlayer.gun.Transition(Gun.Type.MG);
                 this.Transitions[2].X = Player.LocalPlayer.gun.Transition(Gun.Type.Builder);
                 // The base call only moves the global transition here, because this GUI was built
                 // with onlyOneTransitionGlobal false; every item Y is set below.
                 base.Update();
-                GUI.UpdateTransition(ref flag7, ref this.Transitions[5].Y, ref this.transitionSpeedGlobal);
-                GUI.UpdateTransition(ref flag6, ref this.Transitions[6].Y, ref this.transitionSpeedGlobal);
+                GUI.UpdateTransition(ref showRespawnPrompt, ref this.Transitions[5].Y, ref this.transitionSpeedGlobal);
+                GUI.UpdateTransition(ref showDeadPrompt, ref this.Transitions[6].Y, ref this.transitionSpeedGlobal);
                 for (int index = 0; index < 3; ++index)
-                    GUI.UpdateTransition(ref flag8, ref this.Transitions[index].Y, ref this.transitionSpeedGlobal);
-                GUI.UpdateTransition(ref flag9, ref this.Transitions[3].Y, ref this.transitionSpeedGlobal);
-                GUI.UpdateTransition(ref flag10, ref this.Transitions[7].Y, ref this.transitionSpeedGlobal);
-                if (flag10)
-                    this.Transitions[7].X = MathHelper.Lerp(0.5f, 1f, ((float)Math.Sin((double)((float)Maximinus.MaximinusGame.gameTime.TotalGameTime.TotalSeconds * 2f % 6.2831855f)) + 1f) / 2f);
-                bool flag12 = flag3 && !flag2;
-                bool flag13 = flag5 && !flag2;
-                flag4 = flag4 && !flag2;
-                GUI.UpdateTransition(ref flag11, ref this.Transitions[4].Y, ref this.transitionSpeedGlobal);
-                GUI.UpdateTransition(ref flag12, ref this.Transitions[8].Y, ref this.transitionSpeedGlobal);
-                GUI.UpdateTransition(ref flag13, ref this.Transitions[9].Y, ref this.transitionSpeedGlobal);
-                GUI.UpdateTransition(ref flag4, ref this.Transitions[10].Y, ref this.transitionSpeedGlobal);
+                    GUI.UpdateTransition(ref showWeapons, ref this.Transitions[index].Y, ref this.transitionSpeedGlobal);
+                GUI.UpdateTransition(ref showHealth, ref this.Transitions[3].Y, ref this.transitionSpeedGlobal);
+                GUI.UpdateTransition(ref showReconnectPad, ref this.Transitions[7].Y, ref this.transitionSpeedGlobal);
+                if (showReconnectPad)
+                    this.Transitions[7].X = MathHelper.Lerp(0.5f, 1f, ((float)Math.Sin((float)Maximinus.MaximinusGame.gameTime.TotalGameTime.TotalSeconds * 2f % 6.2831855f) + 1f) / 2f);
+                bool showSpectating = spectating && !scoresShown;
+                bool showSyncing = syncing && !scoresShown;
+                waitingForPlayers = waitingForPlayers && !scoresShown;
+                GUI.UpdateTransition(ref showTimer, ref this.Transitions[4].Y, ref this.transitionSpeedGlobal);
+                GUI.UpdateTransition(ref showSpectating, ref this.Transitions[8].Y, ref this.transitionSpeedGlobal);
+                GUI.UpdateTransition(ref showSyncing, ref this.Transitions[9].Y, ref this.transitionSpeedGlobal);
+                GUI.UpdateTransition(ref waitingForPlayers, ref this.Transitions[10].Y, ref this.transitionSpeedGlobal);
                 NetNotifications.Update();
                 // The notification item follows NetNotifications directly instead of its own fade.
                 this.Transitions[11].Y = NetNotifications.Transition;
@@ -368,7 +368,7 @@ namespace BlockBase
                     }
 
                     var secondsBeforeRespawning = Player.LocalPlayer.Movement.DeadButNotLongEnoughToRespawn ?
-                        (int)(5f - Updates.Time.TimeSince(Player.LocalPlayer.Movement.DeathTime)) : 0;
+                        (int)(Movement.DeadTimeBeforeAllowRespawn - Updates.Time.TimeSince(Player.LocalPlayer.Movement.DeathTime)) : 0;
                     
                     if (timerRespawn.ResetBackgroundAndStoreDrawnValue(this.Texture, this.Transitions, secondsBeforeRespawning))
                     {
@@ -400,7 +400,7 @@ namespace BlockBase
             /// World size is the pixel size scaled by 0.06; e.g. 204 * 0.06 = 12.24 by 53 * 0.06 =
             /// 3.18.
             /// </summary>
-            private static readonly Vector2 WorldSize = new Vector2((float)GUI.NamesGUI.CellSize.X, (float)GUI.NamesGUI.CellSize.Y) * 0.06f;
+            private static readonly Vector2 WorldSize = new Vector2(GUI.NamesGUI.CellSize.X, GUI.NamesGUI.CellSize.Y) * 0.06f;
             public bool ReadyToPreRender;
 
             public NamesGUI()
@@ -479,7 +479,7 @@ namespace BlockBase
                                 {
                                     MenusBlock.SB.Draw(MenusBlock.Background, destinationRectangle, Color.White);
                                     string name = NetGame.IsNetworkGame ? Maximinus.Utils.SafeNetName(Player.Instances[index].NetPlayer.NetGamer.Gamertag) : Bot.Name(index);
-                                    MenusBlock.DrawStringOutlined(GUI.NamesGUI.Format(name), MaximinusGame.Draw2D.Font, new Vector2((float)destinationRectangle.Center.X, (float)destinationRectangle.Center.Y), Color.White, 1f, 2);
+                                    MenusBlock.DrawStringOutlined(GUI.NamesGUI.Format(name), MaximinusGame.Draw2D.Font, new Vector2(destinationRectangle.Center.X, destinationRectangle.Center.Y), Color.White, 1f, 2);
                                 }
                             }
                         }
@@ -525,7 +525,7 @@ namespace BlockBase
             }
 
             public Item(List<Vertex> vertices, int index, Vector2 uvStart, Vector2 uvEnd, float ratioX, float ratioY, Vector3? customSelectedTranslation, Vector3 scale)
-                : this(vertices, index, uvStart, uvEnd, ratioX, ratioY, customSelectedTranslation, scale, 8.3333f, 1.083329f)
+                : this(vertices, index, uvStart, uvEnd, ratioX, ratioY, customSelectedTranslation, scale, widthDefault, heightDefault)
             {
             }
 
@@ -533,25 +533,25 @@ namespace BlockBase
             {
                 // Items in the right half are anchored on their right edge, so scale.X grows them
                 // leftward and they rotate around that edge.
-                bool flag = (double)ratioX > 0.5;
+                bool anchoredRight = ratioX > 0.5;
                 // Lerps between edges inset by half the size, so ratio 0 and 1 keep the item fully
                 // on screen.
-                float num1 = MathHelper.Lerp(-GUI.HalfWidth + width / 2f, GUI.HalfWidth - width / 2f, ratioX);
-                float num2 = MathHelper.Lerp(-GUI.HalfHeight + height / 2f, GUI.HalfHeight - height / 2f, ratioY);
-                Vector3 min = new Vector3(num1 - width / 2f, num2 + height / 2f * scale.Y, 0f);
-                Vector3 max = new Vector3(num1 + width / 2f, num2 - height / 2f * scale.Y, 0f);
-                if (flag)
+                float centerX = MathHelper.Lerp(-GUI.HalfWidth + width / 2f, GUI.HalfWidth - width / 2f, ratioX);
+                float centerY = MathHelper.Lerp(-GUI.HalfHeight + height / 2f, GUI.HalfHeight - height / 2f, ratioY);
+                Vector3 min = new Vector3(centerX - width / 2f, centerY + height / 2f * scale.Y, 0f);
+                Vector3 max = new Vector3(centerX + width / 2f, centerY - height / 2f * scale.Y, 0f);
+                if (anchoredRight)
                     min.X = max.X - width * scale.X;
                 else
                     max.X = min.X + width * scale.X;
                 // Without a custom translation the selected item moves 4 units toward the camera,
                 // with the vertical part scaled by 0.66.
-                Vector3 vector3 = !customSelectedTranslation.HasValue ? Vector3.Normalize(GUI.CamPos - (min + max) / 2f) * 4f * new Vector3(1f, 0.66f, 1f) : customSelectedTranslation.Value;
-                float rotCenterX = flag ? max.X : min.X;
-                vertices.Add(new Vertex(index, new Vector3(min.X, min.Y, min.Z), new Vector2(uvStart.X, uvStart.Y), rotCenterX, vector3));
-                vertices.Add(new Vertex(index, new Vector3(min.X, max.Y, min.Z), new Vector2(uvStart.X, uvEnd.Y), rotCenterX, vector3));
-                vertices.Add(new Vertex(index, new Vector3(max.X, max.Y, min.Z), new Vector2(uvEnd.X, uvEnd.Y), rotCenterX, vector3));
-                vertices.Add(new Vertex(index, new Vector3(max.X, min.Y, min.Z), new Vector2(uvEnd.X, uvStart.Y), rotCenterX, vector3));
+                Vector3 translationSelected = !customSelectedTranslation.HasValue ? Vector3.Normalize(GUI.CamPos - (min + max) / 2f) * 4f * new Vector3(1f, 0.66f, 1f) : customSelectedTranslation.Value;
+                float rotCenterX = anchoredRight ? max.X : min.X;
+                vertices.Add(new Vertex(index, new Vector3(min.X, min.Y, min.Z), new Vector2(uvStart.X, uvStart.Y), rotCenterX, translationSelected));
+                vertices.Add(new Vertex(index, new Vector3(min.X, max.Y, min.Z), new Vector2(uvStart.X, uvEnd.Y), rotCenterX, translationSelected));
+                vertices.Add(new Vertex(index, new Vector3(max.X, max.Y, min.Z), new Vector2(uvEnd.X, uvEnd.Y), rotCenterX, translationSelected));
+                vertices.Add(new Vertex(index, new Vector3(max.X, min.Y, min.Z), new Vector2(uvEnd.X, uvStart.Y), rotCenterX, translationSelected));
                 Item.LastCreatedItemStart = min;
                 Item.LastCreatedItemEnd = max;
             }
@@ -565,14 +565,14 @@ namespace BlockBase
             {
                 Vector3 min = startPos + Vector3.Left * width / 2f + Vector3.Up * height / 2f;
                 Vector3 max = startPos + Vector3.Right * width / 2f + Vector3.Down * height / 2f;
-                Vector3 vector3 = endPos - startPos;
+                Vector3 translationSelected = endPos - startPos;
                 // Items right of the origin rotate around their right edge and the others around
                 // their left, unless a centre is given.
-                float num = customRotCenterX.HasValue ? customRotCenterX.Value : (min.X > 0.0 ? max.X : min.X);
-                vertices.Add(new Vertex(index, new Vector3(min.X, min.Y, min.Z), new Vector2(uvStart.X, uvStart.Y), num, vector3));
-                vertices.Add(new Vertex(index, new Vector3(min.X, max.Y, min.Z), new Vector2(uvStart.X, uvEnd.Y), num, vector3));
-                vertices.Add(new Vertex(index, new Vector3(max.X, max.Y, min.Z), new Vector2(uvEnd.X, uvEnd.Y), num, vector3));
-                vertices.Add(new Vertex(index, new Vector3(max.X, min.Y, min.Z), new Vector2(uvEnd.X, uvStart.Y), num, vector3));
+                float rotCenterX = customRotCenterX.HasValue ? customRotCenterX.Value : (min.X > 0.0 ? max.X : min.X);
+                vertices.Add(new Vertex(index, new Vector3(min.X, min.Y, min.Z), new Vector2(uvStart.X, uvStart.Y), rotCenterX, translationSelected));
+                vertices.Add(new Vertex(index, new Vector3(min.X, max.Y, min.Z), new Vector2(uvStart.X, uvEnd.Y), rotCenterX, translationSelected));
+                vertices.Add(new Vertex(index, new Vector3(max.X, max.Y, min.Z), new Vector2(uvEnd.X, uvEnd.Y), rotCenterX, translationSelected));
+                vertices.Add(new Vertex(index, new Vector3(max.X, min.Y, min.Z), new Vector2(uvEnd.X, uvStart.Y), rotCenterX, translationSelected));
             }
         }
 
@@ -611,7 +611,7 @@ namespace BlockBase
 
             public Vertex(int index, Vector3 pos, Vector2 uv, float rotCenterX, Vector3 translationSelected)
             {
-                this.Index = (float)index;
+                this.Index = index;
                 this.Position = pos;
                 this.UV = uv;
                 this.RotCenterX = rotCenterX;

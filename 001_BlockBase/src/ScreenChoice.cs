@@ -151,7 +151,7 @@ namespace BlockBase
             this.PanelStart = GUI.Item.LastCreatedItemStart;
             this.PanelEnd = GUI.Item.LastCreatedItemEnd;
             int id;
-            Cursor = new MenusBlock.Cursor(out id, (8.3333f*this.ButtonWidth)/MenusBlock.Background.Width*cursorScale.X, (1.083329f*this.ButtonHeight) / MenusBlock.Background.Height * cursorScale.Y, true);
+            Cursor = new MenusBlock.Cursor(out id, (GUI.Item.widthDefault*this.ButtonWidth)/MenusBlock.Background.Width*cursorScale.X, (GUI.Item.heightDefault*this.ButtonHeight) / MenusBlock.Background.Height * cursorScale.Y, true);
             BUTTONcursorID=id;
         }
 
