@@ -15,7 +15,7 @@ namespace MakeContent
     /// </summary>
     public static class Fonts
     {
-        /// <summary>What the game takes off Engine/Font's line spacing (Program.2.cs, Initialize).</summary>
+        /// <summary>What the game takes off Engine/Font's line spacing (BlockBaseGame.cs, Initialize).</summary>
         public const int LoweredByTheGame = 10;
 
         public static void WriteLineSpacing(string content)
