@@ -89,7 +89,7 @@ namespace BlockBase {
                         AvatarRendererState.Ready) {
                         //--world
                         Matrix orientation = avatar.player.Movement.StateDisplay
-                            .Orientation(16);
+                            .Orientation(Tank.IndexTurret);
                         Matrix world =
                             avatar.TransformForSimilarHeight *
                             orientation *

@@ -67,7 +67,7 @@ namespace BlockBase
                     Effect.Parameters["AimingRayColor"].SetValue(Vector3.UnitX);
                     Effect.Parameters["Alpha"].SetValue((0.8f) * alpha);
 
-                    Matrix cannonFrame = Player.LocalPlayer.Movement.StateDisplay.Orientation(17); // on the mouth where the ray seems it comes off.. could be in the middle of the balloon to sound realistic?
+                    Matrix cannonFrame = Player.LocalPlayer.Movement.StateDisplay.Orientation(Tank.IndexCannon); // on the mouth where the ray seems it comes off.. could be in the middle of the balloon to sound realistic?
                     Vector3 source     = Player.LocalPlayer.Movement.CannonExitPos;
                     
                     // find where it will end up
@@ -161,7 +161,7 @@ namespace BlockBase
                         // if the bullet is mature enough
                         if (Player.LocalPlayer.gun.DisplayMachineGunRayTransition > 0)
                         {
-                            Matrix machineGunFrame = Player.LocalPlayer.Movement.StateDisplay.Orientation(17);
+                            Matrix machineGunFrame = Player.LocalPlayer.Movement.StateDisplay.Orientation(Tank.IndexCannon);
                             Vector3 source = Player.LocalPlayer.Movement.CannonExitPos;
                             int t = 1;
                             // Walks one unit at a time along Forward for up to 99 units, stopping
@@ -214,12 +214,12 @@ namespace BlockBase
                 Vector3 HitColor = Vector3.Lerp(Vector3.One * 0.2f, Vector3.One, MathHelper.SmoothStep(0f, 1f,Player.LocalPlayer.gun.CanFireBuilderTransition)); // dark if can't build, white if it can
                 if (builderAlpha > 0)
                 {
-                    Matrix builderFrame = Player.LocalPlayer.Movement.StateDisplay.Orientation(17);
+                    Matrix builderFrame = Player.LocalPlayer.Movement.StateDisplay.Orientation(Tank.IndexCannon);
                     Vector3 source = Player.LocalPlayer.Movement.CannonExitPos;
                     float selectionT = 100;
                     
                     // if we are targeting a block
-                    selectionT = Player.LocalPlayer.gun.BuilderSelectedBlockDistance == null ? 100 : (float)Player.LocalPlayer.gun.BuilderSelectedBlockDistance.Value;
+                    selectionT = Player.LocalPlayer.gun.BuilderSelectedBlockDistance == null ? 100 : Player.LocalPlayer.gun.BuilderSelectedBlockDistance.Value;
 
                     // display laser
                     Effect.Parameters["AimingRayColor"].SetValue(HitColor);

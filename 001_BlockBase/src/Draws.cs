@@ -197,10 +197,10 @@ namespace BlockBase
 				
 				HiderBlocks.StartFrame();
 				
-				((Game)MaximinusGame.Instance).GraphicsDevice.BlendState = BlendState.Opaque;
+				MaximinusGame.Instance.GraphicsDevice.BlendState = BlendState.Opaque;
 				MaximinusGame.Draw2D.Device.RasterizerState = RasterizerState.CullClockwise;
 				DrawBlocks();
-				((Game)MaximinusGame.Instance).GraphicsDevice.BlendState = BlendState.NonPremultiplied;
+				MaximinusGame.Instance.GraphicsDevice.BlendState = BlendState.NonPremultiplied;
 
 				// Drawn after the blocks so the shading can blend over the chunks that were
 				// already drawn.
@@ -384,7 +384,7 @@ namespace BlockBase
 				// the world shading pass.
 				if (i < Draws.MaxShadedTanks && player.NetPlayer.Enabled)
 				{
-					var playerOrientation = player.Movement.StateDisplay.Orientation(1);
+					var playerOrientation = player.Movement.StateDisplay.Orientation(Tank.IndexBase);
 					for (int corner = 0; corner < 4; ++corner)
 					{
 						// Four points a third of a chunk width out from the tank, to its left,
@@ -544,25 +544,25 @@ namespace BlockBase
 			DrawThisChunkIfPossible(camID.X, camID.Y, camID.Z, camFrustum);
 			// Each pass draws the hollow shell of chunks at exactly dist steps from the camera
 			// chunk on the largest axis.
-			for (int dist = 1; NotTooLateToSillDrawBlocks && dist < BlockData.LevelData.Current.LongestDimensionInChunkArray; dist++)
+			for (int dist = 1; NotTooLateToStillDrawBlocks && dist < BlockData.LevelData.Current.LongestDimensionInChunkArray; dist++)
 			{
-				for (int y = Math.Max(0, camID.Y - dist); NotTooLateToSillDrawBlocks && y <= Math.Min(BlockData.LevelData.Current.SizeOfChunkArray.Y - 1, camID.Y + dist); y++)
+				for (int y = Math.Max(0, camID.Y - dist); NotTooLateToStillDrawBlocks && y <= Math.Min(BlockData.LevelData.Current.SizeOfChunkArray.Y - 1, camID.Y + dist); y++)
 				{
 					// The top and bottom layers of the shell are full squares.
 					if (y == camID.Y - dist || y == camID.Y + dist)
 					{
-						for (int x = Math.Max(0, camID.X - dist); NotTooLateToSillDrawBlocks && x <= Math.Min(BlockData.LevelData.Current.SizeOfChunkArray.X - 1, camID.X + dist); x++)
-							for (int z = Math.Max(0, camID.Z - dist); NotTooLateToSillDrawBlocks && z <= Math.Min(BlockData.LevelData.Current.SizeOfChunkArray.Z - 1, camID.Z + dist); z++)
+						for (int x = Math.Max(0, camID.X - dist); NotTooLateToStillDrawBlocks && x <= Math.Min(BlockData.LevelData.Current.SizeOfChunkArray.X - 1, camID.X + dist); x++)
+							for (int z = Math.Max(0, camID.Z - dist); NotTooLateToStillDrawBlocks && z <= Math.Min(BlockData.LevelData.Current.SizeOfChunkArray.Z - 1, camID.Z + dist); z++)
 								DrawThisChunkIfPossible(x, y, z, camFrustum);
 					}
 					else
 					{
-						for (int x = Math.Max(0, camID.X - dist); NotTooLateToSillDrawBlocks && x <= Math.Min(BlockData.LevelData.Current.SizeOfChunkArray.X - 1, camID.X + dist); x++)
+						for (int x = Math.Max(0, camID.X - dist); NotTooLateToStillDrawBlocks && x <= Math.Min(BlockData.LevelData.Current.SizeOfChunkArray.X - 1, camID.X + dist); x++)
 						{
 							// On the middle layers, the two x-end rows are full.
 							if (x == camID.X - dist || x == camID.X + dist)
 							{
-								for (int z = Math.Max(0, camID.Z - dist); NotTooLateToSillDrawBlocks && z <= Math.Min(BlockData.LevelData.Current.SizeOfChunkArray.Z - 1, camID.Z + dist); z++)
+								for (int z = Math.Max(0, camID.Z - dist); NotTooLateToStillDrawBlocks && z <= Math.Min(BlockData.LevelData.Current.SizeOfChunkArray.Z - 1, camID.Z + dist); z++)
 									DrawThisChunkIfPossible(x, y, z, camFrustum);
 							}
 							else
@@ -579,7 +579,7 @@ namespace BlockBase
 			}
 		}
 
-		private static bool NotTooLateToSillDrawBlocks
+		private static bool NotTooLateToStillDrawBlocks
 		{
 			get { return true; }
 		}
