@@ -1044,7 +1044,7 @@ namespace BlockBase
 		#endregion
 
 		//Buttons class for scroll and cursors
-		private const int PamelScoresWidth = 750;
+		private const int PanelScoresWidth = 750;
         
         //Other class fields
         private static int currentMenuIndex = 0;
@@ -1490,7 +1490,7 @@ namespace BlockBase
 
 			Panel.RatioY = 0.08f;
 			Panel.RatioX = 1.00f;
-			new PanelCustom(IDwatchingPostGameResults,PamelScoresWidth,40,RenderCallbacks.RenderWaitForHostNewGame);
+			new PanelCustom(IDwatchingPostGameResults,PanelScoresWidth,40,RenderCallbacks.RenderWaitForHostNewGame);
 			PanelNewVersionAvailable = new PanelCustom(-1,400,80,RenderCallbacks.RenderNewVersionAvailable);
 			
 			Panel.RatioY = 0.50f;
@@ -1501,7 +1501,7 @@ namespace BlockBase
 			ScreenChoice.ChooseDebug.PreLoad(IDdebug,new Vector2(1.0f,1.1f));
 
 			Panel.RatioX = 1.0f;
-			PanelScores = new PanelCustom(-1, PamelScoresWidth,100+Background.Height*8+50, NetScores.Render);
+			PanelScores = new PanelCustom(-1, PanelScoresWidth,100+Background.Height*8+50, NetScores.Render);
 				
 			ReadyToPreRender = true;
 			PreLoaded = true;

@@ -97,9 +97,9 @@ namespace BlockBase
             }
 
             
-            int currHeigth = GapTop;
+            int currHeight = GapTop;
             int gapLeft = 50;
-            int gapLeftIcon = gapLeft + (int)MenusBlock.Background.Width;
+            int gapLeftIcon = gapLeft + MenusBlock.Background.Width;
             int gapLeftKills = gapLeftIcon + 40;
             int gapLeftDeaths = gapLeftKills + 80;
             // The latency column sits GapTop pixels after deaths; with a 50-pixel left gap and a
@@ -120,39 +120,39 @@ namespace BlockBase
                 var color     = Player.Instances[index].IsTheLocalPlayer ? Color.Gold : Color.White;
                 var sourceRect = netPlayer.SourceRect;
                 if (NetGame.IsNetworkGame)
-                    MenusBlock.SB.Draw(NetPlayerList.Render, new Rectangle(gapLeft, currHeigth, sourceRect.Width, sourceRect.Height), sourceRect, Color.White);
+                    MenusBlock.SB.Draw(NetPlayerList.Render, new Rectangle(gapLeft, currHeight, sourceRect.Width, sourceRect.Height), sourceRect, Color.White);
                 else
-                    LabelsRender.DrawBot(index, new Vector2(gapLeft + 50, currHeigth - MaximinusGame.Draw2D.Font.LineSpacing / 4));
+                    LabelsRender.DrawBot(index, new Vector2(gapLeft + 50, currHeight - MaximinusGame.Draw2D.Font.LineSpacing / 4));
 
                 if (NetGame.IsNetworkGame && netPlayer.NetGamer.IsTalking)
                     MenusBlock.SB.Draw(NetPlayerList.IconMic,
-                                       new Vector2(gapLeftIcon, currHeigth),
+                                       new Vector2(gapLeftIcon, currHeight),
                                        new Color((Vector3.One * MathHelper.Lerp(.4f, 1f, MaximinusGame.PulsingRatioSmooth(MaximinusGame.gameTime, .66f)))));
 
                 // Spectators and networked players still loading show one label in the kills
                 // column instead of numbers.
                 if (netPlayer.IsSpectator)
-                    LabelsRender.Draw(LabelsRender.Type.Spectator, new Vector2(gapLeftKills, currHeigth), color);
+                    LabelsRender.Draw(LabelsRender.Type.Spectator, new Vector2(gapLeftKills, currHeight), color);
                 else if (NetGame.IsNetworkGame && !netPlayer.HasLoadedLevel)
-                    LabelsRender.Draw(LabelsRender.Type.Loading, new Vector2(gapLeftKills, currHeigth), color);
+                    LabelsRender.Draw(LabelsRender.Type.Loading, new Vector2(gapLeftKills, currHeight), color);
                 else
                 {
-                    DrawValue(netPlayer.Kills, gapLeftKills, currHeigth, color);
-                    DrawValue(netPlayer.Deaths, gapLeftDeaths, currHeigth, color);
+                    DrawValue(netPlayer.Kills, gapLeftKills, currHeight, color);
+                    DrawValue(netPlayer.Deaths, gapLeftDeaths, currHeight, color);
                     if (NetGame.IsNetworkGame)
                     {                  
-                        DrawValue(netPlayer.LatestLatency, gapLeftLatency, currHeigth, color);
+                        DrawValue(netPlayer.LatestLatency, gapLeftLatency, currHeight, color);
 
                         if (ScreenChoice.ChooseDebug.ShowClockDiff)
                         {
-                            MenusBlock.SB.DrawString(Maximinus.MaximinusGame.Draw2D.Font, Separator, new Vector2(gapLeftLatency + 55, currHeigth), color);
-                            DrawValue((int)netPlayer.LatestTimeDeviation.X, gapLeftLatency + 60, currHeigth, color);
+                            MenusBlock.SB.DrawString(Maximinus.MaximinusGame.Draw2D.Font, Separator, new Vector2(gapLeftLatency + 55, currHeight), color);
+                            DrawValue((int)netPlayer.LatestTimeDeviation.X, gapLeftLatency + 60, currHeight, color);
                         }
                     }
                 }
                 // Each row is exactly one background tall, so the row pitch follows that texture's
                 // height.
-                currHeigth += MenusBlock.Background.Height;
+                currHeight += MenusBlock.Background.Height;
             }
 
             // show rates net rates
