@@ -215,9 +215,9 @@ namespace BlockBase
             for (int i = 0; i < MaxItems; i++)
             {
                 if (isVertical)
-                    ItemPositionAsRatio[i] = new Vector2(0.5f, (i + 0.5f) / (float)MaxItems);
+                    ItemPositionAsRatio[i] = new Vector2(0.5f, (i + 0.5f) / MaxItems);
                 else
-                    ItemPositionAsRatio[i] = new Vector2((i + 0.5f) / (float)MaxItems, 0.5f);
+                    ItemPositionAsRatio[i] = new Vector2((i + 0.5f) / MaxItems, 0.5f);
             }
         }
 
@@ -350,7 +350,7 @@ namespace BlockBase
                     case Item.NetworkProtocol:
                         // The protocol version wraps around: after maxVersion - 1 it goes back to
                         // 0.
-                        NetGame.LocalProtocolVersion = ((int)(NetGame.LocalProtocolVersion + 1) % ((int)(NetGame.NetProtocolVersion.maxVersion)));
+                        NetGame.LocalProtocolVersion = ((NetGame.LocalProtocolVersion + 1) % ((int)(NetGame.NetProtocolVersion.maxVersion)));
                         break;
                     case Item.MemInfo:
                         this.ShowTimeCpu = !this.ShowTimeCpu;
@@ -440,11 +440,11 @@ namespace BlockBase
             {
                 try
                 {
-                    int? FlagPastA = previousSession.SessionProperties[2];
-                    int? FlagPastB = newSession.SessionProperties[2];
-                    if (FlagPastA != null && FlagPastB != null && ((FlagPastA == (int)NetGame.StateT.PreGame) != (FlagPastB == (int)NetGame.StateT.PreGame)))
+                    int? PreviousState = previousSession.SessionProperties[2];
+                    int? NewState = newSession.SessionProperties[2];
+                    if (PreviousState != null && NewState != null && ((PreviousState == (int)NetGame.StateT.PreGame) != (NewState == (int)NetGame.StateT.PreGame)))
                     {
-                        return !((FlagPastB == (int)NetGame.StateT.PreGame));
+                        return !((NewState == (int)NetGame.StateT.PreGame));
                     }
                     int? WaitRemainingA = previousSession.SessionProperties[3];
                     int? WaitRemainingB = newSession.SessionProperties[3];
@@ -500,18 +500,18 @@ namespace BlockBase
                         {
                             if (SessionChooseable(Maximinus.Networking.Utils.AvailableSessions[indexNewSession]))
                             {
-                                bool putted = false;
-                                for (int indexSessionSorted = 0; !putted && indexSessionSorted < SessionIndexesSorted.Count; indexSessionSorted++)
+                                bool inserted = false;
+                                for (int indexSessionSorted = 0; !inserted && indexSessionSorted < SessionIndexesSorted.Count; indexSessionSorted++)
                                 {
                                     if (IsNewSessionBetterThanPrevious(
                                         Maximinus.Networking.Utils.AvailableSessions[SessionIndexesSorted[indexSessionSorted]],
                                         Maximinus.Networking.Utils.AvailableSessions[indexNewSession]))
                                     {
                                         SessionIndexesSorted.Insert(indexSessionSorted, indexNewSession);
-                                        putted = true;
+                                        inserted = true;
                                     }
                                 }
-                                if (!putted)
+                                if (!inserted)
                                 {
                                     this.SessionIndexesSorted.Add(indexNewSession);
                                 }
@@ -535,18 +535,18 @@ namespace BlockBase
                             {
                                 float Y1pos = i * MaximinusGame.ViewportSize.Y / MaxItems + ItemSize * 0.03f; float Y2pos = Y1pos + ItemSize / 4; float Y3pos = Y2pos + ItemSize / 4;
                                 float X1pos = thumbRect.X + thumbRect.Width + 40;
-                                int state = session.CurrentGamerCount;
-                                MenusBlock.DrawStringOutlined(state.ToString("0"), MaximinusGame.Draw2D.FontTitle, new Vector2(X1pos - 30, Y1pos - 10), Color.Red, 1f, 2, false);
-                                MenusBlock.DrawStringOutlined("GAMER" + (state > 1 ? "S" : " ") + (session.QualityOfService.IsAvailable? " / LATENCY " : ""), MaximinusGame.Draw2D.Font, new Vector2(X1pos, Y1pos), Color.White, 1f, 2, false);
+                                int gamerCount = session.CurrentGamerCount;
+                                MenusBlock.DrawStringOutlined(gamerCount.ToString("0"), MaximinusGame.Draw2D.FontTitle, new Vector2(X1pos - 30, Y1pos - 10), Color.Red, 1f, 2, false);
+                                MenusBlock.DrawStringOutlined("GAMER" + (gamerCount > 1 ? "S" : " ") + (session.QualityOfService.IsAvailable? " / LATENCY " : ""), MaximinusGame.Draw2D.Font, new Vector2(X1pos, Y1pos), Color.White, 1f, 2, false);
                                 // Half the round trip is shown as latency, capped at 999 ms.
                                 if(session.QualityOfService.IsAvailable)
                                     MenusBlock.DrawStringOutlined(Math.Min(999,(int)session.QualityOfService.AverageRoundtripTime.TotalMilliseconds / 2) + " MS", MaximinusGame.Draw2D.Font, new Vector2(X1pos + MaximinusGame.Draw2D.Font.MeasureString("GAMERS / LATENCY ").X, Y1pos), Color.Gold, 1f, 2, false);
                                 MenusBlock.DrawStringOutlined("HOST " + FormatGamerTag(session.HostGamertag), MaximinusGame.Draw2D.Font, new Vector2(X1pos, Y3pos), Color.White, 1f, 2, false);
-                                int? timerA = session.SessionProperties[3];
-                                if (timerA != null)
+                                int? waitRemaining = session.SessionProperties[3];
+                                if (waitRemaining != null)
                                 {
                                     MenusBlock.DrawStringOutlined("NEW GAME IN " , MaximinusGame.Draw2D.Font, new Vector2(X1pos, Y2pos), Color.White, 1f, 2, false);
-                                    MenusBlock.DrawStringOutlined(timerA + " SECOND" + (timerA != 1 ? "S" : ""), MaximinusGame.Draw2D.Font, new Vector2(X1pos + MaximinusGame.Draw2D.Font.MeasureString("NEW GAME IN ").X, Y2pos), (timerA > 0 ? Color.Red : Color.Green), 1f, 2, false);
+                                    MenusBlock.DrawStringOutlined(waitRemaining + " SECOND" + (waitRemaining != 1 ? "S" : ""), MaximinusGame.Draw2D.Font, new Vector2(X1pos + MaximinusGame.Draw2D.Font.MeasureString("NEW GAME IN ").X, Y2pos), (waitRemaining > 0 ? Color.Red : Color.Green), 1f, 2, false);
                                 }
                                 // SessionProperties[0] is used as a level index into rectangles
                                 // filled by ChooseLevel.Render. If it is null, the cast throws and
@@ -602,7 +602,7 @@ namespace BlockBase
                 : base(7, 7, 1, 600, 80, 75, 80, 0.85f)
             {
                 for (int i = 0; i < MaxItems; i++)
-                    ItemPositionAsRatio[i] = new Vector2(MathHelper.Lerp(0.1f, 0.9f, (i+0.5f) / (float)MaxItems), 0.5f);
+                    ItemPositionAsRatio[i] = new Vector2(MathHelper.Lerp(0.1f, 0.9f, (i+0.5f) / MaxItems), 0.5f);
             }
 
             public override bool NotSelectable(int selectionParameter)
@@ -662,8 +662,8 @@ namespace BlockBase
                     {
                         // Columns are spread from 1/(n+1) − 0.05 to n/(n+1) + 0.05: for 3 columns,
                         // from 0.20 to 0.80, with the middle one at 0.50.
-                        var ratio = new Vector2(MathHelper.Lerp(1.0f / (float)(LayoutX + 1) - 0.05f, (float)LayoutX / (float)(LayoutX + 1) + 0.05f, i / (float)(LayoutX - 1)),
-                            MathHelper.Lerp(1.0f / (float)(LayoutY + 1) - 0.05f, (float)LayoutY / (float)(LayoutY + 1) + 0.05f, j / (float)(LayoutY - 1)));
+                        var ratio = new Vector2(MathHelper.Lerp(1.0f / (LayoutX + 1) - 0.05f, (float)LayoutX / (LayoutX + 1) + 0.05f, i / (float)(LayoutX - 1)),
+                            MathHelper.Lerp(1.0f / (LayoutY + 1) - 0.05f, (float)LayoutY / (LayoutY + 1) + 0.05f, j / (float)(LayoutY - 1)));
                         // Positions are set here during rendering, so cursor animation reads zeros
                         // until the first render.
                         ItemPositionAsRatio[n] = ratio;
