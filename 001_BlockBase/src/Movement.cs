@@ -44,7 +44,7 @@ namespace BlockBase
 
         public static void LoadContent()
         {
-            Movement.MaxVeloLen = Movement.maxVeloLenBaseScale * Tank.ScaleIndependantFactor;
+            Movement.MaxVeloLen = Movement.maxVeloLenBaseScale * Tank.ScaleIndependentFactor;
             Movement.OneFrameInSeconds = (float) MaximinusGame.Instance.TargetElapsedTime.TotalSeconds;
         }
 
@@ -494,7 +494,7 @@ namespace BlockBase
 
             // The ideal camera sits 12 up, 12 back and 4 left in scaled units. tankPos is the
             // fallback near the cannon.
-            var camPos = this.StateDisplay.position + (mo.Up * 12f + mo.Backward * 12f + mo.Left * 4f) * Tank.ScaleIndependantFactor;
+            var camPos = this.StateDisplay.position + (mo.Up * 12f + mo.Backward * 12f + mo.Left * 4f) * Tank.ScaleIndependentFactor;
             var tankPos = this.CannonStartPos + mo.Left * Tank.BoundLeft * 0.7f + mo.Up * Tank.BoundUp * 1f + mo.Backward * Tank.BoundFront * 0f;
 
             var cameraViewDirection = Vector3.Normalize(mo.Forward + mo.Down * 0.3f);

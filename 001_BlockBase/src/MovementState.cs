@@ -255,7 +255,7 @@ namespace BlockBase
                 {
                     collisionLeft /= collisionLeftLen;
                     velocity += collisionLeft * Vector3.Dot(velocity, -collisionLeft);
-                    velocity += collisionLeft * 0.15f * Tank.ScaleIndependantFactor; //Allow user to go up based on his effort                    
+                    velocity += collisionLeft * 0.15f * Tank.ScaleIndependentFactor; //Allow user to go up based on his effort                    
                     movementFromRot *= 0.2f;
                 }
 

@@ -40,7 +40,7 @@ namespace BlockBase
         public static float BoundFront;
         public static float BoundUp;
         public static float BoundTurretUp;
-        public static float ScaleIndependantFactor;
+        public static float ScaleIndependentFactor;
         public static float Collision_TankTank_SphereRadius;
         public static float CannonStartHeight;
         public static float CannonLength;
@@ -167,7 +167,7 @@ namespace BlockBase
         {
             // A byte from 0 to 255 maps to a hue ratio from 0 to 1. playerIndex must be between 0
             // and 7.
-            var hueRatio = ((float)newColor / 255f);
+            var hueRatio = (newColor / 255f);
             Colors[playerIndex] = MenusBlock.Garage.ColorByRatioStatic(hueRatio).ToVector3();
 
             SendNewColors();
@@ -178,7 +178,7 @@ namespace BlockBase
             float randomColor;
             foreach (var randomColorBoxed in randomColors)
             {
-                randomColor = (float)randomColorBoxed;
+                randomColor = randomColorBoxed;
                 if (Math.Abs(ratio - randomColor) < .1)
                 {
                     return true;
@@ -263,13 +263,13 @@ namespace BlockBase
             BoundUp = BoxBase.Max.Y * ScaleFromModel;
             // This equals 1 when BoundFront is 3.9174, so other sizes scale relative to that front
             // bound.
-            ScaleIndependantFactor = BoundFront / 3.9174f;
+            ScaleIndependentFactor = BoundFront / 3.9174f;
 
             // AdditionalAmbientShading is a static that CreateVBIforPart reads for every vertex it
             // writes, so each call uses whatever value was set last. Set it before each group.
             AdditionalAmbientShading = 1f;
             // The order matters. BASE_BOX bounds are read above and feed BoundFront,
-            // ScaleIndependantFactor and the collision radii. CANNON must come before
+            // ScaleIndependentFactor and the collision radii. CANNON must come before
             // CANNON_START, CANNON_END and CANNON_ROTULE, because it sets CannonStartHeight,
             // CannonStartInForward and CannonLength, which they use. FLAG_POLE must come before
             // FLAG for FlagInitialOffset. The tracks need BoundLeft, BoundFront and BoundUp.
@@ -330,15 +330,14 @@ namespace BlockBase
             model.Meshes[0].MeshParts[0].VertexBuffer.Dispose();
             model.Meshes[0].MeshParts[0].IndexBuffer.Dispose();
 
-            // These part indices must match the Index constants above and the slot count of 8. The
-            // literal values 1 to 6 repeat IndexBase through IndexWheelRR.
+            // These part indices must match the Index constants above and the slot count of 8.
             Draws.Effect.Parameters["MaxPlayers"].SetValue(8);
-            Draws.Effect.Parameters["TankIndexBase"].SetValue(1);
-            Draws.Effect.Parameters["TankIndexBaseNoColor"].SetValue(2);
-            Draws.Effect.Parameters["TankIndexWheelFL"].SetValue(3);
-            Draws.Effect.Parameters["TankIndexWheelFR"].SetValue(4);
-            Draws.Effect.Parameters["TankIndexWheelRL"].SetValue(5);
-            Draws.Effect.Parameters["TankIndexWheelRR"].SetValue(6);
+            Draws.Effect.Parameters["TankIndexBase"].SetValue(IndexBase);
+            Draws.Effect.Parameters["TankIndexBaseNoColor"].SetValue(IndexBaseNoColor);
+            Draws.Effect.Parameters["TankIndexWheelFL"].SetValue(IndexWheelFL);
+            Draws.Effect.Parameters["TankIndexWheelFR"].SetValue(IndexWheelFR);
+            Draws.Effect.Parameters["TankIndexWheelRL"].SetValue(IndexWheelRL);
+            Draws.Effect.Parameters["TankIndexWheelRR"].SetValue(IndexWheelRR);
 
             Draws.Effect.Parameters["TankIndexTurret"].SetValue(IndexTurret);
             Draws.Effect.Parameters["TankIndexCannon"].SetValue(IndexCannon);
@@ -532,16 +531,16 @@ namespace BlockBase
 
                 for (int index = 0; index < part.PrimitiveCount; index++)
                 {
-                    var indexHerte = index * 3;
+                    var triangleStart = index * 3;
 
-                    newIndices[indexOffset + indexHerte + 0] = (ushort)(indexOffset + indexHerte + 0);
+                    newIndices[indexOffset + triangleStart + 0] = (ushort)(indexOffset + triangleStart + 0);
                     // On the second pass indices 1 and 2 swap, reversing the winding so the
                     // duplicate triangle faces the other way; the normal is negated below to
                     // match. Only the flag takes this second pass, giving it a visible back side.
-                    newIndices[indexOffset + indexHerte + 1] = (ushort)(indexOffset + indexHerte + (meshPart == 1 ? 2 : 1));
-                    newIndices[indexOffset + indexHerte + 2] = (ushort)(indexOffset + indexHerte + (meshPart == 1 ? 1 : 2));
+                    newIndices[indexOffset + triangleStart + 1] = (ushort)(indexOffset + triangleStart + (meshPart == 1 ? 2 : 1));
+                    newIndices[indexOffset + triangleStart + 2] = (ushort)(indexOffset + triangleStart + (meshPart == 1 ? 1 : 2));
 
-                    var indexHere = part.StartIndex + indexHerte;
+                    var indexHere = part.StartIndex + triangleStart;
 
                     // Each vertex is moved by its bone transform and then scaled by
                     // ScaleFromModel, the same scale the bounds use.
@@ -555,9 +554,9 @@ namespace BlockBase
                     if (meshPart == 1)
                         normal *= -1;
 
-                    newVertices[indexOffset + indexHerte + 0] = new VertexModel(position0 + offsetPosition, normal, BoxBase, indexPart, AdditionalAmbientShading);
-                    newVertices[indexOffset + indexHerte + 1] = new VertexModel(position1 + offsetPosition, normal, BoxBase, indexPart, AdditionalAmbientShading);
-                    newVertices[indexOffset + indexHerte + 2] = new VertexModel(position2 + offsetPosition, normal, BoxBase, indexPart, AdditionalAmbientShading);
+                    newVertices[indexOffset + triangleStart + 0] = new VertexModel(position0 + offsetPosition, normal, BoxBase, indexPart, AdditionalAmbientShading);
+                    newVertices[indexOffset + triangleStart + 1] = new VertexModel(position1 + offsetPosition, normal, BoxBase, indexPart, AdditionalAmbientShading);
+                    newVertices[indexOffset + triangleStart + 2] = new VertexModel(position2 + offsetPosition, normal, BoxBase, indexPart, AdditionalAmbientShading);
                 }
             }
 
@@ -711,7 +710,7 @@ namespace BlockBase
                     {
                         faces[f][i] = Vector3.Transform(FrontFace[i], transformations[f]) * scaleFaces;
                         // With the 0.000 factor this always comes out as zero, so the depth terms
-                        // here and in AddNonProtudingFace have no effect.
+                        // here and in AddNonProtrudingFace have no effect.
                         OffsetMoreDepth = scaleFaces.Y * 0.000f / 6f;
                         if (faces[f][i].Y > 0) faces[f][i].Y += OffsetMoreDepth;
                         faces[f][i] += Vector3.Down * (scaleFaces.Y / 2 + OffsetMoreDepth);
@@ -810,16 +809,16 @@ namespace BlockBase
 
                         // These join faces link each part to the next. Vertices with Z > 0 take
                         // the next part's index, so the shader stretches the face across the gap.
-                        indexOffset = AddNonProtudingFace((BlockData.Block.Vertex.NormalType)2, p, faces, part_index, nextPartIndex, newIndices, newVertices, indexOffset, new BoundingBox());
-                        indexOffset = AddNonProtudingFace((BlockData.Block.Vertex.NormalType)3, p, faces, part_index, nextPartIndex, newIndices, newVertices, indexOffset, new BoundingBox());
-                        indexOffset = AddNonProtudingFace((BlockData.Block.Vertex.NormalType)1, p, faces, part_index, nextPartIndex, newIndices, newVertices, indexOffset, new BoundingBox());
-                        indexOffset = AddNonProtudingFace((BlockData.Block.Vertex.NormalType)0, p, faces, part_index, nextPartIndex, newIndices, newVertices, indexOffset, new BoundingBox());
+                        indexOffset = AddNonProtrudingFace((BlockData.Block.Vertex.NormalType)2, p, faces, part_index, nextPartIndex, newIndices, newVertices, indexOffset, new BoundingBox());
+                        indexOffset = AddNonProtrudingFace((BlockData.Block.Vertex.NormalType)3, p, faces, part_index, nextPartIndex, newIndices, newVertices, indexOffset, new BoundingBox());
+                        indexOffset = AddNonProtrudingFace((BlockData.Block.Vertex.NormalType)1, p, faces, part_index, nextPartIndex, newIndices, newVertices, indexOffset, new BoundingBox());
+                        indexOffset = AddNonProtrudingFace((BlockData.Block.Vertex.NormalType)0, p, faces, part_index, nextPartIndex, newIndices, newVertices, indexOffset, new BoundingBox());
                     }
 
                 return indexOffset;
             }
 
-            private static int AddNonProtudingFace(BlockData.Block.Vertex.NormalType normalCode, int side, Vector3[][] faces, float partIndex, float nextPartIndex, ushort[] newIndices, VertexModel[] newVertices, int startOffset, BoundingBox box)
+            private static int AddNonProtrudingFace(BlockData.Block.Vertex.NormalType normalCode, int side, Vector3[][] faces, float partIndex, float nextPartIndex, ushort[] newIndices, VertexModel[] newVertices, int startOffset, BoundingBox box)
             {
                 // Pick the face matching the normal code
                 int index = (int)normalCode;
@@ -904,12 +903,11 @@ namespace BlockBase
 
             static float ComputeAmbientShading(int partIndex, Vector3 position, Vector3 normal, Vector3 positionInBoundingBox)
             {
-                // Case labels are the raw Index values: 1 is base, 2 is base without colour, 16 is
-                // turret, and so on. They must be changed together with the constants. Case 17
-                // tests IndexCannonEnd, which can never match there.
+                // Case labels are the Index constants. The IndexCannon case tests IndexCannonEnd,
+                // which can never match there.
                 switch (partIndex)
                 {
-                    case 1: // BASE
+                    case IndexBase: // BASE
                         if (Math.Abs(normal.X) >= .99f)
                         {
                             // Support, from 0 to .5 for y from 0 to 1 i.e. to the h of bounding box
@@ -933,14 +931,14 @@ namespace BlockBase
                         }
                         return 1f;
 
-                    case 2: // BASE BODY
+                    case IndexBaseNoColor: // BASE BODY
                         if (Math.Abs(0.5f - positionInBoundingBox.X) < .4f)
                             return .1f; // under the carity for the base main chasis
                         else if (positionInBoundingBox.Y < .001f)
                             return 0f; // no ambient at the base for track wheels
                         else return .4f;
 
-                    case 16: // TURRET
+                    case IndexTurret: // TURRET
                         if (normal.Y < -.9f)
                             return .7f;
                         else if (Math.Abs(0.5f - positionInBoundingBox.Z) < .4f && positionInBoundingBox.Y < .9f)
@@ -953,7 +951,7 @@ namespace BlockBase
 
                     // The cannon end counts as dark only strictly inside its Z extent, so the end
                     // caps keep their light.
-                    case 17: // CANNON MAIN PART
+                    case IndexCannon: // CANNON MAIN PART
                         if (partIndex == IndexCannonEnd && positionInBoundingBox.Z > .01f && positionInBoundingBox.Z < .99f)
                             // For the rotationg cannon end part, this prevent it full dark because its
                             // position is compute relative to its rotation axis and not relative to itself
@@ -962,37 +960,37 @@ namespace BlockBase
                             return .5f; // nose down
                         return 1f;
 
-                    case 18: // CANNON_START
-                    case 19: // CANNON_END
+                    case IndexCannonStart: // CANNON_START
+                    case IndexCannonEnd: // CANNON_END
                         if (partIndex == IndexCannonEnd && positionInBoundingBox.Z > .01f && positionInBoundingBox.Z < .99f)
                             return 0f;
                         else if (positionInBoundingBox.Y < .1f)
                             return .5f;
                         return 1f;
 
-                    case 24: // FLAG SUCPPORT LEFT
-                    case 25:
+                    case IndexFlagSupportLeft: // FLAG SUCPPORT LEFT
+                    case IndexFlagSupportRight:
                         { // FLAG SUCPPORT RIGHT
                             var positionInterpolation = (partIndex == IndexFlagSupportLeft) ? 1 - positionInBoundingBox.X : positionInBoundingBox.X;
 
                             return MathHelper.Lerp(.3f, 1f, Math.Min(1f, positionInterpolation + positionInBoundingBox.Z));
                         }
-                    case 0: // BASE DARKER
+                    case IndexBaseDarker: // BASE DARKER
                         return MathHelper.Lerp(.4f, .9f, Math.Min(1f, positionInBoundingBox.Z));
 
-                    case 26: // TURRET CONTROLS
+                    case IndexTurretControls: // TURRET CONTROLS
                         {
                             if (normal.Z > .99f)
                                 return MathHelper.Lerp(.2f, .5f, positionInBoundingBox.Y);
 
                             return MathHelper.Lerp(.1f, 1f, positionInBoundingBox.Y);
                         }
-                    case 27: // TURRET CONTROLS NOCOLOR
+                    case IndexTurretControlsNoColor: // TURRET CONTROLS NOCOLOR
                         if (normal.Z < -.99f)
                             return .2f;
 
                         return MathHelper.Lerp(.2f, 1f, positionInBoundingBox.Y);
-                    case 29: // TURRET SUPPORT
+                    case IndexTurretSupport: // TURRET SUPPORT
                         if (positionInBoundingBox.Y < .01f)
                             return .3f;
                         else return .1f;
@@ -1048,7 +1046,7 @@ namespace BlockBase
                 Scale = Vector3.Zero;
 
                 // compute the colormap index
-                IndexAndTwoRotations = Vector3.UnitX * ((float)playerIndex + 0.5f);
+                IndexAndTwoRotations = Vector3.UnitX * (playerIndex + 0.5f);
 
                 Scales_Cannon_FlagPole = Vector3.One;
                 Tracks = Vector2.Zero;
