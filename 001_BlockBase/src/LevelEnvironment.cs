@@ -25,7 +25,7 @@ namespace BlockBase {
 		private static VertexBuffer WaterDeepVB = null;
 		private static IndexBuffer WaterIB = null;
 
-		private static readonly Color DeepWater = new Color(0.0f, (float)101 / 255.0f, (float)223 / 255.0f);
+		private static readonly Color DeepWater = new Color(0.0f, 101 / 255.0f, 223 / 255.0f);
 
 		public static volatile bool WaterDitheredReady = false;
 		static ManagedThread rebuildThread;
@@ -43,12 +43,11 @@ namespace BlockBase {
             uint ditherVertexCount = (waterFacePerDimension + 1) * (waterFacePerDimension + 1);
 			WaterVB = new VertexBuffer(LevelData.Device, VertexPositionTexture.VertexDeclaration, (int)ditherVertexCount, BufferUsage.WriteOnly); //Area
 
-            // Despite the name this is an index count: 6 indices (two triangles) per cell, so
-            // 256*256*6 = 393216 indices.
-            uint ditherFaceCount = (uint)(3 * 2 * waterFacePerDimension * waterFacePerDimension);
+            // 6 indices (two triangles) per cell, so 256*256*6 = 393216 indices.
+            uint ditherIndexCount = 3 * 2 * waterFacePerDimension * waterFacePerDimension;
 			// 32-bit indices are needed because 66049 vertices exceed the 65535 a 16-bit index can
 			// address.
-			WaterIB = new IndexBuffer(LevelData.Device, IndexElementSize.ThirtyTwoBits, (int)ditherFaceCount, BufferUsage.WriteOnly);
+			WaterIB = new IndexBuffer(LevelData.Device, IndexElementSize.ThirtyTwoBits, (int)ditherIndexCount, BufferUsage.WriteOnly);
 
 			rebuildThread = new ManagedThread(3);
 		}
@@ -83,7 +82,7 @@ namespace BlockBase {
 			// An earlier rebuild that ended after the reset has set the flag again.
 			WaterDitheredReady = false;
 
-			Vector3 center = new Vector3((float)(LevelData.Current.Size.X / 2), 0.0f, (float)(LevelData.Current.Size.Z / 2));
+			Vector3 center = new Vector3(LevelData.Current.Size.X / 2, 0.0f, LevelData.Current.Size.Z / 2);
 			Vector3 br = center + (new Vector3(1.0f, 0.0f, 1.0f) * waterSide / 2.0f);
 			Vector3 ul = center - (new Vector3(1.0f, 0.0f, 1.0f) * waterSide / 2.0f);
 			// Pushes each corner outward by its own offset again, doubling the span to 2*waterSide
@@ -94,11 +93,11 @@ namespace BlockBase {
 			List<VertexPositionTexture> ditheredVertex = new List<VertexPositionTexture>();
             for(int nx = 0; nx <= waterFacePerDimension; ++nx) {
                 for(int nz = 0; nz <= waterFacePerDimension; ++nz) {
-					Vector2 dimensionInterpolator = new Vector2((float)nx / (float)waterFacePerDimension, (float)nz / (float)waterFacePerDimension);
+					Vector2 dimensionInterpolator = new Vector2((float)nx / waterFacePerDimension, (float)nz / waterFacePerDimension);
 					// The texture coordinate runs 0..1 across the grid. The height is fixed at
 					// 4.5, independent of the level size.
-					VertexPositionTexture vpt = new VertexPositionTexture(new Vector3(MathHelper.Lerp(br.X, ul.X, dimensionInterpolator.X), 4.5f, MathHelper.Lerp(br.Z, ul.Z, dimensionInterpolator.Y)), dimensionInterpolator);
-					ditheredVertex.Add(vpt);
+					VertexPositionTexture vertex = new VertexPositionTexture(new Vector3(MathHelper.Lerp(br.X, ul.X, dimensionInterpolator.X), 4.5f, MathHelper.Lerp(br.Z, ul.Z, dimensionInterpolator.Y)), dimensionInterpolator);
+					ditheredVertex.Add(vertex);
 				}
 			}
 			WaterVB.SetData(ditheredVertex.ToArray());
@@ -131,7 +130,7 @@ namespace BlockBase {
 			WaterDitheredReady = false;
 			rebuildThread.AddTask(new ThreadTask(BuildDitheredWaterCB));
 			
-			Vector3 waterCenter = new Vector3((float)(LevelData.Current.Size.X / 2), 0.0f, (float)(LevelData.Current.Size.Z / 2));
+			Vector3 waterCenter = new Vector3(LevelData.Current.Size.X / 2, 0.0f, LevelData.Current.Size.Z / 2);
 			// Sinks the deep plane 25 units below the level centre, under the water grid at 4.5.
 			waterCenter += Vector3.Down * 100.0f / 4.0f;
 
@@ -140,15 +139,15 @@ namespace BlockBase {
 			VertexPositionTexture[] vertexDeep = new VertexPositionTexture[WaterDeepVB.VertexCount];
 			// Each call covers one quadrant around the centre; the signs of the offset choose the
 			// quadrant.
-			AddQuadWaterDeep(waterCenter, vertexDeep, 0, new Vector2((float)waterSizeLateral, (float)waterSizeLateral));
-			AddQuadWaterDeep(waterCenter, vertexDeep, 1, new Vector2((float)waterSizeLateral, -(float)waterSizeLateral));
-			AddQuadWaterDeep(waterCenter, vertexDeep, 2, new Vector2(-(float)waterSizeLateral, -(float)waterSizeLateral));
-			AddQuadWaterDeep(waterCenter, vertexDeep, 3, new Vector2(-(float)waterSizeLateral, (float)waterSizeLateral));
+			AddQuadWaterDeep(waterCenter, vertexDeep, 0, new Vector2(waterSizeLateral, waterSizeLateral));
+			AddQuadWaterDeep(waterCenter, vertexDeep, 1, new Vector2(waterSizeLateral, -waterSizeLateral));
+			AddQuadWaterDeep(waterCenter, vertexDeep, 2, new Vector2(-waterSizeLateral, -waterSizeLateral));
+			AddQuadWaterDeep(waterCenter, vertexDeep, 3, new Vector2(-waterSizeLateral, waterSizeLateral));
 			WaterDeepVB.SetData(vertexDeep);
 
 			// Packs the centre X, the centre Z and the larger half-extent into one Vector3 for the
 			// shader.
-			Draws.Effect.Parameters["LevelCenter2D"].SetValue(new Vector3((float)(LevelData.Current.Size.X / 2), (float)(LevelData.Current.Size.Z / 2), (float)Math.Max(LevelData.Current.Size.X / 2, LevelData.Current.Size.Z / 2)));
+			Draws.Effect.Parameters["LevelCenter2D"].SetValue(new Vector3(LevelData.Current.Size.X / 2, LevelData.Current.Size.Z / 2, Math.Max(LevelData.Current.Size.X / 2, LevelData.Current.Size.Z / 2)));
 		}
 
 		/// <summary>
