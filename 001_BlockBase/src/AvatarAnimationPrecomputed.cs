@@ -103,7 +103,7 @@ namespace BlockBase
                 case Special.ArmsBentDoingThingsWithHands:
                     // Oscillates by at most 0.02 s around 2.876 s, one sine period over the loop,
                     // so the pose barely moves.
-                    val = ((double)frame / (double)nbFrames);
+                    val = ((double)frame / nbFrames);
                     val *= (float)(2 * Math.PI);
                     val = Math.Sin(val);
                     val *= 2d / 100;

@@ -41,12 +41,12 @@ namespace BlockBase {
             }
         }
         #region avatar init
-        public void BuildAvatarCB(System.IAsyncResult syncResult) {
+        public void BuildAvatarCB(System.IAsyncResult asyncResult) {
             try {
                 AvatarDescription avatar;
                 // A null result means a random body, so this method also serves as the completion
                 // callback for fetching a gamer's avatar.
-                if (syncResult == null) { //--random fake body
+                if (asyncResult == null) { //--random fake body
                     avatar = AvatarDescription.CreateRandom();
                 } else { //--other bodies
                     avatar = AvatarDescription.EndGetFromGamer(BuildAvatarAsyncObject);

@@ -67,12 +67,12 @@ namespace BlockBase
             // Walks the enum upward from zero until a value is undefined, so SFXid values must
             // stay contiguous from 0. The array index of each pool equals the enum value, which
             // PlaySFX and Reset_Serial rely on.
-            for (SFXid SFXid = SFXid.FireRocket; Enum.IsDefined(typeof(SFXid), SFXid); SFXid++)
+            for (SFXid id = SFXid.FireRocket; Enum.IsDefined(typeof(SFXid), id); id++)
             {
                 SoundEffectInstanceWithStartTime[] SFXlist = new SoundEffectInstanceWithStartTime[SFXinstanceCountPerType];
                 // The asset name is the enum member's name, so renaming a member also needs a
                 // matching "SFX/<name>" asset.
-                var sfx = MaximinusGame.ContentManager.Load<SoundEffect>("SFX/" + SFXid.ToString());
+                var sfx = MaximinusGame.ContentManager.Load<SoundEffect>("SFX/" + id.ToString());
                 for (int n = 0; n < SFXinstanceCountPerType; n++)
                     SFXlist[n] = new SoundEffectInstanceWithStartTime(sfx);
                 SFXlistOfArrays.Add(SFXlist);
@@ -123,9 +123,9 @@ namespace BlockBase
 
         public static void Reset_Serial()
         {
-            for (SFXid SFXid = SFXid.FireRocket; Enum.IsDefined(typeof(SFXid), SFXid); SFXid++)
+            for (SFXid id = SFXid.FireRocket; Enum.IsDefined(typeof(SFXid), id); id++)
             {
-                SoundEffectInstanceWithStartTime[] list = SFX[(int)SFXid];
+                SoundEffectInstanceWithStartTime[] list = SFX[(int)id];
                 foreach (SoundEffectInstanceWithStartTime sound in list)
                     sound.Reset_Serial();
             }

@@ -93,7 +93,7 @@ namespace BlockBase
             {
                 Tank.SetCustomColorAndSendNewColors(Player.LocalPlayer.Index, storageBytes[0]);
                 // Byte 0..255 becomes the garage slider value 0..1, e.g. 128 gives about 0.502.
-                MenusBlock.Garage.ColorChosen = ((float)storageBytes[0]) / 255f;
+                MenusBlock.Garage.ColorChosen = storageBytes[0] / 255f;
             }
             //now that we have finished loading everything, do a garbage collect
             System.GC.Collect();

@@ -37,7 +37,7 @@ namespace BlockBase
             int variableData = varBuffer + additionalIndex + additionalDataGraphic;
             int buffers;
             int cpu;
-            int worldData;
+            int managed;
             string ret;
 
             int managedChunkData = 0;
@@ -56,12 +56,12 @@ namespace BlockBase
             buffers = ((VertexData)Chunk.RuntimeBuilders[0]).AllocatedSize()
                 + (Chunk.RuntimeBuilders.Length > 1 ? ((VertexData)Chunk.RuntimeBuilders[1]).AllocatedSize() : 0);
             cpu = dataPerColumn + buffers + managedChunkData;
-            worldData = (int)MemoryUsage.Managed;
+            managed = (int)MemoryUsage.Managed;
 
-            ret = "MANAGED "+PrintBigNumber.Format(worldData) + newLine +
+            ret = "MANAGED "+PrintBigNumber.Format(managed) + newLine +
                 "CPU " + PrintBigNumber.Format(cpu) + newLine +
                 "GRAPHIC " + PrintBigNumber.Format(variableData) + newLine +
-                "MANAGED + GRAPHIC " + PrintBigNumber.Format(worldData + variableData) + newLine +
+                "MANAGED + GRAPHIC " + PrintBigNumber.Format(managed + variableData) + newLine +
                 separator +
                 "VERTEX (C/S) " + PrintBigNumber.Format(vCount, false) + "/"
                 + PrintBigNumber.Format(((VertexData)Chunk.RuntimeBuilders[0]).VertexItemSize) + newLine +
