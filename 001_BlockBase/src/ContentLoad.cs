@@ -103,7 +103,7 @@ namespace BlockBase
 
             // Level 99 is loaded first; the load runs on the threaded event, so this returns
             // before the level is ready.
-            Updates.CurrentLevelIndex = 99;
+            Updates.CurrentLevelIndex = Updates.IntroLevelIndex;
             LevelData.Load_SetThreadedEvent(Updates.CurrentLevelIndex);
         }
     }

@@ -404,7 +404,7 @@ namespace BlockBase
             public bool ReadyToPreRender;
 
             public NamesGUI()
-                : base(Drawing3D_V2.NewRenderTarget(GUI.NamesGUI.CellSize.X, GUI.NamesGUI.CellSize.Y * 8, 0), "GUInames", 0.0f, true)
+                : base(Drawing3D_V2.NewRenderTarget(GUI.NamesGUI.CellSize.X, GUI.NamesGUI.CellSize.Y * Player.MaxPlayers, 0), "GUInames", 0.0f, true)
             {
             }
 
@@ -450,7 +450,7 @@ namespace BlockBase
                 // UV u runs from 1 to 0 to mirror each name horizontally, and each quad samples
                 // cell index of the 8-row texture; positions are left at the origin for the shader
                 // to place.
-                for (int index = 0; index < 8; ++index)
+                for (int index = 0; index < Player.MaxPlayers; ++index)
                     new Item(vertices, index, new Vector2(1f / 1f, (index + 1) / 8f), new Vector2(0.0f, index / 8f), Vector3.Zero, Vector3.Zero, GUI.NamesGUI.WorldSize.X, GUI.NamesGUI.WorldSize.Y);
                 return vertices;
             }
@@ -467,7 +467,7 @@ namespace BlockBase
                     Maximinus.MaximinusGame.Draw2D.Device.Clear(Color.Transparent);
                     MenusBlock.SB.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend);
                     Rectangle destinationRectangle = new Rectangle(0, 0, GUI.NamesGUI.CellSize.X, GUI.NamesGUI.CellSize.Y);
-                    for (int index = 0; index < 8; ++index)
+                    for (int index = 0; index < Player.MaxPlayers; ++index)
                     {
                         try
                         {

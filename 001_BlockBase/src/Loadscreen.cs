@@ -45,7 +45,7 @@ namespace BlockBase
                 if (prevAbsoluteRatio < 1)
                 {
                     // Level index 99 also closes the network session before the level change.
-                    if (deferredIndex == 99)
+                    if (deferredIndex == Updates.IntroLevelIndex)
                     {
                         Maximinus.Networking.Utils.DisposeSession();
                     }

@@ -523,7 +523,7 @@ namespace BlockBase
 					{
 						// During gameplay, a network error returns to level 99 through the load
 						// screen; in the intro it just steps back.
-						if(!Updates.IsIntro) LoadScreen.InitiateLoad(99);
+						if(!Updates.IsIntro) LoadScreen.InitiateLoad(Updates.IntroLevelIndex);
 						else ChangeMenu(back);
 					}
 					else if (ID== IDconfirmQuitSession && NetGame.State== NetGame.StateT.PreGame)
@@ -1482,7 +1482,7 @@ namespace BlockBase
 				new List<Rectangle>
 				{
 					new Rectangle(0,0,400,280),
-					new Rectangle(0,298,400,8*Background.Height+10)
+					new Rectangle(0,298,400,Player.MaxPlayers*Background.Height+10)
 				});
             
             new PanelCustom(IDmultiplayer,300,300,RenderCallbacks.RenderWaitForCurrentRequestToFinish);
@@ -1501,7 +1501,7 @@ namespace BlockBase
 			ScreenChoice.ChooseDebug.PreLoad(IDdebug,new Vector2(1.0f,1.1f));
 
 			Panel.RatioX = 1.0f;
-			PanelScores = new PanelCustom(-1, PanelScoresWidth,100+Background.Height*8+50, NetScores.Render);
+			PanelScores = new PanelCustom(-1, PanelScoresWidth,100+Background.Height*Player.MaxPlayers+50, NetScores.Render);
 				
 			ReadyToPreRender = true;
 			PreLoaded = true;
@@ -1798,7 +1798,7 @@ namespace BlockBase
 			else if (buttonID == BUTTONconfirmQuitToMainMenu || buttonID==BUTTONbotGameOverMainMenu)
 			{
 				NetGame.RequestEndSession(true);
-				LoadScreen.InitiateLoad(99);
+				LoadScreen.InitiateLoad(Updates.IntroLevelIndex);
 			}
 			else if (buttonID == BUTTONpauseDebug)
 			{

@@ -67,7 +67,7 @@ namespace BlockBase
         /// Holds indexes into Player.Instances, ordered by HasBetterScoreThan, and is rebuilt from
         /// empty on every Render call.
         /// </summary>
-        private static readonly List<int> SortedIndexes      = new List<int>(8); // sorted from the player with the more kills to the one with the less
+        private static readonly List<int> SortedIndexes      = new List<int>(Player.MaxPlayers); // sorted from the player with the more kills to the one with the less
         public static void Render()
         {
             LabelsRender.Draw(LabelsRender.Type.Scores, new Vector2(Maximinus.MaximinusGame.ViewportSize.X / 2f, 33), Color.Red);
@@ -285,7 +285,7 @@ namespace BlockBase
                 }
                 // Bots 1 to 7 carry on from the slot after the last type, which is why DrawBot
                 // reads them at RateUnits plus the bot index.
-                for (int i = 1; i < 8; i++)
+                for (int i = 1; i < Player.MaxPlayers; i++)
                 {
                     MenusBlock.DrawStringOutlined(Bot.Name(i), Maximinus.MaximinusGame.Draw2D.FontTitle, pos, Color.White, ValueScale, 2, false);
                     SourceRects[(int)type] = new Rectangle(0, (int)pos.Y, Render.Width, Maximinus.MaximinusGame.Draw2D.FontTitle.LineSpacing);

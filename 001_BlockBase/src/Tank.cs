@@ -69,7 +69,7 @@ namespace BlockBase
                 MaximinusFace = Maximinus.MaximinusGame.ContentManager.Load<Texture2D>("UI/MyFace");
 
                 // A texture containing all the flags, one below the other, one per player.
-                Render = Maximinus.Drawing3D_V2.NewRenderTarget(Size, Size * 8, 0);
+                Render = Maximinus.Drawing3D_V2.NewRenderTarget(Size, Size * Player.MaxPlayers, 0);
 
                 Draws.Effect.Parameters["TankFlag"].SetValue(Render);
             }
@@ -155,7 +155,7 @@ namespace BlockBase
             }
         }
 
-        public static readonly Vector3[] Colors = new Vector3[8];
+        public static readonly Vector3[] Colors = new Vector3[Player.MaxPlayers];
         static float AdditionalAmbientShading = 1f;
 
         public static void SendNewColors()
@@ -196,7 +196,7 @@ namespace BlockBase
             // Eight players, matching the 8 instance slots and the 8 flag rows. Player 0 always
             // gets the fixed hue .42857143. The others retry up to 11 random hues to stay at least
             // .1 from every hue already chosen. If all attempts fail, the last hue is kept anyway.
-            for (int p = 0; p < 8; p++)
+            for (int p = 0; p < Player.MaxPlayers; p++)
             {
                 float colorRatio = 0;
                 int count = 0, max = 10;
@@ -224,7 +224,7 @@ namespace BlockBase
             
             // One instance slot per player, indexed by player.Index. It is written each frame with
             // Discard.
-            InstancesVB = new Microsoft.Xna.Framework.Graphics.DynamicVertexBuffer(BlockData.LevelData.Device, Vertex.VertexDeclaration, 8, Microsoft.Xna.Framework.Graphics.BufferUsage.WriteOnly);
+            InstancesVB = new Microsoft.Xna.Framework.Graphics.DynamicVertexBuffer(BlockData.LevelData.Device, Vertex.VertexDeclaration, Player.MaxPlayers, Microsoft.Xna.Framework.Graphics.BufferUsage.WriteOnly);
             Instances = new Vertex[InstancesVB.VertexCount];
             
             // Each slot's shader index is fixed here as index + 0.5, so the shader's truncation
@@ -331,7 +331,7 @@ namespace BlockBase
             model.Meshes[0].MeshParts[0].IndexBuffer.Dispose();
 
             // These part indices must match the Index constants above and the slot count of 8.
-            Draws.Effect.Parameters["MaxPlayers"].SetValue(8);
+            Draws.Effect.Parameters["MaxPlayers"].SetValue(Player.MaxPlayers);
             Draws.Effect.Parameters["TankIndexBase"].SetValue(IndexBase);
             Draws.Effect.Parameters["TankIndexBaseNoColor"].SetValue(IndexBaseNoColor);
             Draws.Effect.Parameters["TankIndexWheelFL"].SetValue(IndexWheelFL);
