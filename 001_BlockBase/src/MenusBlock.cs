@@ -149,15 +149,15 @@ namespace BlockBase
             public static Cursor buttonColorCursor;
             public static void RenderCB()
 			{
-				Rectangle rectangle=MaximinusGame.Viewport;
-				rectangle.X+=50;
-				rectangle.Y+=20;
-				rectangle.Width-=100;
-				rectangle.Height-=40;
-				SB.Draw(MaximinusGame.Draw2D.BlankTex,new Rectangle(rectangle.X-3,rectangle.Y-3,rectangle.Width+6,rectangle.Height+6),Color.White);
-				for(int x=0;x<rectangle.Width;x++)
+				Rectangle band=MaximinusGame.Viewport;
+				band.X+=50;
+				band.Y+=20;
+				band.Width-=100;
+				band.Height-=40;
+				SB.Draw(MaximinusGame.Draw2D.BlankTex,new Rectangle(band.X-3,band.Y-3,band.Width+6,band.Height+6),Color.White);
+				for(int x=0;x<band.Width;x++)
 				{
-					SB.Draw(MaximinusGame.Draw2D.BlankTex,new Rectangle(rectangle.X+x,rectangle.Y,1,rectangle.Height),ColorByRatioStatic(1.0f*x/rectangle.Width));
+					SB.Draw(MaximinusGame.Draw2D.BlankTex,new Rectangle(band.X+x,band.Y,1,band.Height),ColorByRatioStatic(1.0f*x/band.Width));
 				}
 			}
 			#endregion
@@ -1179,8 +1179,8 @@ namespace BlockBase
 			if (Trial.IsTrial)
 				for (int i = 0; i < buttonsMain.Count; i++)
                 {
-                    Button but=buttonsMain[i];
-					if (but!=null && (but.ID == BUTTONmainPurchase))
+                    Button button=buttonsMain[i];
+					if (button!=null && (button.ID == BUTTONmainPurchase))
 					{
 						buttonsMain.Insert(i+1,Button.Separator);
 						break;
