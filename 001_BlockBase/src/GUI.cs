@@ -290,7 +290,7 @@ namespace BlockBase
             }
 
             readonly StringBuilder timerValue = new StringBuilder(7);
-            static readonly string TimerLabel2 = " : ";
+            static readonly string TimerSeparator = " : ";
             static readonly string TimerLabelRespawn = "RESPAWN IN  ";
             readonly Texture2D IconClock, IconDeath;
 
@@ -330,8 +330,8 @@ namespace BlockBase
                 {
                     if (MenusBlock.SB != null && this.ReadyToPreRenderConstants)
                     {
-                        var source = this.Texture as RenderTarget2D;
-                        Maximinus.MaximinusGame.Draw2D.Device.SetRenderTarget(source);
+                        var renderTarget = this.Texture as RenderTarget2D;
+                        Maximinus.MaximinusGame.Draw2D.Device.SetRenderTarget(renderTarget);
                         Maximinus.MaximinusGame.Draw2D.Device.Clear(Color.Transparent);
                         MenusBlock.SB.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend);
                         MenusBlock.SB.Draw(sourceTexture, Vector2.Zero, Color.White);
@@ -356,7 +356,7 @@ namespace BlockBase
                         seconds = secondsRemaining % 60;
                         timerValue.Length = 0;
                         timerValue.AppendNumber(minutes);
-                        timerValue.Append(TimerLabel2);
+                        timerValue.Append(TimerSeparator);
                         // Pads seconds to two digits; e.g. 125 seconds shows as 2 : 05.
                         if (seconds < 10)
                             timerValue.AppendNumber(0);
