@@ -38,25 +38,25 @@ namespace BlockBase
             packetWriter.Write(DoubleRatioToByte(playerMovement.StateSimulation.orientationBase.Up.Y));
             packetWriter.Write(DoubleRatioToByte(playerMovement.StateSimulation.orientationBase.Up.Z));
             // Turret angle as a fraction of a full turn, 0 to 2π, clamped to 0..1.
-            packetWriter.Write(SingleRatioToShort(playerMovement.StateSimulation.rotationTurret / 6.2831855f));
+            packetWriter.Write(SingleRatioToShort(playerMovement.StateSimulation.rotationTurret / MathHelper.TwoPi));
             // Cannon angle divided by 1.1780972 (3π/8), giving -1..1 for the ±3π/8 range.
-            packetWriter.Write(DoubleRatioToShort(playerMovement.StateSimulation.rotationCannon / 1.1780972f));
-            Vector3 vector = playerMovement.StateSimulation.velocity / Movement.MaxVeloLen;
-            packetWriter.Write(DoubleRatioToShort(vector.X));
-            packetWriter.Write(DoubleRatioToShort(vector.Y));
-            packetWriter.Write(DoubleRatioToShort(vector.Z));
+            packetWriter.Write(DoubleRatioToShort(playerMovement.StateSimulation.rotationCannon / Movement.RotationCannonMax));
+            Vector3 velocityRatio = playerMovement.StateSimulation.velocity / Movement.MaxVeloLen;
+            packetWriter.Write(DoubleRatioToShort(velocityRatio.X));
+            packetWriter.Write(DoubleRatioToShort(velocityRatio.Y));
+            packetWriter.Write(DoubleRatioToShort(velocityRatio.Z));
             packetWriter.Write(DoubleRatioToShort(playerMovement.inputLook.X));
             packetWriter.Write(DoubleRatioToShort(playerMovement.inputLook.Y));
             packetWriter.Write(DoubleRatioToShort(playerMovement.inputMove.X));
             packetWriter.Write(DoubleRatioToShort(playerMovement.inputMove.Y));
             // Low 7 bits carry the trigger factor 0..127; the high bit is set while alive, and
             // Read strips it the same way.
-            byte num = (byte) (Utils.clampRatio(playerMovement.inputSensitivyFactorFromTrigger) * 127f);
+            byte triggerAndAlive = (byte) (Utils.clampRatio(playerMovement.inputSensitivyFactorFromTrigger) * 127f);
             if (!playerMovement.player.Movement.Dead)
             {
-                num += 0x80;
+                triggerAndAlive += 0x80;
             }
-            packetWriter.Write(num);
+            packetWriter.Write(triggerAndAlive);
             // The MG fields are written when any of the three slots holds a shot; Read expects
             // them whenever any MG flag bit in the message ID is set, so PackMessageID must agree
             // with these slots.
@@ -103,9 +103,9 @@ namespace BlockBase
         /// </summary>
         private static Vector3 RoundHighPrecisionPosition(Vector3 position)
         {
-            Vector3 vector;
-            UnpackPosition(PackPosition(position.X, LevelData.Current.Size.X), PackPosition(position.Y, LevelData.Current.Size.Y), PackPosition(position.Z, LevelData.Current.Size.Z), out vector);
-            return vector;
+            Vector3 roundedPosition;
+            UnpackPosition(PackPosition(position.X, LevelData.Current.Size.X), PackPosition(position.Y, LevelData.Current.Size.Y), PackPosition(position.Z, LevelData.Current.Size.Z), out roundedPosition);
+            return roundedPosition;
         }
 
         private static Vector3 RoundHighPrecisionDirection(Vector3 direction) => 
@@ -115,13 +115,13 @@ namespace BlockBase
         {
             // Example: level size 100, position 20 gives (20 + 30) / 160 = 0.3125, packed as
             // 20479.
-            float amount = (position + 30f) / ((float) (dimensionLength + 60));
+            float amount = (position + PackPositionGapInEveryDirection) / ((float) (dimensionLength + 2 * PackPositionGapInEveryDirection));
             return (ushort) (Utils.clampRatio(amount) * 65535f);
         }
 
         private static void UnpackPosition(ushort packedX, ushort packedY, ushort packedZ, out Vector3 position)
         {
-            position = new Vector3((packedX / 65535f) * (LevelData.Current.Size.X + 60) - 30f, (packedY / 65535f) * (LevelData.Current.Size.Y + 60) - 30f, (packedZ / 65535f) * (LevelData.Current.Size.Z + 60) - 30f);
+            position = new Vector3((packedX / 65535f) * (LevelData.Current.Size.X + 2 * PackPositionGapInEveryDirection) - PackPositionGapInEveryDirection, (packedY / 65535f) * (LevelData.Current.Size.Y + 2 * PackPositionGapInEveryDirection) - PackPositionGapInEveryDirection, (packedZ / 65535f) * (LevelData.Current.Size.Z + 2 * PackPositionGapInEveryDirection) - PackPositionGapInEveryDirection);
         }
 
         /// <summary>
@@ -130,17 +130,17 @@ namespace BlockBase
         /// </summary>
         public static byte PackMessageID(NetCallbacks.MessageID messageID)
         {
-            byte num = (byte) messageID;
-            if (num >= 0x10)
+            byte packedID = (byte) messageID;
+            if (packedID >= IDbitMG0)
             {
                 Utils.BreakDebugger();
-                return num;
+                return packedID;
             }
             if (messageID == NetCallbacks.MessageID.Sync)
             {
                 if (Player.LocalPlayer.gun.LocalMGshotsMostRecentFirst[0] != null)
                 {
-                    num = (byte) (num + 0x10);
+                    packedID = (byte) (packedID + IDbitMG0);
                 }
                 if (Player.LocalPlayer.gun.LocalMGshotsMostRecentFirst[1] != null)
                 {
@@ -152,7 +152,7 @@ namespace BlockBase
                     }
                     else
                     {
-                        num = (byte) (num + 0x20);
+                        packedID = (byte) (packedID + IDbitMG1);
                     }
                 }
                 if (Player.LocalPlayer.gun.LocalMGshotsMostRecentFirst[2] != null)
@@ -163,11 +163,11 @@ namespace BlockBase
                     }
                     else
                     {
-                        num = (byte) (num + 0x40);
+                        packedID = (byte) (packedID + IDbitMG2);
                     }
                 }
             }
-            return num;
+            return packedID;
         }
 
         public static NetCallbacks.MessageID UnpackMessageID(byte input, out bool firingMG0, out bool firingMG1, out bool firingMG2)
@@ -176,20 +176,20 @@ namespace BlockBase
             firingMG1 = false;
             firingMG2 = false;
             // Bits are peeled from the highest down so the remaining value is the bare message ID.
-            if (input >= 0x40)
+            if (input >= IDbitMG2)
             {
                 firingMG2 = true;
-                input = (byte) (input - 0x40);
+                input = (byte) (input - IDbitMG2);
             }
-            if (input >= 0x20)
+            if (input >= IDbitMG1)
             {
                 firingMG1 = true;
-                input = (byte) (input - 0x20);
+                input = (byte) (input - IDbitMG1);
             }
-            if (input >= 0x10)
+            if (input >= IDbitMG0)
             {
                 firingMG0 = true;
-                input = (byte) (input - 0x10);
+                input = (byte) (input - IDbitMG0);
             }
             return (NetCallbacks.MessageID) input;
         }
@@ -238,28 +238,28 @@ namespace BlockBase
         {
             UnpackPosition(packetReader.ReadUInt16(), packetReader.ReadUInt16(), packetReader.ReadUInt16(), out stateToReadInto.position);
             UnpackOrientation(packetReader, ref stateToReadInto.orientationBase);
-            stateToReadInto.rotationTurret = SingleRatioFromShort(packetReader.ReadInt16()) * 6.2831855f;
-            stateToReadInto.rotationCannon = DoubleRatioFromShort(packetReader.ReadInt16()) * 1.1780972f;
+            stateToReadInto.rotationTurret = SingleRatioFromShort(packetReader.ReadInt16()) * MathHelper.TwoPi;
+            stateToReadInto.rotationCannon = DoubleRatioFromShort(packetReader.ReadInt16()) * Movement.RotationCannonMax;
             // Derived matrices must be rebuilt after turret and cannon angles change and before
             // the cannon exit position is used below.
             stateToReadInto.ComputeMatrixOtherThanBase();
             stateToReadInto.velocity = new Vector3(DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16())) * Movement.MaxVeloLen;
             stateToReadInto.VeloLen = stateToReadInto.velocity.Length();
-            Vector2 vector = new Vector2(DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16()));
-            Vector2 vector2 = new Vector2(DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16()));
-            byte num = packetReader.ReadByte();
-            bool flag = false;
-            if (num >= 0x80)
+            Vector2 inputLook = new Vector2(DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16()));
+            Vector2 inputMove = new Vector2(DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16()));
+            byte triggerAndAlive = packetReader.ReadByte();
+            bool alive = false;
+            if (triggerAndAlive >= 0x80)
             {
-                flag = true;
-                num = (byte) (num - 0x80);
+                alive = true;
+                triggerAndAlive = (byte) (triggerAndAlive - 0x80);
             }
-            senderLocalInstance.Movement.inputLook = vector;
-            senderLocalInstance.Movement.inputMove = vector2;
-            senderLocalInstance.Movement.inputSensitivyFactorFromTrigger = ((float) num) / 127f;
+            senderLocalInstance.Movement.inputLook = inputLook;
+            senderLocalInstance.Movement.inputMove = inputMove;
+            senderLocalInstance.Movement.inputSensitivyFactorFromTrigger = ((float) triggerAndAlive) / 127f;
             // Only a revive reported more than 0.3 s from the local death time resets death state,
             // so a stale alive flag sent around the moment of death is ignored.
-            if ((flag && senderLocalInstance.Movement.Dead) && (Math.Abs(remoteGameTime - senderLocalInstance.Movement.DeathTime) > 0.3f))
+            if ((alive && senderLocalInstance.Movement.Dead) && (Math.Abs(remoteGameTime - senderLocalInstance.Movement.DeathTime) > 0.3f))
             {
                 senderLocalInstance.Movement.ResetDeathState();
             }
@@ -270,46 +270,46 @@ namespace BlockBase
             }
             else
             {
-                Vector3 vector3;
-                UnpackPosition(packetReader.ReadUInt16(), packetReader.ReadUInt16(), packetReader.ReadUInt16(), out vector3);
-                Vector3 dir = new Vector3(DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16()));
-                Vector3 vector5;
-                UnpackPosition(packetReader.ReadUInt16(), packetReader.ReadUInt16(), packetReader.ReadUInt16(), out vector5);
-                Vector3 vector6 = new Vector3(DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16()));
+                Vector3 posMG1;
+                UnpackPosition(packetReader.ReadUInt16(), packetReader.ReadUInt16(), packetReader.ReadUInt16(), out posMG1);
+                Vector3 dirMG1 = new Vector3(DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16()));
+                Vector3 posMG2;
+                UnpackPosition(packetReader.ReadUInt16(), packetReader.ReadUInt16(), packetReader.ReadUInt16(), out posMG2);
+                Vector3 dirMG2 = new Vector3(DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16()), DoubleRatioFromShort(packetReader.ReadInt16()));
                 if (firingMG0)
                 {
                     // Slot 0 is fired from the reconstructed cannon exit; a zero direction falls
                     // back to the gun's forward, rounded to wire precision.
-                    NetReceive.RemoteProjectiles.ReceiveAnyProj(SpecialBlocks.Vertex.Type.MachineGunProjectile, senderLocalInstance, RoundHighPrecisionPosition(stateToReadInto.ComputeCannonExitPosForFiring), (dir != Vector3.Zero) ? dir : RoundHighPrecisionDirection(stateToReadInto.orientationGuns.Forward), remoteGameTime, 0);
+                    NetReceive.RemoteProjectiles.ReceiveAnyProj(SpecialBlocks.Vertex.Type.MachineGunProjectile, senderLocalInstance, RoundHighPrecisionPosition(stateToReadInto.ComputeCannonExitPosForFiring), (dirMG1 != Vector3.Zero) ? dirMG1 : RoundHighPrecisionDirection(stateToReadInto.orientationGuns.Forward), remoteGameTime, 0);
                 }
                 if (firingMG1)
                 {
                     // Older slots are back-dated one frame per slot.
-                    NetReceive.RemoteProjectiles.ReceiveAnyProj(SpecialBlocks.Vertex.Type.MachineGunProjectile, senderLocalInstance, vector3, dir, remoteGameTime - (1f * MaximinusGame.FrameTimeSeconds), 1);
+                    NetReceive.RemoteProjectiles.ReceiveAnyProj(SpecialBlocks.Vertex.Type.MachineGunProjectile, senderLocalInstance, posMG1, dirMG1, remoteGameTime - (1f * MaximinusGame.FrameTimeSeconds), 1);
                 }
                 if (firingMG2)
                 {
-                    NetReceive.RemoteProjectiles.ReceiveAnyProj(SpecialBlocks.Vertex.Type.MachineGunProjectile, senderLocalInstance, vector5, vector6, remoteGameTime - (2f * MaximinusGame.FrameTimeSeconds), 2);
+                    NetReceive.RemoteProjectiles.ReceiveAnyProj(SpecialBlocks.Vertex.Type.MachineGunProjectile, senderLocalInstance, posMG2, dirMG2, remoteGameTime - (2f * MaximinusGame.FrameTimeSeconds), 2);
                     // When the previous remote shot is under eight frames old, frames 3 up to the
                     // sync interval are filled by interpolating from slot 2 toward that previous
                     // shot.
                     if (Time.TimeSince(senderLocalInstance.NetPlayer.LastRemoteMGproj.Time) < (MaximinusGame.FrameTimeSeconds * 8f))
                     {
-                        int num2 = 3;
-                        while (num2 < Maximinus.Networking.Utils.FrameBetweenSyncPackets)
+                        int frame = 3;
+                        while (frame < Maximinus.Networking.Utils.FrameBetweenSyncPackets)
                         {
                             // Example: interval 6 gives fractions 0.25, 0.5 and 0.75 for frames 3,
                             // 4 and 5.
-                            float num3 = ((float) (num2 - 2)) / ((float) (Maximinus.Networking.Utils.FrameBetweenSyncPackets - 2));
+                            float fraction = ((float) (frame - 2)) / ((float) (Maximinus.Networking.Utils.FrameBetweenSyncPackets - 2));
                             try
                             {
-                                NetReceive.RemoteProjectiles.ReceiveAnyProj(SpecialBlocks.Vertex.Type.MachineGunProjectile, senderLocalInstance, Vector3.Lerp(vector5, senderLocalInstance.NetPlayer.LastRemoteMGproj.Pos, num3), Vector3.Normalize(Vector3.Lerp(vector6, senderLocalInstance.NetPlayer.LastRemoteMGproj.Dir, num3)), remoteGameTime - (num2 * MaximinusGame.FrameTimeSeconds), num2);
+                                NetReceive.RemoteProjectiles.ReceiveAnyProj(SpecialBlocks.Vertex.Type.MachineGunProjectile, senderLocalInstance, Vector3.Lerp(posMG2, senderLocalInstance.NetPlayer.LastRemoteMGproj.Pos, fraction), Vector3.Normalize(Vector3.Lerp(dirMG2, senderLocalInstance.NetPlayer.LastRemoteMGproj.Dir, fraction)), remoteGameTime - (frame * MaximinusGame.FrameTimeSeconds), frame);
                             }
                             catch (Exception exception)
                             {
                                 Utils.BreakDebugger(exception);
                             }
-                            num2++;
+                            frame++;
                         }
                         return;
                     }
