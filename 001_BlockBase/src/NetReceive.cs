@@ -86,14 +86,14 @@ namespace BlockBase
                 if (senderLocalInstance == null)
                     continue;
 
-                bool change_BulSwi;
-                bool change_MG;
-                bool change_Shield;
+                bool firingMG0;
+                bool firingMG1;
+                bool firingMG2;
 
-                // The first byte carries the message ID plus three change flags that
+                // The first byte carries the message ID plus three MG firing flags that
                 // NetMovementSync.Read needs later for Sync packets.
                 NetCallbacks.MessageID messageType = NetMovementSync.UnpackMessageID(packetReader.ReadByte(),
-                                                                out change_BulSwi, out change_MG, out change_Shield);
+                                                                out firingMG0, out firingMG1, out firingMG2);
 
                 float readTime = 0;
                 float latency = 0;
@@ -225,7 +225,7 @@ namespace BlockBase
                             stateBeforeReading = senderLocalInstance.Movement.StateSimulation;
                             senderLocalInstance.Movement.currentSmoothing = 1;
                             NetMovementSync.Read(packetReader, ref senderLocalInstance.Movement.StateSimulation,
-                                change_BulSwi, change_MG, change_Shield, senderLocalInstance, readTime);
+                                firingMG0, firingMG1, firingMG2, senderLocalInstance, readTime);
 
                             //simulate forward from that state in Update,
                             //  letting simulated state lag by (latency)
@@ -242,7 +242,7 @@ namespace BlockBase
                             // when within 0.5 s of the lag-corrected time, so an outlier packet
                             // cannot jolt the clock.
                             if (SyncGameTime(senderLocalInstance.NetPlayer))
-                                if (Time.CurrentTime < 10 || Math.Abs(Time.CurrentTime - (readTime + latency)) < 5e-1)
+                                if (Time.CurrentTime < 10 || Math.Abs(Time.CurrentTime - (readTime + latency)) < 0.5)
                                     Time.AdjustFor(readTime, latency);
                         }
 
