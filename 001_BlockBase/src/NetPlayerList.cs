@@ -177,7 +177,7 @@ namespace BlockBase {
 				// Picks the fewest frames between packets, from 1 to 6, whose upload rate fits
 				// within the limit for this gamer count. If none fits, 6 is used.
 				int framesBetweenPackets = 1;
-				for (; framesBetweenPackets < 6; framesBetweenPackets++) {
+				for (; framesBetweenPackets < NetUpdate.MaxFBP; framesBetweenPackets++) {
 					int upRateUsed = NetUpdate.ComputeMaxUpRateWithoutVoice(framesBetweenPackets);
 					if (upRateUsed <= NetUpdate.MaxUpRate(Maximinus.Networking.Utils.AllGamers.Count))
 						break;

@@ -133,7 +133,7 @@ namespace BlockBase
                     case Utils.NetworkResult.SessionNeedsUpdate:
                         MenusBlock.ChangeMenu(MenusBlock.IDchooseSession);
                         // The flag stays set once found, so later results do not clear it.
-                        if (!NewerVersionFoundInOtherSessions) NewerVersionFoundInOtherSessions = CheckNewerSessionsExit;
+                        if (!NewerVersionFoundInOtherSessions) NewerVersionFoundInOtherSessions = CheckNewerSessionsExist;
                         break;
                     default:
                         NetGame.RequestEndSession(false);
@@ -143,13 +143,13 @@ namespace BlockBase
         /// <summary>
         /// True when any listed session has a property 4 value above 52.
         /// </summary>
-        static bool CheckNewerSessionsExit
+        static bool CheckNewerSessionsExist
         {
             get
             {
                 foreach (AvailableNetworkSession session in Utils.AvailableSessions)
                 {
-                    System.Nullable<int> v = session.SessionProperties[4];
+                    System.Nullable<int> v = session.SessionProperties[NetGame.IndexSubVersion];
                     if (v.HasValue && 52 < v.Value) return true;
                 }
                 return false;

@@ -80,7 +80,7 @@ namespace BlockBase
             {
                 case NetCallbacks.MessageID.CustomSettingQuery:
                 case NetCallbacks.MessageID.CustomSettingAnswer:
-                    packetWriter.Write((byte)MenusBlock.Garage.ColorChosenAsByte);
+                    packetWriter.Write(MenusBlock.Garage.ColorChosenAsByte);
                     // The same constant is stored as the host session's sub-version and compared
                     // with other sessions' property 4.
                     packetWriter.Write((byte)52);
@@ -92,10 +92,10 @@ namespace BlockBase
 
                 case NetCallbacks.MessageID.ACKdeath:
                     packetWriter.Write((Single)Updates.Time.CurrentTime);
-                    byte? byteInstance = Player.LocalPlayer.Movement.DeathKillerLocalIndex;
+                    byte? killerLocalIndex = Player.LocalPlayer.Movement.DeathKillerLocalIndex;
                     // With no killer index recorded, the local gamer's own Id is written as the
                     // killer.
-                    packetWriter.Write(!byteInstance.HasValue ? Player.LocalPlayer.NetPlayer.NetGamer.Id : Player.Instances[byteInstance.Value].NetPlayer.NetGamer.Id);
+                    packetWriter.Write(!killerLocalIndex.HasValue ? Player.LocalPlayer.NetPlayer.NetGamer.Id : Player.Instances[killerLocalIndex.Value].NetPlayer.NetGamer.Id);
                     break;
 
                 case NetCallbacks.MessageID.Score:
