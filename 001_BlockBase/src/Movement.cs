@@ -102,7 +102,7 @@ namespace BlockBase
         /// <summary>By how much the sensitivity should be lowered because the player is firing.
         /// Effect doesn't look exactly like it can be described as the trigger isn't idle at zero,
         /// it also has an intersting lowering effect for the other triggers.</summary>
-        public float inputSensitivyFactorFromTrigger;
+        public float inputSensitivityFactorFromTrigger;
         private Vector2 botMove;
         private Vector2 botLook;
 
@@ -154,7 +154,7 @@ namespace BlockBase
 
             this.inputLook = Vector2.Zero;
             this.inputMove = Vector2.Zero;
-            this.inputSensitivyFactorFromTrigger = 1f;
+            this.inputSensitivityFactorFromTrigger = 1f;
 
             foreach(var corner in this.Corners) corner.Reset();
             if(this.player.IsTheLocalPlayer) this.SetCamera(smoothLerp: false, realVelo: Vector3.Zero);
@@ -326,11 +326,11 @@ namespace BlockBase
                     
                     // Eases toward the target sensitivity over several frames instead of jumping
                     // straight to it.
-                    this.inputSensitivyFactorFromTrigger = MathHelper.Lerp(desiredSensitivity, this.inputSensitivyFactorFromTrigger, Utils.OldPosWeightVal);
+                    this.inputSensitivityFactorFromTrigger = MathHelper.Lerp(desiredSensitivity, this.inputSensitivityFactorFromTrigger, Utils.OldPosWeightVal);
 
                     // When we reach the extreme limits we better force the value to the exact limit to avoid considering the tank being on move when on indeed still.
                     if(  (desiredSensitivity <= Movement.MinLowSensitivityFactor || desiredSensitivity >= 1f)
-                        && Math.Abs(desiredSensitivity - this.inputSensitivyFactorFromTrigger) < 0.01f) this.inputSensitivyFactorFromTrigger = desiredSensitivity;
+                        && Math.Abs(desiredSensitivity - this.inputSensitivityFactorFromTrigger) < 0.01f) this.inputSensitivityFactorFromTrigger = desiredSensitivity;
 
                     if (Movement.InvertYAxis) { this.inputLook.Y *= -1f; }
                 }
@@ -532,7 +532,7 @@ namespace BlockBase
 
             // Zoom goes from 0 at full sensitivity (1) to 1 at the lowest (0.25). For example,
             // sensitivity 0.625 gives zoom 0.5.
-            MaximinusGame.Instance.Camera.ZoomFactor = 1f - (this.inputSensitivyFactorFromTrigger - MinLowSensitivityFactor) / 0.75f;
+            MaximinusGame.Instance.Camera.ZoomFactor = 1f - (this.inputSensitivityFactorFromTrigger - MinLowSensitivityFactor) / 0.75f;
             if(MaximinusGame.Instance.Camera.ZoomFactor > 0f)
             {
                 // While zooming, the view turns toward the mortar's predicted landing point or

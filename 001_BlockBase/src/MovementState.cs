@@ -227,7 +227,7 @@ namespace BlockBase
             const float RotationBodyAmount = 0.065f;       
             float rotation = RotationBodyAmount;
 
-            rotation *= Math.Min(player.inputSensitivyFactorFromTrigger, MathHelper.Lerp(1f, (player.player.gun.type == Gun.Type.Builder) ? (4f / 13f) : (3f / 13f), player.player.gun.WantsToFireAnyGunTransition));
+            rotation *= Math.Min(player.inputSensitivityFactorFromTrigger, MathHelper.Lerp(1f, (player.player.gun.type == Gun.Type.Builder) ? (4f / 13f) : (3f / 13f), player.player.gun.WantsToFireAnyGunTransition));
 
             previousOrientationGunsInUp = orientationGuns.Forward.Y;
 

@@ -51,7 +51,7 @@ namespace BlockBase
             packetWriter.Write(DoubleRatioToShort(playerMovement.inputMove.Y));
             // Low 7 bits carry the trigger factor 0..127; the high bit is set while alive, and
             // Read strips it the same way.
-            byte triggerAndAlive = (byte) (Utils.clampRatio(playerMovement.inputSensitivyFactorFromTrigger) * 127f);
+            byte triggerAndAlive = (byte) (Utils.clampRatio(playerMovement.inputSensitivityFactorFromTrigger) * 127f);
             if (!playerMovement.player.Movement.Dead)
             {
                 triggerAndAlive += 0x80;
@@ -256,7 +256,7 @@ namespace BlockBase
             }
             senderLocalInstance.Movement.inputLook = inputLook;
             senderLocalInstance.Movement.inputMove = inputMove;
-            senderLocalInstance.Movement.inputSensitivyFactorFromTrigger = ((float) triggerAndAlive) / 127f;
+            senderLocalInstance.Movement.inputSensitivityFactorFromTrigger = ((float) triggerAndAlive) / 127f;
             // Only a revive reported more than 0.3 s from the local death time resets death state,
             // so a stale alive flag sent around the moment of death is ignored.
             if ((alive && senderLocalInstance.Movement.Dead) && (Math.Abs(remoteGameTime - senderLocalInstance.Movement.DeathTime) > 0.3f))

@@ -294,7 +294,7 @@ namespace BlockBase {
 			if (BlockBase.Input.GameplayInputDisabled || GUI.Menus.Enabled || Player.LocalPlayer.Movement.Dead) {
 				// While gameplay is paused, sensitivity drifts back to 1 and zoom to 0 at 0.05 per
 				// frame, so both recover within 20 frames.
-				Player.LocalPlayer.Movement.inputSensitivyFactorFromTrigger = Math.Min(1, Player.LocalPlayer.Movement.inputSensitivyFactorFromTrigger + 0.05f);
+				Player.LocalPlayer.Movement.inputSensitivityFactorFromTrigger = Math.Min(1, Player.LocalPlayer.Movement.inputSensitivityFactorFromTrigger + 0.05f);
 				MaximinusGame.Instance.Camera.ZoomFactor = Math.Max(0, MaximinusGame.Instance.Camera.ZoomFactor - 0.05f);
 			}
 
