@@ -198,9 +198,9 @@ namespace BlockBase
             // A hit only counts when the sphere is reached within this frame's travel (0 to
             // translationLength) and the shooter is not this tank, so a tank cannot hit itself.
             if( intersect.HasValue && (intersect >= 0f) && (intersect <= translationLength)
-                && (byte) this.player.Index != (byte) projectileVertex.UnpackCollidableProjectileShooterLocalIndex)
+                && (byte) this.player.Index != projectileVertex.UnpackCollidableProjectileShooterLocalIndex)
             {
-                var playerIndex = (byte) projectileVertex.UnpackCollidableProjectileShooterLocalIndex;
+                var playerIndex = projectileVertex.UnpackCollidableProjectileShooterLocalIndex;
                 int futureHealth = this.health;
                 if(type == Vertex.Type.MachineGunProjectile)
                 {
@@ -405,7 +405,7 @@ namespace BlockBase
 
             // The smoothing weight drops by 0.25 each frame. A fresh value of 1 reaches 0 after 4
             // frames, and from then on the display is pure simulation.
-            var realSmooth = Movement.MinLowSensitivityFactor; // Smooth increment proportional to nb of frames considered (problem when by chance a frame takes more time...)
+            var realSmooth = 0.25f; // Smooth increment proportional to nb of frames considered (problem when by chance a frame takes more time...)
             this.currentSmoothing -= realSmooth;
             if(this.currentSmoothing < 0f) this.currentSmoothing = 0f;
             var oldRealPos = this.StateSimulation.position;
@@ -570,8 +570,7 @@ namespace BlockBase
 
         private static Vector3 ComputeCamPos(Vector3 newPosIfAvailable, Vector3 newPosIfNotAvailable, float availableFactor)
         {
-            var mixedPos = Vector3.Lerp(newPosIfNotAvailable, newPosIfAvailable, availableFactor);
-            return mixedPos;
+            return Vector3.Lerp(newPosIfNotAvailable, newPosIfAvailable, availableFactor);
         }
 
         #endregion Methods
@@ -704,8 +703,7 @@ namespace BlockBase
 
             public static Vector3 PositionAverage(Corner[] corners)
             {
-                Vector3 avgPos = (corners[Corner.IndexFrontLeft].position + corners[Corner.IndexFrontRight].position + corners[Corner.IndexBackLeft].position + corners[Corner.IndexBackRight].position) / 4f;
-                return avgPos;
+                return (corners[Corner.IndexFrontLeft].position + corners[Corner.IndexFrontRight].position + corners[Corner.IndexBackLeft].position + corners[Corner.IndexBackRight].position) / 4f;
             }
 
             /// <summary>
@@ -714,12 +712,12 @@ namespace BlockBase
             /// </summary>
             public static Matrix Orientation(Corner[] corners)
             {
-                var middleLeftPos = (corners[0].position + corners[1].position) / 2f;
-                var middleRightPos = (corners[2].position + corners[3].position) / 2f;
-                var middleFrontPos = (corners[0].position + corners[2].position) / 2f;
-                var middleBackPos = (corners[1].position + corners[3].position) / 2f;
-                var orienDir_FB = Vector3.Normalize(middleLeftPos - middleRightPos);
-                var cross_FB_LR = Vector3.Cross(orienDir_FB, middleFrontPos - middleBackPos);
+                var middleFrontPos = (corners[Corner.IndexFrontLeft].position + corners[Corner.IndexFrontRight].position) / 2f;
+                var middleBackPos = (corners[Corner.IndexBackLeft].position + corners[Corner.IndexBackRight].position) / 2f;
+                var middleLeftPos = (corners[Corner.IndexFrontLeft].position + corners[Corner.IndexBackLeft].position) / 2f;
+                var middleRightPos = (corners[Corner.IndexFrontRight].position + corners[Corner.IndexBackRight].position) / 2f;
+                var orienDir_FB = Vector3.Normalize(middleFrontPos - middleBackPos);
+                var cross_FB_LR = Vector3.Cross(orienDir_FB, middleLeftPos - middleRightPos);
                 var orienDir_UD = Vector3.Normalize(cross_FB_LR);
                 var orienDir_LR = Vector3.Normalize(Vector3.Cross(orienDir_UD, orienDir_FB));
                 // Corners that have collapsed together give NaN axes. Identity is returned in that
