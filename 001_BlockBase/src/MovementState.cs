@@ -124,7 +124,7 @@ namespace BlockBase
             {
                 return;
             }
-            rotationCannon = MathHelper.Clamp(rotationCannon + amount, -0.4362f, 1.1780972f); 
+            rotationCannon = MathHelper.Clamp(rotationCannon + amount, -0.4362f, Movement.RotationCannonMax); 
         }
 
         void RotateCannonToCompensateForOtherChange(ref float previousOrientationGunsInUp, ref Matrix newOrientationBase)
@@ -217,17 +217,17 @@ namespace BlockBase
             }
             else
             {
-                if (position.Y < -1f && player.IsNotNetworkPrediction)
+                if (position.Y < Movement.WaterDeathThreshold && player.IsNotNetworkPrediction)
                 {
                     player.KilledByWater();
                     return;
                 }
             }
 
-            const float RotationBodyAmount = 0.065f;       
+            const float RotationBodyAmount = Movement.LookSpeedDefault;       
             float rotation = RotationBodyAmount;
 
-            rotation *= Math.Min(player.inputSensitivityFactorFromTrigger, MathHelper.Lerp(1f, (player.player.gun.type == Gun.Type.Builder) ? (4f / 13f) : (3f / 13f), player.player.gun.WantsToFireAnyGunTransition));
+            rotation *= Math.Min(player.inputSensitivityFactorFromTrigger, MathHelper.Lerp(1f, (player.player.gun.type == Gun.Type.Builder) ? Movement.LookSpeedFiringBuilderFactor : Movement.LookSpeedFiringFactor, player.player.gun.WantsToFireAnyGunTransition));
 
             previousOrientationGunsInUp = orientationGuns.Forward.Y;
 
@@ -236,18 +236,18 @@ namespace BlockBase
 
             RotateCannon(player.inputLook.Y * rotation);
 
-            Vector3 movementFromRot = (orientationTurret.Forward) * player.inputMove.Y * 0.15f + (orientationTurret.Right) * player.inputMove.X * 0.15f;
+            Vector3 movementFromRot = (orientationTurret.Forward) * player.inputMove.Y * Movement.MoveSpeed + (orientationTurret.Right) * player.inputMove.X * Movement.MoveSpeed;
 
             
 
             if (countBlocksAboveInitialized)
             {
                 Vector3 collisionLeft = Vector3.Zero;
-                if (player.Corners[0].TouchesWallTooHighToClimb) collisionLeft += orientationBase.Backward + orientationBase.Right;
-                if (player.Corners[2].TouchesWallTooHighToClimb) collisionLeft += orientationBase.Forward + orientationBase.Right;
+                if (player.Corners[Movement.Corner.IndexFrontLeft].TouchesWallTooHighToClimb) collisionLeft += orientationBase.Backward + orientationBase.Right;
+                if (player.Corners[Movement.Corner.IndexBackLeft].TouchesWallTooHighToClimb) collisionLeft += orientationBase.Forward + orientationBase.Right;
                                 
-                if (player.Corners[1].TouchesWallTooHighToClimb) collisionLeft += orientationBase.Backward + orientationBase.Left;
-                if (player.Corners[3].TouchesWallTooHighToClimb) collisionLeft += orientationBase.Forward + orientationBase.Left;
+                if (player.Corners[Movement.Corner.IndexFrontRight].TouchesWallTooHighToClimb) collisionLeft += orientationBase.Backward + orientationBase.Left;
+                if (player.Corners[Movement.Corner.IndexBackRight].TouchesWallTooHighToClimb) collisionLeft += orientationBase.Forward + orientationBase.Left;
 
                 float collisionLeftLen = collisionLeft.Length();
 
@@ -297,8 +297,8 @@ namespace BlockBase
                 float turnAmount = Vector3.Dot(vturn, orientationBase.Left) * 0.25f;                                
                 RotateTurret(-turnAmount);
                 RotateBase(orientationBase.Up, turnAmount);
-                TracksRatios.X += (1 + turnAmount * (float)0.15f);
-                TracksRatios.Y -= (1 + turnAmount * (float)0.15f);
+                TracksRatios.X += (1 + turnAmount * 0.15f);
+                TracksRatios.Y -= (1 + turnAmount * 0.15f);
 
                 TracksRatios.X = TracksRatios.X % 1;
                 TracksRatios.Y = TracksRatios.Y % 1;
