@@ -105,7 +105,7 @@ namespace BlockBase
                 // Geometry is read here, in the serial update, rather than when input arrives. The
                 // shot therefore uses the orientation and exit position of the update that
                 // computes it.
-                Orientation = Player.Movement.StateSimulation.Orientation(17);
+                Orientation = Player.Movement.StateSimulation.Orientation(Tank.IndexCannon);
                 Position = Player.Movement.StateSimulation.ComputeCannonExitPosForFiring;
                 Time = (float) Updates.Time.CurrentTime;
                 switch (GunType)
@@ -252,7 +252,7 @@ namespace BlockBase
             if (type == Type.Builder)
             {
                 BuilderSelectedBlockDistance = null;
-                Matrix rotation = player.Movement.StateSimulation.Orientation(17);
+                Matrix rotation = player.Movement.StateSimulation.Orientation(Tank.IndexCannon);
                 Vector3 cannonExitPos = player.Movement.CannonExitPos;
                 // Cells are stepped one unit at a time along the aim, up to BuilderMaxLen units.
                 // The first usable cell wins, and its distance is what ShootBuilder checks for
@@ -317,11 +317,11 @@ namespace BlockBase
                     IsSolidForBuilder(pointTested + diagZ + diagX + diagY, out fullType));
         }
 
-        public static int NotYetCommited(Point3D pointTested)
+        public static int NotYetCommitted(Point3D pointTested)
         {
-            for (int i = 0; i < Projectile.CreatedBlocksNotYetCommited.Count; i++)
+            for (int i = 0; i < Projectile.CreatedBlocksNotYetCommitted.Count; i++)
             {
-                if (Projectile.CreatedBlocksNotYetCommited[i].Position == pointTested)
+                if (Projectile.CreatedBlocksNotYetCommitted[i].Position == pointTested)
                 {
                     return i;
                 }
@@ -477,7 +477,7 @@ namespace BlockBase
             // ImplosionRadius toward the shooter. It is then snapped to a cell and moved by 0.5
             // onto that cell's centre, so a second shot at the same spot builds in front of the
             // first one.
-            if (NotYetCommited(Point3D.ConvertFromFloat(finalPosCenter)) >= 0)
+            if (NotYetCommitted(Point3D.ConvertFromFloat(finalPosCenter)) >= 0)
             {
                 Vector3 direction = finalPosCenter - startPos;
                 finalPosCenter = Point3D.ConvertFromFloat(finalPosCenter - Vector3.Normalize(direction) * LevelData.ImplosionRadius)
@@ -487,17 +487,17 @@ namespace BlockBase
             foreach (var point in BuilderBlocksItem)
             {
                 Vector3 index = finalPosCenter + point;
-                Point3D cudeIndex = Point3D.ConvertFromFloat(index);
+                Point3D cubeIndex = Point3D.ConvertFromFloat(index);
                 // Each cell of the precomputed shape is placed only if it is inside the level, not
                 // solid, and not already pending. Cells that fail are skipped without shifting the
                 // rest.
-                if (!LevelData.Current.IsSolid(cudeIndex) && LevelData.Current.IsInside(cudeIndex) &&
-                    NotYetCommited(cudeIndex) < 0)
+                if (!LevelData.Current.IsSolid(cubeIndex) && LevelData.Current.IsInside(cubeIndex) &&
+                    NotYetCommitted(cubeIndex) < 0)
                 {
-                    Block.BlockAndColor blk = new Block.BlockAndColor(cudeIndex, color, 0, 0, false);
+                    Block.BlockAndColor blk = new Block.BlockAndColor(cubeIndex, color, 0, 0, false);
                     SpecialBlocks.Add_Parallel(
                         SpecialBlocks.Vertex.NewBuilderProjectile(startPos, index, (byte) color, time));
-                    Projectile.CreatedBlocksNotYetCommited.Add(blk);
+                    Projectile.CreatedBlocksNotYetCommitted.Add(blk);
                 }
             }
         }
@@ -667,13 +667,13 @@ namespace BlockBase
                     offset += Vector3.One * .5f;
                     for (byte normal = 0; normal < 6; normal++)
                     {
-                        Point3D neighboor = new Point3D(a, b, c) + VertexData.normalsP3[normal];
+                        Point3D neighbor = new Point3D(a, b, c) + VertexData.normalsP3[normal];
                         // Faces are emitted only where the neighbouring cell falls outside the
                         // shape. The mesh is therefore the outer shell of the builder volume.
-                        neighboor = new Point3D(Math.Abs(neighboor.X), Math.Abs(neighboor.Y), Math.Abs(neighboor.Z));
-                        if (neighboor.X > LevelData.ImplosionRadius || neighboor.Y > LevelData.ImplosionRadius ||
-                            neighboor.Z > LevelData.ImplosionRadius ||
-                            !IsInsideBuilderRadius(neighboor))
+                        neighbor = new Point3D(Math.Abs(neighbor.X), Math.Abs(neighbor.Y), Math.Abs(neighbor.Z));
+                        if (neighbor.X > LevelData.ImplosionRadius || neighbor.Y > LevelData.ImplosionRadius ||
+                            neighbor.Z > LevelData.ImplosionRadius ||
+                            !IsInsideBuilderRadius(neighbor))
                         {
                             AddAimingBlockFace(aimingBlocksVD, offset, Vector3.One, normal);
                         }

@@ -22,7 +22,7 @@ namespace BlockBase
         private static Point3D[] SurroundingOffsets;
         private static Point3D explodedNeighbor;
         public static int MaxBlocksExplodedCountPerShoot { get { return SurroundingOffsets.Length; } }
-        public static System.Collections.Generic.List<BlockAndColor> CreatedBlocksNotYetCommited;
+        public static System.Collections.Generic.List<BlockAndColor> CreatedBlocksNotYetCommitted;
 
         public static void LoadContent(Effect Effect)
         {
@@ -67,7 +67,7 @@ namespace BlockBase
 
         public static void LoadContent_Finalize()
         {
-            Projectile.CreatedBlocksNotYetCommited = new List<BlockAndColor>(Gun.BuilderMaxAddedBlocksPerShoot * 4);
+            Projectile.CreatedBlocksNotYetCommitted = new List<BlockAndColor>(Gun.BuilderMaxAddedBlocksPerShoot * 4);
         }
 
         #region Update
@@ -93,7 +93,7 @@ namespace BlockBase
                         Type blockType = (Type)((info >> 4) & 0xf);
                         LevelData.Current.Set(centerPoint, blockType);
 
-                        Projectile.CreatedBlocksNotYetCommited.RemoveAt(Gun.NotYetCommited(centerPoint));
+                        Projectile.CreatedBlocksNotYetCommitted.RemoveAt(Gun.NotYetCommitted(centerPoint));
                         // This addition must make info >> 11 non-zero, otherwise the block is
                         // placed again on every update.
                         projectileVertex.Info = projectileVertex.Info + BlockData.Block.PowersOf2[11];
