@@ -67,7 +67,7 @@ namespace BlockBase
             ;
             // Leads the target by its velocity times the projectile's flight time over the current
             // distance.
-            end += target.Movement.StateSimulation.velocity / Maximinus.MaximinusGame.FrameTimeSeconds * Vector3.Distance(start, end) / (gun == Gun.Type.MG ? SpecialBlocks.Vertex.Speeds[3] : SpecialBlocks.Vertex.Speeds[0]);
+            end += target.Movement.StateSimulation.velocity / Maximinus.MaximinusGame.FrameTimeSeconds * Vector3.Distance(start, end) / (gun == Gun.Type.MG ? SpecialBlocks.Vertex.Speeds[(int)SpecialBlocks.Vertex.Type.MachineGunProjectile] : SpecialBlocks.Vertex.Speeds[(int)SpecialBlocks.Vertex.Type.CannonProjectile]);
             end += ErrorInTargetPos;
 
             if (gun == Gun.Type.Mortar)
@@ -88,10 +88,10 @@ namespace BlockBase
                 return;
             }
 
-            Vector3 dirToTarget2 = dirToTarget;
-            dirToTarget2.Y = 0;
-            dirToTarget2.Normalize();
-            player.Movement.inputLook = Vector2.UnitX * Maximinus.Utils.clampDoubleRatio(dirToTarget2.X * (gun == Gun.Type.MG ? 4 : 4));
+            Vector3 dirToTargetFlat = dirToTarget;
+            dirToTargetFlat.Y = 0;
+            dirToTargetFlat.Normalize();
+            player.Movement.inputLook = Vector2.UnitX * Maximinus.Utils.clampDoubleRatio(dirToTargetFlat.X * (gun == Gun.Type.MG ? 4 : 4));
             dirToTarget.Normalize();
             player.Movement.inputLook += Vector2.UnitY * Maximinus.Utils.clampDoubleRatio(dirToTarget.Y * (gun == Gun.Type.MG ? 8 : 2));
             float k = player.Movement.inputLook.Length();

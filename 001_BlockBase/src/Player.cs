@@ -254,7 +254,7 @@ namespace BlockBase
             Matrix orientation = Matrix.Identity; // aim THEN Left THEN Up
             if (aimDir == Vector3.Up || aimDir == Vector3.Down)
             {
-                aimDir.X += (float)0.05F;
+                aimDir.X += 0.05F;
                 aimDir.Normalize();
             }
 
