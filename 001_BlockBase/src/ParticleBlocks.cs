@@ -57,29 +57,29 @@ namespace BlockBase
         /// </summary>
         public static void Update_Parallel()
         {
-            int num = 0;
+            int writePos = 0;
             for (int i = 0; i < vertexCount; i++)
             {
                 SpecialBlocks.Vertex.Type unpackType = (SpecialBlocks.Vertex.Type) VertexDataArray[i].UnpackType;
-                bool flag = false;
+                bool expired = false;
                 // A particle expires once its age exceeds the lifetime of its own type, so mixed
                 // types age out independently.
-                flag = Time.TimeSince(VertexDataArray[i].StartTime) > SpecialBlocks.Vertex.LifeTimes[(int) unpackType];
-                if (!flag)
+                expired = Time.TimeSince(VertexDataArray[i].StartTime) > SpecialBlocks.Vertex.LifeTimes[(int) unpackType];
+                if (!expired)
                 {
-                    if (num != i)
+                    if (writePos != i)
                     {
-                        VertexDataArray[num] = VertexDataArray[i];
+                        VertexDataArray[writePos] = VertexDataArray[i];
                     }
-                    num++;
+                    writePos++;
                 }
             }
             // Or-assigned so a pending upload from Add_Parallel or from a failed SetData is not
             // cleared by an unchanged count.
-            dirtyVB |= vertexCount != num;
+            dirtyVB |= vertexCount != writePos;
             if (dirtyVB)
             {
-                vertexCount = num;
+                vertexCount = writePos;
             }
             if (dirtyVB)
             {
@@ -112,7 +112,7 @@ namespace BlockBase
         /// 4000; both are below the 20000 buffer capacity.
         /// </summary>
         public static bool LoadLowEnoughForExplodingBlocks =>
-            (vertexCount < ((Chunk.onScreenVertex > Draws.VertexLimitSoonReached) ? 0x7d0 : 0xfa0));
+            (vertexCount < ((Chunk.onScreenVertex > Draws.VertexLimitSoonReached) ? 2000 : 4000));
 
         /// <summary>
         /// Silently drops the particle when the buffer is full.
@@ -138,7 +138,7 @@ namespace BlockBase
                 LevelData.Device.Indices = SpecialBlocks.BlockModel.IndexBuffer;
                 LevelData.Device.SetVertexBuffers(VertexBufferBindings);
                 // 36 indices forming 12 triangles per instance, one instance per live particle.
-                LevelData.Device.DrawInstancedPrimitives(PrimitiveType.TriangleList, 0, 0, 0x24, 0, 12, drawnVertexCount);
+                LevelData.Device.DrawInstancedPrimitives(PrimitiveType.TriangleList, 0, 0, 36, 0, 12, drawnVertexCount);
             }
         }
 
@@ -154,18 +154,18 @@ namespace BlockBase
                 {
                     // j = -1 is the left track using tracksDifference.X, j = 1 the right one using
                     // Y.
-                    float num3 = (j < 0) ? tracksDifference.X : tracksDifference.Y;
-                    if (Math.Abs(num3) > 0.01f)
+                    float trackDifference = (j < 0) ? tracksDifference.X : tracksDifference.Y;
+                    if (Math.Abs(trackDifference) > 0.01f)
                     {
                         Vector3 position = (tankPosition + (tankOrientation.Right * Tank.Tracks.EndTracksInX * Math.Sign(j))) + (tankOrientation.Forward * MathHelper.Lerp(-Tank.BoundFront, Tank.BoundFront, i));
-                        Vector3 vector2 = (tankOrientation.Forward * num3) + (tankOrientation.Up * 0.5f) + (tankOrientation.Right * j * 0.5f);
+                        Vector3 velocity = (tankOrientation.Forward * trackDifference) + (tankOrientation.Up * 0.5f) + (tankOrientation.Right * j * 0.5f);
                         // Scaling by the magnitude again makes throw speed grow with the square of
                         // track movement.
-                        vector2 *= Math.Abs(num3);
+                        velocity *= Math.Abs(trackDifference);
                         // Samples in the first half of the length take the block type from one
                         // corner, the rest from the other corner on that side.
-                        int cornerIndex = (j < 0) ? ((i < 0.5f) ? 2 : 0) : ((i < 0.5f) ? 3 : 1);
-                        Add_Parallel(SpecialBlocks.Vertex.NewParticleTracks(position, vector2, playerMovement.Corners[cornerIndex].blockType));
+                        int cornerIndex = (j < 0) ? ((i < 0.5f) ? Movement.Corner.IndexBackLeft : Movement.Corner.IndexFrontLeft) : ((i < 0.5f) ? Movement.Corner.IndexBackRight : Movement.Corner.IndexFrontRight);
+                        Add_Parallel(SpecialBlocks.Vertex.NewParticleTracks(position, velocity, playerMovement.Corners[cornerIndex].blockType));
                     }
                 }
             }

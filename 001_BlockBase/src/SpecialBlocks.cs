@@ -253,7 +253,7 @@ namespace BlockBase {
           Vertex.Speeds[(int)Vertex.Type.CannonProjectile] = 200;
           Vertex.LifeTimes[(int)Vertex.Type.CannonProjectile] = 10;
           // Index 0 is CannonProjectile, so this is 1/200 s per block.
-          CannonProjTimeNeededToMoveOneBlock = 1f / Vertex.Speeds[0];
+          CannonProjTimeNeededToMoveOneBlock = 1f / Vertex.Speeds[(int)Vertex.Type.CannonProjectile];
           break;
         case Vertex.Type.ParticleExplodingBlock:
           Vertex.LifeTimes[(int)Vertex.Type.ParticleExplodingBlock] = 1.2f;
@@ -325,16 +325,16 @@ namespace BlockBase {
 
       for (var readPos = 0; readPos < vertexCount; readPos++) {
         // This value is always overwritten by the out argument on the next call.
-        bool flag = LoadScreen.Transition > 0 || ((NetGame.IsNetworkGame && NetGame.State == NetGame.StateT.Loading));
+        bool dead = LoadScreen.Transition > 0 || ((NetGame.IsNetworkGame && NetGame.State == NetGame.StateT.Loading));
         Vertex.Type type = (Vertex.Type)VertexDataArray[readPos].UnpackType;
-        // The projectile update can request removal through flag, for example on a hit. Expired
+        // The projectile update can request removal through dead, for example on a hit. Expired
         // lifetime is checked only if the update kept the entry.
-        Projectile.UpdateThisProjectile_Parallel(type, ref VertexDataArray[readPos], out flag);
+        Projectile.UpdateThisProjectile_Parallel(type, ref VertexDataArray[readPos], out dead);
         //check de la durée de vie
-        if (!flag) {
-          flag = GameTimeUnpaused - VertexDataArray[readPos].StartTime > Vertex.LifeTimes[(int)type];
+        if (!dead) {
+          dead = GameTimeUnpaused - VertexDataArray[readPos].StartTime > Vertex.LifeTimes[(int)type];
         }
-        if (!flag) {
+        if (!dead) {
           // Compaction happens in place, preserving order, so no new array is allocated per frame.
           if (writePos != readPos)
             VertexDataArray[writePos] = VertexDataArray[readPos];
