@@ -218,7 +218,7 @@ namespace BlockBase
                         var dirtyChunk = DirtyChunks[0];
                         // A chunk still held by a worker stays at the front, which also blocks the
                         // chunks behind it until that worker finishes.
-                        if (NotBeingRebuildByOtherThread(dirtyChunk.Chunk))
+                        if (NotBeingRebuiltByOtherThread(dirtyChunk.Chunk))
                         {
                             RebuildThread.Threads[i].LaunchRebuild_Serial(DirtyChunks[0].Chunk);
                             DirtyChunks.RemoveAt(0);
@@ -229,7 +229,7 @@ namespace BlockBase
             }
         }
 
-        private static bool NotBeingRebuildByOtherThread(Chunk chunk)
+        private static bool NotBeingRebuiltByOtherThread(Chunk chunk)
         {
             foreach (var rebuildThread in RebuildThread.Threads)
             {
