@@ -405,7 +405,7 @@ namespace BlockBase
 
             // The smoothing weight drops by 0.25 each frame. A fresh value of 1 reaches 0 after 4
             // frames, and from then on the display is pure simulation.
-            var realSmooth = 0.25f; // Smooth increment proportional to nb of frames considered (problem when by chance a frame takes more time...)
+            var realSmooth = Movement.MinLowSensitivityFactor; // Smooth increment proportional to nb of frames considered (problem when by chance a frame takes more time...)
             this.currentSmoothing -= realSmooth;
             if(this.currentSmoothing < 0f) this.currentSmoothing = 0f;
             var oldRealPos = this.StateSimulation.position;
