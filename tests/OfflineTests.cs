@@ -32,8 +32,9 @@ namespace Tests
             game.Grid(() => ScreenChoice.ChooseLevel.Selection, 1);
             game.KeyUntil("Return", "HOW MANY BOTS", () => GameSession.MenuShown(MenusBlock.IDchooseBotCount));
             game.Grid(() => ScreenChoice.ChooseBots.Selection, 1, 7);
-            // The bots hold their fire until the landing is checked: a cannon shot at one bot kills whatever it meets.
-            game.OnGameThread(() => Movement.BotFireEnabled = false);
+            // The bots neither drive nor fire until the landing is checked: a driving bot rams the player's tank (tanks
+            // within the collision radius push each other, through the rim too), and a cannon shot at one bot kills whatever it meets.
+            game.OnGameThread(() => { Movement.BotEnabled = false; Movement.BotFireEnabled = false; });
             // Every tank drops at once from a random column, and tanks within the collision radius push each other
             // apart in mid-air, hard enough to throw one over the rim: on the first update of the drop, a bot that
             // spawned that close to the player is moved 12 blocks off on both axes towards the middle.
@@ -63,6 +64,7 @@ namespace Tests
             finally
             {
                 GameSession.EachUpdate = null;
+                Movement.BotEnabled = true;
                 Movement.BotFireEnabled = true;
             }
             // The Tank technique drew a tank in its colour (shaded by the light) where it stands: the scene read back
@@ -166,6 +168,20 @@ namespace Tests
                 // The bots neither fire (from the start: no other death counts) nor drive. Disabled bots no longer write
                 // their stick: theirs and their speed are zeroed so that they stand still, the other bot in the far corner.
                 game.OnGameThread(() => { Movement.BotEnabled = false; Movement.BotFireEnabled = false; });
+                // Tanks that drop close together push each other apart in mid-air, hard enough to throw one out of the level
+                // (a death that is no kill), and a tank that lands on the rim's edge tips over, its gun into the rim: on the
+                // first update of the drop the three are moved apart, the local tank to the level's middle.
+                game.ToMainMenu();
+                GameSession.EachUpdate = () =>
+                {
+                    if (Updates.IsIntro || Updates.CurrentLevelIndex != 0 || Local.Movement.StateSimulation.position.Y > 60) return;
+                    foreach (var (p, xz) in new[] { (Local, 36), (bot, 52), (other, 20) })
+                    {
+                        p.Movement.StateSimulation.position = new Vector3(xz, p.Movement.StateSimulation.position.Y, xz);
+                        p.Movement.StateSimulation.velocity = Vector3.Zero;
+                    }
+                    GameSession.EachUpdate = null;
+                };
                 StartTraining(0, 2);
                 game.OnGameThread(() =>
                 {
@@ -288,7 +304,9 @@ namespace Tests
                 game.OnGameThread(() =>
                 {
                     Bot.SuperHardcorePlayerVersusBots = false;
-                    typeof(Bot).GetField("gun", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(bot.Bot, Gun.Type.Mortar);
+                    var gun = typeof(Bot).GetField("gun", BindingFlags.NonPublic | BindingFlags.Instance);
+                    gun.SetValue(bot.Bot, Gun.Type.Mortar);
+                    gun.SetValue(Player.Instances[2].Bot, Gun.Type.Builder);
                     Local.Movement.StateSimulation.position = new Vector3(15, 25, 15);
                     bot.Movement.StateSimulation.position = new Vector3(50, 25, 45);
                     Player.Instances[2].Movement.StateSimulation.position = new Vector3(55, 25, 60);
@@ -307,6 +325,11 @@ namespace Tests
             {
                 GameSession.EachUpdate = () =>
                 {
+                    // Bot 2 stays where it was put and holds its fire (its gun is the builder): two bots that drive ram each
+                    // other (through the rim too), and a cannon hit kills.
+                    Player.Instances[2].Movement.StateSimulation.position = new Vector3(55, 25, 60);
+                    Player.Instances[2].Movement.StateSimulation.velocity = Vector3.Zero;
+                    foreach (Movement.Corner corner in Player.Instances[2].Movement.Corners) corner.Reset();
                     var now = (Player)target.GetValue(bot.Bot);
                     if (aimedAt == null && bot.gun.HasBeenFiringCannon && !wasFiring && now == before)
                     {
