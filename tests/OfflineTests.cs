@@ -150,9 +150,15 @@ namespace Tests
         public void TheBuilderAddsBlocksWhereItAims()
         {
             StartFreeRoam(4);
-            // In the level's middle the aim down meets the ground whichever way the tank faces; next to the rim it may
-            // point into the rim's wall, where the builder finds no free cell to fill.
-            game.OnGameThread(() => Local.Movement.StateSimulation.position = new Vector3(36, 25, 36));
+            // In the level's middle, facing -Z over flat ground, the aim down meets the ground in front. A spawn's heading
+            // is random: a tank that lands tilted on a step may lower its cannon's end into the ground, and next to the rim
+            // the aim may point into the rim's wall; either way the builder finds no free cell to fill.
+            game.OnGameThread(() =>
+            {
+                Local.Movement.StateSimulation.position = new Vector3(36, 25, 36);
+                Local.Movement.StateSimulation.orientationBase = Matrix.Identity;
+                Local.Movement.StateSimulation.rotationTurret = 0;
+            });
             game.SwitchTo(Gun.Type.Builder);
             AimCannonDown();
             int before = Solids().Count;
