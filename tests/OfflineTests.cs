@@ -38,15 +38,13 @@ namespace Tests
             // Every tank drops at once from a random column, and tanks within the collision radius push each other
             // apart in mid-air, hard enough to throw one over the rim: on the first update of the drop, a bot that
             // spawned that close to the player is moved 12 blocks off on both axes towards the middle.
-            GameSession.EachUpdate = () =>
+            OnFirstUpdateOfTheDrop(1, () =>
             {
                 Vector3 me = Local.Movement.StateSimulation.position;
-                if (Updates.IsIntro || Updates.CurrentLevelIndex != 1 || me.Y > 60) return; // the intro's place until the reset
                 foreach (Player bot in Player.Instances.Where(p => !p.IsTheLocalPlayer && Vector2.Distance(new Vector2(p.Movement.StateSimulation.position.X,
                     p.Movement.StateSimulation.position.Z), new Vector2(me.X, me.Z)) < Tank.Collision_TankTank_SphereRadius))
                     bot.Movement.StateSimulation.position = new Vector3(me.X < 36 ? me.X + 12 : me.X - 12, me.Y, me.Z < 36 ? me.Z + 12 : me.Z - 12);
-                GameSession.EachUpdate = null;
-            };
+            });
             try
             {
                 game.KeyUntil("Return", "the level to load", () => LoadScreen.Enabled);
@@ -178,16 +176,14 @@ namespace Tests
                 // (a death that is no kill), and a tank that lands on the rim's edge tips over, its gun into the rim: on the
                 // first update of the drop the three are moved apart, the local tank to the level's middle.
                 game.ToMainMenu();
-                GameSession.EachUpdate = () =>
+                OnFirstUpdateOfTheDrop(0, () =>
                 {
-                    if (Updates.IsIntro || Updates.CurrentLevelIndex != 0 || Local.Movement.StateSimulation.position.Y > 60) return;
                     foreach (var (p, xz) in new[] { (Local, 36), (bot, 52), (other, 20) })
                     {
                         p.Movement.StateSimulation.position = new Vector3(xz, p.Movement.StateSimulation.position.Y, xz);
                         p.Movement.StateSimulation.velocity = Vector3.Zero;
                     }
-                    GameSession.EachUpdate = null;
-                };
+                });
                 StartTraining(0, 2);
                 game.OnGameThread(() =>
                 {
@@ -216,10 +212,8 @@ namespace Tests
                         killer = killer ?? bot.Movement.DeathKillerLocalIndex;
                     else if (firing)
                     {
-                        bot.Movement.StateSimulation.position = Local.Movement.StateSimulation.ComputeCannonExitPosForFiring
-                            + Local.Movement.StateSimulation.orientationGuns.Forward * 12;
-                        bot.Movement.StateSimulation.velocity = Vector3.Zero;
-                        foreach (Movement.Corner corner in bot.Movement.Corners) corner.Reset(); // their fall speed
+                        HoldStill(bot, Local.Movement.StateSimulation.ComputeCannonExitPosForFiring
+                            + Local.Movement.StateSimulation.orientationGuns.Forward * 12);
                     }
                 };
                 game.KeyUntil("e", "the bot killed", () => killer != null, 30);
@@ -297,7 +291,8 @@ namespace Tests
         [Fact]
         public void ABotTargetsTheNearestEnemyAndFiresItsCannonAtItsTarget()
         {
-            Player bot = Player.Instances[1];
+            Player bot = Player.Instances[1], other = Player.Instances[2];
+            Vector3 otherPlace = new Vector3(55, 25, 60);
             // Bot 1 stands near bot 2 and far from the player. In the FREE FOR ALL mode (an earlier game may have
             // chosen SUPER HARDCORE) its search picks the nearest; its gun is the cannon (an earlier game may have left the MG).
             // The bots hold their fire until then: a cannon hit kills, and a dead bot is no target.
@@ -312,16 +307,16 @@ namespace Tests
                     Bot.SuperHardcorePlayerVersusBots = false;
                     var gun = typeof(Bot).GetField("gun", BindingFlags.NonPublic | BindingFlags.Instance);
                     gun.SetValue(bot.Bot, Gun.Type.Mortar);
-                    gun.SetValue(Player.Instances[2].Bot, Gun.Type.Builder);
+                    gun.SetValue(other.Bot, Gun.Type.Builder);
                     Local.Movement.StateSimulation.position = new Vector3(15, 25, 15);
                     bot.Movement.StateSimulation.position = new Vector3(50, 25, 45);
-                    Player.Instances[2].Movement.StateSimulation.position = new Vector3(55, 25, 60);
+                    other.Movement.StateSimulation.position = otherPlace;
                     typeof(Bot).GetMethod("FindClosestTarget", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bot.Bot, null);
                     chosen = target.GetValue(bot.Bot);
                 });
             }
             finally { Movement.BotFireEnabled = true; }
-            Assert.Same(Player.Instances[2], chosen);
+            Assert.Same(other, chosen);
 
             // Driving on its own, the bot fires its cannon along its gun at the target it had before and after the shot.
             Player before = null, aimedAt = null;
@@ -333,9 +328,7 @@ namespace Tests
                 {
                     // Bot 2 stays where it was put and holds its fire (its gun is the builder): two bots that drive ram each
                     // other (through the rim too), and a cannon hit kills.
-                    Player.Instances[2].Movement.StateSimulation.position = new Vector3(55, 25, 60);
-                    Player.Instances[2].Movement.StateSimulation.velocity = Vector3.Zero;
-                    foreach (Movement.Corner corner in Player.Instances[2].Movement.Corners) corner.Reset();
+                    HoldStill(other, otherPlace);
                     var now = (Player)target.GetValue(bot.Bot);
                     if (aimedAt == null && bot.gun.HasBeenFiringCannon && !wasFiring && now == before)
                     {
@@ -417,6 +410,25 @@ namespace Tests
         }
 
         // ---- helpers ----
+
+        /// <summary>Runs move once, on the first update of the level's drop (before it, the local tank stands at the intro's place, above 60).</summary>
+        static void OnFirstUpdateOfTheDrop(int level, Action move)
+        {
+            GameSession.EachUpdate = () =>
+            {
+                if (Updates.IsIntro || Updates.CurrentLevelIndex != level || Local.Movement.StateSimulation.position.Y > 60) return;
+                move();
+                GameSession.EachUpdate = null;
+            };
+        }
+
+        /// <summary>Keeps a tank at a place for this update: its speed and its corners' fall speed zeroed.</summary>
+        static void HoldStill(Player tank, Vector3 place)
+        {
+            tank.Movement.StateSimulation.position = place;
+            tank.Movement.StateSimulation.velocity = Vector3.Zero;
+            foreach (Movement.Corner corner in tank.Movement.Corners) corner.Reset();
+        }
 
         void StartFreeRoam(int level)
         {
