@@ -176,14 +176,7 @@ namespace Tests
                 // (a death that is no kill), and a tank that lands on the rim's edge tips over, its gun into the rim: on the
                 // first update of the drop the three are moved apart, the local tank to the level's middle.
                 game.ToMainMenu();
-                OnFirstUpdateOfTheDrop(0, () =>
-                {
-                    foreach (var (p, xz) in new[] { (Local, 36), (bot, 52), (other, 20) })
-                    {
-                        p.Movement.StateSimulation.position = new Vector3(xz, p.Movement.StateSimulation.position.Y, xz);
-                        p.Movement.StateSimulation.velocity = Vector3.Zero;
-                    }
-                });
+                DropOver(0, (Local, 36, 36), (bot, 52, 52), (other, 20, 20));
                 StartTraining(0, 2);
                 game.OnGameThread(() =>
                 {
@@ -295,12 +288,15 @@ namespace Tests
             Vector3 otherPlace = new Vector3(55, 25, 60);
             // Bot 1 stands near bot 2 and far from the player. In the FREE FOR ALL mode (an earlier game may have
             // chosen SUPER HARDCORE) its search picks the nearest; its gun is the cannon (an earlier game may have left the MG).
-            // The bots hold their fire until then: a cannon hit kills, and a dead bot is no target.
+            // The bots hold their fire until then: a cannon hit kills, and a dead bot is no target. They drop over those
+            // places: tanks that drop close together push each other apart in mid-air, hard enough to throw one out of the level.
             var target = typeof(Bot).GetField("target", BindingFlags.NonPublic | BindingFlags.Instance);
             object chosen = null;
             game.OnGameThread(() => Movement.BotFireEnabled = false);
             try
             {
+                game.ToMainMenu();
+                DropOver(0, (Local, 15, 15), (bot, 50, 45), (other, 55, 60));
                 StartTraining(0, 2);
                 game.OnGameThread(() =>
                 {
@@ -315,7 +311,11 @@ namespace Tests
                     chosen = target.GetValue(bot.Bot);
                 });
             }
-            finally { Movement.BotFireEnabled = true; }
+            finally
+            {
+                GameSession.EachUpdate = null;
+                Movement.BotFireEnabled = true;
+            }
             Assert.Same(other, chosen);
 
             // Driving on its own, the bot fires its cannon along its gun at the target it had before and after the shot.
@@ -420,6 +420,19 @@ namespace Tests
                 move();
                 GameSession.EachUpdate = null;
             };
+        }
+
+        /// <summary>On the first update of the level's drop, moves each tank over its column, its speed zeroed.</summary>
+        static void DropOver(int level, params (Player tank, int x, int z)[] columns)
+        {
+            OnFirstUpdateOfTheDrop(level, () =>
+            {
+                foreach (var (tank, x, z) in columns)
+                {
+                    tank.Movement.StateSimulation.position = new Vector3(x, tank.Movement.StateSimulation.position.Y, z);
+                    tank.Movement.StateSimulation.velocity = Vector3.Zero;
+                }
+            });
         }
 
         /// <summary>Keeps a tank at a place for this update: its speed and its corners' fall speed zeroed.</summary>
