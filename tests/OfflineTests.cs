@@ -134,6 +134,10 @@ namespace Tests
         public void TheCannonBlowsAwayBlocksAndTheirChunkIsRebuilt()
         {
             StartFreeRoam(0);
+            // On level 0's flat patch (ground 14 from x 40 to 48, z 37 to 42), facing -Z, the aim down meets the ground
+            // within the 20 blocks counted. A spawn may land nose-up on a step: its lowered cannon then aims level, and
+            // the shells fly past the counted blocks and out of the level through the hole that the first ones open in the rim.
+            game.OnGameThread(() => FaceMinusZAt(new Vector3(44, 25, 40)));
             game.SwitchTo(Gun.Type.Mortar);
             AimCannonDown();
             var before = Solids();
@@ -148,15 +152,10 @@ namespace Tests
         public void TheBuilderAddsBlocksWhereItAims()
         {
             StartFreeRoam(4);
-            // In the level's middle, facing -Z over flat ground, the aim down meets the ground in front. A spawn's heading
-            // is random: a tank that lands tilted on a step may lower its cannon's end into the ground, and next to the rim
+            // In the level's middle, facing -Z over flat ground, the aim down meets the ground in front. With the heading
+            // of a random spawn, a tank that lands tilted on a step may lower its cannon's end into the ground, and next to the rim
             // the aim may point into the rim's wall; either way the builder finds no free cell to fill.
-            game.OnGameThread(() =>
-            {
-                Local.Movement.StateSimulation.position = new Vector3(36, 25, 36);
-                Local.Movement.StateSimulation.orientationBase = Matrix.Identity;
-                Local.Movement.StateSimulation.rotationTurret = 0;
-            });
+            game.OnGameThread(() => FaceMinusZAt(new Vector3(36, 25, 36)));
             game.SwitchTo(Gun.Type.Builder);
             AimCannonDown();
             int before = Solids().Count;
@@ -441,6 +440,14 @@ namespace Tests
             tank.Movement.StateSimulation.position = place;
             tank.Movement.StateSimulation.velocity = Vector3.Zero;
             foreach (Movement.Corner corner in tank.Movement.Corners) corner.Reset();
+        }
+
+        /// <summary>Puts the local tank over a place, its hull and turret facing -Z.</summary>
+        static void FaceMinusZAt(Vector3 place)
+        {
+            Local.Movement.StateSimulation.position = place;
+            Local.Movement.StateSimulation.orientationBase = Matrix.Identity;
+            Local.Movement.StateSimulation.rotationTurret = 0;
         }
 
         void StartFreeRoam(int level)
