@@ -175,7 +175,7 @@ namespace Tests
                 // (a death that is no kill), and a tank that lands on the rim's edge tips over, its gun into the rim: on the
                 // first update of the drop the three are moved apart, the local tank to the level's middle.
                 game.ToMainMenu();
-                DropOver(0, (Local, 36, 36), (bot, 52, 52), (other, 20, 20));
+                DropOver(0, (Local, new Vector3(36, 0, 36)), (bot, new Vector3(52, 0, 52)), (other, new Vector3(20, 0, 20)));
                 StartTraining(0, 2);
                 game.OnGameThread(() =>
                 {
@@ -284,7 +284,7 @@ namespace Tests
         public void ABotTargetsTheNearestEnemyAndFiresItsCannonAtItsTarget()
         {
             Player bot = Player.Instances[1], other = Player.Instances[2];
-            Vector3 otherPlace = new Vector3(55, 25, 60);
+            Vector3 myPlace = new Vector3(15, 25, 15), botPlace = new Vector3(50, 25, 45), otherPlace = new Vector3(55, 25, 60);
             // Bot 1 stands near bot 2 and far from the player. In the FREE FOR ALL mode (an earlier game may have
             // chosen SUPER HARDCORE) its search picks the nearest; its gun is the cannon (an earlier game may have left the MG).
             // The bots hold their fire until then: a cannon hit kills, and a dead bot is no target. They drop over those
@@ -295,7 +295,7 @@ namespace Tests
             try
             {
                 game.ToMainMenu();
-                DropOver(0, (Local, 15, 15), (bot, 50, 45), (other, 55, 60));
+                DropOver(0, (Local, myPlace), (bot, botPlace), (other, otherPlace));
                 StartTraining(0, 2);
                 game.OnGameThread(() =>
                 {
@@ -303,8 +303,8 @@ namespace Tests
                     var gun = typeof(Bot).GetField("gun", BindingFlags.NonPublic | BindingFlags.Instance);
                     gun.SetValue(bot.Bot, Gun.Type.Mortar);
                     gun.SetValue(other.Bot, Gun.Type.Builder);
-                    Local.Movement.StateSimulation.position = new Vector3(15, 25, 15);
-                    bot.Movement.StateSimulation.position = new Vector3(50, 25, 45);
+                    Local.Movement.StateSimulation.position = myPlace;
+                    bot.Movement.StateSimulation.position = botPlace;
                     other.Movement.StateSimulation.position = otherPlace;
                     typeof(Bot).GetMethod("FindClosestTarget", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bot.Bot, null);
                     chosen = target.GetValue(bot.Bot);
@@ -421,14 +421,14 @@ namespace Tests
             };
         }
 
-        /// <summary>On the first update of the level's drop, moves each tank over its column, its speed zeroed.</summary>
-        static void DropOver(int level, params (Player tank, int x, int z)[] columns)
+        /// <summary>On the first update of the level's drop, moves each tank over its place's column (its X and Z), its speed zeroed.</summary>
+        static void DropOver(int level, params (Player tank, Vector3 place)[] columns)
         {
             OnFirstUpdateOfTheDrop(level, () =>
             {
-                foreach (var (tank, x, z) in columns)
+                foreach (var (tank, place) in columns)
                 {
-                    tank.Movement.StateSimulation.position = new Vector3(x, tank.Movement.StateSimulation.position.Y, z);
+                    tank.Movement.StateSimulation.position = new Vector3(place.X, tank.Movement.StateSimulation.position.Y, place.Z);
                     tank.Movement.StateSimulation.velocity = Vector3.Zero;
                 }
             });
