@@ -137,7 +137,7 @@ namespace Tests
             // On level 0's flat patch (ground 14 from x 40 to 48, z 37 to 42), facing -Z, the aim down meets the ground
             // within the 20 blocks counted. A spawn may land nose-up on a step: its lowered cannon then aims level, and
             // the shells fly past the counted blocks and out of the level through the hole that the first ones open in the rim.
-            game.OnGameThread(() => FaceMinusZAt(new Vector3(44, 25, 40)));
+            game.OnGameThread(() => FaceMinusZAt(Local, new Vector3(44, 25, 40)));
             game.SwitchTo(Gun.Type.Mortar);
             AimCannonDown();
             var before = Solids();
@@ -155,7 +155,7 @@ namespace Tests
             // In the level's middle, facing -Z over flat ground, the aim down meets the ground in front. With the heading
             // of a random spawn, a tank that lands tilted on a step may lower its cannon's end into the ground, and next to the rim
             // the aim may point into the rim's wall; either way the builder finds no free cell to fill.
-            game.OnGameThread(() => FaceMinusZAt(new Vector3(36, 25, 36)));
+            game.OnGameThread(() => FaceMinusZAt(Local, new Vector3(36, 25, 36)));
             game.SwitchTo(Gun.Type.Builder);
             AimCannonDown();
             int before = Solids().Count;
@@ -284,12 +284,13 @@ namespace Tests
         public void ABotTargetsTheNearestEnemyAndFiresItsCannonAtItsTarget()
         {
             Player bot = Player.Instances[1], other = Player.Instances[2];
-            Vector3 myPlace = new Vector3(15, 25, 15), botPlace = new Vector3(50, 25, 45), otherPlace = new Vector3(55, 25, 60);
+            Vector3 myPlace = new Vector3(15, 25, 15), botPlace = new Vector3(50, 25, 45), otherPlace = new Vector3(50, 25, 30);
             // Bot 1 stands near bot 2 and far from the player. In the FREE FOR ALL mode (an earlier game may have
             // chosen SUPER HARDCORE) its search picks the nearest; its gun is the cannon (an earlier game may have left the MG).
             // The bots hold their fire until then: a cannon hit kills, and a dead bot is no target. They drop over those
             // places: tanks that drop close together push each other apart in mid-air, hard enough to throw one out of the level.
             var target = typeof(Bot).GetField("target", BindingFlags.NonPublic | BindingFlags.Instance);
+            var gun = typeof(Bot).GetField("gun", BindingFlags.NonPublic | BindingFlags.Instance);
             object chosen = null;
             game.OnGameThread(() => Movement.BotFireEnabled = false);
             try
@@ -300,11 +301,10 @@ namespace Tests
                 game.OnGameThread(() =>
                 {
                     Bot.SuperHardcorePlayerVersusBots = false;
-                    var gun = typeof(Bot).GetField("gun", BindingFlags.NonPublic | BindingFlags.Instance);
                     gun.SetValue(bot.Bot, Gun.Type.Mortar);
                     gun.SetValue(other.Bot, Gun.Type.Builder);
                     Local.Movement.StateSimulation.position = myPlace;
-                    bot.Movement.StateSimulation.position = botPlace;
+                    FaceMinusZAt(bot, botPlace);
                     other.Movement.StateSimulation.position = otherPlace;
                     typeof(Bot).GetMethod("FindClosestTarget", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bot.Bot, null);
                     chosen = target.GetValue(bot.Bot);
@@ -317,7 +317,8 @@ namespace Tests
             }
             Assert.Same(other, chosen);
 
-            // Driving on its own, the bot fires its cannon along its gun at the target it had before and after the shot.
+            // Turning its turret and cannon on its own, the bot fires its cannon along its gun at the target it had before and
+            // after the shot.
             Player before = null, aimedAt = null;
             Vector3 from = Vector3.Zero, forward = Vector3.Zero, at = Vector3.Zero;
             bool wasFiring = true;
@@ -326,8 +327,14 @@ namespace Tests
                 GameSession.EachUpdate = () =>
                 {
                     // Bot 2 stays where it was put and holds its fire (its gun is the builder): two bots that drive ram each
-                    // other (through the rim too), and a cannon hit kills.
+                    // other (through the rim too), and a cannon hit kills. Bot 1 stays too, facing bot 2, which stays its target,
+                    // and its gun stays the cannon. A bot's cannon fires when its look input is under 0.5, and a target straight
+                    // behind a level gun gives that too: a driving bot's circling can sweep its target there, and so can the random
+                    // target that a bot moving under 20 blocks in 60 frames takes. A bot also swaps its gun for the MG at random.
                     HoldStill(other, otherPlace);
+                    HoldStill(bot, botPlace);
+                    target.SetValue(bot.Bot, other);
+                    gun.SetValue(bot.Bot, Gun.Type.Mortar);
                     var now = (Player)target.GetValue(bot.Bot);
                     if (aimedAt == null && bot.gun.HasBeenFiringCannon && !wasFiring && now == before)
                     {
@@ -442,12 +449,12 @@ namespace Tests
             foreach (Movement.Corner corner in tank.Movement.Corners) corner.Reset();
         }
 
-        /// <summary>Puts the local tank over a place, its hull and turret facing -Z.</summary>
-        static void FaceMinusZAt(Vector3 place)
+        /// <summary>Puts a tank over a place, its hull and turret facing -Z.</summary>
+        static void FaceMinusZAt(Player tank, Vector3 place)
         {
-            Local.Movement.StateSimulation.position = place;
-            Local.Movement.StateSimulation.orientationBase = Matrix.Identity;
-            Local.Movement.StateSimulation.rotationTurret = 0;
+            tank.Movement.StateSimulation.position = place;
+            tank.Movement.StateSimulation.orientationBase = Matrix.Identity;
+            tank.Movement.StateSimulation.rotationTurret = 0;
         }
 
         void StartFreeRoam(int level)
