@@ -317,9 +317,8 @@ namespace Tests
             }
             Assert.Same(other, chosen);
 
-            // Turning its turret and cannon on its own, the bot fires its cannon along its gun at the target it had before and
-            // after the shot.
-            Player before = null, aimedAt = null;
+            // Turning its turret and cannon on its own, the bot fires its cannon along its gun at its target.
+            Player aimedAt = null;
             Vector3 from = Vector3.Zero, forward = Vector3.Zero, at = Vector3.Zero;
             bool wasFiring = true;
             try
@@ -327,24 +326,22 @@ namespace Tests
                 GameSession.EachUpdate = () =>
                 {
                     // Bot 2 stays where it was put and holds its fire (its gun is the builder): two bots that drive ram each
-                    // other (through the rim too), and a cannon hit kills. Bot 1 stays too, facing bot 2, which stays its target,
-                    // and its gun stays the cannon. A bot's cannon fires when its look input is under 0.5, and a target straight
+                    // other (through the rim too), and a cannon hit kills. Bot 1, put facing bot 2, stays too; bot 2 stays its
+                    // target, and its gun stays the cannon. A bot's cannon fires when its look input is under 0.5, and a target straight
                     // behind a level gun gives that too: a driving bot's circling can sweep its target there, and so can the random
                     // target that a bot moving under 20 blocks in 60 frames takes. A bot also swaps its gun for the MG at random.
                     HoldStill(other, otherPlace);
                     HoldStill(bot, botPlace);
                     target.SetValue(bot.Bot, other);
                     gun.SetValue(bot.Bot, Gun.Type.Mortar);
-                    var now = (Player)target.GetValue(bot.Bot);
-                    if (aimedAt == null && bot.gun.HasBeenFiringCannon && !wasFiring && now == before)
+                    if (aimedAt == null && bot.gun.HasBeenFiringCannon && !wasFiring)
                     {
-                        aimedAt = now;
+                        aimedAt = (Player)target.GetValue(bot.Bot);
                         from = bot.Movement.CannonExitPos;
                         forward = bot.Movement.StateSimulation.orientationGuns.Forward;
-                        at = now.Movement.StateSimulation.position;
+                        at = aimedAt.Movement.StateSimulation.position;
                     }
                     wasFiring = bot.gun.HasBeenFiringCannon;
-                    before = now;
                 };
                 game.WaitFor("bot 1 firing its cannon", () => aimedAt != null, 60);
             }
